@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using CYNOVIA.RFC4566;
-using CYNOVIA.RFC3429;
 
 namespace CYNOVIA
 {

@@ -6,8 +6,6 @@ using System.Xml.Linq;
 using System.IO;
 using System.ServiceModel;
 using System.ServiceModel.Web;
-using CYNOVIA.InProcessMediaResources.AgentMedia;
-using CYNOVIA.Extensions;
 
 namespace CYNOVIA
 {

@@ -46,7 +46,7 @@ namespace CYNOVIA
 					// dictionary, so removing auth params and the transport below leaves the
 					// stored registration untouched.
 					var transport = new AbstractCallUri (registrationInfo.serverUri.scheme, registrationInfo.serverUri.User, registrationInfo.serverUri.Host, registrationInfo.serverUri.Port, new Dictionary<string, string> (registrationInfo.serverUri.Parameters));
-					transport.RemoveAuthParams ();
+					transport = transport.RemoveAuthParams ();
 					transport.Transport = null;
 					string callId;
 					// The outbound transport is passed separately from the server URI's own

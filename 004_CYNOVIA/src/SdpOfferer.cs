@@ -1,5 +1,4 @@
 using System;
-using CYNOVIA.Extensions;
 using CYNOVIA.Softswitch;
 
 namespace CYNOVIA

@@ -1,0 +1,15 @@
+using System;
+
+namespace CYNOVIA
+{
+    /// <summary>
+    /// A fax operation failed.
+    /// </summary>
+    public class FaxFailureException : Exception
+    {
+        public FaxFailureException(string message)
+            : base(message)
+        {
+        }
+    }
+}
