@@ -2,7 +2,6 @@ using System;
 using System.Xml.Linq;
 using CYNOVIA.Softswitch;
 #region SIP
-using CYNOVIA.SIP;
 #endregion
 
 namespace CYNOVIA.Application

@@ -240,9 +240,8 @@ namespace CYNOVIA.Application
         public override IAsyncResult BeginExecute(Session session, System.Xml.Linq.XElement XElement, AsyncCallback userCallback)
         {
             var op = new Operation(userCallback);
-            if (null == session.call || session.call.IsDisposed)
-                return op;
-            session.Call.ReleaseAndDispose();
+            if (null != session.call && !session.call.IsDisposed)
+                session.Call.ReleaseAndDispose();
             op.DoCallback();
             return op;
         }

@@ -165,7 +165,7 @@ namespace CYNOVIA.Application
 					if (session.call.IsDisposed)
 						return;
 					if (session.call is SipCall && 
-						((SipCall)session.call).InviteSessionState == SessionState.Init &&
+						((SipCall)session.call).InviteSessionState == SessionState.Null &&
 						maxtime.TotalMilliseconds < 100)
 					{
 						return;

@@ -162,8 +162,6 @@ namespace CYNOVIA.Application
                     DoCallback();
                     return;
                 }
-                BeginGetRouteAndCall();
-
                 SoftswitchKernel ssk = session.applicationServer.ssk;
 
                 AbstractCall callA = session.Call;
@@ -187,6 +185,7 @@ namespace CYNOVIA.Application
                 }
                 else
                     addToContextBeforeAnswer = true;
+                BeginGetRouteAndCall();
             }
 
             void BeginGetRouteAndCall()
@@ -279,8 +278,8 @@ namespace CYNOVIA.Application
                             });
                     if (!addToContextBeforeAnswer)
                     {
-                        callA.BeginAddToContext(context, MediaDirection.cast);
-                        callB.BeginAddToContext(context, MediaDirection.cast);
+                        callA.BeginAddToContext(context, MediaDirection.Both);
+                        callB.BeginAddToContext(context, MediaDirection.Both);
                     }
 
                     callBAnswered = true;
@@ -339,8 +338,8 @@ namespace CYNOVIA.Application
 
                 if (addToContextBeforeAnswer)
                 {
-                    callA.BeginAddToContext(context, MediaDirection.cast);
-                    callB.BeginAddToContext(context, MediaDirection.cast);
+                    callA.BeginAddToContext(context, MediaDirection.Both);
+                    callB.BeginAddToContext(context, MediaDirection.Both);
                 }
 
                 callA.Disposed += () =>
@@ -520,8 +519,8 @@ namespace CYNOVIA.Application
 
                     Context context = ssk.CreateContextInternal(false);
 
-                    callA.BeginAddToContext(context, MediaDirection.cast);
-                    callB.BeginAddToContext(context, MediaDirection.cast);
+                    callA.BeginAddToContext(context, MediaDirection.Both);
+                    callB.BeginAddToContext(context, MediaDirection.Both);
 
                     string recordAudio = session.GetOptionalAttribute(XElement, "recordaudio");
                     if (recordAudio != null)

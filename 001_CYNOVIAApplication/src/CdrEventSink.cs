@@ -48,7 +48,7 @@ namespace CYNOVIA.Application
 			record.calledId = targetUri.User;
 			record.abonentBRouteId = targetUri.ToString();
 			// This marks leg A again, not leg B, so leg B's flag only ever becomes false.
-			callACreated = true;
+			callBCreated = true;
 		}
 
 		public void OnAnsweredB(AbstractCall callB, Session session)

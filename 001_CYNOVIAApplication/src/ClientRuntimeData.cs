@@ -1,6 +1,4 @@
 using System;
-using CYNOVIA.Basic;
-using CYNOVIA.EasterEgg;
 
 
 namespace CYNOVIA.Application
@@ -51,7 +49,7 @@ XML:
 
 {5}
 date: {6}", action, exc, session.currentAction, session.currentNode != null ? session.currentNode.Name : "none", session.currentRootNode.ToString(),
-  session.Call.Description, DateTime.Now, session.crd.data.stringId, Logs.GetInnerException(exc).Message);
+  session.call != null ? session.call.Description : "none", DateTime.Now, session.crd.data.stringId, Logs.GetInnerException(exc).Message);
             string subject = String.Format("Error in VoIP application '{0}'", session.crd.data.stringId);
             // The send is started asynchronously and not awaited, so this method returns before
             // the mail goes out. A failure only reaches the callback below.

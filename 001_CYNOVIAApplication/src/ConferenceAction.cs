@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Linq;
-using CYNOVIA.SIP;
 
 namespace CYNOVIA.Application
 {
@@ -33,19 +32,19 @@ namespace CYNOVIA.Application
 			this.session = session;
 			Operation op = new Operation(userCallback);
 			conferenceId = session.GetAttribute(e, "value");
-			MediaDirection direction = MediaDirection.SendReceive;
+			MediaDirection direction = MediaDirection.Both;
 
 			// A missing or unrecognised direction keeps SendReceive.
 			switch (session.GetOptionalAttribute(e, attr_direction))
 			{
 				case attr_direction_sendrecv:
-					direction = MediaDirection.SendReceive;
+					direction = MediaDirection.Both;
 					break;
 				case attr_direction_none:
-					direction = MediaDirection.Inactive;
+					direction = MediaDirection.None;
 					break;
 				case attr_direction_recvonly:
-					direction = MediaDirection.RecvOnly;
+					direction = MediaDirection.ReceiveOnly;
 					break;
 				case attr_direction_sendonly:
 					direction = MediaDirection.SendOnly;

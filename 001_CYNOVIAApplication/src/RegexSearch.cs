@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
-using CYNOVIA.SIP;
 
 namespace CYNOVIA.Application
 {

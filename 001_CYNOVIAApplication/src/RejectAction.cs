@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Linq;
-using CYNOVIA.SIP;
 
 namespace CYNOVIA.Application
 {
@@ -18,18 +17,18 @@ namespace CYNOVIA.Application
 
 		#region Overriden
 
-		// Only a call this side is still initiating can be rejected; any other role or an
+		// Only an incoming call that is not answered yet can be rejected; any other role or an
 		// established session throws instead of completing the operation.
 		public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
 		{
 			Operation op = new Operation(userCallback);
 
-			if (session.Call.SipCallInstance.role == TransactionRole.Initiator &&
+			if (session.Call.SipCallInstance.role == TransactionRole.UAS &&
 				(session.Call.SipCallInstance.InviteSessionState == SessionState.Early ||
-				 session.Call.SipCallInstance.InviteSessionState == SessionState.Inviting ||
-				 session.Call.SipCallInstance.InviteSessionState == SessionState.Idle))
+				 session.Call.SipCallInstance.InviteSessionState == SessionState.Incoming ||
+				 session.Call.SipCallInstance.InviteSessionState == SessionState.Null))
 			{
-				StatusCode code = SIP.StatusCode.Decline;
+				StatusCode code = StatusCode.Decline;
 				// The optional value must be a numeric SIP status code; a non-numeric value makes
 				// int.Parse throw, and an empty one keeps Decline.
 				string valueStr = session.GetOptionalAttribute(e, "value");

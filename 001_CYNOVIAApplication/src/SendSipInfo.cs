@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CYNOVIA.Exploring;
 using CYNOVIA.Softswitch;
 using System.Xml.Linq;
 

@@ -6,7 +6,7 @@ using System.Text;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
 using CYNOVIA.Softswitch;
-using CYNOVIA.SIP.UACModule.RegisterClients;
+using RegisterClient = CYNOVIA.RegisterClients.RegisterClient;
 
 namespace CYNOVIA.Application
 {
@@ -286,7 +286,7 @@ namespace CYNOVIA.Application
 
             String sendSdpInInitialInvite = GetOptionalAttribute(e, "sendSdpInInitialInvite");
 
-            if (calledId.scheme == AbstractCallUriScheme.Sip)
+            if (calledId.scheme == AbstractCallUriScheme.sip)
                 return SipCall.BeginCreateOutgoingCall(applicationServer.ssk, callerId,
                                               calledId, sipUri,
                                               PayloadTypeConverter.StringToPayloadType(GetOptionalAttribute(e, "codec")),
@@ -683,7 +683,7 @@ namespace CYNOVIA.Application
                                                            && x.RegistrationInfo.serverUri.Port == randomLeastBusyRegisterClient.RegistrationInfo.serverUri.Port).
                                                Select(x => x.RegistrationInfo.user).ToList();
             String userName = users[rnd.Next(users.Count)];
-            AbstractCallUri registrationUri = new AbstractCallUri(AbstractCallUriScheme.Sip, userName,
+            AbstractCallUri registrationUri = new AbstractCallUri(AbstractCallUriScheme.sip, userName,
                 randomLeastBusyRegisterClient.RegistrationInfo.serverUri.Host, randomLeastBusyRegisterClient.RegistrationInfo.serverUri.Port,
                 new Dictionary<String, String>());
             registrationUri = new AbstractCallUri(registrationUri, randomLeastBusyRegisterClient.RegistrationInfo.user, randomLeastBusyRegisterClient.RegistrationInfo.password);

@@ -1,6 +1,5 @@
 using System;
 using CYNOVIA.Softswitch;
-using CYNOVIA.Management;
 using System.Xml.Linq;
 
 namespace CYNOVIA.Application
@@ -142,6 +141,7 @@ namespace CYNOVIA.Application
                 (Exception exc) =>
                 {
                     bool raisedEvent = false;
+                    answered = exc == null;
                     if (exc != null)
                     {
                         Logs.WriteToLog(LogModule.callsessions, session, LogLevel.trace_normal, "transfer failed: {0}", exc.Message);
@@ -295,8 +295,8 @@ namespace CYNOVIA.Application
                         // same with call B
                         if (addToContextBeforeAnswer == false)
                         {
-                            callA.BeginAddToContext(context,MediaDirection.sendrecv);
-                            callB.BeginAddToContext(context,MediaDirection.sendrecv);
+                            callA.BeginAddToContext(context,MediaDirection.Both);
+                            callB.BeginAddToContext(context,MediaDirection.Both);
                         }
 
                         callBAnswered = true;
@@ -408,8 +408,8 @@ namespace CYNOVIA.Application
             // Call A may be originated inside a virtual context.
             if (addToContextBeforeAnswer == true)
             {
-                callA.BeginAddToContext(context,MediaDirection.sendrecv);
-                callB.BeginAddToContext(context,MediaDirection.sendrecv);
+                callA.BeginAddToContext(context,MediaDirection.Both);
+                callB.BeginAddToContext(context,MediaDirection.Both);
             }
             // </PrepareRbt>
 
@@ -618,7 +618,7 @@ namespace CYNOVIA.Application
                 callC_CDR.OnServicingA(callB.CalledId.CalledNumber,null);
                 callC_CDR.OnCallingB(newTargetUri.Value);
 
-                callC.BeginAddToContext(context,MediaDirection.sendrecv);
+                callC.BeginAddToContext(context,MediaDirection.Both);
 
                 // Play ringback tone.
                 if (ringbacktonePlayerDescription != null)

@@ -32,7 +32,7 @@ namespace CYNOVIA
                 // The library is destroyed before its COM reference is released, and the null
                 // assignment makes repeated Dispose calls harmless.
                 library.Destroy();
-                Marshal.ReleaseComObject(library);
+                if (library != null && Marshal.IsComObject(library)) Marshal.ReleaseComObject(library);
                 library = null;
             }
         }
@@ -124,7 +124,7 @@ namespace CYNOVIA
             Session session = new Session(localSdpOffer.Name, faxSessionFinishedEventHandler);
 
             session.session = library.CreateT38Session(localSdpOffer.Name, session, 
-                sendOrReceive ? FaxSessionMode.fsmSend : FaxSessionMode.fsmReceive,
+                sendOrReceive ? FaxSessionMode.Send : FaxSessionMode.Receive,
                 faxFileName,
                 localSdpOffer.streams[0].ConnectionData.Address, localSdpOffer.streams[0].port,
                 remoteSDP.streams[0].ConnectionData.Address, remoteSDP.streams[0].port,
@@ -168,7 +168,7 @@ namespace CYNOVIA
                 {
                     session.Destroy();
 
-                    Marshal.ReleaseComObject(session);
+                    if (session != null && Marshal.IsComObject(session)) Marshal.ReleaseComObject(session);
                     session = null;
                 }
                 StaticObjects.Processor.TimerOn1s -= processor_TimerOn1s;

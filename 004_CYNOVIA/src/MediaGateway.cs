@@ -50,7 +50,7 @@ namespace CYNOVIA
 			}
 
 			term.Destroy();
-			Marshal.ReleaseComObject(term);
+			if (term != null && Marshal.IsComObject(term)) Marshal.ReleaseComObject(term);
 			term = null;
 		}
 	}
@@ -385,8 +385,14 @@ namespace CYNOVIA
 
 		#region Static public methods
 
-		[DllImport("CYNOVIA.SIP.unmanaged.dll")]
-		static extern int CreateMediaGateway(out IMediaGateway mg);
+		static int CreateMediaGateway(out IMediaGateway mg)
+		{
+			// The stand-in of the native library is a managed assembly of the same name.
+			object[] args = new object[1];
+			int result = (int)System.Reflection.Assembly.Load("CYNOVIA.SIP.unmanaged").GetType("CYNOVIA.SIP.unmanaged.Exports").GetMethod("CreateMediaGateway").Invoke(null, args);
+			mg = (IMediaGateway)args[0];
+			return result;
+		}
 
 		private static IMediaGateway InstantiateMediaGateway()
 		{
@@ -433,7 +439,7 @@ namespace CYNOVIA
 			}
 			catch (COMException comexc)
 			{
-				Marshal.ReleaseComObject(img);
+				if (img != null && Marshal.IsComObject(img)) Marshal.ReleaseComObject(img);
 				// Rethrowing the variable resets the exception's stack trace; non-COM exceptions
 				// propagate without releasing img.
 				throw comexc;
@@ -453,7 +459,7 @@ namespace CYNOVIA
 			}
 			catch (COMException comexc)
 			{
-				Marshal.ReleaseComObject(img);
+				if (img != null && Marshal.IsComObject(img)) Marshal.ReleaseComObject(img);
 				throw comexc;
 			}
 		}

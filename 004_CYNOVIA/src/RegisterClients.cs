@@ -78,7 +78,7 @@ namespace CYNOVIA
 					}
 					// The COM reference is released even when Unregister throws, and is nulled so
 					// a second Dispose does nothing.
-					Marshal.ReleaseComObject (mg_client);
+					if (mg_client != null && Marshal.IsComObject (mg_client)) Marshal.ReleaseComObject (mg_client);
 					mg_client = null;
 				}
 				this.Status = "unregistered";

@@ -1,17 +1,24 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using CYNOVIA.Softswitch;
 using Xunit;
 
 namespace CYNOVIA.Tests
 {
     /// <summary>
     /// The program as Main builds it, once for all the tests of the "kernel" collection, on a
-    /// settings file of the tests' own.
+    /// settings file of the tests' own: its registrar knows user 200, and the program registers
+    /// itself as 200 at its own registrar.
     /// </summary>
     public class KernelFixture : IDisposable
     {
         public const int SipPort = 25060;
         public readonly string settingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test_settings.xml");
+        public readonly RecordingGui gui = new RecordingGui();
+        public readonly SoftswitchKernelCreator creator = new SoftswitchKernelCreator();
+        public readonly SoftswitchKernel ssk;
 
         public KernelFixture()
         {
@@ -20,13 +27,53 @@ namespace CYNOVIA.Tests
   <setting name='MailSenderServer' value='127.0.0.1'/>
   <setting name='MailSenderFrom' value='softswitch@example.com'/>
   <setting name='MailSenderUserName' value='softswitch'/>
+  <userPasswords>
+    <user name='200' value='secret200'/>
+    <user name='300' value='secret300'/>
+  </userPasswords>
+  <registrations>
+    <registration server='sip:127.0.0.1:{0}' user='200' password='secret200' expires='600s'/>
+  </registrations>
 </settings>", SipPort));
-            StaticObjects.Initialize(settingsFile, "tests");
+            ssk = creator.CreateSync(settingsFile, "tests", null, null, false, gui);
+        }
+
+        /// <summary>Runs a function on the kernel's processor thread and returns its result.</summary>
+        public T OnProcessor<T>(Func<T> function)
+        {
+            T result = default(T);
+            Exception error = null;
+            var done = new ManualResetEvent(false);
+            StaticObjects.Processor.Enqueue(() => { try { result = function(); } catch (Exception e) { error = e; } done.Set(); });
+            Assert.True(done.WaitOne(5000));
+            if (error != null)
+                throw error;
+            return result;
         }
 
         public void Dispose()
         {
-            StaticObjects.Dispose();
+            creator.Dispose();
+        }
+    }
+
+    public class RecordingGui : IGui
+    {
+        public readonly List<string> notices = new List<string>();
+
+        public void OnCantOpenPort(int udpPort, Action<int> selectedNewPortCallback)
+        {
+            lock (notices) notices.Add("port " + udpPort);
+        }
+
+        public void OnInstallationIsCorrupt()
+        {
+            lock (notices) notices.Add("corrupt");
+        }
+
+        public void OnLimitedLicense()
+        {
+            lock (notices) notices.Add("limited licence");
         }
     }
 

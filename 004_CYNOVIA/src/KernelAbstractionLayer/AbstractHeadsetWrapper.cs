@@ -162,7 +162,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 
 							try
 							{
-								call.BeginStartRecord(new Softswitch.RecorderDescription(recordUri), delegate(IAsyncResult ar) { call.EndStartRecord(ar); });
+								call.BeginStartRecord(new Softswitch.RecorderDescription(recordUri, null), delegate(IAsyncResult ar) { call.EndStartRecord(ar); });
 							}
 							catch (Exception exc)
 							{

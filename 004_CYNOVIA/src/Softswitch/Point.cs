@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.ServiceModel;
 using System.Xml.Linq;
-using CYNOVIA.Common;
 
-using CYNOVIA.Grid.MediaProcessorControlService;
 using System.Text;
 using System.Threading;
 

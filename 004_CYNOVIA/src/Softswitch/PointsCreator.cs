@@ -1,5 +1,4 @@
 using System;
-using CYNOVIA.SipUaInterface;
 
 namespace CYNOVIA.Softswitch
 {

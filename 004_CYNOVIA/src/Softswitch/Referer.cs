@@ -27,14 +27,14 @@ namespace CYNOVIA.Softswitch
 				if ((int)status / 100 == 2)
 				{
 					Logs.WriteToLog(LogModule.ssk, call, LogLevel.Debug, "aborting call on successful transfer notification");
-					call.DisposeOnInternalCause(StatusCode.Gone);
+					call.DisposeOnInternalCause(StatusCode.Gone, null);
 					if (cb != null)
 						cb(null);
 				}
-				else
+				else if ((int)status >= 300)
 				{
-					// Non-2xx statuses, provisional ones included, are reported as a failure
-					// naming the refer target.
+					// Final non-2xx statuses are reported as a failure naming the refer
+					// target; provisional ones are not.
 					if (cb != null)
 						cb(new SessionInitiationFailedException(
 							status, statusText, referTo.ToString(), new MessageHeaders()));

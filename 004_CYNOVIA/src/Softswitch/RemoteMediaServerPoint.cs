@@ -3,18 +3,14 @@
 using System;
 using System.Collections.Generic;
 using CYNOVIA.Softswitch.RMS;
-using CYNOVIA.SIPc.SIP;
 using System.Xml;
 
 using System.Threading;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using CYNOVIA.Stun;
 using CYNOVIA.RFC2327;
-using CYNOVIA.Util.Net;
 using CYNOVIA.Mgcp;
 using CYNOVIA.Mgcp.Implementation;
-using CYNOVIA.Util.Misc;
 using CYNOVIA.RFC4028;
 
 #endregion
@@ -230,12 +226,12 @@ namespace CYNOVIA.Softswitch
             this.sipUA.EndSession (StatusCode.OK, null, null);
           else
             this.sipUA.EndSession (StatusCode.Declined, null, null);
-          Marshal.ReleaseComObject (this.sipUA);
+          if (this.sipUA != null && Marshal.IsComObject (this.sipUA)) Marshal.ReleaseComObject (this.sipUA);
           this.sipUA = null;
         }
         if (this.remoteSDPAgent != null)
         {
-          Marshal.ReleaseComObject (this.remoteSDPAgent);
+          if (this.remoteSDPAgent != null && Marshal.IsComObject (this.remoteSDPAgent)) Marshal.ReleaseComObject (this.remoteSDPAgent);
           this.remoteSDPAgent = null;
         }
         this.isDisposed = true;
@@ -525,11 +521,11 @@ namespace CYNOVIA.Softswitch
             {
               // не забыванием освободить ресурсы
               peerCall.sdpOfferToCreateConnection = null;
-              Marshal.ReleaseComObject (peerCall.sdpOffererToCreateConnection);
+              if (peerCall.sdpOffererToCreateConnection != null && Marshal.IsComObject (peerCall.sdpOffererToCreateConnection)) Marshal.ReleaseComObject (peerCall.sdpOffererToCreateConnection);
               peerCall.sdpOffererToCreateConnection = null;
             }
           }
-          else if (peerCall.call.role == TransactionRole.UAC && peerCall.call.InviteSessionState == SessionState.Trying)
+          else if (peerCall.call.role == TransactionRole.UAC && peerCall.call.InviteSessionState == SessionState.Calling)
           {
             peerCall.localSessionDescription = sdpAnswerOfMediaServer;
             peerCall.sdpOfferToCreateConnection = sdpAnswerOfMediaServer;
@@ -665,7 +661,7 @@ namespace CYNOVIA.Softswitch
                                          inprocessStream.Direction = MediaDirectionProcedures.GetOppositeDirection (mediaDirection);
                                          ISessionDescription sdpOffer = inprocessStream.GetMediaSessionDescription ();
                                          SessionDescription sdp = SessionDescription.Parse (sdpOffer);
-                                         Marshal.ReleaseComObject (sdpOffer);
+                                         if (sdpOffer != null && Marshal.IsComObject (sdpOffer)) Marshal.ReleaseComObject (sdpOffer);
                                          if (sdp.streams.Count != 1)
                                            throw new Exception ("invalid media streams count in SDP");
                                          SessionDescription newMediaServerSdpOffer = new SessionDescription (this.lastSdpOfferToMediaServer);
@@ -709,7 +705,7 @@ namespace CYNOVIA.Softswitch
                                    inprocessStream2.Direction = MediaDirectionProcedures.GetOppositeDirection (mediaDirection);
                                    ISessionDescription sdpOffer2 = inprocessStream2.GetMediaSessionDescription ();
                                    SessionDescription sdp2 = SessionDescription.Parse(sdpOffer2);
-                                   Marshal.ReleaseComObject (sdpOffer2);
+                                   if (sdpOffer2 != null && Marshal.IsComObject (sdpOffer2)) Marshal.ReleaseComObject (sdpOffer2);
                                    if (sdp2.streams.Count != 1)
                                      throw new Exception ("invalid media streams count in SDP");
                                    SessionDescription msdso = new SessionDescription (this.lastSdpOfferToMediaServer);
@@ -838,7 +834,7 @@ namespace CYNOVIA.Softswitch
                             SessionDescription newMediaServerSdpOffer = new SessionDescription (this.lastSdpOfferToMediaServer);
                             // For a UAC call still in Trying, the stream's current contents are
                             // kept, because the call has no remote SDP yet.
-                            if (!(call.call.role == TransactionRole.UAC && call.call.InviteSessionState == SessionState.Trying))
+                            if (!(call.call.role == TransactionRole.UAC && call.call.InviteSessionState == SessionState.Calling))
                             {
                               op.WriteMessageToLog (LogModule.ms_i, "using existing media stream (stream index = {0}). offering SDP from call point to media server:\r\n{1}", i, 
                                                call.RemoteSessionDescription_Audio);
@@ -857,7 +853,7 @@ namespace CYNOVIA.Softswitch
                       {
                         sdpOfferStream = SessionDescription.Parse (call.sdpOfferToCreateConnection).streams[0];
                       }
-                      else if (call.call.role == TransactionRole.UAC && call.call.InviteSessionState == SessionState.Trying)
+                      else if (call.call.role == TransactionRole.UAC && call.call.InviteSessionState == SessionState.Calling)
                       {
                         sdpOfferStream = MediaStreamDescription.BlackholeStream;
                       }
@@ -1132,9 +1128,9 @@ namespace CYNOVIA.Softswitch
             this.creationOperation.DoCallback (this);
             break;
           case SessionState.Disconnected:
-            Marshal.ReleaseComObject (this.sipUA);
+            if (this.sipUA != null && Marshal.IsComObject (this.sipUA)) Marshal.ReleaseComObject (this.sipUA);
             this.sipUA = null;
-            Marshal.ReleaseComObject (this.remoteSDPAgent);
+            if (this.remoteSDPAgent != null && Marshal.IsComObject (this.remoteSDPAgent)) Marshal.ReleaseComObject (this.remoteSDPAgent);
             this.remoteSDPAgent = null;
             // Clearing the session timer stops the one-second tick from refreshing or expiring a
             // session that has already ended.
@@ -1286,7 +1282,7 @@ namespace CYNOVIA.Softswitch
 
     #region implementation of ISDPAgent, ISDPOfferer
 
-    void ISDPAgent.Offer (CYNOVIA.SIPc.SIP.ISessionDescription offer, ISDPOfferer offerer)
+    void ISDPAgent.Offer (ISessionDescription offer, ISDPOfferer offerer)
     {
       throw new Exception ("The method or operation is not implemented.");
     }
@@ -1296,7 +1292,7 @@ namespace CYNOVIA.Softswitch
       throw new Exception ("The method or operation is not implemented.");
     }
 
-    void ISDPOfferer.Answer (CYNOVIA.SIPc.SIP.ISDPAgent answerer, CYNOVIA.SIPc.SIP.ISessionDescription answer, CYNOVIA.SIPc.SIP.StatusCode status, string statusText)
+    void ISDPOfferer.Answer (ISDPAgent answerer, ISessionDescription answer, StatusCode status, string statusText)
     {
       try
       {
@@ -1312,8 +1308,8 @@ namespace CYNOVIA.Softswitch
       }
 
       // Both COM references are released on every path, including after a parse failure.
-      Marshal.ReleaseComObject (answer);
-      Marshal.ReleaseComObject (answerer);
+      if (answer != null && Marshal.IsComObject (answer)) Marshal.ReleaseComObject (answer);
+      if (answerer != null && Marshal.IsComObject (answerer)) Marshal.ReleaseComObject (answerer);
     }
 
     #endregion

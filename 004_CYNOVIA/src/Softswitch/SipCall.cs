@@ -320,12 +320,12 @@ namespace CYNOVIA.Softswitch
             }
             catch (Exception ex)
             {
-                // This single COM error code is handed to the license handler, and the call is not
-                // disposed or removed here.
+                // This single COM error code (the call limits of the licence) is also handed to the
+                // license handler; the call is disposed and removed in both cases.
                 if(ex is System.Runtime.InteropServices.COMException && ((System.Runtime.InteropServices.COMException)ex).ErrorCode == -16012033)
                 {
-                    SSK.GUI.OnLimitedLicense();
-                    return;
+                    SSK.GUI?.OnLimitedLicense();
+                    OnExceptionWhileCreatingOutgoingCall(ex);
                 }
                 else
                 {
@@ -412,9 +412,9 @@ namespace CYNOVIA.Softswitch
                 // No call owns these COM objects yet, so they are released here after the
                 // rejection.
                 sipUA.EndSession(StatusCode.ServiceUnavailable, null, new MessageHeaders("Warning", exc.Message));
-                Marshal.ReleaseComObject(sipUA);
-                Marshal.ReleaseComObject(remoteSDPAgent);
-                Marshal.ReleaseComObject(headers);
+                if (sipUA != null && Marshal.IsComObject(sipUA)) Marshal.ReleaseComObject(sipUA);
+                if (remoteSDPAgent != null && Marshal.IsComObject(remoteSDPAgent)) Marshal.ReleaseComObject(remoteSDPAgent);
+                if (headers != null && Marshal.IsComObject(headers)) Marshal.ReleaseComObject(headers);
                 StaticObjects.ReportMainThreadIsAlive();
                 return;
             }
@@ -462,14 +462,14 @@ namespace CYNOVIA.Softswitch
                     {
                         Logs.OnException(ex, null, "creating incoming call term", true);
                         sipUA.EndSession(StatusCode.ServiceUnavailable, null, new MessageHeaders("Warning",ex.Message));
-                        Marshal.ReleaseComObject(sipUA);
-                        Marshal.ReleaseComObject(remoteSDPAgent);
+                        if (sipUA != null && Marshal.IsComObject(sipUA)) Marshal.ReleaseComObject(sipUA);
+                        if (remoteSDPAgent != null && Marshal.IsComObject(remoteSDPAgent)) Marshal.ReleaseComObject(remoteSDPAgent);
                         localSDPAgent = null;
                         return;
                     }
                     finally
                     {
-                        Marshal.ReleaseComObject(headers);
+                        if (headers != null && Marshal.IsComObject(headers)) Marshal.ReleaseComObject(headers);
                     }
                     // The call is registered only after every creation step succeeded. A failed
                     // creation never appears in terms2.
@@ -738,7 +738,7 @@ namespace CYNOVIA.Softswitch
                 StaticObjects.ReportMainThreadIsAlive();
                 if (sipUA != null)
                 {
-                    Marshal.ReleaseComObject(sipUA);
+                    if (sipUA != null && Marshal.IsComObject(sipUA)) Marshal.ReleaseComObject(sipUA);
                     sipUA = null;
                 }
 
@@ -1039,7 +1039,7 @@ namespace CYNOVIA.Softswitch
                 throw new InvalidOperationException(string.Format("cannot activate UAC invite session of call {0}", this));
             }
 
-            if (InviteSessionState != SessionState.NULL &&
+            if (InviteSessionState != SessionState.Null &&
                 InviteSessionState != SessionState.Incoming &&
                 InviteSessionState != SessionState.Early)
             {
@@ -1199,7 +1199,7 @@ namespace CYNOVIA.Softswitch
                 if (sipUA != null)
                 {
                     SIPUA.EndSession(status, statusText, headers);
-                    Marshal.ReleaseComObject(sipUA);
+                    if (sipUA != null && Marshal.IsComObject(sipUA)) Marshal.ReleaseComObject(sipUA);
                     sipUA = null;
                 }
                 StaticObjects.ReportMainThreadIsAlive();
@@ -1390,7 +1390,7 @@ namespace CYNOVIA.Softswitch
             {
                 // This method owns the headers COM object and releases it after every state,
                 // including after exceptions.
-                Marshal.ReleaseComObject(headers);
+                if (headers != null && Marshal.IsComObject(headers)) Marshal.ReleaseComObject(headers);
             }
             StaticObjects.ReportMainThreadIsAlive();
 

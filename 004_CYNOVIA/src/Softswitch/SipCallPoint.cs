@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using CYNOVIA.RFC2327;
 using System.Runtime.InteropServices;
-using CYNOVIA.RFC2543;
-using MediaControl;
-using MediaControl.VisualBasic;
 
 namespace CYNOVIA.Softswitch
 {
@@ -71,12 +68,12 @@ namespace CYNOVIA.Softswitch
 			{
                 if (remoteSdpAgent != null)
                 {
-                    Marshal.ReleaseComObject(remoteSdpAgent); remoteSdpAgent = null;
+                    if (remoteSdpAgent != null && Marshal.IsComObject(remoteSdpAgent)) Marshal.ReleaseComObject(remoteSdpAgent); remoteSdpAgent = null;
                 }
                 if (currentT38Proxy != null)
                 {
                     currentT38Proxy.Destroy();
-                    Marshal.ReleaseComObject(currentT38Proxy);
+                    if (currentT38Proxy != null && Marshal.IsComObject(currentT38Proxy)) Marshal.ReleaseComObject(currentT38Proxy);
                     currentT38Proxy = null;
                 }
 			    // Set before the running modification is told of disposal, so any callback it
@@ -270,7 +267,7 @@ namespace CYNOVIA.Softswitch
 		{
 			// Only one peer at a time: once any point is connected, every further connection is
 			// refused.
-			return (peerPointType == typeof(InprocessPoint) || peerPointType == typeof(RemoteMediaServerPoint) || peerPointType == typeof(SipCall)) && connectedPoints.Count == 0;
+			return (peerPointType == typeof(InprocessPoint) || peerPointType == typeof(RemoteMediaServerPoint) || peerPointType == typeof(SipCallPoint)) && connectedPoints.Count == 0;
 		}
 
 		public override void BeginCreateOrModifyConnection(Point peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback2)
@@ -301,7 +298,7 @@ namespace CYNOVIA.Softswitch
                         ILocalRTPTerm stream = ip.CreateStreamOnRemoteOffer(sdpOfferToCreateConnection, this);
                         ISessionDescription sdpAnswer = stream.GetMediaSessionDescription();
                         SessionDescription sdpAnswerSd = SessionDescription.Parse(sdpAnswer);
-                        Marshal.ReleaseComObject(sdpAnswer);
+                        if (sdpAnswer != null && Marshal.IsComObject(sdpAnswer)) Marshal.ReleaseComObject(sdpAnswer);
                         // With the setting on, PCMA, PCMU, G729 and G723 are appended to the first
                         // stream if absent, even if the local stream did not offer them. Appending
                         // keeps the order of the codecs the stream chose.
@@ -329,7 +326,7 @@ namespace CYNOVIA.Softswitch
                         // Runs on success and failure alike, so a failed answer still consumes the
                         // stored offer and releases the COM offerer.
                         sdpOfferToCreateConnection = null;
-                        Marshal.ReleaseComObject(sdpOffererToCreateConnection);
+                        if (sdpOffererToCreateConnection != null && Marshal.IsComObject(sdpOffererToCreateConnection)) Marshal.ReleaseComObject(sdpOffererToCreateConnection);
                         sdpOffererToCreateConnection = null;
                     }
                 }
@@ -340,7 +337,7 @@ namespace CYNOVIA.Softswitch
                         ILocalRTPTerm stream = ip.CreateStreamOnRemoteOffer(sdpOfferToCreateConnection, this);
                         ISessionDescription sdpAnswer = stream.GetMediaSessionDescription();
                         SessionDescription sdpAnswerSd = SessionDescription.Parse(sdpAnswer);
-                        Marshal.ReleaseComObject(sdpAnswer);
+                        if (sdpAnswer != null && Marshal.IsComObject(sdpAnswer)) Marshal.ReleaseComObject(sdpAnswer);
                         if (StaticObjects.GetSettingsIntValue(SettingsNames.DeclareAllCodecsInSdpAnswer, 0) != 0)
                         {
                             List<PayloadType> ptl = sdpAnswerSd.streams[0].payloadTypes;
@@ -361,7 +358,7 @@ namespace CYNOVIA.Softswitch
                     finally
                     {
                         sdpOfferToCreateConnection = null;
-                        Marshal.ReleaseComObject(sdpOffererToCreateConnection);
+                        if (sdpOffererToCreateConnection != null && Marshal.IsComObject(sdpOffererToCreateConnection)) Marshal.ReleaseComObject(sdpOffererToCreateConnection);
                         sdpOffererToCreateConnection = null;
                     }
                 }
@@ -390,7 +387,7 @@ namespace CYNOVIA.Softswitch
                     ISessionDescription offerSd = localOfferStream.GetMediaSessionDescription();
                     SessionDescription offer = SessionDescription.Parse(offerSd);
                     this.localSessionDescription = offer;
-                    Marshal.ReleaseComObject(offerSd);
+                    if (offerSd != null && Marshal.IsComObject(offerSd)) Marshal.ReleaseComObject(offerSd);
                     call.remoteSdpAgent.Offer(offer, newOp);
                 }
                 else
@@ -408,7 +405,7 @@ namespace CYNOVIA.Softswitch
                     }
                     finally
                     {
-                        Marshal.ReleaseComObject(offerSd);
+                        if (offerSd != null && Marshal.IsComObject(offerSd)) Marshal.ReleaseComObject(offerSd);
                     }
                     Operation op = new Operation(userCallback2);
                     BeginModifySession(offer, delegate(IAsyncResult ar1)
@@ -572,7 +569,7 @@ namespace CYNOVIA.Softswitch
                 {
                     remoteSessionDescription_Audio = sdOffer;
                 }
-                Marshal.ReleaseComObject(offer);
+                if (offer != null && Marshal.IsComObject(offer)) Marshal.ReleaseComObject(offer);
                 call.BeginCreateAndConnectProxyPoint(null);
                 initalOfferWasProcessed = true;
             }
@@ -589,7 +586,7 @@ namespace CYNOVIA.Softswitch
                     remoteSessionDescription_Audio = sdOffer;
                 }
                 StaticObjects.ReportMainThreadIsAlive();
-                Marshal.ReleaseComObject(offer);
+                if (offer != null && Marshal.IsComObject(offer)) Marshal.ReleaseComObject(offer);
                 StaticObjects.ReportMainThreadIsAlive();
             }
             else
@@ -747,13 +744,13 @@ namespace CYNOVIA.Softswitch
                         }
                         endpoint1Offerer.Answer(this, null, statusCode, statusText);
                         currentT38Proxy.Destroy();
-                        Marshal.ReleaseComObject(currentT38Proxy);
+                        if (currentT38Proxy != null && Marshal.IsComObject(currentT38Proxy)) Marshal.ReleaseComObject(currentT38Proxy);
                         currentT38Proxy = null;
                         Logs.OnException(ex, this, "T.38 proxy endpoint2 session modification", false);
                     }
                     // Reached on both paths; the offerer is released only after it has been
                     // answered.
-                    Marshal.ReleaseComObject(endpoint1Offerer);
+                    if (endpoint1Offerer != null && Marshal.IsComObject(endpoint1Offerer)) Marshal.ReleaseComObject(endpoint1Offerer);
                 });
                 #endregion
             }
@@ -790,13 +787,13 @@ namespace CYNOVIA.Softswitch
                 if (currentT38Proxy != null)
                 {
                     currentT38Proxy.Destroy();
-                    Marshal.ReleaseComObject(currentT38Proxy);
+                    if (currentT38Proxy != null && Marshal.IsComObject(currentT38Proxy)) Marshal.ReleaseComObject(currentT38Proxy);
                     currentT38Proxy = null;
                 }
                 if (call.ConnectedCall != null && call.ConnectedCall.CallPoint2.currentT38Proxy != null)
                 {
                     call.ConnectedCall.CallPoint2.currentT38Proxy.Destroy();
-                    Marshal.ReleaseComObject(call.ConnectedCall.CallPoint2.currentT38Proxy);
+                    if (call.ConnectedCall.CallPoint2.currentT38Proxy != null && Marshal.IsComObject(call.ConnectedCall.CallPoint2.currentT38Proxy)) Marshal.ReleaseComObject(call.ConnectedCall.CallPoint2.currentT38Proxy);
                     call.ConnectedCall.CallPoint2.currentT38Proxy = null;
                 }
                 // The stored offer and offerer are answered with 200 OK when the proxy point
@@ -846,13 +843,13 @@ namespace CYNOVIA.Softswitch
                 // same media address.
                 endpoint1Offerer.Answer(this, localSessionDescription, StatusCode.OK, null);
                 Logs.WriteToLog(LogModule.ms_i, this, LogLevel.Debug, "call ignored re-invite answering 200 OK");
-                Marshal.ReleaseComObject(endpoint1Offerer);
+                if (endpoint1Offerer != null && Marshal.IsComObject(endpoint1Offerer)) Marshal.ReleaseComObject(endpoint1Offerer);
             }
             #endregion
             #endregion
             // Released here on every path, including the asynchronous T.38 ones, since those hold
             // only the parsed copy.
-            Marshal.ReleaseComObject(offer);
+            if (offer != null && Marshal.IsComObject(offer)) Marshal.ReleaseComObject(offer);
         }
     }
 }

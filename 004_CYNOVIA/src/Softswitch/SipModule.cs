@@ -9,8 +9,6 @@ using System.ServiceModel.Description;
 using System.Text;
 
 using CYNOVIA.InProcessMediaResources;
-using CYNOVIA.InProcessMediaResources.AgentMedia;
-using CYNOVIA.Remoting;
 
 namespace CYNOVIA.Softswitch
 {
@@ -227,7 +225,7 @@ namespace CYNOVIA.Softswitch
 				audioDevice.Destroy();
 				// Releases the runtime callable wrapper so the COM object is freed now rather than
 				// at garbage collection.
-				Marshal.ReleaseComObject(audioDevice);
+				if (audioDevice != null && Marshal.IsComObject(audioDevice)) Marshal.ReleaseComObject(audioDevice);
 				audioDevice = null;
 
 				Logs.Write("destroyed audio device");
@@ -242,7 +240,7 @@ namespace CYNOVIA.Softswitch
 				try
 				{
 					mg.Destroy();
-					Marshal.ReleaseComObject(mg);
+					if (mg != null && Marshal.IsComObject(mg)) Marshal.ReleaseComObject(mg);
 					mg = null;
 				}
 				catch (COMException)
@@ -545,7 +543,7 @@ namespace CYNOVIA.Softswitch
 
 		void IMediaGatewayController.LW()
 		{
-			ssk.GUI.OnLimitedLicense();
+			ssk.GUI?.OnLimitedLicense();
 		}
 
 		/// <summary>

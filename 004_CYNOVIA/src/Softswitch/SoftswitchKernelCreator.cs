@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using CYNOVIA.KernelAbstractionLayer;
-using CYNOVIA.RFC2234;
 using System.Runtime.ExceptionServices;
 using CYNOVIA.RFC2327;
 using System.ServiceModel;

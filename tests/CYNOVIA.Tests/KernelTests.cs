@@ -1,0 +1,56 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace CYNOVIA.Tests
+{
+    [Collection("kernel")]
+    public class RegistrarTests
+    {
+        readonly KernelFixture kernel;
+
+        public RegistrarTests(KernelFixture kernel)
+        {
+            this.kernel = kernel;
+        }
+
+        [Fact]
+        public void RegisterIsChallengedRefusedWithAWrongPasswordAndAcceptedWithTheRightOne()
+        {
+            using (var phone = new SipPeer())
+            {
+                string uri = "sip:127.0.0.1:" + KernelFixture.SipPort;
+                phone.Send(phone.Register("300", 1, null));
+                string challenge = SipPeer.Header(phone.Receive("^SIP/2.0 401"), "WWW-Authenticate");
+                Assert.NotNull(challenge);
+
+                phone.Send(phone.Register("300", 2, SipPeer.Digest(challenge, "REGISTER", uri, "300", "wrong")));
+                Assert.NotNull(phone.Receive("^SIP/2.0 (401|403)"));
+                Assert.Throws<RegisterAuthServer.UserNotRegisteredException>(() => kernel.OnProcessor(() => kernel.ssk.sipModule.registerServer.GetUserContact("300")));
+
+                phone.Send(phone.Register("300", 3, SipPeer.Digest(challenge, "REGISTER", uri, "300", "secret300")));
+                string ok = phone.Receive("^SIP/2.0 200");
+                Assert.NotNull(ok);
+                AbstractCallUri contact = kernel.OnProcessor(() => kernel.ssk.sipModule.registerServer.GetUserContact("300"));
+                Assert.Equal(phone.Port, contact.Port);
+                Assert.Equal("300", contact.User);
+            }
+        }
+
+        [Fact]
+        public void TheProgramRegistersAtItsOwnRegistrarAndShowsTheLimitedLicence()
+        {
+            StatusCode? status = null;
+            for (int i = 0; i < 50 && status != StatusCode.OK; i++)
+            {
+                Thread.Sleep(100);
+                status = kernel.OnProcessor(() => kernel.ssk.sipModule.RegisterClients.Clients.Single().StatusCode);
+            }
+            Assert.Equal(StatusCode.OK, status);
+            Assert.Equal("sip:200@127.0.0.1:" + KernelFixture.SipPort, kernel.OnProcessor(() => kernel.ssk.sipModule.registerServer.GetUserContact("200")).ToString());
+            lock (kernel.gui.notices)
+                Assert.Contains("limited licence", kernel.gui.notices);
+        }
+    }
+}
