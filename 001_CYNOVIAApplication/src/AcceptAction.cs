@@ -36,7 +36,7 @@ namespace CYNOVIA.Application
                         try { session.Call.EndActivate(ar); }
                         catch (Exception ex)
                         {
-                            op.OnException(ex);
+                            op.DoCallbackWithException(ex);
                             return;
                         }
                         op.DoCallback();

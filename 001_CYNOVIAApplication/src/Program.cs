@@ -15,6 +15,8 @@ namespace CYNOVIA.Application
             string settingsFile = args.Length > 0 ? args[0] : "is_al_sip_settings.xml";
             var creator = new SoftswitchKernelCreator();
             SoftswitchKernel ssk = creator.CreateSync(settingsFile, "CYNOVIA", null, null, false, new ConsoleGui());
+            ApplicationServer applicationServer = null;
+            RunOnProcessor(() => applicationServer = new ApplicationServer(ssk));
             Console.WriteLine("CYNOVIA started. Ctrl+C or the end of input stops it.");
 
             var stop = new ManualResetEvent(false);
@@ -22,8 +24,17 @@ namespace CYNOVIA.Application
             new Thread(() => { while (Console.ReadLine() != null) { } stop.Set(); }) { IsBackground = true }.Start();
             stop.WaitOne();
 
+            // sessions live on the processor thread, so they are ended there
+            RunOnProcessor(() => applicationServer.Dispose());
             creator.Dispose();
             return 0;
+        }
+
+        public static void RunOnProcessor(CYNOVIA.Action action)
+        {
+            var done = new ManualResetEvent(false);
+            StaticObjects.Processor.Enqueue(() => { try { action(); } finally { done.Set(); } });
+            done.WaitOne();
         }
     }
 }

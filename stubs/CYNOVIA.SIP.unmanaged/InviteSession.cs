@@ -122,6 +122,7 @@ namespace CYNOVIA.SIP.unmanaged
         {
             inviteTransaction = transaction;
             transaction.Session = this;
+            initialOfferReceived = offer != null;
             remoteTag = request.FromTag;
             remoteUri = WithoutTag(request.GetHeader("From"));
             localUri = WithoutTag(request.GetHeader("To"));
@@ -169,7 +170,6 @@ namespace CYNOVIA.SIP.unmanaged
                 name = n ?? name;
                 if (offer != null)
                 {
-                    initialOfferReceived = true;
                     SessionOfferer offerer = new SessionOfferer(this, transaction);
                     Notify(delegate { localAgent.Offer(offer, offerer); });
                 }
@@ -414,7 +414,7 @@ namespace CYNOVIA.SIP.unmanaged
                 return;
             }
             ServerTransaction t = offerer.Transaction;
-            if (t.HasFinalResponse || endedByManager)
+            if (t.HasFinalResponse || endedByManager || state == SessionState.Disconnected)
             {
                 return;
             }
@@ -504,9 +504,9 @@ namespace CYNOVIA.SIP.unmanaged
             routeSet = r.GetHeaderValues("Record-Route");
             routeSet.Reverse();
             UpdateNextHop();
-            if (endedByManager)
+            if (endedByManager || state == SessionState.Disconnected)
             {
-                // answered after it was cancelled
+                // answered after it was cancelled or ended
                 SendAck(r.CSeqNumber, null);
                 SendRequest(CreateRequest("BYE"), null);
                 Deactivate();

@@ -8,17 +8,18 @@ using Xunit;
 namespace CYNOVIA.Tests
 {
     /// <summary>
-    /// The program as Main builds it, once for all the tests of the "kernel" collection, on a
-    /// settings file of the tests' own: its registrar knows user 200, and the program registers
-    /// itself as 200 at its own registrar.
+    /// The program as Main builds it (kernel and application server), once for all the tests of
+    /// the "kernel" collection, on a settings file of the tests' own: its registrar knows user 200,
+    /// and the program registers itself as 200 at its own registrar.
     /// </summary>
     public class KernelFixture : IDisposable
     {
-        public const int SipPort = 25060;
+        public static readonly int SipPort = FreeUdpPort();
         public readonly string settingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test_settings.xml");
         public readonly RecordingGui gui = new RecordingGui();
         public readonly SoftswitchKernelCreator creator = new SoftswitchKernelCreator();
         public readonly SoftswitchKernel ssk;
+        public CYNOVIA.Application.ApplicationServer applicationServer;
 
         public KernelFixture()
         {
@@ -36,6 +37,23 @@ namespace CYNOVIA.Tests
   </registrations>
 </settings>", SipPort));
             ssk = creator.CreateSync(settingsFile, "tests", null, null, false, gui);
+            CYNOVIA.Application.Program.RunOnProcessor(() => applicationServer = new CYNOVIA.Application.ApplicationServer(ssk));
+        }
+
+        static int FreeUdpPort()
+        {
+            using (var udp = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+                return ((System.Net.IPEndPoint)udp.Client.LocalEndPoint).Port;
+        }
+
+        /// <summary>Writes the folder of client <paramref name="id"/>: its settings (attributes of the root) and its script.</summary>
+        public string Client(string id, string callXml, string settingsAttributes = "")
+        {
+            string folder = Path.Combine(Directories.GetUsersRootDirectory(), id);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "settings.xml"), "<user " + settingsAttributes + "/>");
+            File.WriteAllText(Path.Combine(folder, "callxml.xml"), callXml);
+            return folder;
         }
 
         /// <summary>Runs a function on the kernel's processor thread and returns its result.</summary>
@@ -53,6 +71,7 @@ namespace CYNOVIA.Tests
 
         public void Dispose()
         {
+            CYNOVIA.Application.Program.RunOnProcessor(() => applicationServer.Dispose());
             creator.Dispose();
         }
     }

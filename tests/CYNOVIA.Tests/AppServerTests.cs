@@ -1,0 +1,37 @@
+using System;
+using Xunit;
+
+namespace CYNOVIA.Tests
+{
+    [Collection("kernel")]
+    public class AppServerTests
+    {
+        readonly KernelFixture kernel;
+
+        public AppServerTests(KernelFixture kernel)
+        {
+            this.kernel = kernel;
+        }
+
+        [Fact]
+        public void ACallToTheExampleClientIsAnsweredAndEndedByTheProgramOnADigit()
+        {
+            using (var phone = new SipPeer())
+            {
+                Assert.StartsWith("SIP/2.0 200", phone.Call("100"));
+                phone.Request("INFO", "", "application/dtmf-relay", "Signal=5\nDuration=160\n");
+                Assert.NotNull(phone.Receive("^SIP/2.0 200"));
+                string bye = phone.Receive("^BYE", 5000);
+                Assert.NotNull(bye);
+                phone.Respond(bye);
+            }
+        }
+
+        [Fact]
+        public void ANumberWithoutClientIsRefused()
+        {
+            using (var phone = new SipPeer())
+                Assert.StartsWith("SIP/2.0 404", phone.Call("999"));
+        }
+    }
+}
