@@ -434,6 +434,8 @@ namespace CYNOVIA.SIP.unmanaged
                     Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                     try
                     {
+                        // Mono turns address reuse on for new sockets: two terms must not share a port
+                        s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                         s.Bind(new IPEndPoint(IPAddress.Any, port));
                         return s;
                     }
