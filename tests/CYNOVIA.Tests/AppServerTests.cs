@@ -4,7 +4,7 @@ using Xunit;
 namespace CYNOVIA.Tests
 {
     [Collection("kernel")]
-    public class AppServerTests
+    public class AppServerTests : IClassFixture<KernelFixture>
     {
         readonly KernelFixture kernel;
 

@@ -42,7 +42,7 @@ namespace CYNOVIA.Tests
     }
 
     [Collection("kernel")]
-    public class SettingsAndFilesTests
+    public class SettingsAndFilesTests : IClassFixture<KernelFixture>
     {
         [Fact]
         public void ProfilePatternPicksTheFirstMatchingProfile()

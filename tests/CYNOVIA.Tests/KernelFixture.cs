@@ -8,9 +8,10 @@ using Xunit;
 namespace CYNOVIA.Tests
 {
     /// <summary>
-    /// The program as Main builds it (kernel and application server), once for all the tests of
-    /// the "kernel" collection, on a settings file of the tests' own: its registrar knows user 200,
-    /// and the program registers itself as 200 at its own registrar.
+    /// The program as Main builds it (kernel and application server), once for each test class,
+    /// on a settings file of the tests' own: its registrar knows user 200, and the program
+    /// registers itself as 200 at its own registrar. A class of its own keeps each class within
+    /// the stand-in's call limits.
     /// </summary>
     public class KernelFixture : IDisposable
     {
@@ -37,6 +38,8 @@ namespace CYNOVIA.Tests
   </registrations>
 </settings>", SipPort));
             ssk = creator.CreateSync(settingsFile, "tests", null, null, false, gui);
+            // the program makes one application server a process, and it fills the action registry
+            CYNOVIA.Application.Actions.actionsByTag.Clear();
             CYNOVIA.Application.Program.RunOnProcessor(() => applicationServer = new CYNOVIA.Application.ApplicationServer(ssk));
         }
 
@@ -96,8 +99,9 @@ namespace CYNOVIA.Tests
         }
     }
 
+    /// <summary>The test classes that start the program run one after the other.</summary>
     [CollectionDefinition("kernel")]
-    public class KernelCollection : ICollectionFixture<KernelFixture>
+    public class KernelCollection
     {
     }
 }

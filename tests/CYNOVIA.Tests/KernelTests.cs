@@ -6,7 +6,7 @@ using Xunit;
 namespace CYNOVIA.Tests
 {
     [Collection("kernel")]
-    public class RegistrarTests
+    public class RegistrarTests : IClassFixture<KernelFixture>
     {
         readonly KernelFixture kernel;
 
