@@ -423,7 +423,10 @@ namespace CYNOVIA.Application
             if (session.Test(block) ?? true)
                 session.ExecuteNodes(block, session.CurrentRootNodeCallXmlLocation, ar => session.EndExecuteNodes(ar));
             else
+            {
                 Logs.WriteToLog(LogModule.AppS_Runtime, session, LogLevel.Flood, "goto destination test result = false");
+                op.DoCallback();
+            }
             return op;
         }
 
