@@ -6,6 +6,8 @@ namespace CYNOVIA
     /// </summary>
     public enum SettingsNames
     {
+        AdminHttpAddress,
+        AdminHttpPort,
         CachedCallXmlDirectories,
         CallerIdRemovePrefixLength,
         CriticalProcessorQueueCount,

@@ -10,7 +10,7 @@ namespace CYNOVIA.Softswitch
     /// contexts, the timers and the delayed events, and the queue of events to the COM client. It
     /// is created and used on the processor thread.
     /// </summary>
-    public class SoftswitchKernel : AsyncWaiting.IClockSource, IDisposable
+    public partial class SoftswitchKernel : AsyncWaiting.IClockSource, IDisposable
     {
         #region creation
 
@@ -56,6 +56,7 @@ namespace CYNOVIA.Softswitch
             pointsCreator = new PointsCreator(this);
             sipModule = new SipModule(this, optionalMgc, createAudioDevice, gui);
             callModules.Add(sipModule);
+            StartAdminService();
 
             StaticObjects.Processor.TimerOn1s += OnTimer1s;
 
@@ -393,6 +394,7 @@ namespace CYNOVIA.Softswitch
                 }
             }
 
+            StopAdminService();
             try
             {
                 sipModule.Dispose();
