@@ -26,6 +26,7 @@ namespace CYNOVIA.Tests
         {
             File.WriteAllText(settingsFile, string.Format(@"<settings>
   <setting name='LocalSIPPort' value='{0}'/>
+  <setting name='AdminHttpPort' value='{1}'/>
   <setting name='MailSenderServer' value='127.0.0.1'/>
   <setting name='MailSenderFrom' value='softswitch@example.com'/>
   <setting name='MailSenderUserName' value='softswitch'/>
@@ -36,7 +37,7 @@ namespace CYNOVIA.Tests
   <registrations>
     <registration server='sip:127.0.0.1:{0}' user='200' password='secret200' expires='600s'/>
   </registrations>
-</settings>", SipPort));
+</settings>", SipPort, AdminPort));
             ssk = creator.CreateSync(settingsFile, "tests", null, null, false, gui);
             // the program makes one application server a process, and it fills the action registry
             CYNOVIA.Application.Actions.actionsByTag.Clear();
@@ -76,6 +77,18 @@ namespace CYNOVIA.Tests
         {
             CYNOVIA.Application.Program.RunOnProcessor(() => applicationServer.Dispose());
             creator.Dispose();
+        }
+
+        /// <summary>The port of the admin pages (on 127.0.0.1).</summary>
+        public static readonly int AdminPort = FreeTcpPort();
+
+        static int FreeTcpPort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 
