@@ -32,7 +32,8 @@ namespace CYNOVIA.SIP.unmanaged
 
         /// <summary>
         /// Reads the files of a descriptor: a file name, a file: URI, or a comma separated list
-        /// of them.
+        /// of them (empty items are skipped). A name without extension that is not a file is a
+        /// prompt of the program: prompts/&lt;name&gt;.wav in the program's folder.
         /// </summary>
         internal static short[] ReadDescriptor(string descriptor)
         {
@@ -44,9 +45,17 @@ namespace CYNOVIA.SIP.unmanaged
             foreach (string item in descriptor.Split(','))
             {
                 string fileName = item.Trim();
+                if (fileName.Length == 0)
+                {
+                    continue;
+                }
                 if (fileName.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
                 {
                     fileName = new Uri(fileName).LocalPath;
+                }
+                else if (!File.Exists(fileName) && Path.GetExtension(fileName).Length == 0)
+                {
+                    fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "prompts", fileName + ".wav");
                 }
                 all.AddRange(WavReader.Read(fileName));
             }
