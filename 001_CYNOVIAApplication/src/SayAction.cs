@@ -110,7 +110,7 @@ namespace CYNOVIA.Application
 						 
 						 try
 						 {
-							 call.SipCallInstance.EndTextToSpeech(ar);
+							 context.EndTextToSpeech(ar);
 							 OnTtsCompleted(e, op);
 						 }
 						 catch (Exception ex)
