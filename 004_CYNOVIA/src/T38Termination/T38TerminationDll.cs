@@ -10,8 +10,14 @@ namespace CYNOVIA.T38Termination
         /// The native library must be loadable by this file name from the process search path at
         /// the first call.
         /// </summary>
-        [DllImport("CYNOVIA.T38Termination.unmanaged.dll")]
-        static extern int CreateFaxLibrary(out IFaxLibrary lib);
+        static int CreateFaxLibrary(out IFaxLibrary lib)
+        {
+            // The stand-in of the native library is a managed assembly of the same name.
+            object[] args = new object[1];
+            int result = (int)System.Reflection.Assembly.Load("CYNOVIA.T38Termination.unmanaged").GetType("CYNOVIA.T38Termination.unmanaged.Exports").GetMethod("CreateFaxLibrary").Invoke(null, args);
+            lib = (IFaxLibrary)args[0];
+            return result;
+        }
 
         /// <summary>
         /// Создает объект библиотеки FaxTermination
