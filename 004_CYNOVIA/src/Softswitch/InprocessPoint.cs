@@ -118,6 +118,7 @@ namespace CYNOVIA.Softswitch
                 foreach (Stream stream in streams.Values)
                     stream.Dispose();
                 streams.Clear();
+                DisposeFax();
                 // the optional local term is not owned by the point: only the connections made into
                 // it are removed
                 UpdateMediaConnections(this);
@@ -1177,16 +1178,195 @@ namespace CYNOVIA.Softswitch
         }
 
         /// <summary>
-        /// Fax on a T.38 offer of the peer is not supported by the in-process point yet.
+        /// The fax operation of the call, from BeginFaxOperation until its session ends.
+        /// </summary>
+        private Operation faxOperation;
+        private string faxFileName;
+        private bool faxSendOrReceive;
+        /// <summary>
+        /// A T.38 offer of the peer that waits for the fax operation of the call.
+        /// </summary>
+        private Operation faxOfferOperation;
+        private IDisposable faxSession;
+
+        private FaxServerWrapperNew FaxServer
+        {
+            get { return ssk.sipModule.FaxServer; }
+        }
+
+        public override bool CanCreateFaxOperation()
+        {
+            return !isDisposed;
+        }
+
+        /// <summary>
+        /// One fax operation at a time. A T.38 offer of the peer that came first is answered now
+        /// (BeginFaxSessionOnRemoteSdpOffer). Otherwise the sending side offers the local T.38 SDP of
+        /// the fax server to the call and starts the session on its answer, and the receiving side
+        /// waits for the T.38 offer of the peer. The end of the session completes the operation;
+        /// after a fax it sent, the call gets its audio SDP again.
+        /// </summary>
+        public override void BeginFaxOperation(Operation operation, Point peerPoint, string faxFileName, bool sendOrReceive)
+        {
+            AssertIsNotDisposed();
+            if (!(peerPoint is SipCallPoint))
+                throw new ArgumentException("invalid peerPoint");
+            if (faxOperation != null)
+                throw new InvalidOperationException("another fax operation is in progress");
+            faxOperation = operation;
+            this.faxFileName = faxFileName;
+            faxSendOrReceive = sendOrReceive;
+            if (faxOfferOperation != null)
+            {
+                Operation offerOperation = faxOfferOperation;
+                faxOfferOperation = null;
+                offerOperation.DoCallback();
+                return;
+            }
+            if (!sendOrReceive)
+            {
+                operation.WriteMessageToLog(LogModule.fax, "waiting for T.38 offer of {0}", peerPoint);
+                return;
+            }
+            SipCallPoint callPoint = (SipCallPoint)peerPoint;
+            SessionDescription audioSdp = callPoint.localSessionDescription;
+            FaxServer.BeginGetLocalSdpOfferOrAnswer(string.Format("{0}.fax", name), delegate(IAsyncResult ar)
+            {
+                try
+                {
+                    FaxServerWrapperNew.T38OfferOrAnswer localSdp = FaxServer.EndGetLocalSdpOfferOrAnswer(ar);
+                    operation.WriteMessageToLog(LogModule.fax, "sending T.38 offer to {0}", callPoint);
+                    callPoint.BeginModifySession(localSdp, delegate(IAsyncResult ar2)
+                    {
+                        try
+                        {
+                            SessionDescription answer = callPoint.EndModifySession(ar2);
+                            if (!FaxServerWrapperNew.CanProcessSDPOffer(answer))
+                                throw new FaxFailureException(string.Format("{0} did not accept T.38", callPoint));
+                            StartFaxSession(localSdp, answer, delegate(Exception exc)
+                            {
+                                RestoreAudioSessionAfterFax(callPoint, audioSdp, exc);
+                            });
+                        }
+                        catch (Exception ex)
+                        {
+                            OnFaxOperationEnded(ex);
+                        }
+                    });
+                }
+                catch (Exception ex)
+                {
+                    OnFaxOperationEnded(ex);
+                }
+            });
+        }
+
+        /// <summary>
+        /// A T.38 re-INVITE of the peer: completes when the call has a fax operation (at once if it
+        /// waits for the offer); EndFaxSessionOnRemoteSdpOffer then starts the session.
         /// </summary>
         public void BeginFaxSessionOnRemoteSdpOffer(AsyncCallback userCallback)
         {
-            throw new NotSupportedException("in-process point cannot do fax");
+            AssertIsNotDisposed();
+            Operation op = new Operation(userCallback, "{0}_fax_offer", this);
+            if (faxOperation != null && faxSession == null)
+            {
+                op.DoCallback();
+                return;
+            }
+            op.WriteMessageToLog(LogModule.fax, "T.38 offer waits for a fax operation");
+            faxOfferOperation = op;
         }
 
+        /// <summary>
+        /// Starts the session of the fax operation on the offer; the local T.38 SDP of the fax
+        /// server is the answer. onFaxEnded is called when the session ends.
+        /// </summary>
         public ISessionDescription EndFaxSessionOnRemoteSdpOffer(SessionDescription offer, IAsyncResult ar, Action onFaxEnded)
         {
-            throw new NotSupportedException("in-process point cannot do fax");
+            Operation.End(ar);
+            try
+            {
+                FaxServerWrapperNew.T38OfferOrAnswer localSdp = FaxServer.EndGetLocalSdpOfferOrAnswer(FaxServer.BeginGetLocalSdpOfferOrAnswer(string.Format("{0}.fax", name), null));
+                StartFaxSession(localSdp, offer, delegate(Exception exc)
+                {
+                    onFaxEnded();
+                    OnFaxOperationEnded(exc);
+                });
+                return localSdp;
+            }
+            catch (Exception ex)
+            {
+                onFaxEnded();
+                OnFaxOperationEnded(ex);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// onFaxEnded gets null, or the failure of the session.
+        /// </summary>
+        private void StartFaxSession(FaxServerWrapperNew.T38OfferOrAnswer localSdp, SessionDescription remoteSdp, Action<Exception> onFaxEnded)
+        {
+            Logs.WriteToLog(LogModule.fax, this, LogLevel.Info, "starting {0} fax session. fileName = '{1}'", faxSendOrReceive ? "send" : "receive", faxFileName);
+            faxSession = FaxServer.BeginFaxSession(localSdp, faxSendOrReceive, faxFileName, remoteSdp, delegate(bool suceeded, string statusText)
+            {
+                Logs.WriteToLog(LogModule.fax, this, LogLevel.Info, "fax session finished. {0}", statusText);
+                faxSession = null;
+                onFaxEnded(suceeded ? null : new FaxFailureException(string.Format("fax operation failed on point {0}. {1}", this, statusText)));
+            });
+        }
+
+        private void OnFaxOperationEnded(Exception exc)
+        {
+            Operation op = faxOperation;
+            faxOperation = null;
+            if (op == null)
+                return;
+            if (exc != null)
+                op.DoCallbackWithException(exc);
+            else
+                op.DoCallback();
+        }
+
+        /// <summary>
+        /// The operation ends (with exc) once the call has its audio SDP again.
+        /// </summary>
+        private void RestoreAudioSessionAfterFax(SipCallPoint callPoint, SessionDescription audioSdp, Exception exc)
+        {
+            if (isDisposed || callPoint.IsDisposed || audioSdp == null)
+            {
+                OnFaxOperationEnded(exc);
+                return;
+            }
+            Logs.WriteToLog(LogModule.fax, this, LogLevel.Debug, "restoring audio session of {0} after fax", callPoint);
+            callPoint.BeginModifySession(audioSdp, delegate(IAsyncResult ar)
+            {
+                try
+                {
+                    OnRemoteSdpOfConnectedPointUpdated(callPoint.EndModifySession(ar), callPoint);
+                }
+                catch (Exception ex)
+                {
+                    Logs.OnException(ex, this, "restoring audio session after fax", false);
+                }
+                OnFaxOperationEnded(exc);
+            });
+        }
+
+        /// <summary>
+        /// On disposing: the session is destroyed and a waiting fax operation ends with
+        /// ObjectDisposedException.
+        /// </summary>
+        private void DisposeFax()
+        {
+            faxOfferOperation = null;
+            if (faxSession != null)
+            {
+                faxSession.Dispose();
+                faxSession = null;
+            }
+            OnFaxOperationEnded(new ObjectDisposedException(name));
         }
 
         #endregion
