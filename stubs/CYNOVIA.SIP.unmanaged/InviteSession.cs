@@ -60,6 +60,11 @@ namespace CYNOVIA.SIP.unmanaged
         private ServerTransaction incomingReinvite;
         private SipMessage pending2xx;
         private int pending2xxInterval;
+        /// <summary>
+        /// A local offer made while the 2xx waits for its ACK: the re-INVITE goes out on the ACK.
+        /// </summary>
+        private string offerAfterAck;
+        private ISDPOfferer offererAfterAck;
         private DateTime pending2xxDeadline;
 
         private IReferer referer;
@@ -377,6 +382,11 @@ namespace CYNOVIA.SIP.unmanaged
                 SetBody(reinvite, offer);
                 reinviteTransaction = new ClientTransaction(gateway, reinvite, nextHop, OnReinviteResponse);
                 reinviteTransaction.Start();
+            }
+            else if (pending2xx != null && !waitingForAnswerInAck && reinviteTransaction == null && incomingReinvite == null && offerAfterAck == null && !endedByManager)
+            {
+                offerAfterAck = offer;
+                offererAfterAck = offerer;
             }
             else
             {
@@ -713,6 +723,12 @@ namespace CYNOVIA.SIP.unmanaged
             if (state == SessionState.Connecting)
             {
                 Confirm(ack);
+            }
+            if (offerAfterAck != null)
+            {
+                string offer = offerAfterAck;
+                offerAfterAck = null;
+                OnLocalOffer(offer, offererAfterAck);
             }
         }
 
