@@ -217,11 +217,21 @@ namespace CYNOVIA.Softswitch
 		{
 			if ((ar as SessionModificationOperation) == null)
 				throw new ArgumentException(@"");
-			Operation.End(ar);
+			SessionModificationOperation op = (SessionModificationOperation)ar;
+			try
+			{
+				Operation.End(ar);
+			}
+			catch
+			{
+				// a failed modification releases the serial queue too
+				if (op.tag != null)
+					((SerialOperationsQueue.OperationStopedEventHandler)op.tag)();
+				throw;
+			}
 			// Clearing the current operation here means Dispose no longer reports to a finished
 			// modification.
 			currentSessionModificationOperation = null;
-			SessionModificationOperation op = (SessionModificationOperation)ar;
 			SessionDescription result = op.EndModifySession();
 			// Only an answer whose first stream is audio replaces the remote audio SDP. A T.38
 			// answer, whose first stream is image, leaves the last audio SDP in place for
