@@ -747,6 +747,7 @@ namespace CYNOVIA.Softswitch
                         // the relay is removed.
                         StatusCode statusCode = StatusCode.NotAcceptableHere;
                         string statusText = null;
+                        ex = Logs.GetInnerException(ex);
                         if (ex is SdpOfferFailedException)
                         {
                             statusCode = (ex as SdpOfferFailedException).status;
