@@ -1402,11 +1402,10 @@ namespace CYNOVIA.Softswitch
                 delegate
                     {
                         StaticObjects.ReportMainThreadIsAlive();
-                        // The body is lower-cased so the "signal=" and "d=" keys match in any
-                        // letter case.
-                        string allLower = messageBody.ToLower();
-                        System.Text.RegularExpressions.Regex signalRx = new System.Text.RegularExpressions.Regex("signal=\\W?(?<dtmf>[0123456789ABCDEF#\\*]+)", System.Text.RegularExpressions.RegexOptions.Compiled);
-                        System.Text.RegularExpressions.Match match = signalRx.Match(allLower);
+                        // The "signal=" and "d=" keys match in any letter case, and the digit
+                        // keeps its own (A-D as the RFC 2833 digits).
+                        System.Text.RegularExpressions.Regex signalRx = new System.Text.RegularExpressions.Regex("signal=\\W?(?<dtmf>[0123456789ABCDEF#\\*]+)", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        System.Text.RegularExpressions.Match match = signalRx.Match(messageBody);
                         // A group that didn't match gives an empty string, not null, so the empty
                         // check is what decides.
                         string  dtmf = match.Groups["dtmf"].Value;
@@ -1417,8 +1416,8 @@ namespace CYNOVIA.Softswitch
                         }
                         else
                         {
-                            System.Text.RegularExpressions.Regex dRx = new System.Text.RegularExpressions.Regex("d=(?<dtmf>[0123456789ABCDEF#\\*]+)\r\n", System.Text.RegularExpressions.RegexOptions.Compiled);
-                            match = dRx.Match(allLower);
+                            System.Text.RegularExpressions.Regex dRx = new System.Text.RegularExpressions.Regex("d=(?<dtmf>[0123456789ABCDEF#\\*]+)\r\n", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            match = dRx.Match(messageBody);
                             dtmf = match.Groups["dtmf"].Value;
                             if (dtmf != null && dtmf != "")
                             {
