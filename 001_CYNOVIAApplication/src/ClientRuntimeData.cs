@@ -37,7 +37,7 @@ namespace CYNOVIA.Application
             // innermost exception's message.
             string body = String.Format(@"Error in VoIP application '{7}'. {8}
 
-{1} 
+{0}: {1} 
 
 
 current action: {2} 
