@@ -154,6 +154,7 @@ namespace CYNOVIA.Tests
                     else if (command.StartsWith("QUIT"))
                     {
                         writer.WriteLine("221 bye");
+                        reader.ReadLine(); // the client closes first, so no TIME_WAIT keeps port 25 from the next test
                         break;
                     }
                     else
