@@ -418,7 +418,7 @@ namespace CYNOVIA.Application
                     // don't shutdown the call here if A answered prematurelly but B didn't answer yet
                     // It will be freed within timeout or by DisposedByRemoteSide event handler 
                     // for callB
-                    if (!callBAnswered)
+                    if (!answered)
                     {
                         if (!callB.IsDisposed)
                         {
@@ -438,7 +438,7 @@ namespace CYNOVIA.Application
                 ssk.delayedEvents.Add(limit,
                     delegate()
                     {
-                        if (callBAnswered || callB.IsDisposed)
+                        if (answered || callB.IsDisposed)
                         {
                             return;
                         }
@@ -471,7 +471,10 @@ namespace CYNOVIA.Application
             {
                 context.Dispose();
             }
-            callA.BeginStopAnnouncement();
+            if (callA != null)
+            {
+                callA.BeginStopAnnouncement();
+            }
         }
 
         private bool ModeContainsFlag(string mode, string flag)
