@@ -160,7 +160,7 @@ namespace CYNOVIA.Application
 				TimeSpan maxtime = TimeSpanConvertor.TimeSpanFromStr(tempMaxTime);
 				ssk.delayedEvents.Add(maxtime, () =>
 				{
-					if (callAnswered)
+					if (callAnswered || session.call.CallIsAnswered)
 						return;
 					if (session.call.IsDisposed)
 						return;
