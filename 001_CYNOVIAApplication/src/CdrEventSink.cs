@@ -47,7 +47,6 @@ namespace CYNOVIA.Application
 		{
 			record.calledId = targetUri.User;
 			record.abonentBRouteId = targetUri.ToString();
-			// This marks leg A again, not leg B, so leg B's flag only ever becomes false.
 			callBCreated = true;
 		}
 
