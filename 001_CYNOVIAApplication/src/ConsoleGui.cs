@@ -11,11 +11,20 @@ namespace CYNOVIA.Application
     {
         public void OnCantOpenPort(int udpPort, Action<int> selectedNewPortCallback)
         {
-            Console.WriteLine("SIP port {0} is busy. Enter another port:", udpPort);
-            string line = Console.ReadLine();
             int port;
-            if (line != null && int.TryParse(line.Trim(), out port))
-                selectedNewPortCallback(port);
+            string line;
+            do
+            {
+                Console.WriteLine("SIP port {0} is busy. Enter another port:", udpPort);
+                line = Console.ReadLine();
+                if (line == null)
+                {
+                    // no one to ask: the program cannot start
+                    Environment.Exit(1);
+                }
+            }
+            while (!int.TryParse(line.Trim(), out port));
+            selectedNewPortCallback(port);
         }
 
         public void OnInstallationIsCorrupt()

@@ -30,11 +30,15 @@ namespace CYNOVIA.Application
             return 0;
         }
 
+        /// <summary>Runs the action on the processor thread, waits for it and throws what it threw.</summary>
         public static void RunOnProcessor(CYNOVIA.Action action)
         {
             var done = new ManualResetEvent(false);
-            StaticObjects.Processor.Enqueue(() => { try { action(); } finally { done.Set(); } });
+            Exception error = null;
+            StaticObjects.Processor.Enqueue(() => { try { action(); } catch (Exception exc) { error = exc; } finally { done.Set(); } });
             done.WaitOne();
+            if (error != null)
+                throw error;
         }
     }
 }

@@ -20,11 +20,9 @@ namespace CYNOVIA.InProcessMediaResources
         private LocalMediaTermDisposable term;
         private OperationCompletedEventHandler stoppedHandler;
         private bool isDisposed;
-        private readonly List<Operation> getLocalMediaTermOperations = new List<Operation>();
 
         public LocalPlayer(string descriptor, int repeatCount, string name, IMediaGateway mg, ISettings settings)
         {
-            if (mg == null) throw new ArgumentNullException("mg");
             this.descriptor = descriptor;
             this.repeatCount = repeatCount;
             this.name = name;
@@ -53,33 +51,6 @@ namespace CYNOVIA.InProcessMediaResources
             {
                 started(term);
             }
-            foreach (Operation op in new List<Operation>(getLocalMediaTermOperations))
-            {
-                getLocalMediaTermOperations.Remove(op);
-                op.DoCallback(term);
-            }
-        }
-
-        /// <summary>
-        /// Completes when the player term exists (at once once Play has been called).
-        /// </summary>
-        public IAsyncResult BeginGetLocalMediaTerm(AsyncCallback userCallback)
-        {
-            Operation op = new Operation(userCallback);
-            if (term != null)
-            {
-                op.DoCallback(term);
-            }
-            else
-            {
-                getLocalMediaTermOperations.Add(op);
-            }
-            return op;
-        }
-
-        public LocalMediaTermDisposable EndGetLocalMediaTerm(IAsyncResult ar)
-        {
-            return (LocalMediaTermDisposable)Operation.End(ar);
         }
 
         public void Dispose()
@@ -91,7 +62,6 @@ namespace CYNOVIA.InProcessMediaResources
             Logs.WriteToLog(LogModule.ms, this, LogLevel.Debug, ">> LocalPlayer.Dispose()");
             isDisposed = true;
             stoppedHandler = null;
-            getLocalMediaTermOperations.Clear();
             DestroyTerm();
         }
 

@@ -24,8 +24,6 @@ namespace CYNOVIA.InProcessMediaResources
 
         public LocalRecorder(string name, IMediaGateway mg, ISettings settings, Uri uri, string compressionCmd, string compressionExtraArgs, OperationCompletedEventHandler done)
         {
-            if (mg == null) throw new ArgumentNullException("mg");
-            if (uri == null) throw new ArgumentNullException("uri");
             this.name = name;
             this.uri = uri;
             this.compressionCmd = compressionCmd;

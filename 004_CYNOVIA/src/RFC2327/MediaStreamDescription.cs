@@ -185,27 +185,6 @@ namespace CYNOVIA.RFC2327
         }
 
         /// <summary>
-        /// The fmtp parameters of the payload type whose rtpmap names the encoding, e.g. "inprocessconnection"
-        /// for "a=rtpmap:113 inprocessconnection" and "a=fmtp:113 &lt;id&gt;"; null if there is none.
-        /// </summary>
-        public string GetEncodingParameter(string encodingName)
-        {
-            foreach (string line in AttributeLines)
-            {
-                if (!line.StartsWith("a=rtpmap:"))
-                    continue;
-                string[] parts = line.Substring("a=rtpmap:".Length).Split(new char[] { ' ' }, 2);
-                if (parts.Length < 2 || string.Compare(parts[1].Split('/')[0].Trim(), encodingName, true) != 0)
-                    continue;
-                string fmtpPrefix = "a=fmtp:" + parts[0] + " ";
-                foreach (string line2 in AttributeLines)
-                    if (line2.StartsWith(fmtpPrefix))
-                        return line2.Substring(fmtpPrefix.Length).Trim();
-            }
-            return null;
-        }
-
-        /// <summary>
         /// "m=&lt;media&gt; &lt;port&gt; &lt;transport&gt; &lt;formats&gt;".
         /// </summary>
         public string MediaLine

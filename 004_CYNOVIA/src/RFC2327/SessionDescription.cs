@@ -107,11 +107,6 @@ namespace CYNOVIA.RFC2327
             return CreateBlackholeSDP(name, PayloadType.Unknown, PayloadType.Unknown);
         }
 
-        public static SessionDescription CreateBlackholeSDP(PayloadType forcedCodec, PayloadType desiredCodec)
-        {
-            return CreateBlackholeSDP(null, forcedCodec, desiredCodec);
-        }
-
         /// <summary>
         /// The stream offers only the forced codec if there is one, else the desired codec first, then PCMA and PCMU.
         /// </summary>

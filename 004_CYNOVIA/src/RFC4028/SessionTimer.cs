@@ -70,16 +70,6 @@ namespace CYNOVIA.RFC4028
             Start(refresher != "uas");
         }
 
-        /// <summary>
-        /// The 2xx answer of this UAS starts the timer with the UAC as the refresher.
-        /// </summary>
-        public void OnSending2xxResponseAtUAS(MessageHeaders headers)
-        {
-            headers.AddHeader("Require", "timer");
-            headers.AddHeader("Session-Expires", string.Format("{0};refresher=uac", (int)interval.TotalSeconds));
-            Start(false);
-        }
-
         public void OnSessionRefreshed()
         {
             Logs.WriteToLog(LogModule.ms_i, this, LogLevel.Debug, "session is refreshed");

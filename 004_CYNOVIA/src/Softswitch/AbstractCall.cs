@@ -26,10 +26,6 @@ namespace CYNOVIA.Softswitch
 
         protected AbstractCall(SoftswitchKernel ssk, bool outgoingOrIncoming)
         {
-            if (ssk == null)
-            {
-                throw new ArgumentNullException("ssk");
-            }
             this.ssk = ssk;
             this.outgoingOrIncoming = outgoingOrIncoming;
         }

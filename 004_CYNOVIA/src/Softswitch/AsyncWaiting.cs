@@ -24,9 +24,6 @@ namespace CYNOVIA.Softswitch
 
         public static void BeginExecute(IClockSource clockSource, Action action, TestDelegate test, Operation op, string waitingName = null)
         {
-            if (clockSource == null) throw new ArgumentNullException("clockSource");
-            if (action == null) throw new ArgumentNullException("action");
-            if (test == null) throw new ArgumentNullException("test");
 
             string lastReason = null;
             if (TryExecute(action, test, op, waitingName, ref lastReason))

@@ -70,6 +70,8 @@ namespace CYNOVIA.Softswitch
                 catch (Exception exc)
                 {
                     Logs.OnException(exc, this, "creating central point of context", true);
+                    // a context without its central point can serve no member: its waiters fail
+                    Dispose();
                 }
             });
         }

@@ -19,10 +19,6 @@ namespace CYNOVIA.Softswitch
 
         public void Add(TimeSpan delay, Action action)
         {
-            if (action == null)
-            {
-                throw new ArgumentNullException("action");
-            }
             lock (events)
             {
                 events.Add(new DelayedEvent { dueTime = DateTime.UtcNow + delay, action = action });

@@ -45,7 +45,6 @@ namespace CYNOVIA.Softswitch
             PayloadType forcedCodec, PayloadType desiredCodec, LocalMediaTermDisposable optionalLocalTerm)
             : base(name, initialReferenceHolder)
         {
-            if (ssk == null) throw new ArgumentNullException("ssk");
             this.ssk = ssk;
             this.settings = settings;
             this.forcedCodec = forcedCodec;
@@ -223,7 +222,6 @@ namespace CYNOVIA.Softswitch
 
             public RFC2833EventHandler(InprocessPoint point)
             {
-                if (point == null) throw new ArgumentNullException("point");
                 this.point = point;
             }
 

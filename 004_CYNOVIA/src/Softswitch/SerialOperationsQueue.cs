@@ -37,7 +37,6 @@ namespace CYNOVIA.Softswitch
 
         public void BeginOperation(Action<OperationStopedEventHandler> start, Action cancelled, string name)
         {
-            if (start == null) throw new ArgumentNullException("start");
             QueuedOperation operation = new QueuedOperation { start = start, cancelled = cancelled, name = name };
             queue.Enqueue(operation);
             Logs.WriteToLog(LogModule.points, owner, LogLevel.Debug, "queued operation '{0}' ({1} in queue, running '{2}')", name, queue.Count, runningOperation);
