@@ -71,6 +71,11 @@ namespace CYNOVIA.SIP.unmanaged
                 if (!completed)
                 {
                     receivedProvisional = true;
+                    if (isInvite)
+                    {
+                        // Timer B runs only until a provisional response (RFC 3261 section 17.1.1.2)
+                        timeoutTimer.Cancel();
+                    }
                     onResponse(response);
                 }
                 return;
