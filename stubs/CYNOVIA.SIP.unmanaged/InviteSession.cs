@@ -631,6 +631,8 @@ namespace CYNOVIA.SIP.unmanaged
                     string referTo = SipMessage.GetUri(request.GetHeader("Refer-To"));
                     string referredBy = request.GetHeader("Referred-By");
                     Notify(delegate { manager.OnTransfer(referTo, referredBy, referee); });
+                    // a REFER the owner left unanswered is declined
+                    gateway.Post(delegate { Respond(t, 603, null, null, null); });
                     break;
 
                 case "NOTIFY":

@@ -266,5 +266,13 @@ namespace CYNOVIA.Tests
                 Assert.NotNull(caller.Receive("^SIP/2.0 606"));
             }
         }
+
+        [Fact]
+        public void AReferOfTheCallerIsDeclined()
+        {
+            SipPeer phone = CallClient("722", "<accept/><wait value='10s'/>");
+            phone.Request("REFER", "Refer-To: <sip:x@127.0.0.1>\n");
+            Assert.NotNull(phone.Receive("^SIP/2.0 603"));
+        }
     }
 }
