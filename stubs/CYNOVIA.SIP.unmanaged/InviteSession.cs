@@ -45,6 +45,11 @@ namespace CYNOVIA.SIP.unmanaged
         private bool waitingForAnswerInAck;
         private bool initialOfferReceived;
         private bool initialOfferAnswered;
+        /// <summary>
+        /// The 2xx of a re-INVITE without SDP offered the session's SDP: the answer in the ACK goes
+        /// to the local SDP agent.
+        /// </summary>
+        private bool answerInAckToLocalAgent;
 
         // UAC INVITE
         private SipMessage invite;
@@ -449,6 +454,11 @@ namespace CYNOVIA.SIP.unmanaged
                 state = SessionState.Early;
                 Respond(t, code, statusText, null, answer);
             }
+            else if (t.Request.Method == "UPDATE")
+            {
+                Respond(t, code, statusText, null, answer);
+                incomingReinvite = null;
+            }
             else
             {
                 Send2xx(t, statusText, null, answer);
@@ -621,8 +631,15 @@ namespace CYNOVIA.SIP.unmanaged
                     break;
 
                 case "UPDATE":
-                    // an offer in UPDATE is answered with the SDP of the session as it is
-                    Respond(t, 200, null, null, request.HasSdp ? localSdp : null);
+                    if (request.HasSdp)
+                    {
+                        // an offer in UPDATE goes to the local SDP agent as a re-INVITE's does
+                        OnReinvite(request, t);
+                    }
+                    else
+                    {
+                        Respond(t, 200, null, null, null);
+                    }
                     Notify(delegate { manager.OnReceivedUpdate(); });
                     break;
 
@@ -665,10 +682,15 @@ namespace CYNOVIA.SIP.unmanaged
             }
             remoteTarget = SipMessage.GetUri(request.GetHeader("Contact")) ?? remoteTarget;
             UpdateNextHop();
-            Respond(t, 100, null, null, null);
+            if (request.Method == "INVITE")
+            {
+                Respond(t, 100, null, null, null);
+            }
             if (offer == null)
             {
-                // without an offer the 2xx offers the SDP of the session; the answer in the ACK is not used
+                // without an offer the 2xx offers the SDP of the session; the answer in the ACK goes
+                // to the local SDP agent as the offer of a re-INVITE does
+                answerInAckToLocalAgent = true;
                 Send2xx(t, null, null, localSdp);
                 return;
             }
@@ -721,6 +743,17 @@ namespace CYNOVIA.SIP.unmanaged
                 pendingOfferer = null;
                 bool hasAnswer = ack.HasSdp && ParseSdp(ack.Body) != null;
                 NotifyAnswer(offerer, hasAnswer ? ack.Body : null, hasAnswer ? StatusCode.OK : StatusCode.NotAcceptableHere, hasAnswer ? "OK" : "no SDP answer in ACK");
+            }
+            if (answerInAckToLocalAgent)
+            {
+                // the local agent's answer is the SDP the 2xx offered already: it is not sent
+                answerInAckToLocalAgent = false;
+                ISessionDescription answer = ack.HasSdp ? ParseSdp(ack.Body) : null;
+                if (answer != null)
+                {
+                    SessionOfferer offerer = new SessionOfferer(this, null);
+                    Notify(delegate { localAgent.Offer(answer, offerer); });
+                }
             }
             if (state == SessionState.Connecting)
             {

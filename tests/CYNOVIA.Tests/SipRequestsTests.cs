@@ -274,5 +274,26 @@ namespace CYNOVIA.Tests
             phone.Request("REFER", "Refer-To: <sip:x@127.0.0.1>\n");
             Assert.NotNull(phone.Receive("^SIP/2.0 603"));
         }
+
+        [Fact]
+        public void TheCallsRtpFollowsTheCallerMovedByTheAckOfAReinviteWithoutSdpAndByUpdate()
+        {
+            SipPeer phone = CallClient("723", "<accept/><wait value='10s'/>");
+            string port = ((IPEndPoint)phone.rtp.Client.LocalEndPoint).Port.ToString();
+            using (var first = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var second = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                phone.Request("INVITE");
+                Assert.Contains("m=audio", phone.Receive("^SIP/2.0 200"));
+                phone.Request("ACK", "", "application/sdp", phone.Sdp().Replace(port, ((IPEndPoint)first.Client.LocalEndPoint).Port.ToString()));
+                first.Client.ReceiveTimeout = 2000;
+                IPEndPoint from = null;
+                Assert.NotEmpty(first.Receive(ref from));
+                phone.Request("UPDATE", "", "application/sdp", phone.Sdp().Replace(port, ((IPEndPoint)second.Client.LocalEndPoint).Port.ToString()));
+                Assert.Contains("m=audio", phone.Receive("^SIP/2.0 200"));
+                second.Client.ReceiveTimeout = 2000;
+                Assert.NotEmpty(second.Receive(ref from));
+            }
+        }
     }
 }
