@@ -34,7 +34,7 @@ namespace CYNOVIA.SIP.unmanaged
             public bool RxOrTx;
         }
 
-        private readonly MediaGateway gateway;
+        internal readonly MediaGateway gateway;
         /// <summary>
         /// Guards the terms and connections; held by the clock thread during a tick and by LockMedia.
         /// </summary>

@@ -519,7 +519,7 @@ namespace CYNOVIA.SIP.unmanaged
                 case 491: return "Request Pending";
                 case 500: return "Server Internal Error";
                 case 501: return "Not Implemented";
-                case 502: return "Bad MediaGateway";
+                case 502: return "Bad Gateway";
                 case 503: return "Service Unavailable";
                 case 504: return "Server Time-out";
                 case 600: return "Busy Everywhere";

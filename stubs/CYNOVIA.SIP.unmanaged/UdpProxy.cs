@@ -36,21 +36,11 @@ namespace CYNOVIA.SIP.unmanaged
             return name;
         }
 
-        private static IPEndPoint ToEndPoint(string address, int port)
-        {
-            IPAddress ip;
-            if (!IPAddress.TryParse(address, out ip))
-            {
-                ip = Array.Find(Dns.GetHostAddresses(address), a => a.AddressFamily == AddressFamily.InterNetwork);
-            }
-            return new IPEndPoint(ip, port);
-        }
-
         public void Connect1(string remoteAddress, int remotePort, out string localAddress, out int localPort)
         {
             lock (sync)
             {
-                remote1 = ToEndPoint(remoteAddress, remotePort);
+                remote1 = engine.gateway.Resolve(remoteAddress, remotePort);
                 socket1 = engine.OpenRtpSocket(out localPort);
                 localAddress = engine.GetLocalAddress(null, remoteAddress);
             }
@@ -71,7 +61,7 @@ namespace CYNOVIA.SIP.unmanaged
         {
             lock (sync)
             {
-                remote2 = ToEndPoint(remoteAddress, remotePort);
+                remote2 = engine.gateway.Resolve(remoteAddress, remotePort);
             }
         }
 

@@ -64,6 +64,8 @@ namespace CYNOVIA.T38Termination.unmanaged
             try
             {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                // Mono turns address reuse on for new sockets: two sessions must not share a port
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                 socket.Bind(new IPEndPoint(IPAddress.Any, localPort));
             }
             catch (Exception exc)
