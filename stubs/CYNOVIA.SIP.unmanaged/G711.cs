@@ -50,16 +50,6 @@ namespace CYNOVIA.SIP.unmanaged
             return (short)((u & 0x80) != 0 ? (0x84 - t) : (t - 0x84));
         }
 
-        public static short ALawToLinear(byte a)
-        {
-            return alawToLinear[a];
-        }
-
-        public static short ULawToLinear(byte u)
-        {
-            return ulawToLinear[u];
-        }
-
         public static byte LinearToALaw(short sample)
         {
             int pcm = sample >> 3;

@@ -1,7 +1,6 @@
 // Stand-in for the native library CYNOVIA.SIP.unmanaged.dll: the WAV file writing of its
 // recorders (8 kHz mono A-law, as CreateLocalRecorderWAVPCMA names it).
 
-using System;
 using System.IO;
 
 namespace CYNOVIA.SIP.unmanaged
@@ -9,7 +8,7 @@ namespace CYNOVIA.SIP.unmanaged
     /// <summary>
     /// Writes an 8 kHz mono A-law WAV file; the RIFF, fact and data sizes are written on Close.
     /// </summary>
-    public class WavWriter : IDisposable
+    public class WavWriter
     {
         private FileStream fs;
         private BinaryWriter w;
@@ -71,11 +70,6 @@ namespace CYNOVIA.SIP.unmanaged
             w.Flush();
             fs.Dispose();
             fs = null;
-        }
-
-        public void Dispose()
-        {
-            Close();
         }
     }
 }
