@@ -1,8 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
-using System.Threading;
 using CYNOVIA.Softswitch;
 using Xunit;
 
@@ -47,16 +47,10 @@ namespace CYNOVIA.Tests
             }
         }
 
-        SipCall Answered(SipPeer phone)
+        SipCall Answered(SipPeer phone, string client = "700")
         {
-            Assert.StartsWith("SIP/2.0 200", phone.Call("700"));
+            Assert.StartsWith("SIP/2.0 200", phone.Call(client));
             return kernel.OnProcessor(() => kernel.ssk.Calls.Find(c => c.SipCallId == phone.callId));
-        }
-
-        static void HangUp(SipPeer phone)
-        {
-            phone.Request("BYE");
-            Assert.NotNull(phone.Receive("^SIP/2.0 200"));
         }
 
         [Fact]
@@ -74,8 +68,8 @@ namespace CYNOVIA.Tests
                 Assert.Contains("<td>" + call.name + "</td>", page);
                 Assert.Contains(phone.callId, page);
                 Assert.Contains("Confirmed", page);
-                Assert.Contains("&lt;-&gt;127.0.0.1:" + ((IPEndPoint)phone.rtp.Client.LocalEndPoint).Port, page);
-                HangUp(phone);
+                Assert.Contains("&lt;-&gt;127.0.0.1:" + phone.RtpPort, page);
+                phone.HangUp();
             }
         }
 
@@ -86,33 +80,22 @@ namespace CYNOVIA.Tests
             {
                 SipCall call = Answered(phone);
                 Assert.Contains("is released", Get("/destroycall?id=" + call.id));
-                string bye = phone.Receive("^BYE");
-                Assert.NotNull(bye);
-                phone.Respond(bye);
+                phone.ReceiveAndAnswer("BYE");
                 Assert.Contains("is not found", Get("/destroycall?id=" + call.id, HttpStatusCode.InternalServerError));
                 Assert.Contains("?id=N", Get("/destroycall", HttpStatusCode.InternalServerError));
             }
         }
 
         [Fact]
-        public void TheContextsPageShowsAContextWithItsMemberAndDestroyContextDisposesIt()
+        public void TheContextsPageShowsTheContextOfAConferenceWithItsMemberAndDestroyContextDisposesIt()
         {
+            kernel.Client("701", "<callxml><accept/><conference value='admin_room'/></callxml>");
             using (var phone = new SipPeer())
             {
-                SipCall call = Answered(phone);
-                Context context = kernel.OnProcessor(() =>
-                {
-                    Context created = kernel.ssk.CreateContextInternal(false);
-                    call.BeginAddToContext(created, MediaDirection.Both);
-                    return created;
-                });
+                SipCall call = Answered(phone, "701");
                 string page = null;
-                for (DateTime deadline = DateTime.Now.AddSeconds(5); DateTime.Now < deadline; Thread.Sleep(100))
-                {
-                    page = Get("/contexts");
-                    if (page.Contains(call.name + ".proxy"))
-                        break;
-                }
+                Assert.True(KernelFixture.WaitUntil(() => (page = Get("/contexts")).Contains(call.name + ".proxy")), "no context");
+                Context context = kernel.OnProcessor(() => call.Contexts.Single());
                 Assert.Contains("<h2>" + context + " (id " + context.id + ")</h2>", page);
                 Assert.Contains("<td>" + call.name + "</td>", page);
                 Assert.Contains("connections of the central point: " + call.name + ".proxy", page);
@@ -121,7 +104,7 @@ namespace CYNOVIA.Tests
                 Assert.True(kernel.OnProcessor(() => context.IsDisposed));
                 Assert.DoesNotContain("<h2>" + context + " ", Get("/contexts"));
                 Assert.Contains("is not found", Get("/destroycontext?id=" + context.id, HttpStatusCode.InternalServerError));
-                HangUp(phone);
+                phone.HangUp();
             }
         }
 
@@ -135,8 +118,8 @@ namespace CYNOVIA.Tests
                 Assert.Contains("media server: none", page);
                 Assert.Contains("<tr><td>far end</td><td>" + call.name + "</td><td>SipUa@127.0.0.1</td>", page);
                 Assert.Contains("<tr><td>" + call.name + ".proxy</td><td>" + call.name + "</td><td>inprocess</td>", page);
-                Assert.Contains("127.0.0.1:" + ((IPEndPoint)phone.rtp.Client.LocalEndPoint).Port, page);
-                HangUp(phone);
+                Assert.Contains("127.0.0.1:" + phone.RtpPort, page);
+                phone.HangUp();
             }
         }
 
@@ -179,7 +162,7 @@ namespace CYNOVIA.Tests
                     }
                 }
                 Assert.Contains("<h1>status</h1>", Get("/"));
-                HangUp(phone);
+                phone.HangUp();
             }
         }
     }

@@ -19,11 +19,9 @@ namespace CYNOVIA.Tests
             using (var phone = new SipPeer())
             {
                 Assert.StartsWith("SIP/2.0 200", phone.Call("100"));
-                phone.Request("INFO", "", "application/dtmf-relay", "Signal=5\nDuration=160\n");
+                phone.SendDigitByInfo("5");
                 Assert.NotNull(phone.Receive("^SIP/2.0 200"));
-                string bye = phone.Receive("^BYE", 5000);
-                Assert.NotNull(bye);
-                phone.Respond(bye);
+                phone.ReceiveAndAnswer("BYE");
             }
         }
 

@@ -30,34 +30,19 @@ namespace CYNOVIA.Tests
             return bytes;
         }
 
-        static string T38Sdp(int port)
-        {
-            return "v=0\no=peer 2 2 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=image " + port +
-                " udptl t38\na=T38FaxVersion:0\na=T38FaxRateManagement:transferredTCF\na=T38FaxMaxDatagram:400\n";
-        }
-
-        static int Port(SipPeer peer)
-        {
-            return ((IPEndPoint)peer.rtp.Client.LocalEndPoint).Port;
-        }
-
         /// <summary>Waits until the calls of the test before are gone (the stand-in takes 4 at a time).</summary>
         void WaitForNoCalls()
         {
-            for (int i = 0; i < 100 && kernel.OnProcessor(() => kernel.ssk.Calls.Count) != 0; i++)
-                Thread.Sleep(100);
+            KernelFixture.WaitUntil(() => kernel.OnProcessor(() => kernel.ssk.Calls.Count) == 0, 10000);
         }
 
-        /// <summary>The file once it has the expected length, within the timeout; null if not.</summary>
-        static byte[] WaitForFile(string path, int length, int timeoutMs = 10000)
+        /// <summary>The file once it has the expected length, within 10 seconds; null if not.</summary>
+        static byte[] WaitForFile(string path, int length)
         {
-            for (DateTime deadline = DateTime.Now.AddMilliseconds(timeoutMs); DateTime.Now < deadline; Thread.Sleep(100))
-                if (File.Exists(path) && new FileInfo(path).Length >= length)
-                {
-                    Thread.Sleep(100);
-                    return File.ReadAllBytes(path);
-                }
-            return null;
+            if (!KernelFixture.WaitUntil(() => File.Exists(path) && new FileInfo(path).Length >= length, 10000))
+                return null;
+            Thread.Sleep(100);
+            return File.ReadAllBytes(path);
         }
 
         [Fact]
@@ -99,34 +84,46 @@ namespace CYNOVIA.Tests
             {
                 // the program offers T.38 to send; the file is missing, and the call gets its audio back
                 Assert.StartsWith("SIP/2.0 200", sending.Call("803"));
-                string reinvite = sending.Receive("^INVITE");
+                string reinvite = sending.ReceiveRequest("INVITE");
                 Assert.Contains("m=image", reinvite);
-                sending.Respond(reinvite, 200, "OK", "application/sdp", T38Sdp(Port(sending)));
-                string restore = sending.Receive("^INVITE");
+                sending.Respond(reinvite, 200, "OK", "application/sdp", sending.T38Sdp());
+                string restore = sending.ReceiveRequest("INVITE");
                 Assert.Contains("m=audio", restore);
                 sending.Respond(restore, 200, "OK", "application/sdp", sending.Sdp());
-                string info = sending.Receive("^INFO");
-                Assert.EndsWith("fax error", info);
-                sending.Respond(info);
+                Assert.EndsWith("fax error", sending.ReceiveAndAnswer("INFO"));
                 sending.Request("BYE");
 
                 // the peer offers T.38 to a receiving call and sends nothing
                 Assert.StartsWith("SIP/2.0 200", receiving.Call("804"));
-                receiving.Request("INVITE", "", "application/sdp", T38Sdp(Port(receiving)));
+                receiving.Request("INVITE", "", "application/sdp", receiving.T38Sdp());
                 string answer = receiving.Receive("^SIP/2.0 200");
                 Assert.Contains("m=image", answer);
                 receiving.Request("ACK");
-                info = receiving.Receive("^INFO", 10000);
-                Assert.EndsWith("fax error", info);
-                receiving.Respond(info);
+                Assert.EndsWith("fax error", receiving.ReceiveAndAnswer("INFO", 10000));
                 receiving.Request("BYE");
                 Assert.False(File.Exists(Path.Combine(receiver, "receivedfax", "nothing.tif")));
             }
         }
 
         [Fact]
-        public void AT38ReinviteOfOneLegOfABridgeIsRelayedToTheOtherLeg()
+        public void AT38ReinviteOfOneLegOfABridgeIsRelayedToTheOtherLegAndItsRefusalComesBack()
         {
+            WaitForNoCalls();
+            using (var called = new SipPeer())
+            using (var caller = new SipPeer())
+            {
+                kernel.Client("807", "<callxml><accept/><transfer value='sip:b@127.0.0.1:" + called.Port + "' mode='bridged'/></callxml>");
+                Assert.StartsWith("SIP/2.0 200", caller.Call("807"));
+                called.Answer(called.ReceiveRequest("INVITE"));
+                caller.Request("INVITE", "", "application/sdp", caller.T38Sdp());
+                string reinvite = called.ReceiveRequest("INVITE");
+                Assert.Contains("m=image", reinvite);
+                called.Respond(reinvite, 606, "Not Acceptable");
+                Assert.NotNull(caller.Receive("^SIP/2.0 606"));
+                caller.HangUp();
+                called.ReceiveAndAnswer("BYE");
+            }
+
             WaitForNoCalls();
             byte[] tiff = Tiff(20000);
             kernel.Client("805", "<callxml><transfer value='sip:806@" + self + "'/></callxml>");
@@ -136,7 +133,7 @@ namespace CYNOVIA.Tests
             using (var phone = new SipPeer())
             {
                 Assert.StartsWith("SIP/2.0 200", phone.Call("805"));
-                phone.Request("INVITE", "", "application/sdp", T38Sdp(Port(phone)));
+                phone.Request("INVITE", "", "application/sdp", phone.T38Sdp());
                 string answer = phone.Receive("^SIP/2.0 200");
                 Assert.NotNull(answer);
                 phone.Request("ACK");
@@ -152,9 +149,7 @@ namespace CYNOVIA.Tests
                 }
                 phone.rtp.Send(new byte[0], 0, proxy);
                 Assert.Equal(tiff, WaitForFile(received, tiff.Length));
-                string bye = phone.Receive("^BYE", 5000);
-                Assert.NotNull(bye);
-                phone.Respond(bye);
+                phone.ReceiveAndAnswer("BYE");
             }
         }
     }

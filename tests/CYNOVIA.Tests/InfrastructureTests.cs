@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -109,15 +107,13 @@ namespace CYNOVIA.Tests
         [Fact]
         public void MailSenderDeliversToTheSmtpServerAndReportsARefusedConnection()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 25);
-            listener.Start();
-            string received = null;
-            var server = new Thread(() => received = SmtpSink.ReceiveOne(listener));
-            server.Start();
             Exception sent = new Exception("no callback");
-            MailSender.Send(null, false, new MailSender.Parameters("client@example.com", "Hello", "Body text", e => sent = e));
-            server.Join(5000);
-            listener.Stop();
+            string received;
+            using (var sink = new SmtpSink())
+            {
+                MailSender.Send(null, false, new MailSender.Parameters("client@example.com", "Hello", "Body text", e => sent = e));
+                received = sink.Next();
+            }
             Assert.Null(sent);
             Assert.Contains("Subject: Hello", received);
             Assert.Contains("Body text", received);
@@ -125,43 +121,6 @@ namespace CYNOVIA.Tests
             Exception refused = null;
             MailSender.Send(null, false, new MailSender.Parameters("client@example.com", "Hello", "Body", e => refused = e));
             Assert.NotNull(refused);
-        }
-    }
-
-    /// <summary>A one-message SMTP server on loopback for the mail tests.</summary>
-    static class SmtpSink
-    {
-        public static string ReceiveOne(TcpListener listener)
-        {
-            using (TcpClient client = listener.AcceptTcpClient())
-            using (NetworkStream stream = client.GetStream())
-            {
-                var reader = new StreamReader(stream, Encoding.ASCII);
-                var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-                var data = new StringBuilder();
-                writer.WriteLine("220 localhost");
-                string line;
-                while ((line = reader.ReadLine()) != null)
-                {
-                    string command = line.ToUpperInvariant();
-                    if (command.StartsWith("DATA"))
-                    {
-                        writer.WriteLine("354 go on");
-                        while ((line = reader.ReadLine()) != null && line != ".")
-                            data.AppendLine(line);
-                        writer.WriteLine("250 queued");
-                    }
-                    else if (command.StartsWith("QUIT"))
-                    {
-                        writer.WriteLine("221 bye");
-                        reader.ReadLine(); // the client closes first, so no TIME_WAIT keeps port 25 from the next test
-                        break;
-                    }
-                    else
-                        writer.WriteLine("250 ok");
-                }
-                return data.ToString();
-            }
         }
     }
 }

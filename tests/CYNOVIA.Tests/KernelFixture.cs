@@ -27,7 +27,7 @@ namespace CYNOVIA.Tests
             File.WriteAllText(settingsFile, string.Format(@"<settings>
   <setting name='LocalSIPPort' value='{0}'/>
   <setting name='AdminHttpPort' value='{1}'/>
-  <setting name='MailSenderServer' value='127.0.0.1'/>
+  <setting name='MailSenderServer' value='{2}'/>
   <setting name='MailSenderFrom' value='softswitch@example.com'/>
   <setting name='MailSenderUserName' value='softswitch'/>
   <userPasswords>
@@ -37,7 +37,7 @@ namespace CYNOVIA.Tests
   <registrations>
     <registration server='sip:127.0.0.1:{0}' user='200' password='secret200' expires='600s'/>
   </registrations>
-</settings>", SipPort, AdminPort));
+</settings>", SipPort, AdminPort, SmtpSink.Address));
             ssk = creator.CreateSync(settingsFile, "tests", null, null, false, gui);
             // the program makes one application server a process, and it fills the action registry
             CYNOVIA.Application.Actions.actionsByTag.Clear();
@@ -89,6 +89,21 @@ namespace CYNOVIA.Tests
             int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>Sets a setting of the running program, as the admin pages save one.</summary>
+        public void Setting(SettingsNames name, string value)
+        {
+            OnProcessor(() => { StaticObjects.SetSettingsValueAndSaveAndAply(name, value); return 0; });
+        }
+
+        /// <summary>Whether the condition comes true within the timeout (checked every 50 ms).</summary>
+        public static bool WaitUntil(Func<bool> condition, int timeoutMs = 5000)
+        {
+            for (DateTime deadline = DateTime.Now.AddMilliseconds(timeoutMs); !condition(); Thread.Sleep(50))
+                if (DateTime.Now > deadline)
+                    return false;
+            return true;
         }
     }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using Xunit;
 
 namespace CYNOVIA.Tests
@@ -41,13 +40,7 @@ namespace CYNOVIA.Tests
         [Fact]
         public void TheProgramRegistersAtItsOwnRegistrarAndShowsTheLimitedLicence()
         {
-            StatusCode? status = null;
-            for (int i = 0; i < 50 && status != StatusCode.OK; i++)
-            {
-                Thread.Sleep(100);
-                status = kernel.OnProcessor(() => kernel.ssk.sipModule.RegisterClients.Clients.Single().StatusCode);
-            }
-            Assert.Equal(StatusCode.OK, status);
+            Assert.True(KernelFixture.WaitUntil(() => kernel.OnProcessor(() => kernel.ssk.sipModule.RegisterClients.Clients.Single().StatusCode) == StatusCode.OK), "not registered");
             Assert.Equal("sip:200@127.0.0.1:" + KernelFixture.SipPort, kernel.OnProcessor(() => kernel.ssk.sipModule.registerServer.GetUserContact("200")).ToString());
             lock (kernel.gui.notices)
                 Assert.Contains("limited licence", kernel.gui.notices);

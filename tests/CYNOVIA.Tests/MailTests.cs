@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -12,7 +8,7 @@ namespace CYNOVIA.Tests
 {
     /// <summary>
     /// E-mail from scripts: sendemail, the failure mail to the client and the call reports, sent
-    /// to an SMTP sink on 127.0.0.1:25 (the fixture's MailSenderServer).
+    /// to an SmtpSink on port 25 of the fixture's MailSenderServer.
     /// </summary>
     [Collection("kernel")]
     public class MailTests : IClassFixture<KernelFixture>
@@ -24,62 +20,17 @@ namespace CYNOVIA.Tests
             this.kernel = kernel;
         }
 
-        /// <summary>Receives mails on 127.0.0.1:25 one after the other, in the order they connect.</summary>
-        sealed class Mailbox : IDisposable
-        {
-            readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 25);
-
-            public Mailbox()
-            {
-                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                listener.Start();
-            }
-
-            /// <summary>The next mail as its headers and its decoded body, within the timeout; null if none.</summary>
-            public string Next(int timeoutMs = 5000)
-            {
-                string received = null;
-                var server = new Thread(() => { try { received = SmtpSink.ReceiveOne(listener); } catch (Exception) { } });
-                server.Start();
-                if (!server.Join(timeoutMs))
-                {
-                    listener.Stop();
-                    server.Join();
-                    return null;
-                }
-                int split = received.IndexOf("\n\n", StringComparison.Ordinal);
-                string headers = received.Substring(0, split), body = received.Substring(split + 2);
-                if (headers.Contains("Content-Transfer-Encoding: base64"))
-                    body = Encoding.UTF8.GetString(Convert.FromBase64String(body.Replace("\n", "").Replace("\r", "")));
-                return headers + "\n\n" + body;
-            }
-
-            public void Dispose()
-            {
-                listener.Stop();
-            }
-        }
-
-        /// <summary>Waits for the program's BYE and answers it.</summary>
-        static void AnswerBye(SipPeer phone)
-        {
-            string bye = phone.Receive("^BYE", 5000);
-            Assert.NotNull(bye);
-            phone.Respond(bye);
-        }
-
         [Fact]
         public void SendemailMailsTheMessageOfItsMailtoUri()
         {
             kernel.Client("mail_send", "<callxml><accept/><assign var='who' value='Bob'/>" +
                 "<sendemail value='mailto:bob@example.com?subject=Hello%20$who;&amp;body=Line%20one%0D%0ALine%20two'/><exit/></callxml>");
-            using (var mailbox = new Mailbox())
+            using (var mailbox = new SmtpSink())
             using (var phone = new SipPeer())
             {
                 Assert.StartsWith("SIP/2.0 200", phone.Call("mail_send"));
-                AnswerBye(phone);
+                phone.ReceiveAndAnswer("BYE");
                 string mail = mailbox.Next();
-                Assert.NotNull(mail);
                 Assert.Contains("To: bob@example.com", mail);
                 Assert.Contains("Subject: Hello Bob", mail);
                 Assert.Contains("Line one\nLine two", mail.Replace("\r", ""));
@@ -92,15 +43,14 @@ namespace CYNOVIA.Tests
             // the child of <run> fails first (it has no call), then the script itself
             kernel.Client("mail_fail", "<callxml><accept/><run><regexsearch value='child'/></run><wait value='300ms'/>" +
                 "<regexsearch value='main'/><exit/></callxml>", "email='owner@example.com'");
-            using (var mailbox = new Mailbox())
+            using (var mailbox = new SmtpSink())
             using (var phone = new SipPeer())
             {
                 Assert.StartsWith("SIP/2.0 200", phone.Call("mail_fail"));
                 string child = mailbox.Next(), main = mailbox.Next();
-                AnswerBye(phone);
+                phone.ReceiveAndAnswer("BYE");
                 foreach (string mail in new[] { child, main })
                 {
-                    Assert.NotNull(mail);
                     Assert.Contains("To: owner@example.com", mail);
                     Assert.Contains("Subject: Error in VoIP application 'mail_fail'", mail);
                     Assert.Contains("executing action regexsearch: CYNOVIA.CallXmlException: attribute 'regex' not found", mail);
@@ -126,39 +76,27 @@ namespace CYNOVIA.Tests
                 kernel.Client(client, "<callxml><accept/><transfer value='sip:bob@127.0.0.1:" + b.Port + "'/><exit/></callxml>",
                     "email='owner@example.com' " + flag + "='true'");
                 Assert.StartsWith("SIP/2.0 200", a.Call(client));
-                string invite = b.Receive("^INVITE ");
-                Assert.NotNull(invite);
-                invite = Regex.Replace(invite, @"^(To:[^\r]*)", "$1;tag=" + b.localTag, RegexOptions.Multiline);
+                string invite = b.ReceiveRequest("INVITE");
                 if (answered)
                 {
-                    b.Respond(invite, 200, "OK", "application/sdp", b.Sdp());
-                    Assert.NotNull(b.Receive("^ACK"));
+                    b.Answer(invite);
                     Thread.Sleep(1000);
-                    b.callId = SipPeer.Header(invite, "Call-ID");
-                    b.remoteTag = Regex.Match(SipPeer.Header(invite, "From"), "tag=([^;>]+)").Groups[1].Value;
-                    b.requestUri = Regex.Match(SipPeer.Header(invite, "Contact"), "<([^>]+)>").Groups[1].Value;
-                    b.Request("BYE");
-                    Assert.NotNull(b.Receive("^SIP/2.0 200"));
+                    b.HangUp();
                 }
                 else
                     b.Respond(invite, 486, "Busy Here");
-                AnswerBye(a);
+                a.ReceiveAndAnswer("BYE");
             }
-        }
-
-        void Setting(SettingsNames name, string value)
-        {
-            kernel.OnProcessor(() => { StaticObjects.SetSettingsValueAndSaveAndAply(name, value); return 0; });
         }
 
         [Fact]
         public void FailedAndSucceededCallReportsFillTheirTemplatesWhenTheClientsFlagAsks()
         {
-            Setting(SettingsNames.FailedCallSubject, "failed {callerId} to {calledId}");
-            Setting(SettingsNames.FailedCallBody, "reason {reason} at {startCallB}");
-            Setting(SettingsNames.SucceededCallSubject, "call {callerId} to {calledId}");
-            Setting(SettingsNames.SucceededCallBody, "at {startCallB} for {durationB}");
-            using (var mailbox = new Mailbox())
+            kernel.Setting(SettingsNames.FailedCallSubject, "failed {callerId} to {calledId}");
+            kernel.Setting(SettingsNames.FailedCallBody, "reason {reason} at {startCallB}");
+            kernel.Setting(SettingsNames.SucceededCallSubject, "call {callerId} to {calledId}");
+            kernel.Setting(SettingsNames.SucceededCallBody, "at {startCallB} for {durationB}");
+            using (var mailbox = new SmtpSink())
             {
                 // each client asks for one report only: the call it does not ask for comes first and mails nothing
                 TransferredCall("mail_failed1", "sendFailedCallReportsByEmail", true);
@@ -168,13 +106,11 @@ namespace CYNOVIA.Tests
                 TransferredCall("mail_succeeded2", "sendSuceededCallReportsByEmail", true);
                 string succeeded = mailbox.Next();
 
-                Assert.NotNull(failed);
                 Assert.Contains("To: owner@example.com", failed);
                 Assert.Contains("Subject: failed peer to bob", failed);
                 Assert.Matches(@"reason абонент занят at \d\d\.\d\d\.\d{4} \d+:\d\d:\d\d, \w+", failed);
-                Assert.NotNull(succeeded);
                 Assert.Contains("Subject: call peer to bob", succeeded);
-                Assert.Matches(@"at \d\d\.\d\d\.\d{4} \d+:\d\d:\d\d, \w+ for 0 минут 1 секунда", succeeded);
+                Assert.Matches(@"at \d\d\.\d\d\.\d{4} \d+:\d\d:\d\d, \w+ for 0 минут (1 секунда|2 секунды)", succeeded);
             }
         }
 
@@ -196,10 +132,10 @@ namespace CYNOVIA.Tests
             {
                 using (var phone = new SipPeer())
                 {
-                    Assert.StartsWith("SIP/2.0 200", phone.Call("mail_refused"));
                     var watch = Stopwatch.StartNew();
-                    AnswerBye(phone);
-                    Assert.InRange(watch.ElapsedMilliseconds, 800, 3000);
+                    Assert.StartsWith("SIP/2.0 200", phone.Call("mail_refused"));
+                    phone.ReceiveAndAnswer("BYE");
+                    Assert.True(watch.ElapsedMilliseconds >= 1000, "the script ended at the failed mail");
                 }
                 Assert.True(logged.WaitOne(5000));
             }

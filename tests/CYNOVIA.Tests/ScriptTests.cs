@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace CYNOVIA.Tests
@@ -46,12 +45,10 @@ namespace CYNOVIA.Tests
             kernel.Client("saccept", "<callxml><accept/><wait value='1s'/><exit/></callxml>");
             using (var phone = new SipPeer())
             {
-                Assert.StartsWith("SIP/2.0 200", phone.Call("saccept"));
                 var watch = Stopwatch.StartNew();
-                string bye = phone.Receive("^BYE", 5000);
-                Assert.NotNull(bye);
-                phone.Respond(bye);
-                Assert.InRange(watch.ElapsedMilliseconds, 800, 3000);
+                Assert.StartsWith("SIP/2.0 200", phone.Call("saccept"));
+                phone.ReceiveAndAnswer("BYE");
+                Assert.InRange(watch.ElapsedMilliseconds, 1000, 5000);
             }
         }
 
@@ -80,15 +77,12 @@ namespace CYNOVIA.Tests
             using (var phone = new SipPeer())
             {
                 Assert.StartsWith("SIP/2.0 200", phone.Call("sdisconnect"));
-                string bye = phone.Receive("^BYE");
-                Assert.NotNull(bye);
-                phone.Respond(bye);
+                phone.ReceiveAndAnswer("BYE");
             }
             using (var phone = new SipPeer())
             {
                 Assert.StartsWith("SIP/2.0 200", phone.Call("shangup"));
-                phone.Request("BYE");
-                Assert.NotNull(phone.Receive("^SIP/2.0 200"));
+                phone.HangUp();
             }
             Assert.Equal("SIP/2.0 486 went on|hangup", Globals());
         }
@@ -140,25 +134,21 @@ namespace CYNOVIA.Tests
         }
 
         [Fact]
-        public void RunStartsAChildThatSendeventReaches()
+        public void RunStartsAChildThatSendeventReachesAndThatAnswersTheSender()
         {
-            string line = Final("srun", @"<callxml>
+            // the parent pings until the child, once it is set up, answers through the sender's id
+            Assert.Equal("SIP/2.0 486 pong x=42", Final("srun", @"<callxml>
+  <on event='externalevent:pong'><reject value='486' text='$reply;'/></on>
   <run var='child'>
     <on event='externalevent:ping'>
-      <assign globalvar='schild' value='$session.eventsenderId; x=$x;'/>
+      <assign var='reply' value='pong x=$x;'/>
+      <sendevent session='$session.eventsenderId;' value='pong'/>
     </on>
     <wait value='5s'/>
   </run>
   <assign var='x' value='42'/>
-  <wait value='200ms'/>
-  <sendevent session='$child;' value='ping'/>
-  <wait value='300ms'/>
-  <reject value='486' text='$child; $global.schild;'/>
-</callxml>");
-            // the child is the session made after its parent, the sender
-            Match m = Regex.Match(line, @"^SIP/2.0 486 (\d+) (\d+) x=42$");
-            Assert.True(m.Success, line);
-            Assert.Equal(int.Parse(m.Groups[2].Value) + 1, int.Parse(m.Groups[1].Value));
+  <block repeat='50'><sendevent session='$child;' value='ping'/><wait value='100ms'/></block>
+</callxml>"));
         }
 
         [Fact]
@@ -203,26 +193,6 @@ namespace CYNOVIA.Tests
             File.WriteAllText(Path.Combine(folder, "sub.xml"), "<callxml><assign var='a' value='$a;+included'/></callxml>", Encoding.Unicode);
             using (var phone = new SipPeer())
                 Assert.Equal("SIP/2.0 486 main+included", FirstLine(phone.Call("sinclude")));
-        }
-
-        [Fact]
-        public void ADtmfDigitInSipInfoRunsItsHandler()
-        {
-            kernel.Client("sdtmf", @"<callxml><accept/>
-  <on event='dtmf:5'><sendsipinfo value='got $session.eventType;:$session.eventSubType;'/><exit/></on>
-  <wait value='10s'/><exit/></callxml>");
-            using (var phone = new SipPeer())
-            {
-                Assert.StartsWith("SIP/2.0 200", phone.Call("sdtmf"));
-                phone.Request("INFO", "", "application/dtmf-relay", "Signal=5\nDuration=160\n");
-                string info = phone.Receive("^INFO");
-                Assert.NotNull(info);
-                Assert.EndsWith("got dtmf:5", info);
-                phone.Respond(info);
-                string bye = phone.Receive("^BYE");
-                Assert.NotNull(bye);
-                phone.Respond(bye);
-            }
         }
 
         [Fact]

@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
 
 namespace CYNOVIA.Tests
 {
@@ -96,8 +101,7 @@ Max-Forwards: 70
 
         public string Sdp()
         {
-            int port = ((IPEndPoint)rtp.Client.LocalEndPoint).Port;
-            return "v=0\no=peer 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=audio " + port +
+            return "v=0\no=peer 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=audio " + RtpPort +
                 " RTP/AVP 8 0 101\na=rtpmap:8 PCMA/8000\na=rtpmap:0 PCMU/8000\na=rtpmap:101 telephone-event/8000\na=fmtp:101 0-15\na=sendrecv\n";
         }
 
@@ -137,20 +141,224 @@ Max-Forwards: 70
             return response;
         }
 
-        /// <summary>Answers a request of the program (BYE, INFO, re-INVITE ...) with the given status.</summary>
-        public void Respond(string request, int code = 200, string reason = "OK", string contentType = null, string body = "")
+        /// <summary>
+        /// Answers a request of the program (BYE, INFO, INVITE ...) with the given status; a To
+        /// without tag gets this peer's tag, and a Contact in the extra headers replaces the peer's.
+        /// </summary>
+        public void Respond(string request, int code = 200, string reason = "OK", string contentType = null, string body = "", string extraHeaders = "")
         {
             string headers = "";
             foreach (string name in new[] { "Via", "From", "To", "Call-ID", "CSeq" })
-                headers += name + ": " + Header(request, name) + "\n";
-            Send("SIP/2.0 " + code + " " + reason + "\n" + headers + "Contact: <sip:peer@127.0.0.1:" + Port + ">\n" +
-                (contentType == null ? "" : "Content-Type: " + contentType + "\n") + "Content-Length: " + Encoding.ASCII.GetByteCount(body.Replace("\n", "\r\n")) + "\n\n" + body);
+                headers += name + ": " + Header(request, name) + (name == "To" && !Header(request, name).Contains("tag=") ? ";tag=" + localTag : "") + "\n";
+            if (!extraHeaders.StartsWith("Contact:"))
+                headers += "Contact: <sip:peer@127.0.0.1:" + Port + ">\n";
+            body = body.Replace("\r\n", "\n").Replace("\n", "\r\n");
+            Send("SIP/2.0 " + code + " " + reason + "\n" + headers + extraHeaders +
+                (contentType == null ? "" : "Content-Type: " + contentType + "\n") + "Content-Length: " + Encoding.ASCII.GetByteCount(body) + "\n\n" + body);
         }
 
         public void Dispose()
         {
             udp.Close();
             rtp.Close();
+        }
+
+        public int RtpPort { get { return ((IPEndPoint)rtp.Client.LocalEndPoint).Port; } }
+
+        /// <summary>An SDP offering T.38 fax on the peer's RTP socket.</summary>
+        public string T38Sdp()
+        {
+            return "v=0\no=peer 2 2 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=image " + RtpPort +
+                " udptl t38\na=T38FaxVersion:0\na=T38FaxRateManagement:transferredTCF\na=T38FaxMaxDatagram:400\n";
+        }
+
+        public static string Body(string message)
+        {
+            return message.Substring(message.IndexOf("\r\n\r\n") + 4);
+        }
+
+        /// <summary>The next request of the method from the program; the test fails if none comes within the timeout.</summary>
+        public string ReceiveRequest(string method, int timeoutMs = 5000)
+        {
+            string request = Receive("^" + method + " ", timeoutMs);
+            Assert.True(request != null, "no " + method);
+            return request;
+        }
+
+        /// <summary>The next request of the method from the program, answered with 200.</summary>
+        public string ReceiveAndAnswer(string method, int timeoutMs = 5000)
+        {
+            string request = ReceiveRequest(method, timeoutMs);
+            Respond(request);
+            return request;
+        }
+
+        /// <summary>Answers the program's INVITE with this peer's SDP, takes over its dialog (so the peer can send requests in it) and waits for the ACK.</summary>
+        public void Answer(string invite)
+        {
+            Respond(invite, 200, "OK", "application/sdp", Sdp());
+            callId = Header(invite, "Call-ID");
+            remoteTag = Regex.Match(Header(invite, "From"), "tag=([^;>]+)").Groups[1].Value;
+            requestUri = Regex.Match(Header(invite, "Contact"), "<([^>]+)>").Groups[1].Value;
+            ReceiveRequest("ACK");
+        }
+
+        /// <summary>Ends the call with a BYE that the program answers with 200.</summary>
+        public void HangUp()
+        {
+            Request("BYE");
+            Assert.NotNull(Receive("^SIP/2.0 200"));
+        }
+
+        /// <summary>Sends a DTMF digit in an INFO (application/dtmf-relay) in the peer's call.</summary>
+        public void SendDigitByInfo(string digit)
+        {
+            Request("INFO", "", "application/dtmf-relay", "Signal=" + digit + "\nDuration=160\n");
+        }
+
+        /// <summary>
+        /// Sends a 500 Hz square wave (16-bit amplitude 8000) as PCMA for ms milliseconds from the
+        /// RTP socket to the RTP port of the program's SDP <paramref name="answer"/>, on a thread
+        /// of its own, which ends early when the peer is disposed.
+        /// </summary>
+        public Thread SendTone(string answer, int ms)
+        {
+            var to = new IPEndPoint(IPAddress.Loopback, int.Parse(Regex.Match(answer, @"m=audio (\d+)").Groups[1].Value));
+            byte high = Audio.AlawCode(8000), low = Audio.AlawCode(-8000);
+            var thread = new Thread(() =>
+            {
+                var packet = new byte[172];
+                packet[0] = 0x80;
+                packet[1] = 8;
+                packet[8] = 0x12;
+                for (int i = 12; i < packet.Length; i++)
+                    packet[i] = (i - 12) / 8 % 2 == 0 ? high : low;
+                try
+                {
+                    for (int n = 0; n < ms / 20; n++)
+                    {
+                        packet[2] = (byte)(n >> 8); packet[3] = (byte)n;
+                        int timestamp = n * 160;
+                        packet[4] = (byte)(timestamp >> 24); packet[5] = (byte)(timestamp >> 16); packet[6] = (byte)(timestamp >> 8); packet[7] = (byte)timestamp;
+                        rtp.Send(packet, packet.Length, to);
+                        Thread.Sleep(20);
+                    }
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }) { IsBackground = true };
+            thread.Start();
+            return thread;
+        }
+    }
+
+    /// <summary>What arrives on a peer's RTP socket: the arrival time of each PCMA packet and whether it carries sound.</summary>
+    public sealed class RtpListener : IDisposable
+    {
+        readonly List<KeyValuePair<DateTime, bool>> frames = new List<KeyValuePair<DateTime, bool>>();
+        readonly Thread thread;
+        volatile bool stop;
+
+        public RtpListener(SipPeer phone)
+        {
+            phone.rtp.Client.ReceiveTimeout = 100;
+            thread = new Thread(() =>
+            {
+                while (!stop)
+                {
+                    try
+                    {
+                        IPEndPoint from = null;
+                        byte[] p = phone.rtp.Receive(ref from);
+                        if (p.Length > 12 && (p[1] & 0x7f) == 8)
+                            lock (frames)
+                                frames.Add(new KeyValuePair<DateTime, bool>(DateTime.Now, Audio.IsLoud(p, 12, p.Length - 12)));
+                    }
+                    catch (SocketException)
+                    {
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        return;
+                    }
+                }
+            }) { IsBackground = true };
+            thread.Start();
+        }
+
+        /// <summary>Frames of sound that arrived between the two times.</summary>
+        public int Loud(DateTime from, DateTime to)
+        {
+            lock (frames)
+                return frames.Count(f => f.Value && f.Key >= from && f.Key <= to);
+        }
+
+        /// <summary>Whether <paramref name="count"/> frames of sound arrive after <paramref name="from"/> within the timeout.</summary>
+        public bool WaitForLoud(DateTime from, int count, int timeoutMs = 5000)
+        {
+            return KernelFixture.WaitUntil(() => Loud(from, DateTime.MaxValue) >= count, timeoutMs);
+        }
+
+        /// <summary>Lengths in frames of the runs of sound (positive) and silence (negative) after the first sound.</summary>
+        public List<int> Runs()
+        {
+            var runs = new List<int>();
+            lock (frames)
+                foreach (var f in frames.SkipWhile(f => !f.Value))
+                    if (runs.Count > 0 && runs[runs.Count - 1] > 0 == f.Value)
+                        runs[runs.Count - 1] += f.Value ? 1 : -1;
+                    else
+                        runs.Add(f.Value ? 1 : -1);
+            return runs;
+        }
+
+        public void Dispose()
+        {
+            stop = true;
+            thread.Join(1000);
+        }
+    }
+
+    /// <summary>A-law sound: what the peers send, hear and find in recordings.</summary>
+    public static class Audio
+    {
+        public static int Alaw(byte code)
+        {
+            int a = code ^ 0x55;
+            int t = (a & 0x0f) << 4;
+            int segment = (a & 0x70) >> 4;
+            t = segment == 0 ? t + 8 : (t + 0x108) << (segment - 1);
+            return (a & 0x80) != 0 ? t : -t;
+        }
+
+        /// <summary>The A-law code nearest to a 16-bit sample.</summary>
+        public static byte AlawCode(int sample)
+        {
+            return (byte)Enumerable.Range(0, 256).OrderBy(c => Math.Abs(Alaw((byte)c) - sample)).First();
+        }
+
+        /// <summary>Whether A-law samples carry sound (a mean level above 300), not silence.</summary>
+        public static bool IsLoud(byte[] data, int offset, int count)
+        {
+            long sum = 0;
+            for (int i = offset; i < offset + count; i++)
+                sum += Math.Abs(Alaw(data[i]));
+            return sum / count > 300;
+        }
+
+        /// <summary>Writes a WAV file (16-bit 8 kHz mono) of a 500 Hz square wave lasting ms milliseconds.</summary>
+        public static void WriteToneWav(string file, int ms)
+        {
+            int samples = ms * 8;
+            using (var w = new BinaryWriter(File.Create(file)))
+            {
+                w.Write("RIFF".ToCharArray()); w.Write(36 + samples * 2); w.Write("WAVEfmt ".ToCharArray());
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+                w.Write("data".ToCharArray()); w.Write(samples * 2);
+                for (int i = 0; i < samples; i++)
+                    w.Write((short)(i / 8 % 2 == 0 ? 8000 : -8000));
+            }
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using CYNOVIA.Softswitch;
 using Xunit;
 
@@ -44,43 +43,13 @@ namespace CYNOVIA.Tests
             }
         }
 
-        static string Body(string message)
-        {
-            return message.Substring(message.IndexOf("\r\n\r\n") + 4);
-        }
-
-        /// <summary>The next request of the method, answered with 200.</summary>
-        static string ReceiveAndAnswer(SipPeer phone, string method)
-        {
-            string request = phone.Receive("^" + method + " ");
-            Assert.NotNull(request);
-            phone.Respond(request);
-            return request;
-        }
-
-        /// <summary>Answers the program's INVITE as the called phone, with a To tag of its own; returns the INVITE so tagged.</summary>
-        static string Answer(SipPeer phone, int code, string reason, bool withSdp = false)
-        {
-            string invite = phone.Receive("^INVITE ");
-            Assert.NotNull(invite);
-            invite = Regex.Replace(invite, @"^(To:[^\r]*)", "$1;tag=" + phone.localTag, RegexOptions.Multiline);
-            phone.Respond(invite, code, reason, withSdp ? "application/sdp" : null, withSdp ? phone.Sdp() : "");
-            return invite;
-        }
-
-        /// <summary>Sets a setting of the running program (as the admin pages save one); the timer tests put the default back.</summary>
-        void Setting(SettingsNames name, string value)
-        {
-            kernel.OnProcessor(() => { StaticObjects.SetSettingsValueAndSaveAndAply(name, value); return 0; });
-        }
-
         [Fact]
         public void SendSipInfoSendsItsValueInTheCall()
         {
             SipPeer phone = CallClient("710", "<accept/><sendsipinfo value='hello'/><wait value='10s'/>");
-            string info = ReceiveAndAnswer(phone, "INFO");
+            string info = phone.ReceiveAndAnswer("INFO");
             Assert.Equal(phone.callId, SipPeer.Header(info, "Call-ID"));
-            Assert.Equal("hello", Body(info));
+            Assert.Equal("hello", SipPeer.Body(info));
         }
 
         [Fact]
@@ -91,7 +60,7 @@ namespace CYNOVIA.Tests
             SipPeer second = CallClient("711", script);
             second.Request("INFO", "", "text/plain", "ping");
             Assert.NotNull(second.Receive("^SIP/2.0 200"));
-            Assert.Equal("to the others", Body(ReceiveAndAnswer(first, "INFO")));
+            Assert.Equal("to the others", SipPeer.Body(first.ReceiveAndAnswer("INFO")));
             Assert.Null(second.Receive("^INFO ", 500));
         }
 
@@ -99,12 +68,12 @@ namespace CYNOVIA.Tests
         public void SendSipRequestSendsItsTextInTheCallsDialog()
         {
             SipPeer phone = CallClient("712", "<accept/><sendsiprequest>NOTIFY\nEvent: test\nContent-Type: text/plain\n\nnote</sendsiprequest><wait value='10s'/>");
-            string notify = ReceiveAndAnswer(phone, "NOTIFY");
+            string notify = phone.ReceiveAndAnswer("NOTIFY");
             Assert.Equal(phone.callId, SipPeer.Header(notify, "Call-ID"));
             Assert.Contains("tag=" + phone.localTag, SipPeer.Header(notify, "To"));
             Assert.Contains("tag=" + phone.remoteTag, SipPeer.Header(notify, "From"));
             Assert.Equal("test", SipPeer.Header(notify, "Event"));
-            Assert.StartsWith("note", Body(notify));
+            Assert.StartsWith("note", SipPeer.Body(notify));
         }
 
         [Fact]
@@ -116,10 +85,9 @@ namespace CYNOVIA.Tests
                     "From: <sip:713@127.0.0.1>;tag=m\nTo: <sip:listener@127.0.0.1>\nCall-ID: message-713\nCSeq: 1 MESSAGE\n" +
                     "Content-Type: text/plain\n\ncalled", listener.Port, KernelFixture.SipPort);
                 CallClient("713", "<accept/><sendsipmessage><![CDATA[" + message + "]]></sendsipmessage><wait value='10s'/>");
-                string received = listener.Receive("^MESSAGE ");
-                Assert.NotNull(received);
+                string received = listener.ReceiveRequest("MESSAGE");
                 Assert.Equal("message-713", SipPeer.Header(received, "Call-ID"));
-                Assert.StartsWith("called", Body(received));
+                Assert.StartsWith("called", SipPeer.Body(received));
             }
         }
 
@@ -129,17 +97,15 @@ namespace CYNOVIA.Tests
             SipPeer phone = CallClient("714", "<accept/><on event='sipinfo:go'><reinvite/></on>" +
                 "<on event='sipinfo:again'><reinvite direction='SendOnly'/><sendsipinfo value='done'/></on><wait value='10s'/>");
             phone.Request("INFO", "", "text/plain", "go");
-            string reinvite = phone.Receive("^INVITE ");
-            Assert.NotNull(reinvite);
+            string reinvite = phone.ReceiveRequest("INVITE");
             Assert.Contains("a=sendrecv", reinvite);
             phone.Respond(reinvite, 488, "Not Acceptable Here");
 
             phone.Request("INFO", "", "text/plain", "again");
-            reinvite = phone.Receive("^INVITE ");
-            Assert.NotNull(reinvite);
+            reinvite = phone.ReceiveRequest("INVITE");
             Assert.Contains("a=sendonly", reinvite);
             phone.Respond(reinvite, 200, "OK", "application/sdp", phone.Sdp().Replace("a=sendrecv", "a=recvonly"));
-            Assert.Equal("done", Body(ReceiveAndAnswer(phone, "INFO")));
+            Assert.Equal("done", SipPeer.Body(phone.ReceiveAndAnswer("INFO")));
         }
 
         [Fact]
@@ -148,9 +114,9 @@ namespace CYNOVIA.Tests
             SipPeer phone = CallClient("715", "<accept/><on event='sipinfo:ping'><sendsipinfo value='pong'/></on>" +
                 "<on event='dtmf:A'><sendsipinfo value='digit A'/></on><wait value='10s'/>");
             phone.Request("INFO", "", "text/plain", "ping");
-            Assert.Equal("pong", Body(ReceiveAndAnswer(phone, "INFO")));
-            phone.Request("INFO", "", "application/dtmf-relay", "Signal=A\r\nDuration=160\r\n");
-            Assert.Equal("digit A", Body(ReceiveAndAnswer(phone, "INFO")));
+            Assert.Equal("pong", SipPeer.Body(phone.ReceiveAndAnswer("INFO")));
+            phone.SendDigitByInfo("A");
+            Assert.Equal("digit A", SipPeer.Body(phone.ReceiveAndAnswer("INFO")));
         }
 
         [Fact]
@@ -162,8 +128,9 @@ namespace CYNOVIA.Tests
                     "Via: SIP/2.0/UDP 127.0.0.1:{1};branch=z9hG4bKpr716\nFrom: <sip:716@127.0.0.1>;tag=pr\nTo: <sip:b@127.0.0.1>\nCall-ID: pr-716\n" +
                     "CSeq: 1 MESSAGE\nContent-Type: text/plain\n\npr $session.eventSubType;]]></sendsipmessage></on>" +
                     "<call value='sip:b@127.0.0.1:{0}'/></run><wait value='10s'/>", called.Port, KernelFixture.SipPort));
-                string invite = Answer(called, 180, "Ringing");
-                Assert.StartsWith("pr 180", Body(called.Receive("^MESSAGE ")));
+                string invite = called.ReceiveRequest("INVITE");
+                called.Respond(invite, 180, "Ringing");
+                Assert.StartsWith("pr 180", SipPeer.Body(called.ReceiveRequest("MESSAGE")));
                 called.Respond(invite, 486, "Busy Here");
             }
         }
@@ -174,26 +141,25 @@ namespace CYNOVIA.Tests
             using (var called = new SipPeer())
             {
                 SipPeer caller = CallClient("717", "<accept/><transfer value='sip:b@127.0.0.1:" + called.Port + "' mode='bridged;proxydtmf'/>");
-                Answer(called, 200, "OK", true);
-                Assert.NotNull(called.Receive("^ACK "));
-                caller.Request("INFO", "", "application/dtmf-relay", "Signal=A\r\nDuration=160\r\n");
-                Assert.StartsWith("Signal=A", Body(ReceiveAndAnswer(called, "INFO")));
+                called.Answer(called.ReceiveRequest("INVITE"));
+                caller.SendDigitByInfo("A");
+                Assert.StartsWith("Signal=A", SipPeer.Body(called.ReceiveAndAnswer("INFO")));
 
-                Setting(SettingsNames.UseRFC2833ToSendDTMF, "1");
+                kernel.Setting(SettingsNames.UseRFC2833ToSendDTMF, "1");
                 try
                 {
-                    caller.Request("INFO", "", "application/dtmf-relay", "Signal=7\r\nDuration=160\r\n");
+                    caller.SendDigitByInfo("7");
                     called.rtp.Client.ReceiveTimeout = 5000;
                     IPEndPoint from = null;
-                    byte[] packet;
-                    do
+                    byte[] packet = null;
+                    for (DateTime deadline = DateTime.Now.AddSeconds(5); DateTime.Now < deadline && (packet == null || (packet[1] & 0x7f) != 101); )
                         packet = called.rtp.Receive(ref from);
-                    while ((packet[1] & 0x7f) != 101);
+                    Assert.Equal(101, packet[1] & 0x7f);
                     Assert.Equal(7, packet[12]);
                 }
                 finally
                 {
-                    Setting(SettingsNames.UseRFC2833ToSendDTMF, "0");
+                    kernel.Setting(SettingsNames.UseRFC2833ToSendDTMF, "0");
                 }
                 Assert.Null(called.Receive("^INFO ", 500));
             }
@@ -202,7 +168,7 @@ namespace CYNOVIA.Tests
         [Fact]
         public void TheSessionIsRefreshedAndEndsWhenThePeerStopsAnswering()
         {
-            Setting(SettingsNames.SessionRefreshIntervalSeconds, "1");
+            kernel.Setting(SettingsNames.SessionRefreshIntervalSeconds, "1");
             SipPeer phone;
             try
             {
@@ -210,28 +176,27 @@ namespace CYNOVIA.Tests
             }
             finally
             {
-                Setting(SettingsNames.SessionRefreshIntervalSeconds, "600");
+                kernel.Setting(SettingsNames.SessionRefreshIntervalSeconds, "600");
             }
             // a refused refresh still shows the peer alive, and the next one follows
-            string reinvite = phone.Receive("^INVITE ");
-            Assert.NotNull(reinvite);
+            string reinvite = phone.ReceiveRequest("INVITE");
             phone.Respond(reinvite, 488, "Not Acceptable Here");
             Assert.NotNull(phone.Receive("^INVITE ", 4000));
             // unanswered, the session expires after four intervals
-            ReceiveAndAnswer(phone, "BYE");
+            phone.ReceiveAndAnswer("BYE");
         }
 
         [Fact]
         public void TheCallEndsAfterItsMaximalLifeTime()
         {
-            Setting(SettingsNames.MaxCallLifeTimeInHours, "0");
+            kernel.Setting(SettingsNames.MaxCallLifeTimeInHours, "0");
             try
             {
-                ReceiveAndAnswer(CallClient("719", "<accept/><wait value='30s'/>"), "BYE");
+                CallClient("719", "<accept/><wait value='30s'/>").ReceiveAndAnswer("BYE");
             }
             finally
             {
-                Setting(SettingsNames.MaxCallLifeTimeInHours, "72");
+                kernel.Setting(SettingsNames.MaxCallLifeTimeInHours, "72");
             }
         }
 
@@ -247,24 +212,7 @@ namespace CYNOVIA.Tests
             kernel.OnProcessor(() => raise.Invoke(proxy, new object[] { call.callPoint, TimeSpan.FromSeconds(150) }));
             Assert.Null(phone.Receive("^BYE ", 500));
             kernel.OnProcessor(() => raise.Invoke(proxy, new object[] { call.callPoint, TimeSpan.FromSeconds(250) }));
-            ReceiveAndAnswer(phone, "BYE");
-        }
-
-        [Fact]
-        public void AT38ReinviteRefusedByTheBridgedCallIsAnsweredWithItsStatus()
-        {
-            using (var called = new SipPeer())
-            {
-                SipPeer caller = CallClient("721", "<accept/><transfer value='sip:b@127.0.0.1:" + called.Port + "' mode='bridged'/>");
-                Answer(called, 200, "OK", true);
-                Assert.NotNull(called.Receive("^ACK "));
-                int port = ((IPEndPoint)caller.rtp.Client.LocalEndPoint).Port;
-                caller.Request("INVITE", "", "application/sdp", "v=0\no=peer 1 2 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\nm=image " + port + " udptl t38\n");
-                string reinvite = called.Receive("^INVITE ");
-                Assert.Contains("m=image", reinvite);
-                called.Respond(reinvite, 606, "Not Acceptable");
-                Assert.NotNull(caller.Receive("^SIP/2.0 606"));
-            }
+            phone.ReceiveAndAnswer("BYE");
         }
 
         [Fact]
