@@ -172,6 +172,7 @@ Max-Forwards: 70
                 " udptl t38\na=T38FaxVersion:0\na=T38FaxRateManagement:transferredTCF\na=T38FaxMaxDatagram:400\n";
         }
 
+        /// <summary>The body of a SIP message.</summary>
         public static string Body(string message)
         {
             return message.Substring(message.IndexOf("\r\n\r\n") + 4);
