@@ -227,7 +227,7 @@ namespace CYNOVIA.Tests
         public void TheCallsRtpFollowsTheCallerMovedByTheAckOfAReinviteWithoutSdpAndByUpdate()
         {
             SipPeer phone = CallClient("723", "<accept/><wait value='10s'/>");
-            string port = ((IPEndPoint)phone.rtp.Client.LocalEndPoint).Port.ToString();
+            string port = phone.RtpPort.ToString();
             using (var first = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             using (var second = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
