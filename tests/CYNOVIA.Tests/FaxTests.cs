@@ -79,6 +79,7 @@ namespace CYNOVIA.Tests
             string script = "<callxml><accept/><on event='error'><sendsipinfo value='fax error'/><wait value='10s'/></on>{0}<sendsipinfo value='fax done'/><wait value='10s'/></callxml>";
             kernel.Client("803", string.Format(script, "<sendfax value='missing.tif'/>"));
             string receiver = kernel.Client("804", string.Format(script, "<receivefax value='nothing.tif'/>"));
+            File.Delete(Path.Combine(receiver, "receivedfax", "nothing.tif"));
             using (var sending = new SipPeer())
             using (var receiving = new SipPeer())
             {

@@ -46,7 +46,7 @@ namespace CYNOVIA.Tests
 
         static int FreeUdpPort()
         {
-            using (var udp = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            using (var udp = SipPeer.OpenUdp())
                 return ((System.Net.IPEndPoint)udp.Client.LocalEndPoint).Port;
         }
 

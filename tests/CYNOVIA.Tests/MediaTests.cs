@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace CYNOVIA.Tests
@@ -154,13 +155,15 @@ namespace CYNOVIA.Tests
                 string ok2 = p2.Call("media_conference");
                 Assert.StartsWith("SIP/2.0 200", p3.Call("media_globalconference"));
                 DateTime t1 = DateTime.Now;
-                p1.SendTone(ok1, 1000).Join();
+                Thread tone = p1.SendTone(ok1, 5000);
                 Assert.True(h2.WaitForLoud(t1, 20) && h3.WaitForLoud(t1, 20));
+                tone.Interrupt();
+                tone.Join();
                 Assert.Equal(0, h1.Loud(t1, DateTime.MaxValue));
 
                 p3.HangUp();
                 DateTime t2 = DateTime.Now;
-                p2.SendTone(ok2, 1000);
+                p2.SendTone(ok2, 5000);
                 Assert.True(h1.WaitForLoud(t2, 20));
                 p1.HangUp();
                 p2.HangUp();

@@ -140,7 +140,7 @@ namespace CYNOVIA.Tests
                 proxy.Answer(toProxy);
                 Assert.NotNull(phone.Receive("^CANCEL"));
                 phone.Respond(toPhone, 487, "Request Terminated");
-                a.SendTone(answer, 1500);
+                a.SendTone(answer, 5000);
                 Assert.True(HearsSound(proxy, 20), "A is not bridged with the answered phone");
                 a.Request("BYE");
                 proxy.ReceiveAndAnswer("BYE");
@@ -162,7 +162,7 @@ namespace CYNOVIA.Tests
                     string two = b.ReceiveRequest("INVITE");
                     Assert.StartsWith("INVITE sip:two" + At(b), two);
                     b.Answer(two);
-                    a.SendTone(answer, 1500);
+                    a.SendTone(answer, 5000);
                     Assert.True(HearsSound(b, 20), "A is not bridged with B");
                     a.Request("BYE");
                     b.ReceiveAndAnswer("BYE");
@@ -291,7 +291,7 @@ namespace CYNOVIA.Tests
                 string invite = c.ReceiveRequest("INVITE");
                 Assert.StartsWith("INVITE sip:6" + At(c), invite);
                 c.Answer(invite);
-                a.SendTone(answer, 1500);
+                a.SendTone(answer, 5000);
                 Assert.True(HearsSound(c, 20), "A is not heard by the third party");
                 c.Request("BYE");
                 a.Request("BYE");

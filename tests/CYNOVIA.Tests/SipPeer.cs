@@ -18,9 +18,9 @@ namespace CYNOVIA.Tests
     /// </summary>
     public class SipPeer : IDisposable
     {
-        public readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        public readonly UdpClient udp = OpenUdp();
         /// <summary>The peer's RTP socket, offered in its SDP.</summary>
-        public readonly UdpClient rtp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        public readonly UdpClient rtp = OpenUdp();
         public string callId = Guid.NewGuid().ToString("N");
         public readonly string localTag = "p" + Guid.NewGuid().ToString("N").Substring(0, 8);
         public string remoteTag;
@@ -172,6 +172,19 @@ Max-Forwards: 70
                 " udptl t38\na=T38FaxVersion:0\na=T38FaxRateManagement:transferredTCF\na=T38FaxMaxDatagram:400\n";
         }
 
+        /// <summary>
+        /// A UDP socket on a free port of 127.0.0.1. Mono turns address reuse on for new sockets,
+        /// and Linux then may give two of them (of this or another test run) the same port: this
+        /// one has it off.
+        /// </summary>
+        public static UdpClient OpenUdp()
+        {
+            var client = new UdpClient(AddressFamily.InterNetwork);
+            client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+            client.Client.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            return client;
+        }
+
         /// <summary>The body of a SIP message.</summary>
         public static string Body(string message)
         {
@@ -220,7 +233,7 @@ Max-Forwards: 70
         /// <summary>
         /// Sends a 500 Hz square wave (16-bit amplitude 8000) as PCMA for ms milliseconds from the
         /// RTP socket to the RTP port of the program's SDP <paramref name="answer"/>, on a thread
-        /// of its own, which ends early when the peer is disposed.
+        /// of its own, which ends early when it is interrupted or the peer is disposed.
         /// </summary>
         public Thread SendTone(string answer, int ms)
         {
@@ -246,6 +259,9 @@ Max-Forwards: 70
                     }
                 }
                 catch (ObjectDisposedException)
+                {
+                }
+                catch (ThreadInterruptedException)
                 {
                 }
             }) { IsBackground = true };

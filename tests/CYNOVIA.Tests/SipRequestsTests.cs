@@ -228,8 +228,8 @@ namespace CYNOVIA.Tests
         {
             SipPeer phone = CallClient("723", "<accept/><wait value='10s'/>");
             string port = phone.RtpPort.ToString();
-            using (var first = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            using (var second = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var first = SipPeer.OpenUdp())
+            using (var second = SipPeer.OpenUdp())
             {
                 phone.Request("INVITE");
                 Assert.Contains("m=audio", phone.Receive("^SIP/2.0 200"));
