@@ -187,9 +187,9 @@ namespace CYNOVIA.Tests
                 a.HangUp();
                 b.ReceiveAndAnswer("BYE");
 
-                string today = Path.Combine(folder, "cdr", "today.cdr");
-                Assert.True(KernelFixture.WaitUntil(() => File.Exists(today)), "no CDR");
-                string audio = Regex.Match(File.ReadAllText(today), "recordedAudio=\"[^\"]*?([^\\\\/\"]+\\.wav)\"").Groups[1].Value;
+                string today = Path.Combine(folder, "cdr", "today.cdr"), cdr = null;
+                Assert.True(KernelFixture.WaitUntil(() => File.Exists(today) && (cdr = File.ReadAllText(today)).Contains("recordedAudio")), "no CDR");
+                string audio = Regex.Match(cdr, "recordedAudio=\"[^\"]*?([^\\\\/\"]+\\.wav)\"").Groups[1].Value;
                 string[] files = Directory.GetFiles(folder, audio, SearchOption.AllDirectories);
                 Assert.Single(files);
                 Assert.InRange(LoudFrames(File.ReadAllBytes(files[0])), 40, 55);
