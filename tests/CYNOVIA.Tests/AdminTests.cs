@@ -13,11 +13,11 @@ namespace CYNOVIA.Tests
     /// with a call up from a SipPeer to client 700, which answers and waits.
     /// </summary>
     [Collection("kernel")]
-    public class AdminTests : IClassFixture<KernelFixture>
+    public class AdminTests : IClassFixture<AdminKernelFixture>
     {
         readonly KernelFixture kernel;
 
-        public AdminTests(KernelFixture kernel)
+        public AdminTests(AdminKernelFixture kernel)
         {
             this.kernel = kernel;
             kernel.Client("700", "<callxml><accept/><wait value='20s'/><exit/></callxml>");

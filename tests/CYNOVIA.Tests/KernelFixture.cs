@@ -22,11 +22,16 @@ namespace CYNOVIA.Tests
         public readonly SoftswitchKernel ssk;
         public CYNOVIA.Application.ApplicationServer applicationServer;
 
-        public KernelFixture()
+        public KernelFixture() : this(false)
+        {
+        }
+
+        /// <summary>With <paramref name="adminPages"/> the kernel serves its admin pages on AdminPort.</summary>
+        protected KernelFixture(bool adminPages)
         {
             File.WriteAllText(settingsFile, string.Format(@"<settings>
   <setting name='LocalSIPPort' value='{0}'/>
-  <setting name='AdminHttpPort' value='{1}'/>
+  {1}
   <setting name='MailSenderServer' value='{2}'/>
   <setting name='MailSenderFrom' value='softswitch@example.com'/>
   <setting name='MailSenderUserName' value='softswitch'/>
@@ -37,7 +42,7 @@ namespace CYNOVIA.Tests
   <registrations>
     <registration server='sip:127.0.0.1:{0}' user='200' password='secret200' expires='600s'/>
   </registrations>
-</settings>", SipPort, AdminPort, SmtpSink.Address));
+</settings>", SipPort, adminPages ? "<setting name='AdminHttpPort' value='" + AdminPort + "'/>" : "", SmtpSink.Address));
             ssk = creator.CreateSync(settingsFile, "tests", null, null, false, gui);
             // the program makes one application server a process, and it fills the action registry
             CYNOVIA.Application.Actions.actionsByTag.Clear();
@@ -124,6 +129,14 @@ namespace CYNOVIA.Tests
         public void OnLimitedLicense()
         {
             lock (notices) notices.Add("limited licence");
+        }
+    }
+
+    /// <summary>The program with its admin pages.</summary>
+    public class AdminKernelFixture : KernelFixture
+    {
+        public AdminKernelFixture() : base(true)
+        {
         }
     }
 
