@@ -259,11 +259,7 @@ namespace CYNOVIA.Softswitch
 
         private void OnAnnouncementFailed(Exception exc, OperationCompletedEventHandler stoppedHandler)
         {
-            Logs.OnException(exc, this, "starting announcement", false);
-            if (stoppedHandler != null)
-            {
-                stoppedHandler(exc);
-            }
+            Context.OnAnnouncementFailed(this, exc, stoppedHandler);
         }
 
         /// <summary>
@@ -271,35 +267,8 @@ namespace CYNOVIA.Softswitch
         /// </summary>
         public void BeginStopAnnouncement()
         {
-            StopPlayer(player);
-            StopPlayer(ttsPlayer);
-        }
-
-        private void StopPlayer(IPlayer p)
-        {
-            if (p == null)
-            {
-                return;
-            }
-            try
-            {
-                p.BeginStop(delegate(IAsyncResult ar)
-                {
-                    try
-                    {
-                        p.EndStop(ar);
-                        Logs.WriteToLog(LogModule.ssk, this, LogLevel.Debug, "stopped player for call");
-                    }
-                    catch (Exception exc)
-                    {
-                        Logs.OnException(exc, this, "stopping announcement", true);
-                    }
-                });
-            }
-            catch (Exception exc)
-            {
-                Logs.OnException(exc, this, "stopping announcement", true);
-            }
+            Context.StopPlayer(this, player);
+            Context.StopPlayer(this, ttsPlayer);
         }
 
         /// <summary>

@@ -519,7 +519,16 @@ namespace CYNOVIA.Softswitch
 
         private void OnAnnouncementFailed(Exception exc, OperationCompletedEventHandler stoppedHandler)
         {
-            Logs.OnException(exc, this, "starting announcement in context", false);
+            OnAnnouncementFailed(this, exc, stoppedHandler);
+        }
+
+        /// <summary>
+        /// A playback of the owner (a context or a call) could not start: logged, and its stopped
+        /// handler is told.
+        /// </summary>
+        internal static void OnAnnouncementFailed(object owner, Exception exc, OperationCompletedEventHandler stoppedHandler)
+        {
+            Logs.OnException(exc, owner, "starting announcement", false);
             if (stoppedHandler != null)
             {
                 stoppedHandler(exc);
@@ -528,11 +537,14 @@ namespace CYNOVIA.Softswitch
 
         public void BeginStopAnnouncement()
         {
-            StopPlayer(player);
-            StopPlayer(ttsPlayer);
+            StopPlayer(this, player);
+            StopPlayer(this, ttsPlayer);
         }
 
-        private void StopPlayer(IPlayer p)
+        /// <summary>
+        /// Stops a player of the owner (a context or a call), if it has one.
+        /// </summary>
+        internal static void StopPlayer(object owner, IPlayer p)
         {
             if (p == null)
             {
@@ -545,16 +557,17 @@ namespace CYNOVIA.Softswitch
                     try
                     {
                         p.EndStop(ar);
+                        Logs.WriteToLog(LogModule.ssk, owner, LogLevel.Debug, "stopped player");
                     }
                     catch (Exception exc)
                     {
-                        Logs.OnException(exc, this, "stopping announcement in context", true);
+                        Logs.OnException(exc, owner, "stopping announcement", true);
                     }
                 });
             }
             catch (Exception exc)
             {
-                Logs.OnException(exc, this, "stopping announcement in context", true);
+                Logs.OnException(exc, owner, "stopping announcement", true);
             }
         }
 
