@@ -525,7 +525,7 @@ namespace CYNOVIA.Softswitch
               peerCall.sdpOffererToCreateConnection = null;
             }
           }
-          else if (peerCall.call.role == TransactionRole.UAC && peerCall.call.InviteSessionState == SessionState.Calling)
+          else if (peerCall.call.role == TransactionRole.UAC && peerCall.call.InviteSessionState == SessionState.Null)
           {
             peerCall.localSessionDescription = sdpAnswerOfMediaServer;
             peerCall.sdpOfferToCreateConnection = sdpAnswerOfMediaServer;
@@ -834,7 +834,7 @@ namespace CYNOVIA.Softswitch
                             SessionDescription newMediaServerSdpOffer = new SessionDescription (this.lastSdpOfferToMediaServer);
                             // For a UAC call still in Trying, the stream's current contents are
                             // kept, because the call has no remote SDP yet.
-                            if (!(call.call.role == TransactionRole.UAC && call.call.InviteSessionState == SessionState.Calling))
+                            if (!(call.call.role == TransactionRole.UAC && call.call.InviteSessionState == SessionState.Null))
                             {
                               op.WriteMessageToLog (LogModule.ms_i, "using existing media stream (stream index = {0}). offering SDP from call point to media server:\r\n{1}", i, 
                                                call.RemoteSessionDescription_Audio);
@@ -853,7 +853,7 @@ namespace CYNOVIA.Softswitch
                       {
                         sdpOfferStream = SessionDescription.Parse (call.sdpOfferToCreateConnection).streams[0];
                       }
-                      else if (call.call.role == TransactionRole.UAC && call.call.InviteSessionState == SessionState.Calling)
+                      else if (call.call.role == TransactionRole.UAC && call.call.InviteSessionState == SessionState.Null)
                       {
                         sdpOfferStream = MediaStreamDescription.BlackholeStream;
                       }
