@@ -14,9 +14,11 @@ namespace CYNOVIA.Application
         {
             string settingsFile = args.Length > 0 ? args[0] : "is_al_sip_settings.xml";
             var creator = new SoftswitchKernelCreator();
-            SoftswitchKernel ssk = creator.CreateSync(settingsFile, "CYNOVIA", null, null, false, new ConsoleGui());
             ApplicationServer applicationServer = null;
-            RunOnProcessor(() => applicationServer = new ApplicationServer(ssk));
+            // made as soon as the kernel is created, on the processor thread before the first SIP
+            // event is handled, so that a call arriving during the start finds it subscribed
+            creator.BeginGetSSK(ar => applicationServer = new ApplicationServer(creator.EndGetSSK(ar)));
+            creator.CreateSync(settingsFile, "CYNOVIA", null, null, false, new ConsoleGui());
             Console.WriteLine("CYNOVIA started. Ctrl+C or the end of input stops it.");
 
             var stop = new ManualResetEvent(false);

@@ -105,12 +105,12 @@ Max-Forwards: 70
                 " RTP/AVP 8 0 101\na=rtpmap:8 PCMA/8000\na=rtpmap:0 PCMU/8000\na=rtpmap:101 telephone-event/8000\na=fmtp:101 0-15\na=sendrecv\n";
         }
 
-        /// <summary>Sends a request in the dialog of this peer's call.</summary>
-        public void Request(string method, string extraHeaders = "", string contentType = null, string body = "")
+        /// <summary>Sends a request in the dialog of this peer's call; returns the message.</summary>
+        public string Request(string method, string extraHeaders = "", string contentType = null, string body = "")
         {
             body = body.Replace("\r\n", "\n").Replace("\n", "\r\n");
             int number = method == "ACK" || method == "CANCEL" ? cseq - 1 : cseq++;
-            Send(string.Format(@"{0} {1} SIP/2.0
+            string message = string.Format(@"{0} {1} SIP/2.0
 Via: SIP/2.0/UDP 127.0.0.1:{2};branch=z9hG4bK{3}
 From: <sip:peer@127.0.0.1:{2}>;tag={4}
 To: <{1}>{5}
@@ -122,7 +122,9 @@ Max-Forwards: 70
 
 {11}", method, requestUri, Port, method == "CANCEL" ? inviteBranch : (method == "INVITE" ? inviteBranch = Guid.NewGuid().ToString("N") : Guid.NewGuid().ToString("N")),
                 localTag, remoteTag == null ? "" : ";tag=" + remoteTag, callId, number, extraHeaders,
-                contentType == null ? "" : "Content-Type: " + contentType + "\n", Encoding.ASCII.GetByteCount(body), body));
+                contentType == null ? "" : "Content-Type: " + contentType + "\n", Encoding.ASCII.GetByteCount(body), body);
+            Send(message);
+            return message;
         }
         string inviteBranch;
 
