@@ -287,6 +287,8 @@ namespace CYNOVIA.Tests
                 {
                     b.SendDigitByInfo(digit);
                     Assert.NotNull(b.Receive("^SIP/2.0 200"));
+                    if (digit == "*")
+                        Assert.True(HearsSound(b, 20), "B hears no prompt after *");
                 }
                 string invite = c.ReceiveRequest("INVITE");
                 Assert.StartsWith("INVITE sip:6" + At(c), invite);
