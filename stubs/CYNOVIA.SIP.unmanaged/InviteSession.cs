@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Text.RegularExpressions;
 using CYNOVIA.RFC2327;
 
 namespace CYNOVIA.SIP.unmanaged
@@ -38,6 +39,9 @@ namespace CYNOVIA.SIP.unmanaged
 
         // SDP
         private string localSdp;
+        /// <summary>The o= line of the last SDP sent in the dialog, and that SDP without it.</summary>
+        private string sentOrigin;
+        private string sentSdpRest;
         private ISDPOfferer initialOfferer;
         private string earlySdp;
         private ISDPOfferer pendingOfferer;
@@ -919,10 +923,33 @@ namespace CYNOVIA.SIP.unmanaged
             gateway.SetTimer(pending2xxInterval, delegate { Retransmit2xx(sent, destination); });
         }
 
-        private static void SetBody(SipMessage m, string sdp)
+        /// <summary>
+        /// Puts the SDP into the message. RFC 3264 section 8: every SDP sent in the dialog has the
+        /// origin of the previous one, its version one higher when the rest differs and the same
+        /// when it does not (a session refresh).
+        /// </summary>
+        private void SetBody(SipMessage m, string sdp)
         {
             if (sdp != null)
             {
+                Match origin = Regex.Match(sdp, @"^o=\S+ \S+ \d+ [^\r\n]*", RegexOptions.Multiline);
+                if (origin.Success)
+                {
+                    string rest = sdp.Remove(origin.Index, origin.Length);
+                    string line = origin.Value;
+                    if (sentOrigin != null)
+                    {
+                        string[] fields = sentOrigin.Split(' ');
+                        if (rest != sentSdpRest)
+                        {
+                            fields[2] = (long.Parse(fields[2]) + 1).ToString();
+                        }
+                        line = string.Join(" ", fields);
+                        sdp = rest.Insert(origin.Index, line);
+                    }
+                    sentOrigin = line;
+                    sentSdpRest = rest;
+                }
                 m.SetHeader("Content-Type", "application/sdp");
                 m.Body = sdp;
             }

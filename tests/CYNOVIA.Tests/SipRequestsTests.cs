@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using CYNOVIA.Softswitch;
 using Xunit;
 
@@ -94,18 +95,32 @@ namespace CYNOVIA.Tests
         [Fact]
         public void ReinviteOffersTheDirectionAndARefusedOneDoesNotBlockTheNext()
         {
-            SipPeer phone = CallClient("714", "<accept/><on event='sipinfo:go'><reinvite/></on>" +
-                "<on event='sipinfo:again'><reinvite direction='SendOnly'/><sendsipinfo value='done'/></on><wait value='10s'/>");
+            kernel.Client("714", "<callxml><accept/><on event='sipinfo:go'><reinvite/></on>" +
+                "<on event='sipinfo:again'><reinvite direction='SendOnly'/><sendsipinfo value='done'/></on><wait value='10s'/></callxml>");
+            var phone = new SipPeer();
+            callers.Add(phone);
+            string answer = phone.Call("714");
             phone.Request("INFO", "", "text/plain", "go");
             string reinvite = phone.ReceiveRequest("INVITE");
             Assert.Contains("a=sendrecv", reinvite);
+            // the o= line of an unchanged SDP keeps its version, a changed one has it one higher
+            Assert.Equal(SdpOrigin(answer, 0), SdpOrigin(reinvite, 0));
             phone.Respond(reinvite, 488, "Not Acceptable Here");
 
             phone.Request("INFO", "", "text/plain", "again");
-            reinvite = phone.ReceiveRequest("INVITE");
-            Assert.Contains("a=sendonly", reinvite);
-            phone.Respond(reinvite, 200, "OK", "application/sdp", phone.Sdp().Replace("a=sendrecv", "a=recvonly"));
+            string changed = phone.ReceiveRequest("INVITE");
+            Assert.Contains("a=sendonly", changed);
+            Assert.Equal(SdpOrigin(reinvite, 1), SdpOrigin(changed, 0));
+            phone.Respond(changed, 200, "OK", "application/sdp", phone.Sdp().Replace("a=sendrecv", "a=recvonly"));
             Assert.Equal("done", SipPeer.Body(phone.ReceiveAndAnswer("INFO")));
+        }
+
+        /// <summary>The o= line of the message's SDP, its version raised by <paramref name="versionStep"/>.</summary>
+        static string SdpOrigin(string message, int versionStep)
+        {
+            string[] fields = Regex.Match(message, @"^o=[^\r\n]*", RegexOptions.Multiline).Value.Split(' ');
+            fields[2] = (long.Parse(fields[2]) + versionStep).ToString();
+            return string.Join(" ", fields);
         }
 
         [Fact]
