@@ -16,7 +16,7 @@ namespace CYNOVIA.Tests
     {
         readonly KernelFixture kernel;
         readonly SipPeer mediaServer = new SipPeer();
-        readonly List<string> byes = new List<string>();
+        readonly List<string> requests = new List<string>();
         readonly Thread answering;
         volatile bool stop;
 
@@ -36,9 +36,9 @@ namespace CYNOVIA.Tests
                 string request = mediaServer.Receive("^(INVITE|BYE) ", 200);
                 if (request == null)
                     continue;
+                lock (requests) requests.Add(request);
                 if (request.StartsWith("BYE"))
                 {
-                    lock (byes) byes.Add(SipPeer.Header(request, "Call-ID"));
                     mediaServer.Respond(request);
                     continue;
                 }
@@ -51,6 +51,13 @@ namespace CYNOVIA.Tests
                 }
                 mediaServer.Respond(request, 200, "OK", "application/sdp", sdp);
             }
+        }
+
+        /// <summary>Whether the media server has received a request of the method from a point whose name ends so.</summary>
+        bool Received(string method, string pointName)
+        {
+            lock (requests)
+                return requests.Any(r => r.StartsWith(method + " ") && SipPeer.Header(r, "From").Contains(pointName + "@"));
         }
 
         public void Dispose()
@@ -82,12 +89,9 @@ namespace CYNOVIA.Tests
             using (var p = new SipPeer())
             {
                 Assert.StartsWith("SIP/2.0 200", p.Call("ms_conference"));
-                Thread.Sleep(1000);
-                int before;
-                lock (byes) before = byes.Count;
+                Assert.True(KernelFixture.WaitUntil(() => Received("INVITE", ".central")));
                 p.HangUp();
-                // the caller's proxy point and the context's central point end their sessions
-                Assert.True(KernelFixture.WaitUntil(() => { lock (byes) return byes.Count >= before + 2; }, 10000));
+                Assert.True(KernelFixture.WaitUntil(() => Received("BYE", ".proxy") && Received("BYE", ".central"), 10000));
             }
         }
     }
