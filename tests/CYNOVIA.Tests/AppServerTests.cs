@@ -69,8 +69,9 @@ namespace CYNOVIA.Tests
                 string answer = phone.Receive("^SIP/2.0 [2-6]", 10000);
                 resending.Dispose();
                 input.end.Set();
-                Assert.True(main.Join(10000));
+                bool ended = main.Join(10000);
                 Console.SetIn(standardInput);
+                Assert.True(ended);
                 Assert.StartsWith("SIP/2.0 200", answer);
             }
         }
