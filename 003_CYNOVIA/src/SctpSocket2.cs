@@ -11,7 +11,7 @@ namespace CYNOVIA
 		public SctpSocket2(uint sock)
 		{
 			m_socket = sock;
-			m_instances++;	// Count the instances
+			System.Threading.Interlocked.Increment(ref m_instances);	// Count the instances
 		}
 
 
@@ -28,11 +28,9 @@ namespace CYNOVIA
 		// Clean-up method
 		void ed()
 		{
-			m_instances--;	// Uncount
-
-			// WSACleanup runs only when the last counted instance goes away, so live instances
-			// keep the library loaded.
-			if (m_instances == 0)
+			// Uncount. WSACleanup runs only when the last counted instance goes away, so live
+			// instances keep the library loaded.
+			if (System.Threading.Interlocked.Decrement(ref m_instances) == 0)
 			{
 				WSACleanup();
 			}
@@ -80,14 +78,15 @@ namespace CYNOVIA
 				throw new ArgumentOutOfRangeException();
 
 			bool connected = false;
-			// A SocketException from one address is swallowed so the next address is tried. Other
-			// exception types propagate at once.
+			// A SocketException from one address is swallowed so the next address is tried, up to
+			// the first that connects. Other exception types propagate at once.
 			foreach (IPAddress address in addresses)
 			{
 				try
 				{
 					Connect(address, port);
 					connected = true;
+					break;
 				}
 				catch (SocketException)
 				{
@@ -112,10 +111,8 @@ namespace CYNOVIA
 		{
 			closesocket(m_socket);
 
-			// With reuseSocket the closed handle value is kept. Otherwise it is marked invalid, as
-			// Close does.
-			if (!reuseSocket)
-				m_socket = uint.MaxValue;
+			// The closed handle is marked invalid, as Close does, with or without reuseSocket.
+			m_socket = uint.MaxValue;
 		}
 
 		// Listens for connections
@@ -537,12 +534,14 @@ namespace CYNOVIA
 
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			// Only the finalizer path reaches ed() and lowers the instance count. Dispose()
-			// suppresses finalization.
-			if (!disposing)
-			{
-				ed();
-			}
+			// Both paths close the socket unless Close already did, and lower the instance count
+			// once. Dispose() suppresses finalization.
+			if (m_disposed)
+				return;
+			m_disposed = true;
+			if (m_socket != uint.MaxValue)
+				Close();
+			ed();
 		}
 
 		public void Dispose()
@@ -594,6 +593,7 @@ namespace CYNOVIA
 		// Instance variables
 		private uint m_socket = 0;
 		private bool m_listening = false;
+		private bool m_disposed = false;
 		private uint m_recvd = 0;
 
 
