@@ -71,6 +71,7 @@ namespace CYNOVIA
 		public static void Send (string attachmentFileName, bool deleteFile, Parameters parameters)
 		{
 			try {
+				MailMessage mailMessage = null;
 				try {
 					Logs.WriteToLog (LogModule.email, null, LogLevel.Debug, "sending email to '{0}' (subject = '{1}', attachment = '{2}')"
 					                 , parameters.to, parameters.subject, attachmentFileName);
@@ -80,7 +81,7 @@ namespace CYNOVIA
 					string server = StaticObjects.GetRequiredSettingsStringValue (SettingsNames.MailSenderServer);
 					string from = StaticObjects.GetRequiredSettingsStringValue (SettingsNames.MailSenderFrom);
                             
-					MailMessage mailMessage = new MailMessage (from, parameters.to, parameters.subject, parameters.messageBody);
+					mailMessage = new MailMessage (from, parameters.to, parameters.subject, parameters.messageBody);
 					if (attachmentFileName != null) {
 						if (attachmentFileName != null) {
 							// Waits for the attachment to become readable, retrying every 2
@@ -101,13 +102,15 @@ namespace CYNOVIA
 						mailMessage.Attachments.Add (new Attachment (attachmentFileName));
 					}
 					var smtpClient = new SmtpClient (server);
+					// Credentials go only over SSL; a plain send (no password) that fails with an
+					// SMTP error is retried once over SSL.
 					if (!string.IsNullOrEmpty (password)) {
 						smtpClient.Credentials = new NetworkCredential (userName, password);
+						smtpClient.EnableSsl = true;
 					}
-					// A plain send that fails with an SMTP error is retried once over SSL.
 					try {
 						smtpClient.Send (mailMessage);
-					} catch (SmtpException) {
+					} catch (SmtpException) when (!smtpClient.EnableSsl) {
 						smtpClient.EnableSsl = true;
 						smtpClient.Send (mailMessage);
 					}
@@ -117,10 +120,17 @@ namespace CYNOVIA
 					Logs.OnException (e, parameters, "sending email", true);
 					if (parameters.mailSentEventHandler != null)
 						parameters.mailSentEventHandler (e);
+				} finally {
+					// The attachments are disposed apart as well: under Mono disposing the message
+					// leaves the attachment's file open.
+					if (mailMessage != null) {
+						mailMessage.Attachments.Dispose ();
+						mailMessage.Dispose ();
+					}
 				}
 				// Deletion runs whether or not sending succeeded; each attempt waits 2 seconds
-				// first, and after 100 failures it logs and stops unless disposing, in which case
-				// it keeps retrying.
+				// first, and after 100 failures, or at the first failure once disposing has
+				// started, it logs and stops.
 				if (attachmentFileName != null) {
 					if (deleteFile) {
 						for (int i = 0;;) {
@@ -130,7 +140,7 @@ namespace CYNOVIA
 								Logs.Write ("deleted attachment file '{0}'", attachmentFileName);
 								break;
 							} catch (Exception e) {
-								if (i++ >= 100 && !disposing) {
+								if (i++ >= 100 || disposing) {
 									Logs.OnException (e, "MailSender", "deleting attachment", true);
 									break;
 								}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -147,6 +148,35 @@ namespace CYNOVIA.Tests
             lock (lines) log = string.Join("\n", lines);
             Assert.Contains("exception while sending email to mailto:bob@example.com?subject=Hello", log);
             Assert.Contains("Connection refused", log);
+        }
+
+        [Fact]
+        public void MailSenderClosesTheAttachmentAndSendsAPasswordOnlyOverSsl()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            File.WriteAllText(file, "attached");
+            Exception sent = new Exception("no callback");
+            using (var mailbox = new SmtpSink())
+            {
+                MailSender.Send(file, false, new MailSender.Parameters("client@example.com", "File", "Body", e => sent = e));
+                Assert.Contains("Subject: File", mailbox.Next());
+            }
+            Assert.Null(sent);
+            File.WriteAllText(file, "written again");
+            File.Delete(file);
+
+            // the sink offers no TLS, so a mail with a password is not sent
+            kernel.Setting(SettingsNames.MailSenderPassword, "secret");
+            try
+            {
+                using (var mailbox = new SmtpSink())
+                    MailSender.Send(null, false, new MailSender.Parameters("client@example.com", "Hello", "Body", e => sent = e));
+                Assert.NotNull(sent);
+            }
+            finally
+            {
+                kernel.Setting(SettingsNames.MailSenderPassword, "");
+            }
         }
     }
 }
