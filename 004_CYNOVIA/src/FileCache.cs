@@ -13,7 +13,8 @@ namespace CYNOVIA
         }
 
         /// <summary>
-        /// Counts only bytes added with new entries; it is reduced only when entries are evicted.
+        /// The bytes of the cached entries: a refresh or update adds the change of an entry's size,
+        /// an eviction takes its bytes off.
         /// </summary>
         long cacheSizeInBytes = 0;
         long MaxCacheSizeInBytes { get; set; }
@@ -79,6 +80,7 @@ namespace CYNOVIA
                         if (filesByPath.ContainsKey(path))//already cached - update it
                         {
                             newCachedFile.WasReused = true;
+                            cacheSizeInBytes += newCachedFile.Data.Length - filesByPath[path].Data.Length;
                             filesByPath[path] = newCachedFile;
                             Logs.WriteToLog(LogModule.cache, path, LogLevel.Debug, "cached file was updated");
                         }
@@ -169,8 +171,8 @@ namespace CYNOVIA
         }
 
         /// <summary>
-        /// Only existing entries are changed. Unknown paths are ignored, and the cached size total
-        /// is not adjusted.
+        /// Only existing entries are changed, and the cached size total by the change of their
+        /// size. Unknown paths are ignored.
         /// </summary>
         public void UpdateCachedFile(string path, byte[] newData)
         {
@@ -180,6 +182,7 @@ namespace CYNOVIA
                 cf = null;
                 if (filesByPath.TryGetValue(path, out cf))
                 {
+                    cacheSizeInBytes += newData.Length - cf.Data.Length;
                     cf.Data = newData;
                 }
             }
