@@ -109,7 +109,7 @@ namespace CYNOVIA
 
         public void Enqueue(Action action)
         {
-            if (thread == null)
+            if (isDisposed)
                 throw new ObjectDisposedException(this.ToString());
 
             // block queue if more than 100k actions in queue
