@@ -123,15 +123,24 @@ namespace CYNOVIA
             // event handler.
             Session session = new Session(localSdpOffer.Name, faxSessionFinishedEventHandler);
 
-            session.session = library.CreateT38Session(localSdpOffer.Name, session, 
-                sendOrReceive ? FaxSessionMode.Send : FaxSessionMode.Receive,
-                faxFileName,
-                localSdpOffer.streams[0].ConnectionData.Address, localSdpOffer.streams[0].port,
-                remoteSDP.streams[0].ConnectionData.Address, remoteSDP.streams[0].port,
-                null, /* localIdent */
-                null, /* remoteIdent */
-                false /* use ipv6 */
-            );
+            try
+            {
+                session.session = library.CreateT38Session(localSdpOffer.Name, session, 
+                    sendOrReceive ? FaxSessionMode.Send : FaxSessionMode.Receive,
+                    faxFileName,
+                    localSdpOffer.streams[0].ConnectionData.Address, localSdpOffer.streams[0].port,
+                    remoteSDP.streams[0].ConnectionData.Address, remoteSDP.streams[0].port,
+                    null, /* localIdent */
+                    null, /* remoteIdent */
+                    false /* use ipv6 */
+                );
+            }
+            catch
+            {
+                // the session is not handed out, so it leaves the one-second timer here
+                session.Dispose();
+                throw;
+            }
 
 
             return session;
