@@ -225,13 +225,13 @@ namespace CYNOVIA
 			get
 			{
 				// Empty until rtpStatistics has been parsed, and empty when no RTP time has
-				// elapsed.
+				// elapsed or no packet was received.
 				if (JitterStatistics == null)
 				{
 					return "";
 				}
 
-				if (RtpDurationMs == 0)
+				if (RtpDurationMs == 0 || ReceivedPacketsCount == 0)
 				{
 					return "";
 				}
