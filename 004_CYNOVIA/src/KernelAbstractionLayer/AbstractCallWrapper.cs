@@ -204,9 +204,9 @@ namespace CYNOVIA.KernelAbstractionLayer
 		{
 			if (recordId == null || recordId=="")
 			{
-				// With no recordId the current local time is used, with colons replaced so it is a
-				// valid file name.
-				recordId = string.Format("{0}", DateTime.Now.ToString().Replace(':', '_'));
+				// With no recordId the current local time is used, with colons and slashes
+				// replaced so it is a valid file name.
+				recordId = string.Format("{0}", DateTime.Now.ToString().Replace(':', '_').Replace('/', '_'));
 			}
 			else
 			{

@@ -185,8 +185,9 @@ namespace CYNOVIA.KernelAbstractionLayer
 		{
 			if (recordId == null || recordId=="")
 			{
-				// Empty or null recordId is replaced by the local time with colons removed.
-				recordId = string.Format("{0}", DateTime.Now.ToString().Replace(':', '_'));
+				// Empty or null recordId is replaced by the local time with colons and slashes
+				// replaced.
+				recordId = string.Format("{0}", DateTime.Now.ToString().Replace(':', '_').Replace('/', '_'));
 			}
 			else
 			{

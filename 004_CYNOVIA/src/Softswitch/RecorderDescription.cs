@@ -27,8 +27,9 @@ namespace CYNOVIA.Softswitch
 		{
 			if (recordId == null || recordId == "")
 			{
-				// Colons in the time text become '_', so for example 10:05:07 becomes 10_05_07.
-				recordId = string.Format("{0}", DateTime.Now.ToString().Replace(':', '_'));
+				// Colons and slashes in the time text become '_', so for example 10:05:07 becomes
+				// 10_05_07 and 3/5/2024 becomes 3_5_2024.
+				recordId = string.Format("{0}", DateTime.Now.ToString().Replace(':', '_').Replace('/', '_'));
 			}
 			else
 			{
