@@ -91,13 +91,12 @@ namespace CYNOVIA.KernelAbstractionLayer
 		}
 
 		/// <summary>
-		/// Unlike StartAnnouncement, the assertions here are not caught, so a disposed call throws
+		/// Unlike StartAnnouncement, the assertion here is not caught, so a disposed call throws
 		/// to the caller.
 		/// </summary>
 		void ICallTerm.StopAnnouncement()
 		{
 			call.AssertIsNotDisposed();
-			call.SSK.sipModule.AssertSufficientResourcesToStartAnnouncement();
 
 			StaticObjects.Processor.Enqueue(
 				new Processor.Action(delegate
@@ -169,9 +168,9 @@ namespace CYNOVIA.KernelAbstractionLayer
 					//	Record
 					Uri recordUri = UriFromRecordId(destinationId, ref recordId);
 
-					// Any running recording is stopped before the new one is queued; the stop is
-					// issued directly, not through the processor.
-					call.BeginStopRecord();
+					// Any running recording is stopped before the new one starts; the stop is
+					// queued on the processor ahead of the start.
+					((ICallTerm)this).StopRecord();
 					StaticObjects.Processor.Enqueue(
 						new Processor.Action(delegate
 						{
@@ -231,7 +230,6 @@ namespace CYNOVIA.KernelAbstractionLayer
 		void ICallTerm.StopRecord()
 		{
 			call.AssertIsNotDisposed();
-			call.SSK.sipModule.AssertSufficientResourcesToStartAnnouncement();
 
 			StaticObjects.Processor.Enqueue(
 				new Processor.Action(delegate

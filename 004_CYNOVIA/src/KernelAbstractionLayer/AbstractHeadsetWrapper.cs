@@ -79,12 +79,11 @@ namespace CYNOVIA.KernelAbstractionLayer
 		}
 
 		/// <summary>
-		/// The assertions are outside any try, so a disposed call throws to the caller.
+		/// The assertion is outside any try, so a disposed call throws to the caller.
 		/// </summary>
 		void IHeadsetTerm.StopAnnouncement()
 		{
 			call.AssertIsNotDisposed();
-			call.SSK.sipModule.AssertSufficientResourcesToStartAnnouncement();
 
 			StaticObjects.Processor.Enqueue(
 				new Processor.Action(delegate
@@ -152,8 +151,8 @@ namespace CYNOVIA.KernelAbstractionLayer
 					//	Record
 					Uri recordUri = UriFromRecordId(destinationId, ref recordId);
 
-					// The current recording is stopped directly before the new start is queued.
-					call.BeginStopRecord();
+					// The current recording is stopped on the processor, ahead of the new start.
+					((IHeadsetTerm)this).StopRecord();
 					StaticObjects.Processor.Enqueue(
 						new Processor.Action(delegate
 						{
@@ -209,7 +208,6 @@ namespace CYNOVIA.KernelAbstractionLayer
 		void IHeadsetTerm.StopRecord()
 		{
 			call.AssertIsNotDisposed();
-			call.SSK.sipModule.AssertSufficientResourcesToStartAnnouncement();
 
 			StaticObjects.Processor.Enqueue(
 				new Processor.Action(delegate
