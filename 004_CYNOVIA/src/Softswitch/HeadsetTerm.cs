@@ -49,7 +49,9 @@ namespace CYNOVIA.Softswitch {
 			// The term is registered and returned before its audio device point exists; callers
 			// must check AudioDevicePointIsCreated or wait for the callback.
 			HeadsetTerm hs = new HeadsetTerm(ssk, ssk.NewOugoingTermId);
-			ssk.terms2.Add(hs.id, hs);
+			lock (ssk.terms2) {
+				ssk.terms2.Add(hs.id, hs);
+			}
 			ssk.LogTerms();
 			Operation op = new Operation(userCallback);
 			op.returnedValue = hs;
@@ -94,9 +96,15 @@ namespace CYNOVIA.Softswitch {
 				throw new ApplicationException("cannot create headset term: media server address is not specified");
 			}
 			hs = BeginCreate(ssk, mediaServerUri.Value, false, delegate (IAsyncResult ar) {
-				// EndCreate rethrows a creation failure inside this callback, so the RTP connect
-				// below is skipped in that case.
-				hs = EndCreate(ar);
+				// A creation failure completes the operation with its exception, and the RTP
+				// connect below is skipped.
+				try {
+					hs = EndCreate(ar);
+				}
+				catch (Exception exc) {
+					op.DoCallbackWithException(exc);
+					return;
+				}
 				op.returnedValue = hs;
 				hs.audioDevicePoint.BeginConnectWithRtpStreamG711a(rtpAddr, rtpPort, delegate (IAsyncResult ar2) {
 					try {
@@ -265,10 +273,14 @@ namespace CYNOVIA.Softswitch {
 					if (isDisposed) {
 						return;
 					}
-					// When recorders already exist this only stops them and returns, so no new
-					// recording begins.
+					// When recorders already exist they are stopped and the new recording starts
+					// on their point, as an existing player is restarted.
 					if (recorders != null) {
 						recorders.StopAllRecorders();
+						recorders.BeginStartNewRecorder(new RecorderDescription(fileUri, null), delegate (IAsyncResult ar) {
+							recorders.EndStartNewRecorder(ar);
+							Logs.WriteToLog(LogModule.ssk, this, LogLevel.Debug, "started existing recorder for headset");
+						});
 						return;
 					}
 					PointsAlgorithms.Algorithms.BeginCreateRecordersOnSeparatePoint(
