@@ -120,17 +120,22 @@ namespace CYNOVIA.Mgcp
                                     op.returnedValue = mgcpPoint;
                                     op.DoCallback();
                                 }
-                                
+                                else
+                                {
+                                    op.DoCallbackWithException(new Exception(string.Format("no connection created on {0}: CRCX answered {1}", mediantEndPoint, response.ResponseCode)));
+                                }
                             }
                             catch (Exception er)
                             {
                                 Logs.WriteError(er.Message);
+                                op.DoCallbackWithException(er);
                             }
                         });
                 }
                 catch (Exception er)
                 {
                     Logs.WriteError(er.Message);
+                    op.DoCallbackWithException(er);
                 }
             });
 
@@ -146,7 +151,7 @@ namespace CYNOVIA.Mgcp
         /// <summary>
         /// Creates a proxy point named "mgcpCallPoint.proxy" on the processor queue, then connects
         /// this point to it in both directions. The user callback receives the proxy only after the
-        /// connection finishes.
+        /// connection finishes, or the failure to create or connect it as the operation's exception.
         /// </summary>
         public void BeginCreateAndConnectProxyPoint(AsyncCallback userCallback)
         {
@@ -158,14 +163,22 @@ namespace CYNOVIA.Mgcp
                 ssk.pointsCreator.BeginCreatePoint(string.Format("{0}.proxy", name), referenceHolder, ssk, GetLocationForNewProxyPoint(), null, null, forcedCodec, desiredCodec,
                     delegate(IAsyncResult ar)
                     {
-                        proxyPoint = ssk.pointsCreator.EndCreatePoint(ar);
+                        try
+                        {
+                            proxyPoint = ssk.pointsCreator.EndCreatePoint(ar);
 
-                        this.BeginCreateOrModifyConnection(proxyPoint, MediaDirection.Both,
-                            delegate(IAsyncResult cb)
-                            {
-                                this.EndCreateOrModifyConnection(cb);
-                                op.DoCallback(proxyPoint);
-                            });
+                            this.BeginCreateOrModifyConnection(proxyPoint, MediaDirection.Both,
+                                delegate(IAsyncResult cb)
+                                {
+                                    try { this.EndCreateOrModifyConnection(cb); }
+                                    catch (Exception ex) { op.OnException(ex); }
+                                    op.DoCallback(proxyPoint);
+                                });
+                        }
+                        catch (Exception ex)
+                        {
+                            op.DoCallbackWithException(ex);
+                        }
                     });
             });
         }
@@ -219,8 +232,8 @@ namespace CYNOVIA.Mgcp
 
         /// <summary>
         /// Only a RemoteMediaServerPoint peer is handled: the request goes to the peer with the
-        /// direction reversed, so this side's send becomes the peer's receive. For any other peer
-        /// type the user callback is never invoked.
+        /// direction reversed, so this side's send becomes the peer's receive. Any other peer type,
+        /// such as an in-process point, throws ArgumentException.
         /// </summary>
         public override void BeginCreateOrModifyConnection(Point peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback)
         {
@@ -245,6 +258,8 @@ namespace CYNOVIA.Mgcp
                         op.DoCallback();
                     });
             }
+            else
+                throw new ArgumentException(@"unknown type of peer point", @"peerPoint");
         }
 
         public override void EndCreateOrModifyConnection(IAsyncResult ar)
@@ -321,8 +336,8 @@ namespace CYNOVIA.Mgcp
             return request;
         }
         /// <summary>
-        /// Sends a stand-alone DLCX and returns the raw answer. On failure the error is only logged
-        /// and the callback does not fire.
+        /// Sends a stand-alone DLCX and returns the raw answer. On failure the error is logged and
+        /// the callback gets it as the operation's exception.
         /// </summary>
         public static IAsyncResult BeginSendDlcxCommand(string configurationEndpoint, IMgcpModule mgcpModule, EndPoint remoteEndPoint, AsyncCallback cb)
         {
@@ -339,6 +354,7 @@ namespace CYNOVIA.Mgcp
                 catch (Exception er)
                 {
                     Logs.WriteError(er.ToString());
+                    op.DoCallbackWithException(er);
                 }
             });
             return op;
