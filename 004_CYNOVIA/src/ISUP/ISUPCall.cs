@@ -25,6 +25,10 @@ namespace CYNOVIA.ISUP
         ISUPModule parent;
         MgcpCallPoint callpoint;
         Point proxyPoint;
+        /// <summary>
+        /// Why the call point or the proxy point could not be made; the call then has no media.
+        /// </summary>
+        Exception pointCreationException;
         event Action proxyPointCreated;
 
         Point.ReferenceHolder referenceHolder = new Point.ReferenceHolder("ISUPcallpoint");
@@ -59,8 +63,17 @@ namespace CYNOVIA.ISUP
                         // is why this call sits inside the first callback.
                         callpoint.BeginCreateAndConnectProxyPoint((ar2) =>
                         {
-                            proxyPoint = callpoint.EndCreateAndConnectProxyPoint(ar2);
-                            proxyPoint.ReceivedRfc2833Dtmf += new Point.ReceivedRfc2833DtmfEventHandler(proxyPoint_ReceivedRfc2833Dtmf);
+                            try
+                            {
+                                proxyPoint = callpoint.EndCreateAndConnectProxyPoint(ar2);
+                                proxyPoint.ReceivedRfc2833Dtmf += new Point.ReceivedRfc2833DtmfEventHandler(proxyPoint_ReceivedRfc2833Dtmf);
+                            }
+                            catch (Exception exc)
+                            {
+                                ISUPLog.WriteError("An exception has occured in proxy point creating;\nException message = {0}", exc.Message);
+                                OnPointCreationFailed(exc);
+                                return;
+                            }
 
                             // Waiters are released on the shared processor queue rather than on
                             // the MGCP callback thread, so BeginGetPoint continuations run in the
@@ -74,18 +87,34 @@ namespace CYNOVIA.ISUP
                     }
                     catch (Exception exc)
                     {
-                        // A failure here is only logged, and proxyPointCreated is then never
-                        // raised, so pending BeginGetPoint callers are not completed.
                         ISUPLog.WriteError("An exception has occured in mgcp CallPoint creating;\nException message = {0}", exc.Message);
+                        OnPointCreationFailed(exc);
                     }
                 });
             }
             catch (Exception ex)
             {
                 ISUPLog.WriteError("Error has been occured during creating mgcp callpoint;\nException.Message={0}", ex.Message);
+                OnPointCreationFailed(ex);
             }
         }
         #endregion  //Constructor
+
+        /// <summary>
+        /// The call point or the proxy point could not be made: on the processor queue the call,
+        /// which has no media, is released, and pending BeginGetPoint callers get the exception.
+        /// </summary>
+        void OnPointCreationFailed(Exception exc)
+        {
+            pointCreationException = exc;
+            StaticObjects.Processor.Enqueue(new Processor.Action(delegate()
+            {
+                if (!_isDisposed)
+                    ReleaseAndDispose();
+                if (proxyPointCreated != null)
+                    proxyPointCreated();
+            }));
+        }
 
         /// <summary>
         /// Handlers are tried in list order, and the first one that returns true consumes the
@@ -240,31 +269,44 @@ namespace CYNOVIA.ISUP
         {
             BeginGetPoint((ar) =>
             {
-                var p = EndGetPoint(ar);
-                // Each character of the string is sent as a separate RFC 2833 event, in order.
-                foreach (var d in dtmf)
-                    p.BeginSendRfc2833Dtmf(d);
+                try
+                {
+                    var p = EndGetPoint(ar);
+                    // Each character of the string is sent as a separate RFC 2833 event, in order.
+                    foreach (var d in dtmf)
+                        p.BeginSendRfc2833Dtmf(d);
+                }
+                catch (Exception exc)
+                {
+                    Logs.OnException(exc, this, "sending dtmf", false);
+                }
             });
         }
 
         bool ITermWithPoint.IsDisposed { get { return IsDisposed; } }
 
         /// <summary>
-        /// If the proxy point is ready, this completes immediately. Otherwise the operation
-        /// completes when proxyPointCreated is raised.
+        /// If the proxy point is ready, or its creation failed, this completes immediately.
+        /// Otherwise the operation completes when proxyPointCreated is raised, with the point or
+        /// with the creation's exception.
         /// </summary>
         public IAsyncResult BeginGetPoint(AsyncCallback userCallback)
         {
             var op = new Operation(userCallback);
             if (proxyPoint != null)
                 op.DoCallback(proxyPoint);
+            else if (pointCreationException != null)
+                op.DoCallbackWithException(pointCreationException);
             else
             {
                 // RTP proxy may be created from another thread
                 Action f = null;
                 f = () =>
                 {
-                    op.DoCallback(proxyPoint);
+                    if (pointCreationException != null)
+                        op.DoCallbackWithException(pointCreationException);
+                    else
+                        op.DoCallback(proxyPoint);
                 };
                 // The handler is never removed, so it stays on the event for the lifetime of the
                 // call.

@@ -33,9 +33,14 @@ namespace CYNOVIA.ISUP
         M3UA m3ua;
         /// <summary>
         /// Polled by the receive thread on each pass; clearing it in Dispose stops the loop after
-        /// the current Receive returns.
+        /// the current Receive returns or fails on the closed socket.
         /// </summary>
         bool DoRecieve;
+        /// <summary>
+        /// The handlers of the drivers' static send events, kept so that Dispose can remove them.
+        /// </summary>
+        EventHandler<M3uaDrv.OnSendEventArgs> m3uaOnSend;
+        EventHandler<ISUPdrv.OnSendEventArgs> isupOnSend;
         public ISUPModule(SoftswitchKernel ssk)
         {
             this.ssk = ssk;
@@ -74,11 +79,17 @@ namespace CYNOVIA.ISUP
         /// <summary>
         /// Clears the receive flag before closing the socket so the loop does not start another
         /// pass on a closed socket. The static OnSend and call event handlers added in
-        /// BeginInitialize stay subscribed.
+        /// BeginInitialize are removed; the M3UA OnResume handler stays and does nothing once isup
+        /// is cleared.
         /// </summary>
         public void Dispose()
         {
             DoRecieve = false;
+            M3UA.OnSend -= m3uaOnSend;
+            ISUPdrv.ISUP.OnSend -= isupOnSend;
+            ISUPdrv.ISUP.CallAnswered -= CallAnsweredHandler;
+            ISUPdrv.ISUP.CallDestroyed -= CallDestroyedHandler;
+            ISUPdrv.ISUP.IncomingCreated -= ISUPModule_IncomingCreated;
             if (socket != null)
             {
                 socket.Close();
@@ -141,9 +152,9 @@ namespace CYNOVIA.ISUP
             //инициализирование ISUP
             isup = new ISUPdrv.ISUP(new Printer(isup_printer), new BytePrinter(ISUP_Send_Byte), !HasAttSupp, 0x20000000);
 
-            // Stays null if there is no host element or the setup block throws before reaching
-            // one. The ptcodes array below then fails on mteps.Count.
-            Dictionary<string, int> mteps = null;
+            // The dpc point codes of every host; empty if there is no host element or the setup
+            // block throws before reaching one.
+            var routePointCodes = new HashSet<int>();
 
             var mepnames = new List<string>();
 
@@ -240,9 +251,9 @@ namespace CYNOVIA.ISUP
                     var enabled = host.GetAttributeValueNullable("enabled");
                     var opc = host.GetAttributeValueNullable("opc");
                     var dpc = host.GetAttributeValueNullable("dpc");
-                    // Made fresh for each host, so after the loop only the last host's dpc entries
-                    // remain, and only those become route point codes below.
-                    mteps = new Dictionary<string, int>();
+                    // Made fresh for each host; its point codes are added to the route point codes
+                    // below.
+                    var mteps = new Dictionary<string, int>();
                     if (dpc != null)
                     {
                         dpc += ',';
@@ -271,6 +282,7 @@ namespace CYNOVIA.ISUP
                     // opc and enabled have no default here; Convert.ToInt32 of a null string
                     // returns 0.
                     ISUPLog.WriteLine("AddHost", "AddHost() Result = {0}", isup.AddHostCS(name ?? "", default_linkset ?? "", Convert.ToInt32(opc), mteps, linkss, Convert.ToInt32(enabled)));
+                    routePointCodes.UnionWith(mteps.Values);
                 }
             }
             catch (Exception ex)
@@ -311,9 +323,9 @@ namespace CYNOVIA.ISUP
                 ISUPLog.WriteError("An error has occured during the initializing: {0}", ex.Message);
             }
             object m3uaOnSendLocker = new object();
-            // A static event: each call to BeginInitialize adds one more handler. The lock keeps
-            // SCTP sends from interleaving when several threads emit messages.
-            M3UA.OnSend += new EventHandler<M3uaDrv.OnSendEventArgs>((s, a) =>
+            // A static event: Dispose removes the handler again. The lock keeps SCTP sends from
+            // interleaving when several threads emit messages.
+            m3uaOnSend = new EventHandler<M3uaDrv.OnSendEventArgs>((s, a) =>
             {
                 lock (m3uaOnSendLocker)
                 {
@@ -321,10 +333,12 @@ namespace CYNOVIA.ISUP
                     socket.Send(a.message, a.messageLength, 0x03000000, 0x0000, (short)a.stream, 0, 0);
                 }
             });
+            M3UA.OnSend += m3uaOnSend;
 
             M3UA.OnResume += (s, a) =>
             {
-                isup.ProcessLinkStateResume(a.ptcode);
+                if (isup != null)
+                    isup.ProcessLinkStateResume(a.ptcode);
             };
 
             var m = new Thread
@@ -336,7 +350,16 @@ namespace CYNOVIA.ISUP
                     // non-empty read, and the 1 ms sleep runs even after an empty one.
                     while (DoRecieve)
                     {
-                        var j = socket.Receive(buffer, 4096);
+                        int j;
+                        try
+                        {
+                            j = socket.Receive(buffer, 4096);
+                        }
+                        catch (Exception) when (!DoRecieve)
+                        {
+                            // Dispose closed the socket (or cleared the field) under this Receive
+                            break;
+                        }
                         if (j > 0)
                         {
 
@@ -361,7 +384,7 @@ namespace CYNOVIA.ISUP
             object onSendLocker = new object();
             // The ISUP driver's outgoing messages are wrapped into M3UA with SI 5 (ISUP) and MP 0.
             // The M3UA OnSend handler above then puts the bytes on the socket.
-            ISUPdrv.ISUP.OnSend += new EventHandler<ISUPdrv.OnSendEventArgs>((s, a) =>
+            isupOnSend = new EventHandler<ISUPdrv.OnSendEventArgs>((s, a) =>
             {
                 int info = 0;
                 lock (onSendLocker)
@@ -380,6 +403,7 @@ namespace CYNOVIA.ISUP
                     m3ua.SetM3UAInfo(0, a.crn_id, a.nw_app, outRouteData, a.messageBytes, ref messageToSend, ref messageLength, ref info);
                 }
             });
+            ISUPdrv.ISUP.OnSend += isupOnSend;
 
             // The receive thread is started before M3UA is configured, so inbound data can arrive
             // while the routes below are still being added.
@@ -392,12 +416,12 @@ namespace CYNOVIA.ISUP
             m3ua.SG(MO_Operation.REQ, 0x10000u, false, 0x10000u, 0, 0, 0);
             // Each host dpc point code becomes one route and part of the routing context used by
             // the AS.
-            var ptcodes = new uint[mteps.Count];
+            var ptcodes = new uint[routePointCodes.Count];
             {
                 var cnt = 0;
-                foreach (var mm2 in mteps)
+                foreach (var mm2 in routePointCodes)
                 {
-                    ptcodes[cnt++] = (uint)mm2.Value;
+                    ptcodes[cnt++] = (uint)mm2;
                 }
             }
             var routperm = new RT_Info(
@@ -408,9 +432,9 @@ namespace CYNOVIA.ISUP
             m3ua.AS(0, MO_Operation.REQ, 0, routperm, AS_Confname.SGP);
             m3ua.ASP(MO_Operation.REQ, ASP_Confname.ASP, 0, 0xABCD, 0, 1, 1, 4, 2);
             m3ua.User(MO_Operation.REQ, 0, 3, 0);
-            foreach (var mm2 in mteps)
+            foreach (var mm2 in routePointCodes)
             {
-                m3ua.Route(MO_Operation.REQ, 0x10000u, 1, 1, (uint)mm2.Value);
+                m3ua.Route(MO_Operation.REQ, 0x10000u, 1, 1, (uint)mm2);
             }
             m3ua.Conn(MO_Operation.REQ, 0, 0x10000u, 0);
             m3ua.Conn_State(MO_Operation.IND, ConnState.ESTABLISHED, 0, 0x10000u);
@@ -418,8 +442,8 @@ namespace CYNOVIA.ISUP
             ISUPLog.WriteLine("init", "M3UA initialized");
 
 
-            // Subscribed last, after M3UA is configured. These are static events, so handlers pile
-            // up if this runs again.
+            // Subscribed last, after M3UA is configured. These are static events, from which
+            // Dispose removes the handlers.
             ISUPdrv.ISUP.CallAnswered += CallAnsweredHandler;
             ISUPdrv.ISUP.CallDestroyed += CallDestroyedHandler;
             ISUPdrv.ISUP.IncomingCreated += ISUPModule_IncomingCreated;
@@ -547,7 +571,11 @@ namespace CYNOVIA.ISUP
                 endPointName,
                 mgcpModule,
                 new IPEndPoint(IPAddress.Parse(StaticObjects.GetSettingsStringValue(SettingsNames.MgcpGatewayAddress)), StaticObjects.GetSettingsIntValue(SettingsNames.MgcpGatewayPort, 2427)),
-                (cb) => { MgcpCallPoint.EndSendDLCXCommand(cb); });
+                (cb) =>
+                {
+                    try { MgcpCallPoint.EndSendDLCXCommand(cb); }
+                    catch (Exception ex) { ISUPLog.WriteError("DLCX to {0} failed: {1}", endPointName, ex.Message); }
+                });
         }
 
         void ISUPModule_IncomingCreated(object sender, IncomingCreatedEventArgs e)
