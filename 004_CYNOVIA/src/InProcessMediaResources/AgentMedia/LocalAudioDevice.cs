@@ -115,11 +115,11 @@ namespace CYNOVIA.InProcessMediaResources.AgentMedia
 			}
 			catch (Exception ex) {
 				// On failure the call is ended with a server error, the exception text is sent as
-				// a Warning header, and every out value is set to null.
+				// a Warning header, and every out value is set to null. The remote SDP agent was
+				// released at the start.
 				Logs.OnException(ex, this, null, true);
 				sipUA.EndSession(StatusCode.ServerInternalError, null, new MessageHeaders("Warning", ex.Message));
 				Marshal.ReleaseComObject(sipUA);
-				Marshal.ReleaseComObject(remoteSDPAgent);
 				localSDPAgent = null;
 				settings = null;
 				name = null;
@@ -195,11 +195,11 @@ namespace CYNOVIA.InProcessMediaResources.AgentMedia
 			}
 		}
 
-		protected virtual IAsyncResult BeginGetAdditionalTerms(AsyncCallback cb) {
+		protected override IAsyncResult BeginGetAdditionalTerms(AsyncCallback cb) {
 			return base.BeginGetAdditionalTerms(cb);
 		}
 
-		protected virtual List<LocalMediaTermDisposable> EndGetAdditionalTerms(IAsyncResult ar) {
+		protected override List<LocalMediaTermDisposable> EndGetAdditionalTerms(IAsyncResult ar) {
 			var t = base.EndGetAdditionalTerms(ar);
 			// Adds the local audio device to whatever terms the base class returns.
 			t.Add(new LocalMediaTermDisposable(ssk.sipModule.AudioDevice));
