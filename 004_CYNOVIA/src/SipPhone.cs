@@ -64,38 +64,46 @@ namespace CYNOVIA
 			callId = 0;
 			try {
 				SipCall call = null;
-				call = SipCall.BeginCreateOutgoingCall (this.audioDevice.SSK, fromUser, AbstractCallUri.ParseUri (sipUri), null, (PayloadType)codec, PayloadType.Unknown, null, null, false, null,
-					(Exception exc) => {
-						if (exc != null) {
-							lock (createCallOperations) {
-								this.createCallOperations.Enqueue (new KeyValuePair<int, string> (call.id, exc.ToString ()));
-							}
-							this.calls.Remove (call.Id);
-						} else {
-							Logs.WriteToLog (LogModule.ssk, call.id, LogLevel.Info, "SIP phone call created");
-							lock (createCallOperations) {
-								this.createCallOperations.Enqueue (new KeyValuePair<int, string> (call.id, null));
-							}
-							call.SipInfoReceived += (info) => {
-								Logs.WriteToLog (LogModule.ssk, call.id, LogLevel.Info, "SIP phone call received info '{0}'", info);
-								lock (receivedSipInfo) {
-									this.receivedSipInfo.Enqueue (new KeyValuePair<int, string> (call.id, info));
+				// The table is locked while the call is created and added, so that its callback,
+				// which takes the lock too, finds it there.
+				lock (calls) {
+					call = SipCall.BeginCreateOutgoingCall (this.audioDevice.SSK, fromUser, AbstractCallUri.ParseUri (sipUri), null, (PayloadType)codec, PayloadType.Unknown, null, null, false, null,
+						(Exception exc) => {
+							if (exc != null) {
+								lock (createCallOperations) {
+									this.createCallOperations.Enqueue (new KeyValuePair<int, string> (call.id, exc.ToString ()));
 								}
-							};
-							// On disposal the id is queued for DequeueDestroyedCallEvents and the
-							// call is dropped from the table.
-							call.Disposed += () => {
-								lock (destroyedCalls) {
-									this.destroyedCalls.Enqueue (call.Id);
+								lock (calls) {
+									this.calls.Remove (call.Id);
 								}
-								this.calls.Remove (call.Id);
-							};
-						}
-					});
-				// The call is registered and connected to the audio device right after the request
-				// is started, before the completion callback reports its result.
-				callId = call.id;
-				this.calls.Add (call.id, call);
+							} else {
+								Logs.WriteToLog (LogModule.ssk, call.id, LogLevel.Info, "SIP phone call created");
+								lock (createCallOperations) {
+									this.createCallOperations.Enqueue (new KeyValuePair<int, string> (call.id, null));
+								}
+								call.SipInfoReceived += (info) => {
+									Logs.WriteToLog (LogModule.ssk, call.id, LogLevel.Info, "SIP phone call received info '{0}'", info);
+									lock (receivedSipInfo) {
+										this.receivedSipInfo.Enqueue (new KeyValuePair<int, string> (call.id, info));
+									}
+								};
+								// On disposal the id is queued for DequeueDestroyedCallEvents and the
+								// call is dropped from the table.
+								call.Disposed += () => {
+									lock (destroyedCalls) {
+										this.destroyedCalls.Enqueue (call.Id);
+									}
+									lock (calls) {
+										this.calls.Remove (call.Id);
+									}
+								};
+							}
+						});
+					// The call is registered and connected to the audio device right after the request
+					// is started, before the completion callback reports its result.
+					callId = call.id;
+					this.calls.Add (call.id, call);
+				}
 				this.ConnectCalls ();
 				return null;
 			} catch (Exception ex) {
@@ -109,10 +117,12 @@ namespace CYNOVIA
 				// Removal and disposal run on the processor queue, so the method returns before
 				// the call ends; an unknown id is ignored.
 				StaticObjects.Processor.Enqueue (delegate {
-					if (this.calls.ContainsKey (callId)) {
-						var c = this.calls [callId];
-						this.calls.Remove (callId);
-						c.Dispose ();
+					lock (calls) {
+						if (this.calls.ContainsKey (callId)) {
+							var c = this.calls [callId];
+							this.calls.Remove (callId);
+							c.Dispose ();
+						}
 					}
 				});
 				return null;
@@ -128,17 +138,21 @@ namespace CYNOVIA
 				// released right away; a copy of the values is used since disposal removes entries
 				// from the table.
 				StaticObjects.Processor.Enqueue (delegate {
-					List<SipCall> callsToDispose = new List<SipCall> (calls.Values);
-					foreach (var call in callsToDispose) {
-						if (!call.IsDisposed) {
-							call.Dispose ();
+					lock (calls) {
+						List<SipCall> callsToDispose = new List<SipCall> (calls.Values);
+						foreach (var call in callsToDispose) {
+							if (!call.IsDisposed) {
+								call.Dispose ();
+							}
 						}
+						this.calls.Clear ();
 					}
-					this.calls.Clear ();
 				});
 				this.audioDevice.Dispose ();
 				this.audioDevice = null;
 			}
+			Logs.Log.LineWritten -= Log_LineWritten;
+			Logs.Log.ErrorLineWritten -= Log_ErrorLineWritten;
 		}
 		public string DequeueLogMessage ()
 		{
@@ -210,9 +224,11 @@ namespace CYNOVIA
 		{
 			StaticObjects.Processor.Enqueue (delegate {
 				try {
-					foreach (var c in calls.Values) {
-						if (!c.IsDisposed) {
-							c.SendSipInfo (info);
+					lock (calls) {
+						foreach (var c in calls.Values) {
+							if (!c.IsDisposed) {
+								c.SendSipInfo (info);
+							}
 						}
 					}
 				} catch (Exception e) {
@@ -239,13 +255,15 @@ namespace CYNOVIA
 				return;
 			}
 			//connect new calls
-			foreach (SipCall call in this.calls.Values) {
-				call.BeginGetPoint ((ar) => {
-					var p = call.EndGetPoint (ar);
-					p.BeginCreateOrModifyConnection (this.audioDevice.LocalInprocessPoint, this.dir, (ar2) => {
-						p.EndCreateOrModifyConnection (ar2);
+			lock (calls) {
+				foreach (SipCall call in this.calls.Values) {
+					call.BeginGetPoint ((ar) => {
+						var p = call.EndGetPoint (ar);
+						p.BeginCreateOrModifyConnection (this.audioDevice.LocalInprocessPoint, this.dir, (ar2) => {
+							p.EndCreateOrModifyConnection (ar2);
+						});
 					});
-				});
+				}
 			}
 		}
 	}
