@@ -511,17 +511,19 @@ namespace CYNOVIA.Softswitch.RMS
       AssertIsNotDisposed();
       StopSR();
       recognizer = new LocalMediaTermDisposable(this.rms.MG.CreateLocalSpeechRecognizer(name + ".recognizer", StaticObjects.DefaultSettings, commandListName, sourceDescriptor, this));
+      // the callback connects the recognizer started here: none once it is stopped, never a newer one
+      LocalMediaTermDisposable startedRecognizer = recognizer;
       BeginGetConnectedSourceTerms(null,
           delegate(IAsyncResult ar)
           {
-            if (recognizer.IsDisposed)
+            if (startedRecognizer.IsDisposed)
               return;
 
             List<LocalMediaTermDisposable> srcTerms = EndGetConnectedSourceTerms(ar);
             foreach (LocalMediaTermDisposable srcTerm in srcTerms)
-              if (srcTerm != recognizer)
+              if (srcTerm != startedRecognizer)
                 if ((!srcTerm.IsDisposed) && (srcTerm.Term is ILocalRTPTerm))
-                  srcTerm.Term.CreateConnection(recognizer.Term, true);
+                  srcTerm.Term.CreateConnection(startedRecognizer.Term, true);
           }
         );
     }
@@ -814,6 +816,7 @@ namespace CYNOVIA.Softswitch.RMS
                   {
                     Logs.OnException(exc, this, "processing SDP offer",true);
                     offerer.Answer(this, null, StatusCode.ServerInternalError, exc.Message);
+                    Marshal.ReleaseComObject(offerer);
                     return;
                   }
 
@@ -1204,6 +1207,7 @@ namespace CYNOVIA.Softswitch.RMS
       {
         if (offer.MediaLine.StartsWith("m=image") && (offer.MediaDirection == MediaDirection.None))
         {
+          faxParams_sendOrReceive = false; // receive unless this offer asks to send
           foreach (string attributeLine in offer.AttributeLines)
           {
             if (attributeLine.StartsWith("a=faxfilename:"))
