@@ -67,7 +67,7 @@ namespace CYNOVIA.Application
 				DateTime d = DateTime.Now;
 				// The name begins with the date so old files can be aged by name, e.g.
 				// 20240105_134502_1001.wav.
-				record.recordedAudio = Path.Combine(@"cdr\audio", string.Format("{0:D4}{1:D2}{2:D2}_{3:D2}{4:D2}{5:D2}_{6}.wav", d.Year, d.Month, d.Day, d.Hour, d.Minute, d.Second, record.callerId));
+				record.recordedAudio = Path.Combine(@"cdr\audio", string.Format("{0:D4}{1:D2}{2:D2}_{3:D2}{4:D2}{5:D2}_{6}.wav", d.Year, d.Month, d.Day, d.Hour, d.Minute, d.Second, (record.callerId ?? "").Replace('/', '_').Replace('\\', '_')));
 				string fullPath = Path.Combine(Directories.GetApplicationDirectory(cd.stringId), record.recordedAudio);
 				try
 				{

@@ -54,7 +54,7 @@ namespace CYNOVIA.Application
         {
             DateTime now = DateTime.Now;
             return string.Format("{0}{1:D2}{2:D2}_{3:D2}{4:D2}{5:D2}_{6}.tiff", now.Year,
-                now.Month, now.Day, now.Hour, now.Minute, now.Second, session.Call.CallerId);
+                now.Month, now.Day, now.Hour, now.Minute, now.Second, (session.Call.CallerId ?? "").Replace('/', '_').Replace('\\', '_'));
         }
 
         private static string GetPathInDirectory(string directory, string fileName)
