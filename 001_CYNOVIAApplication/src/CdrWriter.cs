@@ -112,6 +112,7 @@ namespace CYNOVIA.Application
 
 					RenameToYesterday(id, dt, true);
 					RenameToLastWeek(id, dt, true);
+					RenameToLastMonth(id, dt, true);
 				}
 			}
 			catch (Exception exc)
@@ -218,16 +219,17 @@ namespace CYNOVIA.Application
 						}
 
 						// Each period file is reloaded from disk for every record, so the
-						// rolled-over file is created before the append.
-						XmlDocument doc = RenameToYesterday(userStringId, cdr.startCallB.Value, false);
+						// rolled-over file is created before the append. The periods are the clock's,
+						// as for the hourly timer, so a call begun before a rollover rolls nothing back.
+						XmlDocument doc = RenameToYesterday(userStringId, DateTime.Now, false);
 						Append(doc, cdr);
 						doc.Save(GetTodayFileName(userStringId));
 
-						doc = RenameToLastWeek(userStringId, cdr.startCallB.Value, false);
+						doc = RenameToLastWeek(userStringId, DateTime.Now, false);
 						Append(doc, cdr);
 						doc.Save(GetThisWeekFileName(userStringId));
 
-						doc = RenameToLastMonth(userStringId, cdr.startCallB.Value, false);
+						doc = RenameToLastMonth(userStringId, DateTime.Now, false);
 						Append(doc, cdr);
 						doc.Save(GetThisMonthFileName(userStringId));
 					}
@@ -296,8 +298,7 @@ namespace CYNOVIA.Application
 				{
 					doc.Load(path);
 					DateTime? startDate = GetStartDate(doc);
-					// Compared against the call's date, not the clock, so a call late in the day
-					// can still roll the file.
+					// Compared against the clock's date, which the hourly timer and Write both give.
 					if (startDate != null && startDate.Value == currentTime.Date)
 					{
 						return doc;

@@ -219,6 +219,30 @@ namespace CYNOVIA.Tests
         }
 
         [Fact]
+        public void TheHourlyRolloverMakesLastMonthsFileAndACallBegunBeforeARolloverKeepsYesterdaysFile()
+        {
+            kernel.Client("6112", "<callxml><exit/></callxml>");
+            string cdrFolder = Directories.GetApplicationCdrDirectory("6112");
+            if (Directory.Exists(cdrFolder))
+                Directory.Delete(cdrFolder, true);
+            Directory.CreateDirectory(cdrFolder);
+            DateTime now = DateTime.Now;
+            string yesterday = "<cdr start=\"" + now.AddDays(-1).ToString("yyyy-MM-dd") + "\"><cdr callerId=\"old\" /></cdr>";
+            File.WriteAllText(Path.Combine(cdrFolder, "yesterday.cdr"), yesterday);
+            File.WriteAllText(Path.Combine(cdrFolder, "today.cdr"), "<cdr start=\"" + now.ToString("yyyy-MM-dd") + "\" />");
+            File.WriteAllText(Path.Combine(cdrFolder, "thismonth.cdr"), "<cdr start=\"" + now.AddMonths(-1).ToString("yyyy-MM-dd") + "\" />");
+            // a writer's first tick of its timer does what each hour's does
+            using (new CYNOVIA.Application.CdrWriter())
+                Assert.True(KernelFixture.WaitUntil(() => File.Exists(Path.Combine(cdrFolder, "lastmonth.cdr"))), "no lastmonth.cdr");
+
+            // a call begun a minute before midnight, written after the rollover to the new day
+            var record = new CYNOVIA.Application.CallDetailRecord { callerId = "peer", calledId = "b", startCallB = now.Date.AddMinutes(-1) };
+            kernel.applicationServer.cdrWriter.Write(record, "6112");
+            Assert.True(KernelFixture.WaitUntil(() => File.ReadAllText(Path.Combine(cdrFolder, "today.cdr")).Contains("callerId=\"peer\"")), "no record in today.cdr");
+            Assert.Equal(yesterday, File.ReadAllText(Path.Combine(cdrFolder, "yesterday.cdr")));
+        }
+
+        [Fact]
         public void TransferFollowsARedirectAndItsMaxtimeLimitsOnlyTheRinging()
         {
             using (var b = new SipPeer())
