@@ -68,7 +68,7 @@ namespace CYNOVIA.Application
             }
             if (firstIndex != -1)
             {
-                if (firstIndex <= items.Count)
+                if (firstIndex > 0 && firstIndex <= items.Count)
                 {
                     List<CallGroupItem> rearangedList = new List<CallGroupItem>();
                     for (int i = firstIndex - 1; i < items.Count; i++)
@@ -85,7 +85,7 @@ namespace CYNOVIA.Application
                 }
                 else
                 {
-                    Logs.WriteWarning("first item attribute value is more than items. firstitem attribute will be ignored");
+                    Logs.WriteWarning("first item attribute value is not the number of an item. firstitem attribute will be ignored");
                 }
             }
             return BeginExecute(session, groupNode, XElement, mode, items, userCallback);
@@ -393,6 +393,8 @@ namespace CYNOVIA.Application
             bool answered;
             readonly Session session;
             bool playingRingbacktone;
+            // items whose route is not known yet: they are not in callingItems
+            int routing;
 
             readonly XElement XElement;
 
@@ -401,16 +403,33 @@ namespace CYNOVIA.Application
             {
                 this.session = session;
                 this.XElement = XElement;
+                if (items.Count == 0)
+                {
+                    DoCallback();
+                    return;
+                }
+                routing = items.Count;
 
                 foreach (CallGroupItem item in items)
                 {
                     TimeSpan? maxTime = item.Duration;
                     session.BeginGetRoute(item.Number, (ar) =>
                     {
+                        routing--;
                         if (answered)
                             return;
-                        AbstractCallUri absUri = session.EndGetRoute(ar);
-                        BeginCall(item, absUri, maxTime);
+                        try
+                        {
+                            AbstractCallUri absUri = session.EndGetRoute(ar);
+                            BeginCall(item, absUri, maxTime);
+                        }
+                        catch (Exception exc)
+                        {
+                            if (callingItems.Count == 0 && routing == 0)
+                                DoCallbackWithException(exc);
+                            else
+                                session.OnException(exc, "calling B", false);
+                        }
                     });
                 }
 
@@ -465,7 +484,7 @@ namespace CYNOVIA.Application
                                 }
                             }
 
-                            if (callingItems.Count == 0)
+                            if (callingItems.Count == 0 && routing == 0)
                             {
                                 session.SetSessionVariable("lastError", ((int)se.statusCode).ToString());
                                 redirectCall = session.RaiseEvent("callfailure", ((int)se.statusCode).ToString());
@@ -474,7 +493,7 @@ namespace CYNOVIA.Application
                         }
                         else
                             session.OnException(exc, "calling B");
-                        if (callingItems.Count == 0 && !redirectCall)
+                        if (callingItems.Count == 0 && routing == 0 && !redirectCall)
                             DoCallback();
 
                         return;
@@ -590,7 +609,7 @@ namespace CYNOVIA.Application
                             return;
                         callB.ReleaseAndDispose();
                         callingItems.RemoveAll((i) => i.Call == callB);
-                        if (callingItems.Count == 0 && !session.RaiseEvent("maxtime", null))
+                        if (callingItems.Count == 0 && routing == 0 && !session.RaiseEvent("maxtime", null))
                             DoCallback();
                     });
             }

@@ -148,13 +148,38 @@ namespace CYNOVIA.Tests
         }
 
         [Fact]
+        public void ParallelCallGroupCallsPastANumberWithoutRouteAndEndsAtOnceWithoutItems()
+        {
+            using (var a = new SipPeer())
+            using (var b = new SipPeer())
+            {
+                // nobody is registered as 556 and the client has no proxy
+                kernel.Client("6113", "<callxml><accept/><callgroups><g name='p' mode='parallel'>" +
+                    "<callgroupitem value='556'/><callgroupitem value='sip:b" + At(b) + "'/></g></callgroups>" +
+                    "<callgroup value='p'/><exit/></callxml>");
+                Assert.StartsWith("SIP/2.0 200", a.Call("6113"));
+                b.Answer(b.ReceiveRequest("INVITE"));
+                Assert.Null(a.Receive("^BYE", 1000));
+                b.HangUp();
+                a.ReceiveAndAnswer("BYE");
+            }
+            kernel.Client("6114", "<callxml><callgroups><g name='e' mode='parallel'/></callgroups>" +
+                "<callgroup value='e'/><reject value='486' text='went on'/></callxml>");
+            using (var a = new SipPeer())
+                Assert.StartsWith("SIP/2.0 486 went on", a.Call("6114"));
+        }
+
+        [Fact]
         public void SerialCallGroupStartsAtFirstitemBridgesTheAnswerAndGoesOnAfterFailures()
         {
             using (var b = new SipPeer())
             {
-                kernel.Client("6105", "<callxml><accept/><callgroups><g name='s' mode='serial'>" +
+                string group = "<callgroups><g name='s' mode='serial'>" +
                     "<callgroupitem value='sip:one" + At(b) + "'/><callgroupitem value='sip:two" + At(b) + "'/><callgroupitem value='sip:three" + At(b) + "'/>" +
-                    "</g></callgroups><callgroup value='s' firstitem='2'/><wait value='5s'/></callxml>");
+                    "</g></callgroups>";
+                kernel.Client("6105", "<callxml><accept/>" + group + "<callgroup value='s' firstitem='2'/><wait value='5s'/></callxml>");
+                // no item 0: the group starts at its first item
+                kernel.Client("6115", "<callxml><accept/>" + group + "<callgroup value='s' firstitem='0'/><exit/></callxml>");
                 using (var a = new SipPeer())
                 {
                     string answer = a.Call("6105");
@@ -177,6 +202,17 @@ namespace CYNOVIA.Tests
                         b.Respond(invite, 486, "Busy Here");
                     }
                     a.Request("BYE");
+                }
+                using (var a = new SipPeer())
+                {
+                    Assert.StartsWith("SIP/2.0 200", a.Call("6115"));
+                    foreach (string item in new[] { "one", "two", "three" })
+                    {
+                        string invite = b.ReceiveRequest("INVITE");
+                        Assert.StartsWith("INVITE sip:" + item + At(b), invite);
+                        b.Respond(invite, 486, "Busy Here");
+                    }
+                    a.ReceiveAndAnswer("BYE");
                 }
             }
         }
