@@ -359,8 +359,8 @@ namespace CYNOVIA.Application
                                 // notify CDR, flow: EVENT_ANSWERED_INCALL_AFTER_TALK -> EVENT_DESTROYED_INCALL_AFTER_TALK
                                 session.cdr.OnDestroyedB_AfterTalk();
 
-                                // Dispose A if and only if C doesn't exist / isn't disposed.
-                                if (callC != null && !callC.IsDisposed)
+                                // Dispose A if and only if C doesn't exist / isn't disposed, or still rings.
+                                if (callC != null && !callC.IsDisposed && conferencingState == ConferencingState.talkingWithC)
                                 {
                                     return;
                                 }                            
@@ -390,7 +390,7 @@ namespace CYNOVIA.Application
                         // leg B can finish by itself
                         callB.DisposedByRemoteSide += delegate()
                         {
-                            if (callC != null && !callC.IsDisposed)
+                            if (callC != null && !callC.IsDisposed && conferencingState == ConferencingState.talkingWithC)
                             {
                                 return;
                             }
@@ -435,15 +435,18 @@ namespace CYNOVIA.Application
             if (maxtime != null)
             {
                 TimeSpan limit = TimeSpanConvertor.TimeSpanFromStr(maxtime);
+                // this target's call and bridge: a later target's attempt has its own timer
+                CYNOVIA.Softswitch.AbstractCall attemptCallB = callB;
+                Context attemptContext = context;
                 ssk.delayedEvents.Add(limit,
                     delegate()
                     {
-                        if (answered || callB.IsDisposed)
+                        if (answered || attemptCallB.IsDisposed)
                         {
                             return;
                         }
-                        callB.ReleaseAndDispose();
-                        context.Dispose();
+                        attemptCallB.ReleaseAndDispose();
+                        attemptContext.Dispose();
                         if ((!raiseEvents) || (!session.RaiseEvent("maxtime", null)))
                         {
                             op.DoCallback();

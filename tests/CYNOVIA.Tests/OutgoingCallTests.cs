@@ -279,12 +279,13 @@ namespace CYNOVIA.Tests
         }
 
         [Fact]
-        public void TransferFollowsARedirectAndItsMaxtimeLimitsOnlyTheRinging()
+        public void TransferFollowsARedirectAndItsMaxtimeLimitsOnlyTheRingingOfEachTarget()
         {
             using (var b = new SipPeer())
             {
                 kernel.Client("6107", "<callxml><accept/><on event='maxtime'><transfer value='sip:late" + At(b) + "'/></on>" +
                     "<transfer value='sip:b" + At(b) + "' maxtime='1s'/></callxml>");
+                kernel.Client("6116", "<callxml><accept/><transfer value='sip:one" + At(b) + ";sip:two" + At(b) + "' maxtime='3s'/><exit/></callxml>");
                 using (var a = new SipPeer())
                 {
                     Assert.StartsWith("SIP/2.0 200", a.Call("6107"));
@@ -307,19 +308,46 @@ namespace CYNOVIA.Tests
                     b.Respond(late, 486, "Busy Here");
                     a.Request("BYE");
                 }
+                using (var a = new SipPeer())
+                {
+                    // the first target fails after 1.5 s; the second rings its own 3 s
+                    Assert.StartsWith("SIP/2.0 200", a.Call("6116"));
+                    string one = b.ReceiveRequest("INVITE");
+                    b.Respond(one, 180, "Ringing");
+                    Thread.Sleep(1500);
+                    b.Respond(one, 486, "Busy Here");
+                    string two = b.ReceiveRequest("INVITE");
+                    Assert.StartsWith("INVITE sip:two" + At(b), two);
+                    b.Respond(two, 180, "Ringing");
+                    Assert.Null(b.Receive("^CANCEL sip:two", 2200));
+                    Assert.NotNull(b.Receive("^CANCEL sip:two", 3000));
+                    b.Respond(two, 487, "Request Terminated");
+                    a.ReceiveAndAnswer("BYE");
+                }
             }
         }
 
         [Fact]
-        public void BlindTransferRefersOnceItSucceedsAndRaisesCallfailureWithTheNotifiedCode()
+        public void BlindTransferRefersUntilATargetTakesTheCallAndRaisesCallfailureWithTheNotifiedCode()
         {
+            kernel.Client("6108", "<callxml><accept/>" +
+                "<on event='callfailure'><transfer mode='blind' value='sip:failed$session.eventSubType;@127.0.0.1'/><exit/></on>" +
+                "<transfer mode='blind' value='sip:b@127.0.0.1;sip:c@127.0.0.1'/><exit/></callxml>");
+            // a failure would mail the client before the script's own mail
+            kernel.Client("6117", "<callxml><accept/><on event='callfailure'><wait value='500ms'/>" +
+                "<sendemail value='mailto:bob@example.com?subject=handled'/><exit/></on>" +
+                "<transfer mode='blind' value='sip:b@127.0.0.1;sip:c@127.0.0.1'/><sendemail value='mailto:bob@example.com?subject=done'/><exit/></callxml>",
+                "email='owner@example.com'");
+            var calls = new[] {
+                Tuple.Create("6108", new[] { Tuple.Create("b", 486), Tuple.Create("c", 603), Tuple.Create("failed603", 200) }, (string)null),
+                Tuple.Create("6117", new[] { Tuple.Create("b", 200) }, "done"),
+                Tuple.Create("6117", new[] { Tuple.Create("b", 486), Tuple.Create("c", 486) }, "handled") };
+            using (var mailbox = new SmtpSink())
+            foreach (var call in calls)
             using (var a = new SipPeer())
             {
-                kernel.Client("6108", "<callxml><accept/>" +
-                    "<on event='callfailure'><transfer mode='blind' value='sip:failed$session.eventSubType;@127.0.0.1'/><exit/></on>" +
-                    "<transfer mode='blind' value='sip:b@127.0.0.1;sip:c@127.0.0.1'/><exit/></callxml>");
-                Assert.StartsWith("SIP/2.0 200", a.Call("6108"));
-                foreach (var step in new[] { Tuple.Create("b", 486), Tuple.Create("c", 603), Tuple.Create("failed603", 200) })
+                Assert.StartsWith("SIP/2.0 200", a.Call(call.Item1));
+                foreach (var step in call.Item2)
                 {
                     string refer = a.Receive("^REFER");
                     Assert.NotNull(refer);
@@ -329,35 +357,51 @@ namespace CYNOVIA.Tests
                 }
                 a.ReceiveAndAnswer("BYE");
                 Assert.Null(a.Receive("^REFER", 1000));
+                if (call.Item3 != null)
+                    Assert.Contains("Subject: " + call.Item3, mailbox.Next());
             }
         }
 
         [Fact]
-        public void BInABridgedTransferAddsAThirdPartyWithStarNumberHash()
+        public void BInABridgedTransferAddsAThirdPartyWithStarNumberHashAndEndsTheCallWhenItHangsUpWhileTheThirdRings()
         {
-            using (var a = new SipPeer())
             using (var b = new SipPeer())
             using (var c = new SipPeer())
             {
                 kernel.Client("6109", "<callxml><accept/><transfer value='sip:b" + At(b) + "'/><exit/></callxml>", "defaultOutboundProxy='sip:127.0.0.1:" + c.Port + "'");
-                string answer = a.Call("6109");
-                Assert.StartsWith("SIP/2.0 200", answer);
-                b.Answer(b.ReceiveRequest("INVITE"));
-                foreach (string digit in new[] { "*", "6", "#" })
+                foreach (bool thirdAnswers in new[] { true, false })
+                using (var a = new SipPeer())
                 {
-                    b.SendDigitByInfo(digit);
-                    Assert.NotNull(b.Receive("^SIP/2.0 200"));
-                    if (digit == "*")
-                        Assert.True(HearsSound(b, 20), "B hears no prompt after *");
+                    string answer = a.Call("6109");
+                    Assert.StartsWith("SIP/2.0 200", answer);
+                    b.Answer(b.ReceiveRequest("INVITE"));
+                    foreach (string digit in new[] { "*", "6", "#" })
+                    {
+                        b.SendDigitByInfo(digit);
+                        Assert.NotNull(b.Receive("^SIP/2.0 200"));
+                        if (digit == "*")
+                            Assert.True(HearsSound(b, 20), "B hears no prompt after *");
+                    }
+                    string invite = c.ReceiveRequest("INVITE");
+                    Assert.StartsWith("INVITE sip:6" + At(c), invite);
+                    if (thirdAnswers)
+                    {
+                        c.Answer(invite);
+                        a.SendTone(answer, 5000);
+                        Assert.True(HearsSound(c, 20), "A is not heard by the third party");
+                        c.Request("BYE");
+                        a.Request("BYE");
+                        b.ReceiveAndAnswer("BYE");
+                    }
+                    else
+                    {
+                        c.Respond(invite, 180, "Ringing");
+                        b.HangUp();
+                        Assert.NotNull(c.Receive("^CANCEL"));
+                        c.Respond(invite, 487, "Request Terminated");
+                        a.ReceiveAndAnswer("BYE");
+                    }
                 }
-                string invite = c.ReceiveRequest("INVITE");
-                Assert.StartsWith("INVITE sip:6" + At(c), invite);
-                c.Answer(invite);
-                a.SendTone(answer, 5000);
-                Assert.True(HearsSound(c, 20), "A is not heard by the third party");
-                c.Request("BYE");
-                a.Request("BYE");
-                b.ReceiveAndAnswer("BYE");
             }
         }
 
