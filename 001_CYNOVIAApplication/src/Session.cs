@@ -92,8 +92,8 @@ namespace CYNOVIA.Application
             // global across clients.
             if (!conferences.TryGetValue(conferenceId, out conferenceContext))
             {
-                // The first call to join creates the context and registers cleanup. Later joiners
-                // only move into the existing context.
+                // The first call to join creates the context. Every joiner registers cleanup, so
+                // whichever call is the last member disposes it.
                 conferenceContext = applicationServer.ssk.CreateContextInternal(false);
                 conferences.Add(conferenceId, conferenceContext);
                 conferenceContext.Disposed += delegate
@@ -101,16 +101,16 @@ namespace CYNOVIA.Application
                                                       if (conferences.ContainsKey(conferenceId))
                                                           conferences.Remove(conferenceId);
                                                   };
-                call.Disposed += delegate
-                                     {
-                                         // The conference context is disposed only when this call
-                                         // is its last member. Disposing the context then removes
-                                         // its entry from the static map through the handler
-                                         // above.
-                                         if (conferenceContext.Members.Contains(call.TermWithPoint) && conferenceContext.Members.Count == 1)
-                                             conferenceContext.Dispose();
-                                     };
             }
+            call.Disposed += delegate
+                                 {
+                                     // The conference context is disposed only when this call
+                                     // is its last member. Disposing the context then removes
+                                     // its entry from the static map through the handler
+                                     // above.
+                                     if (conferenceContext.Members.Contains(call.TermWithPoint) && conferenceContext.Members.Count == 1)
+                                         conferenceContext.Dispose();
+                                 };
 
             call.BeginMoveToContext(conferenceContext, direction, true);
         }
@@ -355,7 +355,7 @@ namespace CYNOVIA.Application
                     {
                         String eventTypeAndSubtype = GetAttribute(node, "event");
                         foreach (String s in eventTypeAndSubtype.Split(';'))
-                            if (s == eventType || s == eventType + ":" + eventSubtype)
+                            if (String.Equals(s, eventType, StringComparison.OrdinalIgnoreCase) || String.Equals(s, eventType + ":" + eventSubtype, StringComparison.OrdinalIgnoreCase))
                                 return node;
                     }
             // A "run" element bounds the handler lookup, so handlers placed above it are not seen.

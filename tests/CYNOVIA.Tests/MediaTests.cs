@@ -140,7 +140,7 @@ namespace CYNOVIA.Tests
         }
 
         [Fact]
-        public void ConferenceAndGlobalConferenceCallersHearOneAnotherAndStayWhenOneLeaves()
+        public void ConferenceAndGlobalConferenceCallersHearOneAnotherAndStayWhenOneLeavesAndTheLastEndsIt()
         {
             kernel.Client("media_conference", "<callxml><accept/><conference value='media_room'/></callxml>");
             kernel.Client("media_globalconference", "<callxml><accept/><globalconference value='media_room'/></callxml>");
@@ -168,6 +168,8 @@ namespace CYNOVIA.Tests
                 p1.HangUp();
                 p2.HangUp();
             }
+            // p1 made the conference, p2 was its last member
+            Assert.True(KernelFixture.WaitUntil(() => !kernel.OnProcessor(() => CYNOVIA.Application.Session.conferences.ContainsKey("media_room"))), "the conference outlives its calls");
         }
 
         [Fact]
