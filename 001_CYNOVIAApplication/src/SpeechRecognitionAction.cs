@@ -43,18 +43,22 @@ namespace CYNOVIA.Application
             );
 
             string maxTime=session.GetOptionalAttribute(e, "maxtime");
-            TimeSpan delay = string.IsNullOrEmpty(maxTime) ? TimeSpan.Zero : TimeSpanConvertor.TimeSpanFromStr(maxTime);
-            session.Call.SSK.delayedEvents.Add(delay,
-                delegate()
-                {
-                    if (session.Call.IsDisposed)
+            // Without maxtime, recognition goes on until a handler of an event takes over.
+            if (!string.IsNullOrEmpty(maxTime))
+            {
+                TimeSpan delay = TimeSpanConvertor.TimeSpanFromStr(maxTime);
+                session.Call.SSK.delayedEvents.Add(delay,
+                    delegate()
                     {
-                        return;
+                        if (session.Call.IsDisposed)
+                        {
+                            return;
+                        }
+                        session.Call.BeginDestroySR();
+                        op.DoCallback();
                     }
-                    session.Call.BeginDestroySR();
-                    op.DoCallback();
-                }
-            );
+                );
+            }
 
             return op;
         }

@@ -126,15 +126,25 @@ namespace CYNOVIA.Tests
         }
 
         [Fact]
-        public void SpeechRecognitionListensUntilItsMaxTime()
+        public void SpeechRecognitionListensUntilItsMaxTimeOrWithoutOneUntilAnEvent()
         {
             kernel.Client("media_sr", "<callxml><accept/><speechrecognition srcommandlist='yes;no' maxtime='1500ms'/><sendsipinfo value='timeout'/><exit/></callxml>");
+            kernel.Client("media_sr_nomax", "<callxml><accept/><on event='dtmf'><sendsipinfo value='digit'/><exit/></on>" +
+                "<speechrecognition srcommandlist='yes;no'/><sendsipinfo value='ended'/><exit/></callxml>");
             using (var phone = new SipPeer())
             {
                 var watch = Stopwatch.StartNew();
                 Assert.StartsWith("SIP/2.0 200", phone.Call("media_sr"));
                 Assert.Equal("timeout", SipPeer.Body(phone.ReceiveAndAnswer("INFO")));
                 Assert.True(watch.ElapsedMilliseconds >= 1450, "ended before its maxtime");
+                phone.ReceiveAndAnswer("BYE");
+            }
+            using (var phone = new SipPeer())
+            {
+                Assert.StartsWith("SIP/2.0 200", phone.Call("media_sr_nomax"));
+                Assert.Null(phone.Receive("^INFO", 1000));
+                phone.SendDigitByInfo("5");
+                Assert.Equal("digit", SipPeer.Body(phone.ReceiveAndAnswer("INFO")));
                 phone.ReceiveAndAnswer("BYE");
             }
         }
