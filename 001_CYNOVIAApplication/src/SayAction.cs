@@ -120,10 +120,11 @@ namespace CYNOVIA.Application
 					 }
 				 );
 
-				// In nowait mode the step completes now, and the later TTS completion callback
-				// reaches an operation that has already called back.
+				// In nowait mode the step completes now; the flag keeps the later TTS completion
+				// from ending speech recognition or calling back again.
 				if (nowait)
 				{
+					interrupted = true;
 					op.completedSynchronously = true;
 					op.DoCallback();
 					return op;
@@ -151,6 +152,7 @@ namespace CYNOVIA.Application
 
 				if (nowait)
 				{
+					interrupted = true;
 					op.completedSynchronously = true;
 					op.DoCallback();
 					return op;
@@ -174,7 +176,7 @@ namespace CYNOVIA.Application
 				delegate()
 				{
 					// The interrupted flag ensures the operation is called back only once, whether
-					// by timeout or interruption.
+					// by timeout, interruption or nowait.
 					if (interrupted)
 					{
 						return;
