@@ -24,6 +24,12 @@ namespace CYNOVIA.Application
                 throw new ArgumentException("only mailto URI is allowed");
             }
 
+            // The handler is added before the start, which may complete at once.
+            dtmfEventHandler =
+                new DtmfEventHandler(OnDtmf);
+            this.session = session;
+            session.Call.DtmfEventHandlers.Add(dtmfEventHandler);
+
             session.Call.BeginStartRecord(
                 new RecorderDescription(uri,
                    delegate(Exception exc)
@@ -38,18 +44,19 @@ namespace CYNOVIA.Application
                     try
                     {
                         recorder = session.Call.EndStartRecord(ar);
+                        // A digit that came first has ended the step already.
+                        if (!session.Call.DtmfEventHandlers.Contains(dtmfEventHandler))
+                        {
+                            recorder.Dispose();
+                        }
                     }
                     catch (Exception exc)
                     {
+                        session.Call.DtmfEventHandlers.Remove(dtmfEventHandler);
                         op.DoCallbackWithException(exc);
                     }
                 }
                 );
-
-            dtmfEventHandler =
-                new DtmfEventHandler(OnDtmf);
-            this.session = session;
-            session.Call.DtmfEventHandlers.Add(dtmfEventHandler);
 
             return op;
         }
