@@ -279,7 +279,7 @@ namespace CYNOVIA.Application
                     {
                         bool? value;
                         int? priority;
-                        if (CheckSpan(session, el, DateTime.Now, out value, out priority))
+                        if (CheckSpan(session, el, date, out value, out priority))
                         {
                             if (!maxPriority.HasValue ||
                                 (priority!=null && (maxPriority.Value <= priority.Value)))
@@ -318,7 +318,7 @@ namespace CYNOVIA.Application
             var v = session.GetOptionalAttribute(spanNode, "weekdays");
             if (v == null)
                 return true;
-            foreach (var e in v.Split(new char[] { ';', ',' }))
+            foreach (var e in v.Split(new char[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 if (date.DayOfWeek == DayOfWeekFromStr(e))
                     return true;
             return false;

@@ -46,7 +46,7 @@ namespace CYNOVIA.Application
 				double? probability = CallXmlParameterConvertor.ToDouble(session.GetOptionalAttribute(e, "probability"));
 				// Probability works as a chance to run: with 0.3 the children run when the roll is
 				// at most 0.3, about 30% of the time.
-				if (probability != null && Session.GetRandomDouble() > probability)
+				if (repeatNum <= 0 || (probability != null && Session.GetRandomDouble() > probability))
 				{
 					// no execution
 					op.completedSynchronously = true;
