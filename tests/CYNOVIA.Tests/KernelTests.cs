@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using CYNOVIA.Softswitch;
 using Xunit;
 
 namespace CYNOVIA.Tests
@@ -44,6 +47,30 @@ namespace CYNOVIA.Tests
             Assert.Equal("sip:200@127.0.0.1:" + KernelFixture.SipPort, kernel.OnProcessor(() => kernel.ssk.sipModule.registerServer.GetUserContact("200")).ToString());
             lock (kernel.gui.notices)
                 Assert.Contains("limited licence", kernel.gui.notices);
+        }
+    }
+
+    /// <summary>Kernel creation as the program's start makes it, on settings of its own.</summary>
+    [Collection("kernel")]
+    public class KernelCreationTests
+    {
+        [Fact]
+        public void AKernelThatCannotBeCreatedMakesCreateSyncThrow()
+        {
+            string settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "creation_settings.xml");
+            File.WriteAllText(settings, "<settings><setting name='LocalSIPPort' value='" + KernelFixture.SipPort + "'/></settings>");
+            Exception error = null;
+            // the stand-in of the SIP stack has no local audio device: a kernel with one can't be made
+            var creating = new Thread(() =>
+            {
+                try { new SoftswitchKernelCreator().CreateSync(settings, "tests", null, null, true, null); }
+                catch (Exception e) { error = e; }
+            }) { IsBackground = true };
+            creating.Start();
+            bool ended = creating.Join(10000);
+            StaticObjects.Dispose();
+            Assert.True(ended, "CreateSync does not return");
+            Assert.IsType<NotSupportedException>(error.InnerException);
         }
     }
 }

@@ -45,24 +45,38 @@ namespace CYNOVIA.Softswitch
             StaticObjects.Processor.Enqueue(
                 delegate
                 {
-                    ssk = new SoftswitchKernel(eventSink, optionalMgc, createAudioDevice, enableCallbackQueue, gui,
+                    try
+                    {
+                        ssk = new SoftswitchKernel(eventSink, optionalMgc, createAudioDevice, enableCallbackQueue, gui,
 
-                      delegate(SoftswitchKernel ssk)
-                      {
-                          if (userCallback != null)
+                          delegate(SoftswitchKernel ssk)
                           {
-                              op.DoCallback(ssk);
-                          }
+                              if (userCallback != null)
+                              {
+                                  op.DoCallback(ssk);
+                              }
 
-                          // Callers of BeginGetSSK that arrived before the kernel existed are
-                          // completed here, once, and then dropped.
-                          foreach (Operation aget in getSSKOperations)
-                          {
-                              aget.DoCallback(ssk);
-                          }
-
-                          getSSKOperations.Clear();
-                      });
+                              // Callers of BeginGetSSK that arrived before the kernel existed are
+                              // completed here, once, and then dropped. The kernel is published under
+                              // the same lock, so a later BeginGetSSK completes at once.
+                              List<Operation> waiting;
+                              lock (getSSKOperations)
+                              {
+                                  this.ssk = ssk;
+                                  waiting = new List<Operation>(getSSKOperations);
+                                  getSSKOperations.Clear();
+                              }
+                              foreach (Operation aget in waiting)
+                              {
+                                  aget.DoCallback(ssk);
+                              }
+                          });
+                    }
+                    catch (Exception exc)
+                    {
+                        // a kernel that cannot be created is reported to the caller
+                        op.DoCallbackWithException(exc);
+                    }
                 });
 
             return op;
@@ -93,15 +107,20 @@ namespace CYNOVIA.Softswitch
         {
             EventWaitHandle eventHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
             SoftswitchKernel createdSSK = null;
+            Exception creationException = null;
             // The callback queue is disabled here; the completion callback sets the wait handle,
-            // so this blocks until creation reports back.
+            // also when EndCreate throws, so this blocks until creation reports back.
             BeginCreate(optionalEventSink, optionalMgc, createAudioDevice, settingsFileName, logNamePrefix, false,
-                gui, ar => { createdSSK = EndCreate(ar); eventHandle.Set(); });
+                gui, ar => { try { createdSSK = EndCreate(ar); } catch (Exception exc) { creationException = exc; } eventHandle.Set(); });
             // WaitOne with no timeout only returns true, so this branch never throws; a failed
-            // creation surfaces as the exception rethrown from EndCreate instead.
+            // creation surfaces as the exception of EndCreate, thrown again here.
             if (!eventHandle.WaitOne())
             {
                 throw new Exception("cannot create SSK");
+            }
+            if (creationException != null)
+            {
+                throw creationException;
             }
             if (createdSSK == null)
             {
@@ -180,14 +199,15 @@ namespace CYNOVIA.Softswitch
 
             // If the kernel exists the callback runs synchronously on the calling thread;
             // otherwise it is deferred until creation finishes.
-            if (ssk != null)
+            lock (getSSKOperations)
             {
-                op.DoCallback(ssk);
+                if (ssk == null)
+                {
+                    getSSKOperations.Add(op);
+                    return op;
+                }
             }
-            else
-            {
-                getSSKOperations.Add(op);
-            }
+            op.DoCallback(ssk);
 
             return op;
         }
