@@ -19,6 +19,8 @@ namespace CYNOVIA.Tests
         readonly List<string> requests = new List<string>();
         readonly Thread answering;
         volatile bool stop;
+        /// <summary>How many of the next fax offers (m=image) the media server refuses with 488.</summary>
+        volatile int faxOffersToRefuse;
 
         public MediaServerTests(KernelFixture kernel)
         {
@@ -28,7 +30,7 @@ namespace CYNOVIA.Tests
             kernel.Setting(SettingsNames.MediaServerSipUri, "sip:ms@127.0.0.1:" + mediaServer.Port);
         }
 
-        /// <summary>Answers each INVITE with an m-line on the media server's RTP port for every m-line of its offer, and each BYE.</summary>
+        /// <summary>Answers each INVITE with an m-line on the media server's RTP port for every audio or image m-line of its offer, and each BYE.</summary>
         void Answer()
         {
             while (!stop)
@@ -42,12 +44,23 @@ namespace CYNOVIA.Tests
                     mediaServer.Respond(request);
                     continue;
                 }
-                string sdp = "v=0\no=ms 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\n";
-                foreach (Match m in Regex.Matches(SipPeer.Body(request), @"m=audio (\d+)[^\n]*\n(?:[^m][^\n]*\n)*"))
+                if (request.Contains("m=image") && faxOffersToRefuse > 0)
                 {
+                    faxOffersToRefuse--;
+                    mediaServer.Respond(request, 488, "Not Acceptable Here");
+                    continue;
+                }
+                string sdp = "v=0\no=ms 1 1 IN IP4 127.0.0.1\ns=-\nc=IN IP4 127.0.0.1\nt=0 0\n";
+                foreach (Match m in Regex.Matches(SipPeer.Body(request), @"m=(audio|image) (\d+)[^\n]*\n(?:[^m][^\n]*\n)*"))
+                {
+                    if (m.Groups[1].Value == "image")
+                    {
+                        sdp += "m=image " + mediaServer.RtpPort + " udptl t38\n";
+                        continue;
+                    }
                     string direction = Regex.Match(m.Value, "a=(sendrecv|sendonly|recvonly|inactive)").Groups[1].Value;
                     direction = direction == "sendonly" ? "recvonly" : direction == "recvonly" ? "sendonly" : direction == "" ? "sendrecv" : direction;
-                    sdp += "m=audio " + (m.Groups[1].Value == "0" ? 0 : mediaServer.RtpPort) + " RTP/AVP 8 101\na=rtpmap:8 PCMA/8000\na=rtpmap:101 telephone-event/8000\na=" + direction + "\n";
+                    sdp += "m=audio " + (m.Groups[2].Value == "0" ? 0 : mediaServer.RtpPort) + " RTP/AVP 8 101\na=rtpmap:8 PCMA/8000\na=rtpmap:101 telephone-event/8000\na=" + direction + "\n";
                 }
                 mediaServer.Respond(request, 200, "OK", "application/sdp", sdp);
             }
@@ -91,7 +104,35 @@ namespace CYNOVIA.Tests
                 Assert.StartsWith("SIP/2.0 200", p.Call("ms_conference"));
                 Assert.True(KernelFixture.WaitUntil(() => Received("INVITE", ".central")));
                 p.HangUp();
-                Assert.True(KernelFixture.WaitUntil(() => Received("BYE", ".proxy") && Received("BYE", ".central"), 10000));
+                Assert.True(KernelFixture.WaitUntil(() => Received("BYE", ".proxy"), 10000));
+                // the central point's disconnection from the ended member completes at once
+                Assert.True(KernelFixture.WaitUntil(() => Received("BYE", ".central"), 3000));
+            }
+        }
+
+        [Fact]
+        public void AFaxOfferRefusedByTheMediaServerOrByTheCallRaisesErrorAndTheNextFaxIsOfferedAgain()
+        {
+            kernel.Client("ms_fax", "<callxml><accept/><on event='sipinfo:fax1'><sendfax value='doc.tif'/></on>" +
+                "<on event='sipinfo:fax2'><sendfax value='doc.tif'/></on><on event='sipinfo:fax3'><sendfax value='doc.tif'/></on>" +
+                "<on event='error'><sendsipinfo value='fax error'/></on><wait value='20s'/></callxml>");
+            using (var phone = new SipPeer())
+            {
+                Assert.StartsWith("SIP/2.0 200", phone.Call("ms_fax"));
+                // refused by the media server: the fax fails and the point's next offer still goes out
+                faxOffersToRefuse = 1;
+                phone.Request("INFO", "", "text/plain", "fax1");
+                Assert.Equal("fax error", SipPeer.Body(phone.ReceiveAndAnswer("INFO")));
+                // refused by the call, twice: the failed fax leaves the point free for the next
+                foreach (string info in new[] { "fax2", "fax3" })
+                {
+                    phone.Request("INFO", "", "text/plain", info);
+                    string reinvite = phone.ReceiveRequest("INVITE");
+                    Assert.Contains("m=image", reinvite);
+                    phone.Respond(reinvite, 488, "Not Acceptable Here");
+                    Assert.Equal("fax error", SipPeer.Body(phone.ReceiveAndAnswer("INFO")));
+                }
+                phone.Request("BYE");
             }
         }
     }

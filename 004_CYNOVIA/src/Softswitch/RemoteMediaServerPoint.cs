@@ -345,12 +345,12 @@ namespace CYNOVIA.Softswitch
     {
       try
       {
-        Operation.End (ar);
-        if (!(ar is SessionModificationOperation))
-          throw new System.ArgumentException ("");
         // The pending operation is cleared before the answer is read, so the next queued
         // modification can go ahead even if this one failed.
         this.currentSessionModificationOperation = null;
+        Operation.End (ar);
+        if (!(ar is SessionModificationOperation))
+          throw new System.ArgumentException ("");
         SessionModificationOperation op = (ar as SessionModificationOperation);
         SessionDescription answer = op.EndModifySession ();
         if (answer != null)
@@ -362,6 +362,7 @@ namespace CYNOVIA.Softswitch
       catch (Exception)
       {
         this.ssk.RaiseMediaServerDisconnectedEvent (this.location.URI);
+        throw;
       }
     }
 
@@ -486,7 +487,15 @@ namespace CYNOVIA.Softswitch
     {
       this.BeginModifySession (newSdpOffer, delegate(IAsyncResult ar)
         {
-          this.EndModifySession (ar);
+          try
+          {
+            this.EndModifySession (ar);
+          }
+          catch (Exception e)
+          {
+            op.DoCallbackWithException (e);
+            return;
+          }
           // Only the media server's answered stream at this index is passed on to the call as a
           // one-stream SDP.
           SessionDescription sdpAnswerOfMediaServer = this.lastSdpAnswerFromMediaServer.streams[mediaStreamIndex].CreateCopy ().GetSessionDescription(this.name);  
@@ -600,7 +609,15 @@ namespace CYNOVIA.Softswitch
                   newMsdp.streams[mediaStreamIndex].CopyFrom (peerCallSdpAnswerOnMediaServerOffer.streams[0]);
                   this.BeginModifySession (newMsdp, delegate(IAsyncResult ar3)
                     {
-                      this.EndModifySession (ar3);
+                      try
+                      {
+                        this.EndModifySession (ar3);
+                      }
+                      catch (Exception e)
+                      {
+                        op.DoCallbackWithException (e);
+                        return;
+                      }
                       if(!this.connectedPoints.ContainsKey(peerCall))
                       {
                         this.OnConnectedPoint (new PointConnectionInfo (peerCall, mediaDirection)
@@ -668,7 +685,15 @@ namespace CYNOVIA.Softswitch
                                          newMediaServerSdpOffer.streams[i].CopyFrom (sdp.streams[0]);
                                          this.BeginModifySession (newMediaServerSdpOffer, delegate(IAsyncResult ar)
                                            {
-                                             this.EndModifySession (ar);
+                                             try
+                                             {
+                                               this.EndModifySession (ar);
+                                             }
+                                             catch (Exception e)
+                                             {
+                                               op.DoCallbackWithException (e);
+                                               return;
+                                             }
                                              // The in-process peer can go away during the
                                              // renegotiation, so it is checked again before its
                                              // remote SDP is set.
@@ -715,7 +740,15 @@ namespace CYNOVIA.Softswitch
                                    int newStreamIndex = (msdso.streams.Count - 1);
                                    this.BeginModifySession (msdso, delegate(IAsyncResult ar)
                                      {
-                                       this.EndModifySession (ar);
+                                       try
+                                       {
+                                         this.EndModifySession (ar);
+                                       }
+                                       catch (Exception e)
+                                       {
+                                         op.DoCallbackWithException (e);
+                                         return;
+                                       }
                                        if (!peerPoint.IsOperable)
                                        {
                                          op.DoCallbackWithException (new ApplicationException ("inprocess point became not operable"));
@@ -896,15 +929,23 @@ namespace CYNOVIA.Softswitch
                     }
                     else if (peerPoint is MgcpCallPoint)
                     {
-                      // The SDP here holds only the MGCP connection's audio stream, unlike the
-                      // other branches, which copy the last offer.
-                      SessionDescription mdcxSdp = new SessionDescription (((MgcpCallPoint)peerPoint).sdpResponseToCrcx.Name);
+                      // The MGCP connection's audio stream is appended to a copy of the last offer,
+                      // as in the other branches, since the offer may not lose streams.
+                      SessionDescription mdcxSdp = new SessionDescription (this.lastSdpOfferToMediaServer);
                       mdcxSdp.streams.Add (((MgcpCallPoint)peerPoint).sdpResponseToCrcx.GetMediaStream (MediaType.audio));
                       int streamIndex = mdcxSdp.streams.Count - 1;
                       MgcpCallPoint mgcpPoint = peerPoint as MgcpCallPoint;
                       this.BeginModifySession (mdcxSdp, ar2 =>
                       {
-                          this.EndModifySession (ar2);
+                          try
+                          {
+                            this.EndModifySession (ar2);
+                          }
+                          catch (Exception e)
+                          {
+                            op.DoCallbackWithException (e);
+                            return;
+                          }
                           SessionDescription offer = new SessionDescription (this.name, new List<MediaStreamDescription> (new MediaStreamDescription[] { lastSdpAnswerFromMediaServer.streams[streamIndex] }));
                           Dictionary<string, string> prmtrs = new Dictionary<string, string> ();
                           prmtrs.Add ("C", MgcpModule.CallID.ToString ());
@@ -916,17 +957,18 @@ namespace CYNOVIA.Softswitch
                               try
                               {
                                 MgcpResponse response = mgcpPoint.mgcpModule.EndSendRequest (iar);
-                                // Only a 200 response is logged as a success. The connection is
-                                // recorded and op completes for any response that does arrive.
-                                if (response.ResponseCode == 200)
-                                  Logs.WriteToLog (LogModule.ms, this, LogLevel.Info, "Mgcp point is connected to remote media server point");
+                                // Only a 200 response connects the points; any other code fails op.
+                                if (response.ResponseCode != 200)
+                                  throw new Exception (string.Format ("MDCX request failed with response code {0}", response.ResponseCode));
+                                Logs.WriteToLog (LogModule.ms, this, LogLevel.Info, "Mgcp point is connected to remote media server point");
                                 this.OnConnectedPoint (new PointConnectionInfo (mgcpPoint, mediaDirection) { StreamIndex = streamIndex });
-                                op.DoCallback ();
                               }                              
                               catch (Exception e)
                               {
                                 Logs.WriteError (e.ToString ());
+                                op.OnException (e);
                               }
+                              op.DoCallback ();
                             }
                           );
                         }
@@ -1046,12 +1088,13 @@ namespace CYNOVIA.Softswitch
                                                }
                                              );
                                             }
+                                          else op.DoCallback ();
                                           },
                                           delegate(ref string reason)
                                           {
                                             // The test passes once the peer has no SDP change
                                             // pending or has been disposed. A disposed peer is
-                                            // skipped, and op is then never completed.
+                                            // skipped, and op then completes at once.
                                             if (p.currentSessionModificationOperation != null && !p.IsDisposed)
                                             {
                                               reason = string.Format("point {0} is modifying SDP. operation: {1}", p, p.currentSessionModificationOperation);
@@ -1699,6 +1742,7 @@ namespace CYNOVIA.Softswitch
               }
               catch (System.Exception e)
               {
+                this.faxOperation = null;
                 op.DoCallbackWithException (e);
               }
             }
@@ -1855,7 +1899,8 @@ namespace CYNOVIA.Softswitch
                                      op.WriteMessageToLog (LogModule.points, "..waiting to access point SDP complete");
                                      if (!point.IsOperable)
                                      {
-                                       op.WriteMessageToLog (LogModule.points, "..point became not operable"); return;
+                                       op.WriteMessageToLog (LogModule.points, "..point became not operable");
+                                       op.DoCallbackWithException (new InvalidOperationException (string.Format ("point {0} became not operable", point))); return;
                                      }
                                      point.CheckSdpAnswerFromMediaServer ();
                                      if (point.lastSdpAnswerFromMediaServer == null)
@@ -1874,7 +1919,14 @@ namespace CYNOVIA.Softswitch
                                          {
                                            point.BeginModifySession (new CYNOVIA.RFC2327.SessionDescription (point.lastSdpOfferToMediaServer), delegate(IAsyncResult ar)
                                              {
-                                               point.EndModifySession (ar);
+                                               try
+                                               {
+                                                 point.EndModifySession (ar);
+                                               }
+                                               catch (Exception e)
+                                               {
+                                                 op.OnException (e);
+                                               }
                                                op.DoCallback (i);
                                              }
                                              );
