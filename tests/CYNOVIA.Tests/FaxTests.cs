@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -43,6 +46,13 @@ namespace CYNOVIA.Tests
                 return null;
             Thread.Sleep(100);
             return File.ReadAllBytes(path);
+        }
+
+        /// <summary>An IPv4 address of this host other than loopback; loopback if it has none.</summary>
+        static string OwnAddress()
+        {
+            return NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).Select(a => a.ToString()).DefaultIfEmpty("127.0.0.1").First();
         }
 
         [Fact]
@@ -134,13 +144,16 @@ namespace CYNOVIA.Tests
             using (var phone = new SipPeer())
             {
                 Assert.StartsWith("SIP/2.0 200", phone.Call("805"));
-                phone.Request("INVITE", "", "application/sdp", phone.T38Sdp());
+                // the phone's fax media on another address of this host than the receiving leg's
+                string address = OwnAddress();
+                phone.Request("INVITE", "", "application/sdp", phone.T38Sdp().Replace("c=IN IP4 127.0.0.1", "c=IN IP4 " + address));
                 string answer = phone.Receive("^SIP/2.0 200");
                 Assert.NotNull(answer);
                 phone.Request("ACK");
-                // the UDP proxy of the bridge, not the receiving leg itself
+                // the UDP proxy of the bridge, not the receiving leg itself, on its side facing the phone
                 var proxy = new IPEndPoint(IPAddress.Parse(Regex.Match(answer, @"c=IN IP4 (\S+)").Groups[1].Value),
                     int.Parse(Regex.Match(answer, @"m=image (\d+)").Groups[1].Value));
+                Assert.Equal(address, proxy.Address.ToString());
                 for (int offset = 0; offset < tiff.Length; offset += 400)
                 {
                     byte[] datagram = new byte[Math.Min(400, tiff.Length - offset)];

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using CYNOVIA.Softswitch;
 using Xunit;
 
@@ -236,6 +237,32 @@ namespace CYNOVIA.Tests
             SipPeer phone = CallClient("722", "<accept/><wait value='10s'/>");
             phone.Request("REFER", "Refer-To: <sip:x@127.0.0.1>\n");
             Assert.NotNull(phone.Receive("^SIP/2.0 603"));
+        }
+
+        [Fact]
+        public void AReconnectionOfTheCallsPointThatTheCallRefusesCompletesWithTheError()
+        {
+            SipPeer phone = CallClient("725", "<accept/><wait value='10s'/>");
+            SipCall call = kernel.OnProcessor(() => kernel.ssk.Calls.Find(c => c.SipCallId == phone.callId));
+            Point proxy = null;
+            kernel.OnProcessor(() => { call.BeginGetPoint(ar => proxy = call.EndGetPoint(ar)); return 0; });
+            // as after a T.38 relay: the proxy point is disconnected and connected again by a re-INVITE
+            Exception error = null;
+            var done = new ManualResetEvent(false);
+            kernel.OnProcessor(() =>
+            {
+                proxy.BeginDestroyConnection(call.callPoint, ar => proxy.EndDestroyConnection(ar));
+                call.callPoint.BeginDestroyConnection(proxy, ar => call.callPoint.EndDestroyConnection(ar));
+                proxy.BeginCreateOrModifyConnection(call.callPoint, MediaDirection.Both, ar =>
+                {
+                    try { proxy.EndCreateOrModifyConnection(ar); } catch (Exception e) { error = e; }
+                    done.Set();
+                });
+                return 0;
+            });
+            phone.Respond(phone.ReceiveRequest("INVITE"), 488, "Not Acceptable Here");
+            Assert.True(done.WaitOne(5000), "the connection never completes");
+            Assert.NotNull(error);
         }
 
         [Fact]

@@ -420,11 +420,18 @@ namespace CYNOVIA.Softswitch
                     Operation op = new Operation(userCallback2);
                     BeginModifySession(offer, delegate(IAsyncResult ar1)
                     {
-                        EndModifySession(ar1);
-                        // After the exchange, RemoteSessionDescription_Audio holds the answer just
-                        // received, if its first stream is audio.
-                        proxyStream.SetRemoteSDP(RemoteSessionDescription_Audio, MediaDirection.Both, 0, 0);
-                        OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
+                        try
+                        {
+                            EndModifySession(ar1);
+                            // After the exchange, RemoteSessionDescription_Audio holds the answer just
+                            // received, if its first stream is audio.
+                            proxyStream.SetRemoteSDP(RemoteSessionDescription_Audio, MediaDirection.Both, 0, 0);
+                            OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
+                        }
+                        catch (Exception ex)
+                        {
+                            op.OnException(ex);
+                        }
                         op.DoCallback();
                     }
                     );
@@ -700,9 +707,9 @@ namespace CYNOVIA.Softswitch
                             currentT38Proxy.EndConnect2(streamD.ConnectionData.Address, streamD.port);
                             SessionDescription sdp = new SessionDescription(sdpFromEndpoint2);
                             sdp.streams[0].port = localPort1;
-                            sdp.streams[0].ConnectionData.Address = localAddress2;
+                            sdp.streams[0].ConnectionData.Address = localAddress1;
                             // The answer to endpoint1 takes endpoint2's answer with the proxy's
-                            // first port substituted.
+                            // first address and port substituted.
                             endpoint1Offerer.Answer(this, sdp, StatusCode.OK, null);
                             // Once T.38 flows through the UDP proxy, the audio connections between
                             // each call's proxy point and its call legs are removed, on both
