@@ -240,6 +240,18 @@ namespace CYNOVIA.Tests
         }
 
         [Fact]
+        public void AProvisionalNotifyOfABlindTransferIsNoFailure()
+        {
+            SipPeer phone = CallClient("724", "<accept/><on event='callfailure'><sendsipinfo value='failed'/></on>" +
+                "<transfer mode='blind' value='sip:b@127.0.0.1'/><wait value='10s'/>");
+            phone.Respond(phone.ReceiveRequest("REFER"), 202, "Accepted");
+            phone.Request("NOTIFY", "Event: refer\nSubscription-State: active\n", "message/sipfrag", "SIP/2.0 100 Trying\n");
+            Assert.Null(phone.Receive("^INFO ", 1000));
+            phone.Request("NOTIFY", "Event: refer\nSubscription-State: terminated\n", "message/sipfrag", "SIP/2.0 200 OK\n");
+            phone.ReceiveAndAnswer("BYE");
+        }
+
+        [Fact]
         public void AReconnectionOfTheCallsPointThatTheCallRefusesCompletesWithTheError()
         {
             SipPeer phone = CallClient("725", "<accept/><wait value='10s'/>");
