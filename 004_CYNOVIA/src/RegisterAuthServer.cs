@@ -111,7 +111,7 @@ namespace CYNOVIA
 				if (!users.TryGetValue(userName, out oldUser)) {
 					// Only checked for new names. Users who are already registered can always
 					// renew.
-					if (users.Count > maxUsersCount) {
+					if (users.Count >= maxUsersCount) {
 						Logs.WriteToLog(LogModule.regauth, null, LogLevel.Warning, "too many users registered ({0})", users.Count);
 						return StatusCode.ServiceUnavailable;
 					}
