@@ -423,7 +423,7 @@ namespace CYNOVIA.Softswitch
             {
                 lock (ssk.terms2)
                 {
-                    SipCall call;
+                    SipCall call = null;
                     try
                     {
                         string callerId, route;
@@ -461,6 +461,11 @@ namespace CYNOVIA.Softswitch
                     catch(Exception ex)
                     {
                         Logs.OnException(ex, null, "creating incoming call term", true);
+                        if (call != null)
+                        {
+                            ssk.TimerOn10ms -= call.SSK_TimerOn10ms;
+                            ssk.TimerOn1s -= call.SSK_TimerOn1s;
+                        }
                         sipUA.EndSession(StatusCode.ServiceUnavailable, null, new MessageHeaders("Warning",ex.Message));
                         if (sipUA != null && Marshal.IsComObject(sipUA)) Marshal.ReleaseComObject(sipUA);
                         if (remoteSDPAgent != null && Marshal.IsComObject(remoteSDPAgent)) Marshal.ReleaseComObject(remoteSDPAgent);
