@@ -21,6 +21,8 @@ namespace CYNOVIA.Tests
         volatile bool stop;
         /// <summary>How many of the next fax offers (m=image) the media server refuses with 488.</summary>
         volatile int faxOffersToRefuse;
+        /// <summary>How many more INVITEs the media server answers before it refuses each with 488; below zero, all.</summary>
+        volatile int invitesToAnswer = -1;
 
         public MediaServerTests(KernelFixture kernel)
         {
@@ -44,6 +46,13 @@ namespace CYNOVIA.Tests
                     mediaServer.Respond(request);
                     continue;
                 }
+                if (invitesToAnswer == 0)
+                {
+                    mediaServer.Respond(request, 488, "Not Acceptable Here");
+                    continue;
+                }
+                if (invitesToAnswer > 0)
+                    invitesToAnswer--;
                 if (request.Contains("m=image") && faxOffersToRefuse > 0)
                 {
                     faxOffersToRefuse--;
@@ -93,6 +102,20 @@ namespace CYNOVIA.Tests
                 Assert.Contains("m=audio " + mediaServer.RtpPort + " ", invite);
                 a.Request("BYE");
             }
+        }
+
+        [Fact]
+        public void ACallIsRefusedWhenTheMediaServerRefusesItsPointOrTheConnectionToIt()
+        {
+            kernel.Client("ms_refused", "<callxml><accept/><wait value='5s'/></callxml>");
+            // the point's INVITE refused, then the re-INVITE that connects the call to it
+            foreach (int answered in new[] { 0, 1 })
+                using (var a = new SipPeer())
+                {
+                    invitesToAnswer = answered;
+                    Assert.StartsWith("SIP/2.0 503", a.Call("ms_refused"));
+                }
+            invitesToAnswer = -1;
         }
 
         [Fact]

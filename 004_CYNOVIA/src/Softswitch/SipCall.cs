@@ -1739,7 +1739,15 @@ namespace CYNOVIA.Softswitch
                                                                                                        // to the call point completes. Until then,
                                                                                                        // BeginGetPoint callers keep waiting.
                                                                                                        this.proxyPoint = proxyPoint;
-                                                                                                       proxyPoint.EndCreateOrModifyConnection(ar2);
+                                                                                                       try
+                                                                                                       {
+                                                                                                           proxyPoint.EndCreateOrModifyConnection(ar2);
+                                                                                                       }
+                                                                                                       catch (Exception exc)
+                                                                                                       {
+                                                                                                           OnProxyPointFailed(exc);
+                                                                                                           return;
+                                                                                                       }
                                                                                                        StaticObjects.ReportMainThreadIsAlive();
                                                                                                        Logs.WriteToLog(LogModule.ssk, this, LogLevel.Debug, " @Call.BeginCreateAndConnectProxyPoint() connected proxy point {0} for call", proxyPoint);
                                                                                                        EnableSignalDetectorIfNeeded();
@@ -1758,9 +1766,22 @@ namespace CYNOVIA.Softswitch
                                                   }
                                                   catch (Exception exc)
                                                   {
-                                                      Logs.OnException(exc, this, "creating initial point", false);
+                                                      OnProxyPointFailed(exc);
                                                   }
                                               });
+        }
+
+        /// <summary>
+        /// A proxy point that can't be created or connected ends the call: an outgoing call not yet
+        /// sent is disposed as a failed creation, any other call is ended with 503.
+        /// </summary>
+        void OnProxyPointFailed(Exception exc)
+        {
+            Logs.OnException(exc, this, "creating initial point", false);
+            if (sipUA == null)
+                OnExceptionWhileCreatingOutgoingCall(exc);
+            else if (!IsDisposed)
+                DisposeOnInternalCause(StatusCode.ServiceUnavailable, "media not connected");
         }
 
         private void proxyPoint_IdleMediaEvent(Point connectedPoint, TimeSpan idleTime)
