@@ -179,9 +179,6 @@ namespace CYNOVIA.Softswitch
                         }
                         referenceHolder.DisposeAndReleaseAll();
                     });
-                    // the disconnection from a point that is already disposed never completes
-                    // (RemoteMediaServerPoint): the central point is released anyway
-                    ssk.delayedEvents.Add(TimeSpan.FromSeconds(5), referenceHolder.DisposeAndReleaseAll);
                 }
                 catch (Exception exc)
                 {
