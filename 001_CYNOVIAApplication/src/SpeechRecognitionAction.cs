@@ -44,21 +44,20 @@ namespace CYNOVIA.Application
 
             string maxTime=session.GetOptionalAttribute(e, "maxtime");
             // Without maxtime, recognition goes on until a handler of an event takes over.
-            if (!string.IsNullOrEmpty(maxTime))
-            {
-                TimeSpan delay = TimeSpanConvertor.TimeSpanFromStr(maxTime);
-                session.Call.SSK.delayedEvents.Add(delay,
-                    delegate()
+            if (string.IsNullOrEmpty(maxTime))
+                return op;
+            TimeSpan delay = TimeSpanConvertor.TimeSpanFromStr(maxTime);
+            session.Call.SSK.delayedEvents.Add(delay,
+                delegate()
+                {
+                    if (session.Call.IsDisposed)
                     {
-                        if (session.Call.IsDisposed)
-                        {
-                            return;
-                        }
-                        session.Call.BeginDestroySR();
-                        op.DoCallback();
+                        return;
                     }
-                );
-            }
+                    session.Call.BeginDestroySR();
+                    op.DoCallback();
+                }
+            );
 
             return op;
         }
