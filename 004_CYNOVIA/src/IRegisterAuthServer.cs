@@ -14,8 +14,8 @@ namespace CYNOVIA
         string GetUserPassword(string userName);
 
         /// <summary>
-        /// Null: a new user was registered; Failure: a registered user renewed; a SIP status (300 and above)
-        /// refuses the REGISTER with that response.
+        /// Null: the user was registered or renewed; a SIP status (300 and above) refuses the REGISTER
+        /// with that response.
         /// </summary>
         StatusCode OnUserRegistered(string userName, string contact, int expires);
     }

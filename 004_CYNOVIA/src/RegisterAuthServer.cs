@@ -123,7 +123,7 @@ namespace CYNOVIA
 					return StatusCode.Null;
 				} else {
 					oldUser.Update(AbstractCallUri.ParseUri(contact), expires);
-					return StatusCode.Failure;
+					return StatusCode.Null;
 				}
 			} catch (Exception ex) {
 				Logs.OnException(ex, this, "registering", true);
