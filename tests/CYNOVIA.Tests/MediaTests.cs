@@ -187,13 +187,13 @@ namespace CYNOVIA.Tests
         {
             using (var b = new SipPeer())
             foreach (string callerId in new[] { "peer", "office/7" })
-            using (var a = new SipPeer())
+            using (var a = new SipPeer { user = callerId })
             {
                 string folder = kernel.Client("media_cdr", "<callxml><accept/><transfer value='sip:bob@127.0.0.1:" + b.Port + "'/><exit/></callxml>",
                     "saveCDR='true' recordCDRTalks='true'");
                 if (Directory.Exists(Path.Combine(folder, "cdr")))
                     Directory.Delete(Path.Combine(folder, "cdr"), true);
-                string ok = callerId == "peer" ? a.Call("media_cdr") : CallFrom(a, "media_cdr", callerId);
+                string ok = a.Call("media_cdr");
                 Assert.StartsWith("SIP/2.0 200", ok);
                 b.Answer(b.ReceiveRequest("INVITE"));
                 a.SendTone(ok, 1000).Join();
@@ -211,19 +211,6 @@ namespace CYNOVIA.Tests
         }
 
         #region helpers
-
-        /// <summary>Calls the client as SipPeer.Call does, from the caller id given (SipPeer.Call calls from "peer").</summary>
-        static string CallFrom(SipPeer peer, string client, string callerId)
-        {
-            peer.requestUri = "sip:" + client + "@127.0.0.1:" + KernelFixture.SipPort;
-            peer.Send(string.Format("INVITE {0} SIP/2.0\nVia: SIP/2.0/UDP 127.0.0.1:{1};branch=z9hG4bK{2}\nFrom: <sip:{3}@127.0.0.1:{1}>;tag={4}\n" +
-                "To: <{0}>\nCall-ID: {5}\nCSeq: 0 INVITE\nContact: <sip:peer@127.0.0.1:{1}>\nMax-Forwards: 70\nContent-Type: application/sdp\nContent-Length: {6}\n\n{7}",
-                peer.requestUri, peer.Port, Guid.NewGuid().ToString("N"), callerId, peer.localTag, peer.callId, peer.Sdp().Replace("\n", "\r\n").Length, peer.Sdp()));
-            string response = peer.Receive(@"^SIP/2.0 [2-6]\d\d", 10000);
-            peer.remoteTag = Regex.Match(SipPeer.Header(response, "To"), "tag=([^;>]+)").Groups[1].Value;
-            peer.Request("ACK");
-            return response;
-        }
 
         /// <summary>20 ms frames of sound in an A-law WAV file.</summary>
         static int LoudFrames(byte[] wav)

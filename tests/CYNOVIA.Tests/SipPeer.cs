@@ -25,6 +25,8 @@ namespace CYNOVIA.Tests
         public readonly string localTag = "p" + Guid.NewGuid().ToString("N").Substring(0, 8);
         public string remoteTag;
         public string requestUri;
+        /// <summary>The user part of the From URI of this peer's requests (the caller id the program sees).</summary>
+        public string user = "peer";
         int cseq = 1;
         readonly IPEndPoint program = new IPEndPoint(IPAddress.Loopback, KernelFixture.SipPort);
         public int Port { get { return ((IPEndPoint)udp.Client.LocalEndPoint).Port; } }
@@ -112,7 +114,7 @@ Max-Forwards: 70
             int number = method == "ACK" || method == "CANCEL" ? cseq - 1 : cseq++;
             string message = string.Format(@"{0} {1} SIP/2.0
 Via: SIP/2.0/UDP 127.0.0.1:{2};branch=z9hG4bK{3}
-From: <sip:peer@127.0.0.1:{2}>;tag={4}
+From: <sip:{12}@127.0.0.1:{2}>;tag={4}
 To: <{1}>{5}
 Call-ID: {6}
 CSeq: {7} {0}
@@ -122,7 +124,7 @@ Max-Forwards: 70
 
 {11}", method, requestUri, Port, method == "CANCEL" ? inviteBranch : (method == "INVITE" ? inviteBranch = Guid.NewGuid().ToString("N") : Guid.NewGuid().ToString("N")),
                 localTag, remoteTag == null ? "" : ";tag=" + remoteTag, callId, number, extraHeaders,
-                contentType == null ? "" : "Content-Type: " + contentType + "\n", Encoding.ASCII.GetByteCount(body), body);
+                contentType == null ? "" : "Content-Type: " + contentType + "\n", Encoding.ASCII.GetByteCount(body), body, user);
             Send(message);
             return message;
         }
