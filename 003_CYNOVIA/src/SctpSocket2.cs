@@ -20,13 +20,13 @@ namespace CYNOVIA
 			Dispose(false);
 		}
 
-		void ec()
+		void Initialize()
 		{
 		}
 
 
 		// Clean-up method
-		void ed()
+		void Cleanup()
 		{
 			// Uncount. WSACleanup runs only when the last counted instance goes away, so live
 			// instances keep the library loaded.
@@ -193,8 +193,8 @@ namespace CYNOVIA
 						// The IPv4 address at offset 4 is passed as stored. IPAddress(long)
 						// expects network byte order in memory, so no ntohl is applied, unlike the
 						// port.
-						address = new IPAddress((long)*(uint*)((byte*)sa + 4));
-						ep = new IPEndPoint(address, (int)ntohs(*(ushort*)((byte*)sa + 2)));
+						address = new IPAddress(*(uint*)((byte*)sa + 4));
+						ep = new IPEndPoint(address, ntohs(*(ushort*)((byte*)sa + 2)));
 						break;
 					}
 
@@ -205,7 +205,7 @@ namespace CYNOVIA
 						// address bytes start at offset 8.
 						Marshal.Copy((IntPtr)((byte*)sa + 8), addressBytes, 0, 16);
 						address = new IPAddress(addressBytes);
-						ep = new IPEndPoint(address, (int)ntohs(*(ushort*)((byte*)sa + 2)));
+						ep = new IPEndPoint(address, ntohs(*(ushort*)((byte*)sa + 2)));
 						break;
 					}
 			}
@@ -541,7 +541,7 @@ namespace CYNOVIA
 			m_disposed = true;
 			if (m_socket != uint.MaxValue)
 				Close();
-			ed();
+			Cleanup();
 		}
 
 		public void Dispose()
