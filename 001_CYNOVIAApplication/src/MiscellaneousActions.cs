@@ -13,7 +13,6 @@ namespace CYNOVIA.Application
         public override IAsyncResult BeginExecute(Session session, System.Xml.Linq.XElement e, AsyncCallback userCallback)
         {
             var op = new Operation(userCallback);
-            var iResult = op;
             string connectionStr= session.GetOptionalAttribute(e, attr_connection),
                 command = session.GetOptionalAttribute(e, attr_command);
             Logs.WriteToLog(LogModule.AppS_Runtime, session, LogLevel.Flood, ">> RequestDbAction.BeginExecute('{0}')", command);
@@ -42,8 +41,7 @@ namespace CYNOVIA.Application
                                     session.SetUserVariable(var, val);
                             }
                         }
-                        Processor.Action dcb = null;
-                        StaticObjects.Processor.Enqueue(dcb ?? (dcb = () => op.DoCallback()));
+                        StaticObjects.Processor.Enqueue(() => op.DoCallback());
                     }
                     finally
                     {
@@ -61,7 +59,7 @@ namespace CYNOVIA.Application
                 a.EndInvoke(ar);
             }, null);
             Logs.WriteToLog(LogModule.AppS_Runtime, session, LogLevel.Flood, "<< RequestDbAction.BeginExecute()");
-            return iResult;
+            return op;
         }
         public override void EndExecute(IAsyncResult ar)
         {
@@ -92,7 +90,6 @@ namespace CYNOVIA.Application
             }
             else
             {
-                CYNOVIA.Action cb = null;
                 RecorderDescription rd;
                 var uri = session.GetOptionalAttribute(e, "uri");
                 if (uri != null)
@@ -132,11 +129,11 @@ namespace CYNOVIA.Application
                 else
                 {
                     Logs.WriteToLog(LogModule.AppS_Runtime, session, LogLevel.Flood, "<recordcall/> waiting for call answered event");
-                    session.Call.CallAnswered += cb ?? (cb=() =>
+                    session.Call.CallAnswered += () =>
                     {
                         Logs.WriteToLog(LogModule.AppS_Runtime, session, LogLevel.Flood, "<recordcall/> recording to {0}", rd);
                         StartRecord(session, rd);
-                    });
+                    };
                 }
             }
             op.DoCallback();
