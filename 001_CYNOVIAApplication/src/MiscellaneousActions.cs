@@ -234,7 +234,7 @@ namespace CYNOVIA.Application
     [Action(new string[] { "disconnect" })]
     public class DisconnectAction : Action
     {
-        public override IAsyncResult BeginExecute(Session session, System.Xml.Linq.XElement XElement, AsyncCallback userCallback)
+        public override IAsyncResult BeginExecute(Session session, System.Xml.Linq.XElement e, AsyncCallback userCallback)
         {
             var op = new Operation(userCallback);
             if (null != session.call && !session.call.IsDisposed)
@@ -251,11 +251,11 @@ namespace CYNOVIA.Application
     [Action(new string[] { "checktime" })]
     public class CheckTimeAction : Action
     {
-        public override IAsyncResult BeginExecute(Session session, System.Xml.Linq.XElement XElement, AsyncCallback userCallback)
+        public override IAsyncResult BeginExecute(Session session, System.Xml.Linq.XElement e, AsyncCallback userCallback)
         {
             var op = new Operation(userCallback);
-            var evt = session.GetAttribute(XElement, "event");
-            var res=CheckSpan(session, XElement, DateTime.Now);
+            var evt = session.GetAttribute(e, "event");
+            var res=CheckSpan(session, e, DateTime.Now);
             if (res ?? false)
             {
                 if (!session.RaiseEvent(evt, null))
