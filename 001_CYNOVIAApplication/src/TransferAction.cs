@@ -36,27 +36,27 @@ namespace CYNOVIA.Application
 
         #endregion
 
-        public override IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback)
+        public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
         {
             this.session = session;
             Operation op = new Operation(userCallback);
-            string[] destinations = session.GetAttribute(XElement, "value").Split(';');
-            BeginExecute(session, XElement, op, destinations,0);
+            string[] destinations = session.GetAttribute(e, "value").Split(';');
+            BeginExecute(session, e, op, destinations,0);
             return op;
 
         }
 
-        private void BeginExecute(Session session, XElement XElement, Operation op, string[] values, int index)
+        private void BeginExecute(Session session, XElement e, Operation op, string[] values, int index)
         {
             if (!answered && index < values.Length)
             {
-                BeginExecute(session, XElement, values[index], index == (values.Length - 1),
+                BeginExecute(session, e, values[index], index == (values.Length - 1),
                     ar =>
                     {
                         try
                         {
                             EndExecute(ar);
-                            BeginExecute(session, XElement, op, values, index + 1);
+                            BeginExecute(session, e, op, values, index + 1);
                         }
                         catch (Exception exc)
                         {
@@ -73,7 +73,7 @@ namespace CYNOVIA.Application
 
         }
 
-        private IAsyncResult BeginExecute(Session session, XElement XElement, string value, bool raiseEvents, AsyncCallback userCallback)
+        private IAsyncResult BeginExecute(Session session, XElement e, string value, bool raiseEvents, AsyncCallback userCallback)
         {
             this.session = session;
             callC_CDR = new CdrEventSink(session.applicationServer, session.ClientData, session.applicationServer.cdrWriter);
@@ -86,7 +86,7 @@ namespace CYNOVIA.Application
                     try
                     {
                         AbstractCallUri targetUri = session.EndGetRoute(ar);
-                        BeginExecute(session,op,targetUri,XElement,raiseEvents);                        
+                        BeginExecute(session,op,targetUri,e,raiseEvents);                        
                     }
                     catch (Exception exc)
                     {
@@ -99,10 +99,10 @@ namespace CYNOVIA.Application
         }
 
 
-        private void BeginExecute(Session session, Operation op,AbstractCallUri targetUri, XElement XElement, bool raiseEvents)
+        private void BeginExecute(Session session, Operation op,AbstractCallUri targetUri, XElement e, bool raiseEvents)
         {
             bool isBlindTransfer;
-            string mode = session.GetOptionalAttribute(XElement, "mode");
+            string mode = session.GetOptionalAttribute(e, "mode");
             if (mode == null)
             {
                 mode = "bridged";
@@ -127,7 +127,7 @@ namespace CYNOVIA.Application
             }
             else
             {
-                BeginBridgedTransfer(op, mode, session, XElement, targetUri, raiseEvents);
+                BeginBridgedTransfer(op, mode, session, e, targetUri, raiseEvents);
             }
         }
 
