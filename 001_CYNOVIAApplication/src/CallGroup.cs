@@ -11,16 +11,16 @@ namespace CYNOVIA.Application
     [Action("callgroup")]
     class CallGroup : Action
     {
-        public override IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback)
+        public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
         {
-            string name = session.GetAttribute(XElement, "value");
-            XElement groupNode = FindCallGroup(XElement, name);
+            string name = session.GetAttribute(e, "value");
+            XElement groupNode = FindCallGroup(e, name);
             if (groupNode == null)
                 throw new CallXmlException(string.Format("call group '{0}' not found", name));
-            return BeginExecute(session, XElement, name, groupNode, userCallback);
+            return BeginExecute(session, e, name, groupNode, userCallback);
         }
 
-        IAsyncResult BeginExecute(Session session, XElement XElement, string groupName, XElement groupNode, AsyncCallback userCallback)
+        IAsyncResult BeginExecute(Session session, XElement e, string groupName, XElement groupNode, AsyncCallback userCallback)
         {
             XAttribute modeAttr = groupNode.Attribute("mode");
             CallGroupMode mode = CallGroupMode.serial;
@@ -52,7 +52,7 @@ namespace CYNOVIA.Application
                 }
             }
 
-            string firstItem = session.GetOptionalAttribute(XElement, "firstitem");
+            string firstItem = session.GetOptionalAttribute(e, "firstitem");
             int firstIndex = -1;
             if (firstItem != null)
             {
@@ -88,19 +88,19 @@ namespace CYNOVIA.Application
                     Logs.WriteWarning("first item attribute value is not the number of an item. firstitem attribute will be ignored");
                 }
             }
-            return BeginExecute(session, groupNode, XElement, mode, items, userCallback);
+            return BeginExecute(session, groupNode, e, mode, items, userCallback);
         }
 
-        IAsyncResult BeginExecute(Session session, XElement groupNode, XElement XElement, CallGroupMode mode, List<CallGroupItem> items, AsyncCallback userCallback)
+        IAsyncResult BeginExecute(Session session, XElement groupNode, XElement e, CallGroupMode mode, List<CallGroupItem> items, AsyncCallback userCallback)
         {
             switch (mode)
             {
                 case CallGroupMode.serial:
-                    return new SerialCallOperation(session, XElement, groupNode, mode, false, items, userCallback);
+                    return new SerialCallOperation(session, e, groupNode, mode, false, items, userCallback);
                 case CallGroupMode.parallel:
-                    return new ParallelCallOperation(session, groupNode, XElement, mode, items, userCallback);
+                    return new ParallelCallOperation(session, groupNode, e, mode, items, userCallback);
                 case CallGroupMode.queue:
-                    return new QueueCallOperation(session, groupNode, XElement, mode, items, userCallback);
+                    return new QueueCallOperation(session, groupNode, e, mode, items, userCallback);
                 default:
                     throw new ArgumentException("invalid call group mode");
             }
@@ -141,7 +141,7 @@ namespace CYNOVIA.Application
 
         public class SerialCallOperation : Operation
         {
-            readonly XElement XElement;
+            readonly XElement actionNode;
             readonly Session session;
             readonly List<CallGroupItem> items;
             int itemsIndex;
@@ -150,11 +150,11 @@ namespace CYNOVIA.Application
             bool playingRingbacktone;
             bool addToContextBeforeAnswer;
 
-            public SerialCallOperation(Session session, XElement XElement, XElement groupNode, CallGroupMode mode, bool proxyDtmf, List<CallGroupItem> items, AsyncCallback userCallback)
+            public SerialCallOperation(Session session, XElement actionNode, XElement groupNode, CallGroupMode mode, bool proxyDtmf, List<CallGroupItem> items, AsyncCallback userCallback)
                 : base(userCallback)
             {
                 this.proxyDtmf = proxyDtmf;
-                this.XElement = XElement;
+                this.actionNode = actionNode;
                 this.session = session;
                 this.items = items;
                 if (items.Count == 0)
@@ -165,7 +165,7 @@ namespace CYNOVIA.Application
                 SoftswitchKernel ssk = session.applicationServer.ssk;
 
                 AbstractCall callA = session.Call;
-                string ringbackTone = session.GetOptionalAttribute(XElement, "ringbacktone");
+                string ringbackTone = session.GetOptionalAttribute(actionNode, "ringbacktone");
                 if (string.IsNullOrEmpty(ringbackTone))
                     ringbackTone = session.GetOptionalAttribute(groupNode, "ringbacktone");
                 if (!string.IsNullOrEmpty(ringbackTone))
@@ -219,7 +219,7 @@ namespace CYNOVIA.Application
                 bool callBAnswered = false;
                 Context context = null;
                 AbstractCall callB = null;
-                callB = session.BeginCreateOutgoingCall(targetUri, XElement, (exc) =>
+                callB = session.BeginCreateOutgoingCall(targetUri, actionNode, (exc) =>
                 {
                     if (playingRingbacktone)
                         callA.BeginStopAnnouncement();
@@ -285,7 +285,7 @@ namespace CYNOVIA.Application
                     callBAnswered = true;
                     session.cdr.OnAnsweredB(callB, session);
 
-                    string recordAudio = session.GetOptionalAttribute(XElement, "recordaudio");
+                    string recordAudio = session.GetOptionalAttribute(actionNode, "recordaudio");
                     if (recordAudio != null && context != null)
                     {
                         Uri recordUri = new Uri(recordAudio);
@@ -396,13 +396,13 @@ namespace CYNOVIA.Application
             // items whose route is not known yet: they are not in callingItems
             int routing;
 
-            readonly XElement XElement;
+            readonly XElement actionNode;
 
-            public ParallelCallOperation(Session session, XElement groupNode, XElement XElement, CallGroupMode mode, List<CallGroupItem> items, AsyncCallback userCallback)
+            public ParallelCallOperation(Session session, XElement groupNode, XElement actionNode, CallGroupMode mode, List<CallGroupItem> items, AsyncCallback userCallback)
                 : base(userCallback)
             {
                 this.session = session;
-                this.XElement = XElement;
+                this.actionNode = actionNode;
                 if (items.Count == 0)
                 {
                     DoCallback();
@@ -434,7 +434,7 @@ namespace CYNOVIA.Application
                 }
 
                 AbstractCall callA = session.Call;
-                string ringbackTone = session.GetOptionalAttribute(XElement, "ringbacktone");
+                string ringbackTone = session.GetOptionalAttribute(actionNode, "ringbacktone");
                 if (string.IsNullOrEmpty(ringbackTone))
                     ringbackTone = session.GetOptionalAttribute(groupNode, "ringbacktone");
                 if (!string.IsNullOrEmpty(ringbackTone))
@@ -460,7 +460,7 @@ namespace CYNOVIA.Application
 
                 bool callBAnswered = false;
                 AbstractCall callB = null;
-                callB = session.BeginCreateOutgoingCall(targetUri, XElement, (exc) =>
+                callB = session.BeginCreateOutgoingCall(targetUri, actionNode, (exc) =>
                 {
                     callingItems.RemoveAll((i) => i.CallGroupItem == item);
                     if (exc != null)
@@ -541,7 +541,7 @@ namespace CYNOVIA.Application
                     callA.BeginAddToContext(context, MediaDirection.Both);
                     callB.BeginAddToContext(context, MediaDirection.Both);
 
-                    string recordAudio = session.GetOptionalAttribute(XElement, "recordaudio");
+                    string recordAudio = session.GetOptionalAttribute(actionNode, "recordaudio");
                     if (recordAudio != null)
                     {
                         Uri recordUri = new Uri(recordAudio);
@@ -623,7 +623,7 @@ namespace CYNOVIA.Application
 
         class QueueCallOperation : Operation
         {
-            public QueueCallOperation(Session session, XElement groupNode, XElement XElement, CallGroupMode mode, List<CallGroupItem> items, AsyncCallback userCallback)
+            public QueueCallOperation(Session session, XElement groupNode, XElement actionNode, CallGroupMode mode, List<CallGroupItem> items, AsyncCallback userCallback)
                 : base(userCallback)
             {
             }
