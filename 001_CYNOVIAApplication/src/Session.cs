@@ -50,7 +50,7 @@ namespace CYNOVIA.Application
             }
         }
 
-        public String BaseMediaPath2
+        public String BaseMediaPath
         {
             get
             {
@@ -65,9 +65,9 @@ namespace CYNOVIA.Application
             }
         }
 
-        public static String GetBaseMediaPath2(String userId)
+        public static String GetBaseMediaPath(String userId)
         {
-            // Unlike BaseMediaPath2, this falls back to the application base directory and puts
+            // Unlike BaseMediaPath, this falls back to the application base directory and puts
             // "users" after the storage folder, not before it.
             String baseDirectory = StaticObjects.GetSettingsStringValue(SettingsNames.MediaStorageFolder);
             if (baseDirectory == null)
