@@ -36,7 +36,7 @@ namespace CYNOVIA.Application
             new Regex(@"'(?<str1>.*)'\W*=\W*'(?<str2>.*)'", RegexOptions.Compiled);
         private static readonly Regex regExInEquality =
             new Regex(@"'(?<str1>.*)'\W*!=\W*'(?<str2>.*)'", RegexOptions.Compiled);
-        private static readonly Regex regExM =
+        private static readonly Regex regExMatches =
             new Regex(@"'(?<str1>.*)'\W*matches\W*'(?<str2>.+)'", RegexOptions.Compiled);
         #endregion
 
@@ -497,7 +497,7 @@ namespace CYNOVIA.Application
             str2 = match.Groups["str2"].Value;
             if (!(String.IsNullOrEmpty(str1) && String.IsNullOrEmpty(str2)))
                 return str1 == str2;
-            match = regExM.Match(expression);
+            match = regExMatches.Match(expression);
             str1 = match.Groups["str1"].Value;
             str2 = match.Groups["str2"].Value;
             // The right-hand side is compiled as a regular expression on every call. An invalid
