@@ -710,23 +710,23 @@ namespace CYNOVIA.Application
             {
                 // syntax:  $rand(<min(inclusive)>,<max(inclusive)>)
                 String minLimit = figures[0], maxLimit = figures[1];
-                Int64 halfMinLimit, halfMaxLimit;
+                Int64 minValue, maxValue;
                 // IsInteger rejects signs and spaces, so negative limits fall through to the
                 // common-prefix branch below.
-                if (IsInteger(minLimit) && IsInteger(maxLimit) && Int64.TryParse(minLimit, out halfMinLimit) && Int64.TryParse(maxLimit, out halfMaxLimit))
+                if (IsInteger(minLimit) && IsInteger(maxLimit) && Int64.TryParse(minLimit, out minValue) && Int64.TryParse(maxLimit, out maxValue))
                 {
-                    if (halfMaxLimit < halfMinLimit)
+                    if (maxValue < minValue)
                     {
-                        Int64 t = halfMaxLimit;
-                        halfMaxLimit = halfMinLimit;
-                        halfMinLimit = t;
+                        Int64 t = maxValue;
+                        maxValue = minValue;
+                        minValue = t;
                     }
 
                     // Picks a value in [min, max] inclusive from the product of two random ints
                     // taken modulo the range size. Example: $rand(5,10) gives (product % 6) + 5,
                     // so 5 through 10. The product is non-negative because both factors are
                     // non-negative Int32 widened to Int64.
-                    return ((rnd.Next() * (Int64)rnd.Next()) % (halfMaxLimit - halfMinLimit + 1) + halfMinLimit).ToString();
+                    return ((rnd.Next() * (Int64)rnd.Next()) % (maxValue - minValue + 1) + minValue).ToString();
                 }
 
                 // Non-numeric limits are split at their longest common prefix, and only the
@@ -740,17 +740,17 @@ namespace CYNOVIA.Application
                 minLimit = minLimit.Substring(equalPos);
                 maxLimit = maxLimit.Substring(equalPos);
                 
-                if (Int64.TryParse(minLimit, out halfMinLimit) && Int64.TryParse(maxLimit, out halfMaxLimit))
+                if (Int64.TryParse(minLimit, out minValue) && Int64.TryParse(maxLimit, out maxValue))
                 {
-                    if (halfMaxLimit < halfMinLimit)
+                    if (maxValue < minValue)
                     {
-                        Int64 t = halfMaxLimit;
-                        halfMaxLimit = halfMinLimit;
-                        halfMinLimit = t;
+                        Int64 t = maxValue;
+                        maxValue = minValue;
+                        minValue = t;
                     }
                     // Leading zeros in the tail are not kept, so $rand(x05,x20) can yield "x7"
                     // rather than "x07".
-                    return staticPart + (((rnd.Next() * (Int64)rnd.Next()) % (halfMaxLimit - halfMinLimit + 1) + halfMinLimit)).ToString();
+                    return staticPart + (((rnd.Next() * (Int64)rnd.Next()) % (maxValue - minValue + 1) + minValue)).ToString();
                 }
             }
 
