@@ -16,10 +16,10 @@ namespace CYNOVIA.Application
 		/// Starts execution of the action
 		/// </summary>
 		/// <param name="session">A session which executes the action</param>
-		/// <param name="XElement">An XML element with action parameters</param>
+		/// <param name="e">An XML element with action parameters</param>
 		/// <param name="userCallback">A callback to be called when the action was executed.</param>
 		/// <returns>A result of an asynchronous operation performed by the action.</returns>
-		public abstract IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback);
+		public abstract IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback);
 
 		/// <summary>
 		/// Completes an action initiated by BeginExecute.

@@ -70,7 +70,7 @@ namespace CYNOVIA.Application
 		/// Runs one pass and then schedules the next from the completion callback, so passes never
 		/// overlap.
 		/// </summary>
-		void BeginExecute(Session session, XElement XElement, Uri callxmlLocation, Operation op, string varName, int iteration, int repeat)
+		void BeginExecute(Session session, XElement e, Uri callxmlLocation, Operation op, string varName, int iteration, int repeat)
 		{
 			if (varName != null)
 			{
@@ -78,7 +78,7 @@ namespace CYNOVIA.Application
 				session.SetUserVariable(varName, iteration.ToString());
 			}
 
-			session.ExecuteNodes(XElement, callxmlLocation, ar =>
+			session.ExecuteNodes(e, callxmlLocation, ar =>
 				{
 					session.EndExecuteNodes(ar);
 
@@ -90,7 +90,7 @@ namespace CYNOVIA.Application
 						return;
 					}
 
-					BeginExecute(session, XElement, callxmlLocation, op, varName, iteration, repeat);
+					BeginExecute(session, e, callxmlLocation, op, varName, iteration, repeat);
 				}
 				);
 		}

@@ -39,7 +39,7 @@ namespace CYNOVIA.Application
 			return value1;
 		}
 
-		void BeginExecute( Session session, XElement XElement, Operation op, string[] values, int index )
+		void BeginExecute( Session session, XElement e, Operation op, string[] values, int index )
 		{
 			if( index >= values.Length )
 			{
@@ -47,12 +47,12 @@ namespace CYNOVIA.Application
 				return;
 			}
 
-			BeginExecute( session, XElement, values[ index ], index == values.Length - 1, ( ar ) =>
+			BeginExecute( session, e, values[ index ], index == values.Length - 1, ( ar ) =>
 			{
 				try
 				{
 					EndExecute( ar );
-					BeginExecute( session, XElement, op, values, index + 1 );
+					BeginExecute( session, e, op, values, index + 1 );
 				}
 				catch( Exception exc )
 				{

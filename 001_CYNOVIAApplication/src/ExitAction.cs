@@ -6,7 +6,7 @@ namespace CYNOVIA.Application
     [Action("exit")]
     public class ExitAction : Action
     {
-        public override IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback)
+        public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
         {
             var op = new Operation(userCallback);
             session.Dispose();

@@ -17,11 +17,11 @@ namespace CYNOVIA.Application
 		#region Overriden
 
 		// Speaks an integer from 0 to 999 as Russian words through the call's announcement player.
-		public override IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback)
+		public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
 		{
 			this.session = session;
 			Operation op = new Operation(userCallback);
-			string number = session.GetAttribute(XElement, "value");
+			string number = session.GetAttribute(e, "value");
 
 			CYNOVIA.Softswitch.AbstractCall call = session.Call;
 

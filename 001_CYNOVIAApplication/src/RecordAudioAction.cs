@@ -14,11 +14,11 @@ namespace CYNOVIA.Application
         private IDisposable recorder;
         private DtmfEventHandler dtmfEventHandler;
 
-        public override IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback)
+        public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
         {
             op = new Operation(userCallback);
 
-            Uri uri = new Uri(session.GetAttribute(XElement, "value"));
+            Uri uri = new Uri(session.GetAttribute(e, "value"));
             if (uri.Scheme != "mailto")
             {
                 throw new ArgumentException("only mailto URI is allowed");

@@ -17,14 +17,14 @@ namespace CYNOVIA.Application
 
 		// Raises the value attribute as an external event in the session whose numeric id is
 		// given; a non-numeric id makes int.Parse throw.
-		public override IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback)
+		public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
 		{
 			Operation op = new Operation(userCallback);
 
-			string sessionIdStr = session.GetAttribute(XElement, attr_session);
+			string sessionIdStr = session.GetAttribute(e, attr_session);
 
 			Logs.Write(">>SendEventAction.BeginExecute({0}, {1}, {2})", session, sessionIdStr,
-				session.GetAttribute(XElement, "value"));
+				session.GetAttribute(e, "value"));
 
 			int sessionId = int.Parse(sessionIdStr);
 
@@ -36,7 +36,7 @@ namespace CYNOVIA.Application
                 // receiver's handler can read them.
                 childSession.SetSessionVariable("eventsenderId", session.id.ToString());
                 childSession.CopyUserVariablesFrom(session);
-				childSession.RaiseExternalEvent(session.GetAttribute(XElement, "value"));
+				childSession.RaiseExternalEvent(session.GetAttribute(e, "value"));
             }
             op.DoCallback();
             return op;

@@ -8,10 +8,10 @@ namespace CYNOVIA.Application
     {
         const string attr_value = "value";
 
-        public override IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback)
+        public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
         {
             Operation op = new Operation(userCallback);
-            string operationPath = GetPathInDirectory(Directories.GetApplicationFaxDirectory(session.ClientData.stringId), session.GetAttribute(XElement, attr_value));
+            string operationPath = GetPathInDirectory(Directories.GetApplicationFaxDirectory(session.ClientData.stringId), session.GetAttribute(e, attr_value));
             session.Call.BeginFaxOperation(operationPath, true,
                 ar =>
                 {

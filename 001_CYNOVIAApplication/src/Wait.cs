@@ -10,10 +10,10 @@ namespace CYNOVIA.Application
 
         private bool interrupted;
 
-        public override IAsyncResult BeginExecute(Session session, XElement XElement, AsyncCallback userCallback)
+        public override IAsyncResult BeginExecute(Session session, XElement e, AsyncCallback userCallback)
         {
             Operation op = new Operation(userCallback);
-            TimeSpan delay = TimeSpanConvertor.TimeSpanFromStr(session.GetAttribute(XElement, attr_value));
+            TimeSpan delay = TimeSpanConvertor.TimeSpanFromStr(session.GetAttribute(e, attr_value));
             session.applicationServer.ssk.delayedEvents.Add(delay,
                 delegate()
                 {
