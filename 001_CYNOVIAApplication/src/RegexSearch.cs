@@ -16,12 +16,12 @@ namespace CYNOVIA.Application
 			Operation op = new Operation(userCallback);
 
 			Regex regex = new Regex(session.GetAttribute(e, attr_regex));
-			string nmber = session.GetAttribute(e, "value");
+			string number = session.GetAttribute(e, "value");
 
 			Logs.WriteToLog(LogModule.ApplicationServer, session, LogLevel.Debug, ">> RegexSearch.BeginExecute('{0}', '{1}')",
-                regex, nmber);
+                regex, number);
 
-			Match m = regex.Match(nmber);
+			Match m = regex.Match(number);
 
 			// Each name in var must be a named group in the regex; when the match fails or the
 			// group is absent, the variable is set to an empty string.
