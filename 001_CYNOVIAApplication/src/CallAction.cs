@@ -35,8 +35,7 @@ namespace CYNOVIA.Application
 			{
 				throw new CallXmlException( "no options for <call> value" );
 			}
-			var value1 = allValues[ Session.GetRandomInteger( allValues.Count ) ].ToString();
-			return value1;
+			return allValues[ Session.GetRandomInteger( allValues.Count ) ].ToString();
 		}
 
 		void BeginExecute( Session session, XElement e, Operation op, string[] values, int index )
