@@ -19,7 +19,7 @@ namespace CYNOVIA.Application
 			TimerOn1s += CdrWriter_TimerOn1s;
 		}
 
-		int c;
+		int timerTicks;
 		public const string todayFileName = "today.cdr";
 		public const string yesterdayFileName = "yesterday.cdr";
 
@@ -74,7 +74,7 @@ namespace CYNOVIA.Application
 		{
 			// The 1 s tick fires the work on the first tick and then every 3600 ticks, about
 			// hourly.
-			if (c++ % 3600 != 0)
+			if (timerTicks++ % 3600 != 0)
 			{
 				return;
 			}
