@@ -418,10 +418,10 @@ namespace CYNOVIA.Application
 				}
 			}
 
-			string yesterdayPath = GetLastWeekFileName(userStringId);
+			string lastWeekPath = GetLastWeekFileName(userStringId);
 			try
 			{
-				File.Delete(yesterdayPath);
+				File.Delete(lastWeekPath);
 			}
 			catch
 			{
@@ -429,7 +429,7 @@ namespace CYNOVIA.Application
 
 			if (File.Exists(path))
 			{
-				File.Move(path, yesterdayPath);
+				File.Move(path, lastWeekPath);
 			}
 
 			doc = new XmlDocument();
@@ -481,10 +481,10 @@ namespace CYNOVIA.Application
 				}
 			}
 
-			string yesterdayPath = GetLastMonthFileName(userStringId);
+			string lastMonthPath = GetLastMonthFileName(userStringId);
 			try
 			{
-				File.Delete(yesterdayPath);
+				File.Delete(lastMonthPath);
 			}
 			catch
 			{
@@ -492,7 +492,7 @@ namespace CYNOVIA.Application
 
 			if (File.Exists(path))
 			{
-				File.Move(path, yesterdayPath);
+				File.Move(path, lastMonthPath);
 			}
 
 			doc = new XmlDocument();
