@@ -34,7 +34,7 @@ namespace CYNOVIA.Application
                     foreach(ITermWithPoint member in context.Members)
                     {
                         // ...that is SIP call...
-                        if ((member is SipCall) && !peersToSendSipInfo.Contains((SipCall)member) && ((object)member!=(object)thisCall))
+                        if ((member is SipCall) && !peersToSendSipInfo.Contains((SipCall)member) && (member!=thisCall))
                         {
                             // ...add it to the list of call into which
                             // we will send INFO.
