@@ -1,8 +1,6 @@
 using System;
 using System.Xml.Linq;
 using CYNOVIA.Softswitch;
-#region SIP
-#endregion
 
 namespace CYNOVIA.Application
 {
