@@ -150,7 +150,7 @@ namespace CYNOVIA.Softswitch
                         throw new InvalidOperationException();
                     }
 
-                    call.CreateOutgoingCall2(fromUser, calledId, toHeaderValue, extraHeaders, dontSendSdpInInitialInvite, transport);
+                    call.CreateOutgoingCallOnProcessor(fromUser, calledId, toHeaderValue, extraHeaders, dontSendSdpInInitialInvite, transport);
                 });
 
                 ssk.terms2.Add(call.id, call);
@@ -159,7 +159,7 @@ namespace CYNOVIA.Softswitch
             }
         }
 
-        private void CreateOutgoingCall2(string fromUser, AbstractCallUri targetUri, AbstractCallUri? toHeaderValue, Dictionary<string, string> extraHeaders, bool dontSendSdpInInitialInvite, string transport)
+        private void CreateOutgoingCallOnProcessor(string fromUser, AbstractCallUri targetUri, AbstractCallUri? toHeaderValue, Dictionary<string, string> extraHeaders, bool dontSendSdpInInitialInvite, string transport)
         {
             StaticObjects.ReportMainThreadIsAlive();
             called = targetUri;
@@ -221,7 +221,7 @@ namespace CYNOVIA.Softswitch
                             StaticObjects.ReportMainThreadIsAlive();
                         }, string.Format("initial session modification of {0}", this));
                         StaticObjects.ReportMainThreadIsAlive();
-                        CreateOutgoingCall3(extraHeaders, sdpOffer, fromUser, targetUri, toHeaderValue, transport);
+                        SendInitialInvite(extraHeaders, sdpOffer, fromUser, targetUri, toHeaderValue, transport);
                         StaticObjects.ReportMainThreadIsAlive();
                     };
 
@@ -229,7 +229,7 @@ namespace CYNOVIA.Softswitch
                 }
                 else
                 {
-                    CreateOutgoingCall3(extraHeaders, null, fromUser, targetUri, toHeaderValue, transport);
+                    SendInitialInvite(extraHeaders, null, fromUser, targetUri, toHeaderValue, transport);
                 }
             }
             catch(Exception ex)
@@ -242,7 +242,7 @@ namespace CYNOVIA.Softswitch
             StaticObjects.ReportMainThreadIsAlive();
         }
 
-        private void CreateOutgoingCall3(Dictionary<string, string> extraHeaders, ISessionDescription initialOffer, string fromUser, AbstractCallUri targetUri, AbstractCallUri? toHeaderValue, string transport)
+        private void SendInitialInvite(Dictionary<string, string> extraHeaders, ISessionDescription initialOffer, string fromUser, AbstractCallUri targetUri, AbstractCallUri? toHeaderValue, string transport)
 
         {
             try
@@ -1485,7 +1485,7 @@ namespace CYNOVIA.Softswitch
         {
             
             
-            // This runs in the constructor and again in CreateOutgoingCall3, after the per-host
+            // This runs in the constructor and again in SendInitialInvite, after the per-host
             // settings exist, so an outgoing call picks up its host's refresh interval.
             intervalToRefresh = new TimeSpan(0, 0, GetInt32SettingsValue(SettingsNames.SessionRefreshIntervalSeconds, 600));
             // A session expires after four refresh intervals with no successful refresh, for
