@@ -521,7 +521,7 @@ namespace CYNOVIA.Softswitch
                 return callPoint;
             }
         }
-        public SipCallPoint CallPoint2
+        public SipCallPoint SipCallPoint
         {
             get {
                 if (callPoint == null)
@@ -1533,7 +1533,7 @@ namespace CYNOVIA.Softswitch
                     // No re-INVITE is sent while this call or its single peer is relaying T.38 or
                     // doing fax. The counter is reset instead, so the session doesn't expire
                     // during the fax.
-                    if (callPoint.ProxyingT38 || (ConnectedCall != null && ConnectedCall.CallPoint2.ProxyingT38) || faxInProgress || callPoint.DoingFaxOnSdpOffer)
+                    if (callPoint.ProxyingT38 || (ConnectedCall != null && ConnectedCall.SipCallPoint.ProxyingT38) || faxInProgress || callPoint.DoingFaxOnSdpOffer)
                     {
                         timeSinceRefresh = TimeSpan.Zero;
                     }

@@ -690,7 +690,7 @@ namespace CYNOVIA.Softswitch
                 localSdp.streams[0].port = localPort2;
                 localSdp.streams[0].ConnectionData.Address = localAddress2;
                 Logs.WriteToLog(LogModule.fax, this, LogLevel.Trace, "proxying T.38 re-invite: sending to endpoint2:\r\n{0}", localSdp.ToString());
-                SipCallPoint endpoint2 = connectedCall.CallPoint2;
+                SipCallPoint endpoint2 = connectedCall.SipCallPoint;
                 endpoint2.BeginModifySession(localSdp, delegate(IAsyncResult ar0)
                 {
                     try
@@ -797,7 +797,7 @@ namespace CYNOVIA.Softswitch
                 }
                 #endregion
             }
-            else if (currentT38Proxy != null || (call.ConnectedCall != null && call.ConnectedCall.CallPoint2.currentT38Proxy != null))     // re-invite from endpoint1 replacing (or deleting) an active T.38 SDP session
+            else if (currentT38Proxy != null || (call.ConnectedCall != null && call.ConnectedCall.SipCallPoint.currentT38Proxy != null))     // re-invite from endpoint1 replacing (or deleting) an active T.38 SDP session
             {
                 #region replacing/deleting T.38 session, restoring initial audio session
 
@@ -808,11 +808,11 @@ namespace CYNOVIA.Softswitch
                     if (currentT38Proxy != null && Marshal.IsComObject(currentT38Proxy)) Marshal.ReleaseComObject(currentT38Proxy);
                     currentT38Proxy = null;
                 }
-                if (call.ConnectedCall != null && call.ConnectedCall.CallPoint2.currentT38Proxy != null)
+                if (call.ConnectedCall != null && call.ConnectedCall.SipCallPoint.currentT38Proxy != null)
                 {
-                    call.ConnectedCall.CallPoint2.currentT38Proxy.Destroy();
-                    if (call.ConnectedCall.CallPoint2.currentT38Proxy != null && Marshal.IsComObject(call.ConnectedCall.CallPoint2.currentT38Proxy)) Marshal.ReleaseComObject(call.ConnectedCall.CallPoint2.currentT38Proxy);
-                    call.ConnectedCall.CallPoint2.currentT38Proxy = null;
+                    call.ConnectedCall.SipCallPoint.currentT38Proxy.Destroy();
+                    if (call.ConnectedCall.SipCallPoint.currentT38Proxy != null && Marshal.IsComObject(call.ConnectedCall.SipCallPoint.currentT38Proxy)) Marshal.ReleaseComObject(call.ConnectedCall.SipCallPoint.currentT38Proxy);
+                    call.ConnectedCall.SipCallPoint.currentT38Proxy = null;
                 }
                 // The stored offer and offerer are answered with 200 OK when the proxy point
                 // reconnects to this leg through BeginCreateOrModifyConnection.
