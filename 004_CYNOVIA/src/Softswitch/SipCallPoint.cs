@@ -49,7 +49,7 @@ namespace CYNOVIA.Softswitch
         /// Status used when answering the stored initial offer. The setting's default is 183, so by
         /// default the answer goes out as early media; the T.38 restore path sets it to OK.
         /// </summary>
-        public StatusCode statusCodeForSdpAnswerToCreateConnection = (StatusCode)StaticObjects.GetSettingsIntValue(SettingsNames.InitialResponseStatusCode, 183);
+        public StatusCode statusCodeForSdpAnswerToCreateConnection = (StatusCode)StaticObjects.GetSettingsIntValue(SettingsNames.InitialResponseStatusCode, (int)StatusCode.SessionProgress);
 
 		public SipCallPoint(SipCall call, ISDPAgent remoteSdpAgent, ReferenceHolder initialReferenceHolder, SessionModificationOperation firstSessionModificationOperation)
 			: base(call.name, initialReferenceHolder)
