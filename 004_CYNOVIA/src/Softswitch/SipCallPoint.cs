@@ -385,7 +385,7 @@ namespace CYNOVIA.Softswitch
                     localOfferStreamEH = new InprocessPoint.RFC2833EventHandler(ip);
                     localOfferStream = ip.BeginCreateStreamOnLocalOffer(this, localOfferStreamEH);
                     localOfferStreamEH.stream = localOfferStream;
-                    AsyncCallback mym = new AsyncCallback(delegate(IAsyncResult ar)
+                    AsyncCallback answerCallback = new AsyncCallback(delegate(IAsyncResult ar)
                     {
                         SessionModificationOperation op2 = (SessionModificationOperation)ar;
                         SessionDescription sdpFromEp2 = op2.EndModifySession();
@@ -393,7 +393,7 @@ namespace CYNOVIA.Softswitch
                         OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
                         new Operation(userCallback2).DoCallback();
                     });
-                    SessionModificationOperation newOp = new SessionModificationOperation(mym, string.Format(@"(200 OK offer) session modification #{0} of {1}", ++sessionModificationsCounter, this));
+                    SessionModificationOperation newOp = new SessionModificationOperation(answerCallback, string.Format(@"(200 OK offer) session modification #{0} of {1}", ++sessionModificationsCounter, this));
                     ISessionDescription offerSd = localOfferStream.GetMediaSessionDescription();
                     SessionDescription offer = SessionDescription.Parse(offerSd);
                     this.localSessionDescription = offer;
