@@ -49,7 +49,7 @@ namespace CYNOVIA.Softswitch
 
     readonly AsyncWaiting.IClockSource asyncWaitingClockSource;
 
-    Point modifyingConnectionsNowWithPoint2;
+    Point modifyingConnectionsNowWithPoint;
     Operation currentConnectionModificationOperation;
 
     public bool IsDisposed
@@ -557,7 +557,7 @@ namespace CYNOVIA.Softswitch
                               delegate
                               {
                                 op.WriteMessageToLog (LogModule.points, "...waiting complete. {0}.modifyingConnectionsNow = {1}", this, peerCall);
-                                this.modifyingConnectionsNowWithPoint2 = peerCall;
+                                this.modifyingConnectionsNowWithPoint = peerCall;
                                 this.currentConnectionModificationOperation = op;
                                 SessionDescription newMediaServerSdp = new SessionDescription (this.lastSdpOfferToMediaServer);
                                 newMediaServerSdp.streams[mediaStreamIndex].CopyFrom (peerCallSDP.streams[0]);
@@ -565,7 +565,7 @@ namespace CYNOVIA.Softswitch
                                   {
                                     try
                                     {
-                                      this.modifyingConnectionsNowWithPoint2 = null;
+                                      this.modifyingConnectionsNowWithPoint = null;
                                       this.currentConnectionModificationOperation = null;
                                       this.EndModifySession (ar3);
                                     }
@@ -578,9 +578,9 @@ namespace CYNOVIA.Softswitch
                               },
                               delegate (ref string testResultText)
                               {
-                                if (this.modifyingConnectionsNowWithPoint2 != null && this.IsOperable && this.modifyingConnectionsNowWithPoint2.IsOperable)
+                                if (this.modifyingConnectionsNowWithPoint != null && this.IsOperable && this.modifyingConnectionsNowWithPoint.IsOperable)
                                 {
-                                  testResultText = string.Format("point {0} is modifying connections and both connecting points ({1}, {2}) are operable. operation: {3}", this, this, this.modifyingConnectionsNowWithPoint2, this.currentConnectionModificationOperation);
+                                  testResultText = string.Format("point {0} is modifying connections and both connecting points ({1}, {2}) are operable. operation: {3}", this, this, this.modifyingConnectionsNowWithPoint, this.currentConnectionModificationOperation);
                                   return false;
                                 }
                                 op.WriteMessageToLog (LogModule.points, "waiting test is OK. thisPoint = {0}", this);
@@ -795,7 +795,7 @@ namespace CYNOVIA.Softswitch
                                    // Marking the peer as in modification makes other connection
                                    // changes that involve either point wait until
                                    // EndCreateOrModifyConnection clears it.
-                                   this.modifyingConnectionsNowWithPoint2 = peerPoint;
+                                   this.modifyingConnectionsNowWithPoint = peerPoint;
                                    this.currentConnectionModificationOperation = op;
                                    op.WriteMessageToLog (LogModule.points, "...waiting complete. {0}.modifyingConnectionsNow = {1}", this, peerPoint);
                     if (this.connectedPoints.ContainsKey (peerPoint))
@@ -821,7 +821,7 @@ namespace CYNOVIA.Softswitch
                           // When the peer is another media server point that is not itself
                           // changing this connection, its stream is updated too, with the
                           // requested direction.
-                          if (peerPoint is RemoteMediaServerPoint && ((RemoteMediaServerPoint)peerPoint).modifyingConnectionsNowWithPoint2 != this)
+                          if (peerPoint is RemoteMediaServerPoint && ((RemoteMediaServerPoint)peerPoint).modifyingConnectionsNowWithPoint != this)
                           {
                             PointConnectionInfo connInfo2 = ((RemoteMediaServerPoint)peerPoint).connectedPoints[this];
                             op.WriteMessageToLog (LogModule.ms_i, "modifying media stream of peer point that is associated with this point");
@@ -907,14 +907,14 @@ namespace CYNOVIA.Softswitch
                       OperationOfConnectingWithPeerRemoteMediaServerPoint opConn = null;
                       // The peer is marked as in modification before the connect begins, and the
                       // mark is cleared in the completion callback that follows.
-                      peer.modifyingConnectionsNowWithPoint2 = this;
+                      peer.modifyingConnectionsNowWithPoint = this;
                       peer.currentConnectionModificationOperation = op;
                       op.WriteMessageToLog (LogModule.points, "(peer) {0}.modifyingConnectionsNowWithPoint = {1}", peer, this);
                       opConn = new OperationOfConnectingWithPeerRemoteMediaServerPoint (this, peer, mediaDirection, ar =>
                             {
                               try
                               {
-                                peer.modifyingConnectionsNowWithPoint2 = null;
+                                peer.modifyingConnectionsNowWithPoint = null;
                                 peer.currentConnectionModificationOperation = null;
                                 op.WriteMessageToLog (LogModule.points, "peer.modifyingConnectionsNowWithPoint2 = null. peer = {0}", peer);
                                 userCallback2 (ar);
@@ -978,20 +978,20 @@ namespace CYNOVIA.Softswitch
                                  },
                                  delegate (ref string testResultText)
                                  {
-                                   if (this.modifyingConnectionsNowWithPoint2 != null && this.IsOperable && this.modifyingConnectionsNowWithPoint2.IsOperable)
+                                   if (this.modifyingConnectionsNowWithPoint != null && this.IsOperable && this.modifyingConnectionsNowWithPoint.IsOperable)
                                    {
                                      testResultText = String.Format ("point {0} is modifying connections and both connecting points ({1}, {2}) are operable. operation: {3}", this, this,
-                                                                     this.modifyingConnectionsNowWithPoint2, this.currentConnectionModificationOperation);
+                                                                     this.modifyingConnectionsNowWithPoint, this.currentConnectionModificationOperation);
                                      return false;
                                    }
                                    // When the peer is also a media server point, the work also
                                    // waits while that peer is busy with its own connection change.
-                                   if (( peerPoint is RemoteMediaServerPoint ) && ( ( peerPoint as RemoteMediaServerPoint ).modifyingConnectionsNowWithPoint2 != null &&
+                                   if (( peerPoint is RemoteMediaServerPoint ) && ( ( peerPoint as RemoteMediaServerPoint ).modifyingConnectionsNowWithPoint != null &&
                                        ( peerPoint as RemoteMediaServerPoint ).IsOperable &&
-                                       ( peerPoint as RemoteMediaServerPoint ).modifyingConnectionsNowWithPoint2.IsOperable ))
+                                       ( peerPoint as RemoteMediaServerPoint ).modifyingConnectionsNowWithPoint.IsOperable ))
                                    {
                                      testResultText = String.Format ("point {0} is modifying connections and both connecting points ({1}, {2}) are operable. operation: {3}", peerPoint,
-                                                                       peerPoint, ( peerPoint as RemoteMediaServerPoint ).modifyingConnectionsNowWithPoint2, 
+                                                                       peerPoint, ( peerPoint as RemoteMediaServerPoint ).modifyingConnectionsNowWithPoint, 
                                                                        ( peerPoint as RemoteMediaServerPoint ).currentConnectionModificationOperation);
                                                                                                            return false;
                                    }
@@ -1004,7 +1004,7 @@ namespace CYNOVIA.Softswitch
 
     public override void EndCreateOrModifyConnection (IAsyncResult ar)
     {
-      this.modifyingConnectionsNowWithPoint2 = null;
+      this.modifyingConnectionsNowWithPoint = null;
       this.currentConnectionModificationOperation = null;
       Logs.WriteToLog (LogModule.points, this, LogLevel.Debug, ">> RemoteMediaServerPoint.EndCreateOrModifyConnection({0}). modifyingConnectionsNowWithPoint = null", ar);
       Operation.End (ar);
@@ -1043,7 +1043,7 @@ namespace CYNOVIA.Softswitch
                                    this.OnDisconnectedPoint (peerPoint);
 
                                    op.WriteMessageToLog (LogModule.points, "{0}.modifyingConnectionsNowWithPoint = {1}", this, peerPoint);
-                                   this.modifyingConnectionsNowWithPoint2 = peerPoint;
+                                   this.modifyingConnectionsNowWithPoint = peerPoint;
                                    this.currentConnectionModificationOperation = op;
                                    SessionDescription newMediaServerSdpOffer = new SessionDescription (this.lastSdpOfferToMediaServer);
                                    // The freed stream is kept and set to no direction, since
@@ -1123,18 +1123,18 @@ namespace CYNOVIA.Softswitch
                                  },
                                  delegate (ref string testResultText)
                                    {
-                                     if (this.modifyingConnectionsNowWithPoint2 != null && this.IsOperable && this.modifyingConnectionsNowWithPoint2.IsOperable)
+                                     if (this.modifyingConnectionsNowWithPoint != null && this.IsOperable && this.modifyingConnectionsNowWithPoint.IsOperable)
                                      {
                                        testResultText = String.Format ("point {0} is modifying connections and both connecting points ({1}, {2}) are operable H. operation: {3}", this, this,
-                                                                       this.modifyingConnectionsNowWithPoint2, this.currentConnectionModificationOperation);
+                                                                       this.modifyingConnectionsNowWithPoint, this.currentConnectionModificationOperation);
                                        return false;
                                      }
-                                     if (peerPoint is RemoteMediaServerPoint && ((peerPoint as RemoteMediaServerPoint).modifyingConnectionsNowWithPoint2 != null &&
+                                     if (peerPoint is RemoteMediaServerPoint && ((peerPoint as RemoteMediaServerPoint).modifyingConnectionsNowWithPoint != null &&
                                          (peerPoint as RemoteMediaServerPoint).IsOperable &&
-                                         (peerPoint as RemoteMediaServerPoint).modifyingConnectionsNowWithPoint2.IsOperable))
+                                         (peerPoint as RemoteMediaServerPoint).modifyingConnectionsNowWithPoint.IsOperable))
                                      {
                                        testResultText = string.Format("point {0} is modifying connections and both connecting points ({1}, {2}) are operable G. operation: {3}", peerPoint,
-                                                                       peerPoint, ((peerPoint as RemoteMediaServerPoint).modifyingConnectionsNowWithPoint2), ((peerPoint as RemoteMediaServerPoint).currentConnectionModificationOperation));
+                                                                       peerPoint, ((peerPoint as RemoteMediaServerPoint).modifyingConnectionsNowWithPoint), ((peerPoint as RemoteMediaServerPoint).currentConnectionModificationOperation));
                                        return false;
                                      }
                                      op.WriteMessageToLog (LogModule.points, "waiting test is OK H. thisPoint = {0}, peerPoint = {1}", this, peerPoint);
@@ -1148,7 +1148,7 @@ namespace CYNOVIA.Softswitch
     {
       Logs.WriteToLog (LogModule.points, this, LogLevel.Info, ">> RemoteMediaServerPoint.EndDestroyConnection()");
       (ar as Operation).WriteMessageToLog (LogModule.points, "modifyingConnectionsNowWithPoint = null");
-      this.modifyingConnectionsNowWithPoint2 = null;
+      this.modifyingConnectionsNowWithPoint = null;
       this.currentConnectionModificationOperation = null;
       Operation.End (ar);
     }
