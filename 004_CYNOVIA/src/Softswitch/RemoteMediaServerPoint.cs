@@ -2017,10 +2017,10 @@ namespace CYNOVIA.Softswitch
               WriteMessageToLog (LogModule.points, "created/found unused stream (index {0}) in point1 {1}", point1UnusedStreamIndex, this.point1);
 
               // Both unused-stream lookups run concurrently and either can finish first; the
-              // shared counter makes Begin2 start exactly once, from whichever callback is the
-              // second to complete.
+              // shared counter makes ConnectUnusedStreams start exactly once, from whichever
+              // callback is the second to complete.
               if (Interlocked.Increment (ref x) == 2)
-                this.Begin2 (point1UnusedStreamIndex, point2UnusedStreamIndex);
+                this.ConnectUnusedStreams (point1UnusedStreamIndex, point2UnusedStreamIndex);
             }
             catch (Exception e)
             {
@@ -2036,7 +2036,7 @@ namespace CYNOVIA.Softswitch
               point2UnusedStreamIndex = this.EndCreateOrFindUnusedStream (ar2);
               WriteMessageToLog (LogModule.points, "created/found unused stream (index {0}) in point2 {1}", point2UnusedStreamIndex, this.point2);
               if (Interlocked.Increment (ref x) == 2)
-                this.Begin2 (point1UnusedStreamIndex, point2UnusedStreamIndex);
+                this.ConnectUnusedStreams (point1UnusedStreamIndex, point2UnusedStreamIndex);
             }
             catch (Exception e)
             {
@@ -2046,7 +2046,7 @@ namespace CYNOVIA.Softswitch
         );
       }
 
-      void Begin2 (int point1UnusedStreamIndex, int point2UnusedStreamIndex)
+      void ConnectUnusedStreams (int point1UnusedStreamIndex, int point2UnusedStreamIndex)
       {
         this.WriteMessageToLog (LogModule.ms_i, "created/found unused streams: point1UnusedStreamIndex={0}, point2UnusedStreamIndex={1}    1st SDP =\r\n {2}\r\n ; 2nd SDP =\r\n {3}", point1UnusedStreamIndex, point2UnusedStreamIndex, this.point1.lastSdpAnswerFromMediaServer.streams[point1UnusedStreamIndex].GetSessionDescription(""), this.point2.lastSdpAnswerFromMediaServer.streams[point2UnusedStreamIndex].GetSessionDescription(""));
         if (this.point1.connectedPoints.ContainsKey (this.point2) || this.point2.connectedPoints.ContainsKey (this.point1))
