@@ -505,9 +505,9 @@ namespace CYNOVIA.Softswitch
           sdpAnswerOfMediaServer.streams[0].payloadTypes.Remove (PayloadType.Inprocess);
           foreach (string x in new List<string> (sdpAnswerOfMediaServer.streams[0].AttributeLines))
           {
-            if (x.StartsWith (String.Format ("a=rtpmap:{0}", 113)))
+            if (x.StartsWith (String.Format ("a=rtpmap:{0}", (int) PayloadType.Inprocess)))
               sdpAnswerOfMediaServer.streams[0].AttributeLines.Remove (x);
-            if (x.StartsWith (String.Format ("a=fmtp:{0}", 113)))
+            if (x.StartsWith (String.Format ("a=fmtp:{0}", (int) PayloadType.Inprocess)))
               sdpAnswerOfMediaServer.streams[0].AttributeLines.Remove (x);                    
           }
 

@@ -876,8 +876,8 @@ namespace CYNOVIA.Softswitch.RMS
     private void AddInprocessConnectionCapabilityToStreamDescription(MediaStreamDescription ms)
     {
       ms.payloadTypes.Insert(0, PayloadType.Inprocess);
-      ms.AttributeLines.Add(string.Format("a=rtpmap:{0} {1}", 113, "inprocessconnection"));
-      ms.AttributeLines.Add(string.Format("a=fmtp:{0} {1}", 113, id));
+      ms.AttributeLines.Add(string.Format("a=rtpmap:{0} {1}", (int)PayloadType.Inprocess, "inprocessconnection"));
+      ms.AttributeLines.Add(string.Format("a=fmtp:{0} {1}", (int)PayloadType.Inprocess, id));
     }
 
     public void OnTimer1s()
