@@ -833,7 +833,7 @@ namespace CYNOVIA.Softswitch.RMS
         StaticObjects.Processor.Enqueue(
           delegate()
           {
-            if (exc is COMException && ((COMException)exc).ErrorCode == -16012031)
+            if (exc is COMException && ((COMException)exc).ErrorCode == (int)HResultCodes.TooManyObjects)
             {
               Logs.WriteToLog(LogModule.ms, this, LogLevel.Warning, "cannot process SDP offer: no free RTP terms");
               offerer.Answer(this, null, StatusCode.ServiceUnavailable, "no free RTP terms");
