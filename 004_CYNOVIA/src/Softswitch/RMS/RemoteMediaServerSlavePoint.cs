@@ -397,7 +397,7 @@ namespace CYNOVIA.Softswitch.RMS
           {
             List<LocalMediaTermDisposable> dstTerms = EndGetConnectedDestinationTerms(ar);
             foreach (LocalMediaTermDisposable dstTerm in dstTerms)
-              if (!src.IsDisposed && !dstTerm.IsDisposed && ((object)src.Term != (object)dstTerm.Term))
+              if (!src.IsDisposed && !dstTerm.IsDisposed && (src.Term != dstTerm.Term))
                 if (!dstTerm.Term.Name.EndsWith(".recognizer"))
                   src.Term.CreateConnection(dstTerm.Term, true);
           }
