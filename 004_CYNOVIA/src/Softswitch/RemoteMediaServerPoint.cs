@@ -702,8 +702,8 @@ namespace CYNOVIA.Softswitch
                                                op.DoCallbackWithException (new ApplicationException ("inprocess point became not operable"));
                                                return;
                                              }
-                                             SessionDescription sdpofferOfMediaServer = this.lastSdpAnswerFromMediaServer.streams[i].GetSessionDescription(this.name);
-                                             inprocessStream.SetRemoteSDP (sdpofferOfMediaServer, MediaDirection.Both, 0, 0);
+                                             SessionDescription sdpAnswerOfMediaServer = this.lastSdpAnswerFromMediaServer.streams[i].GetSessionDescription(this.name);
+                                             inprocessStream.SetRemoteSDP (sdpAnswerOfMediaServer, MediaDirection.Both, 0, 0);
                                              this.OnConnectedPoint (new PointConnectionInfo (peerPoint, mediaDirection)
                                              {
                                                StreamIndex = i
@@ -754,8 +754,8 @@ namespace CYNOVIA.Softswitch
                                          op.DoCallbackWithException (new ApplicationException ("inprocess point became not operable"));
                                          return;
                                        }
-                                       SessionDescription sdpOffer = this.lastSdpAnswerFromMediaServer.streams[newStreamIndex].GetSessionDescription(this.name);
-                                       inprocessStream2.SetRemoteSDP (sdpOffer, MediaDirection.Both, 0, 0);
+                                       SessionDescription sdpAnswerOfMediaServer = this.lastSdpAnswerFromMediaServer.streams[newStreamIndex].GetSessionDescription(this.name);
+                                       inprocessStream2.SetRemoteSDP (sdpAnswerOfMediaServer, MediaDirection.Both, 0, 0);
                                        this.OnConnectedPoint (new PointConnectionInfo (peerPoint, mediaDirection)
                                        {
                                          StreamIndex = (newStreamIndex)
