@@ -904,13 +904,12 @@ namespace CYNOVIA.Softswitch
                     else if (peerPoint is RemoteMediaServerPoint)
                     {
                       RemoteMediaServerPoint peer = (peerPoint as RemoteMediaServerPoint);
-                      OperationOfConnectingWithPeerRemoteMediaServerPoint opConn = null;
                       // The peer is marked as in modification before the connect begins, and the
                       // mark is cleared in the completion callback that follows.
                       peer.modifyingConnectionsNowWithPoint = this;
                       peer.currentConnectionModificationOperation = op;
                       op.WriteMessageToLog (LogModule.points, "(peer) {0}.modifyingConnectionsNowWithPoint = {1}", peer, this);
-                      opConn = new OperationOfConnectingWithPeerRemoteMediaServerPoint (this, peer, mediaDirection, ar =>
+                      OperationOfConnectingWithPeerRemoteMediaServerPoint opConn = new OperationOfConnectingWithPeerRemoteMediaServerPoint (this, peer, mediaDirection, ar =>
                             {
                               try
                               {
