@@ -210,14 +210,14 @@ namespace CYNOVIA.Softswitch.RMS
                 connectedTerms.Add(stream.optionalRtpStream);
           }
 
-          bool fake = true;
+          bool noCallbackWaiting = true;
 
           foreach (Stream stream in streams)
           {
             if (stream.inprocessConnectedPoint != null)
               if ((stream.DirectionFromThisPointToInprocessPoint & direction) != 0)
               {
-                fake = false;
+                noCallbackWaiting = false;
                 stream.inprocessConnectedPoint.BeginAddConnectedTerms(connectedTerms, exceptPoints,
                   direction,
                   delegate()
@@ -228,7 +228,7 @@ namespace CYNOVIA.Softswitch.RMS
                   });
               }
           }
-          if (fake)
+          if (noCallbackWaiting)
             cb.Invoke();
 
         }
