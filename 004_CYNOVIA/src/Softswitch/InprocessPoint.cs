@@ -728,7 +728,7 @@ namespace CYNOVIA.Softswitch
         /// <summary>
         /// The player plays into every term the media of this point reaches.
         /// </summary>
-        public override IAsyncResult BeginCreatePlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler)
+        public override IAsyncResult BeginCreatePlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler)
         {
             AssertIsNotDisposed();
             Player player = new Player(this);
@@ -745,7 +745,7 @@ namespace CYNOVIA.Softswitch
                     op.OnException(ex);
                 }
                 op.DoCallback();
-            }, OperationCompletedEventHandler);
+            }, stoppedHandler);
             return op;
         }
 
@@ -757,7 +757,7 @@ namespace CYNOVIA.Softswitch
         /// <summary>
         /// Speaks description.Descriptor with the voice description.VoiceToken.
         /// </summary>
-        public override IAsyncResult BeginCreateTtsPlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler, Action<string> ttsNotificationsEventHandler)
+        public override IAsyncResult BeginCreateTtsPlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler, Action<string> ttsNotificationsEventHandler)
         {
             AssertIsNotDisposed();
             TtsPlayer player = new TtsPlayer(this, ttsNotificationsEventHandler);
@@ -774,7 +774,7 @@ namespace CYNOVIA.Softswitch
                     op.OnException(ex);
                 }
                 op.DoCallback();
-            }, OperationCompletedEventHandler);
+            }, stoppedHandler);
             return op;
         }
 

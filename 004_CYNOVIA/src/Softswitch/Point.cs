@@ -251,11 +251,11 @@ namespace CYNOVIA.Softswitch
         /// </summary>
         public virtual bool CanCreatePlayer(PlayerDescription description) { return false; }
         public virtual bool CanCreateTtsPlayer(PlayerDescription description) { return false; }
-        public virtual IAsyncResult BeginCreatePlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler) { throw new InvalidOperationException(); }
-        public virtual IAsyncResult BeginCreatePlayerForPeerPoint(Point peerPoint, PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler) { throw new NotImplementedException(); }
+        public virtual IAsyncResult BeginCreatePlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler) { throw new InvalidOperationException(); }
+        public virtual IAsyncResult BeginCreatePlayerForPeerPoint(Point peerPoint, PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler) { throw new NotImplementedException(); }
         public virtual IPlayer EndCreatePlayer(IAsyncResult ar) { throw new InvalidOperationException(); }
         /// tts
-        public virtual IAsyncResult BeginCreateTtsPlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler, Action<string> ttsNotificationsEventHandler) { throw new InvalidOperationException(); }
+        public virtual IAsyncResult BeginCreateTtsPlayer(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler, Action<string> ttsNotificationsEventHandler) { throw new InvalidOperationException(); }
         public virtual IPlayer EndCreateTtsPlayer(IAsyncResult ar) { throw new InvalidOperationException(); }
 
         /// recorders
