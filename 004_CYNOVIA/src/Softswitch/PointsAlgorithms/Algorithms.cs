@@ -213,8 +213,7 @@ namespace CYNOVIA.Softswitch.PointsAlgorithms
 			foreach (var conn in point.connectedPoints.Values) {
 				connectionTasks.Add(new ConnectionTask(point, conn.peerPoint, MediaDirection.None));
 			}
-			var asyncResult = BeginExecuteConnectionTasks(connectionTasks, userCallback);
-			return asyncResult;
+			return BeginExecuteConnectionTasks(connectionTasks, userCallback);
 		}
 
 		public static void EndDisconnectPoint(IAsyncResult ar)
