@@ -289,9 +289,9 @@ namespace CYNOVIA.Softswitch.PointsAlgorithms
 
 		/// <summary>
 		/// Resolves to the player, not the point. op.returnedValue is replaced once the player
-		/// exists. stopedHandler is passed to BeginCreatePlayer.
+		/// exists. stoppedHandler is passed to BeginCreatePlayer.
 		/// </summary>
-		public static IAsyncResult BeginCreatePlayerWithNewPoint(Point.ReferenceHolder newPointReferenceHolder, AsyncWaiting.IClockSource asyncWaitingClockSource, Point point, PlayerDescription description, IPointsCreator creator, AsyncCallback userCallback2, OperationCompletedEventHandler stopedHandler)
+		public static IAsyncResult BeginCreatePlayerWithNewPoint(Point.ReferenceHolder newPointReferenceHolder, AsyncWaiting.IClockSource asyncWaitingClockSource, Point point, PlayerDescription description, IPointsCreator creator, AsyncCallback userCallback2, OperationCompletedEventHandler stoppedHandler)
 		{
 			if (point == null)
 				throw new ArgumentNullException("point");
@@ -315,7 +315,7 @@ namespace CYNOVIA.Softswitch.PointsAlgorithms
 								op.OnException(ex);
 							}
 							op.DoCallback();
-						}, stopedHandler);
+						}, stoppedHandler);
 					} catch (Exception ex) {
 						op.DoCallbackWithException(ex);
 					}
