@@ -1307,11 +1307,11 @@ namespace CYNOVIA.Softswitch
         private void StartFaxSession(FaxServerWrapperNew.T38OfferOrAnswer localSdp, SessionDescription remoteSdp, Action<Exception> onFaxEnded)
         {
             Logs.WriteToLog(LogModule.fax, this, LogLevel.Info, "starting {0} fax session. fileName = '{1}'", faxSendOrReceive ? "send" : "receive", faxFileName);
-            faxSession = FaxServer.BeginFaxSession(localSdp, faxSendOrReceive, faxFileName, remoteSdp, delegate(bool suceeded, string statusText)
+            faxSession = FaxServer.BeginFaxSession(localSdp, faxSendOrReceive, faxFileName, remoteSdp, delegate(bool succeeded, string statusText)
             {
                 Logs.WriteToLog(LogModule.fax, this, LogLevel.Info, "fax session finished. {0}", statusText);
                 faxSession = null;
-                onFaxEnded(suceeded ? null : new FaxFailureException(string.Format("fax operation failed on point {0}. {1}", this, statusText)));
+                onFaxEnded(succeeded ? null : new FaxFailureException(string.Format("fax operation failed on point {0}. {1}", this, statusText)));
             });
         }
 
