@@ -166,14 +166,14 @@ namespace CYNOVIA.InProcessMediaResources.AgentMedia
 					var debugPath = StaticObjects.GetSettingsStringValue(SettingsNames.DebugMediaPath, @"c:\debug_media");
 					// A start at 2024-03-05 14:07:09 gives <path>\2024_03_05\14_07_09, and
 					// "_RX"/"_TX" is added to that.
-					var debugPath2 = System.IO.Path.Combine(debugPath, String.Format("{0}_{1:D2}_{2:D2}", now.Year, now.Month, now.Day));
-					debugPath2 = System.IO.Path.Combine(debugPath2, String.Format("{0:D2}_{1:D2}_{2:D2}", now.Hour,now.Minute,now.Second));
+					var debugFilePrefix = System.IO.Path.Combine(debugPath, String.Format("{0}_{1:D2}_{2:D2}", now.Year, now.Month, now.Day));
+					debugFilePrefix = System.IO.Path.Combine(debugFilePrefix, String.Format("{0:D2}_{1:D2}_{2:D2}", now.Hour,now.Minute,now.Second));
 
 					// Each recorder is created only once, so calling this again keeps the existing
 					// files.
 					if (debugRecorderRX == null) {
 						debugRecorderRX = ssk.sipModule.MG.CreateLocalRecorderWAVPCMA(String.Format("{0}_debug_recorder_RX.wav", name),
-						                                                StaticObjects.DefaultSettings, debugPath2 + "_RX");
+						                                                StaticObjects.DefaultSettings, debugFilePrefix + "_RX");
 						// The RX recorder is connected with true and the TX recorder with false;
 						// this flag picks which audio direction each one records.
 						ssk.sipModule.AudioDevice.CreateConnection(debugRecorderRX, true);
@@ -181,7 +181,7 @@ namespace CYNOVIA.InProcessMediaResources.AgentMedia
 
 					if (debugRecorderTX == null) {
 						debugRecorderTX = ssk.sipModule.MG.CreateLocalRecorderWAVPCMA(String.Format("{0}_debug_recorder_TX.wav", name),
-													StaticObjects.DefaultSettings, debugPath2 + "_TX");
+													StaticObjects.DefaultSettings, debugFilePrefix + "_TX");
 						ssk.sipModule.AudioDevice.CreateConnection(debugRecorderTX, false);
 					}
 				}
