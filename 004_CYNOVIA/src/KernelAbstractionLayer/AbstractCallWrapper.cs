@@ -72,7 +72,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 										// AnnouncementStopped is raised whether the announcement
 										// ended normally or with an error; the exception argument
 										// is ignored.
-										call.SSK.InvokeCallbackAction2(delegate(IMediaEventSink es) { es.AnnouncementStopped(MediaTermOwnerType.term, call.Id); });
+										call.SSK.InvokeCallbackAction(delegate(IMediaEventSink es) { es.AnnouncementStopped(MediaTermOwnerType.term, call.Id); });
 									});
 							}
 							catch (Exception exc)
@@ -139,7 +139,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 								call.BeginCreateSR(commandListName,
 									delegate(string text)
 									{
-										call.SSK.InvokeCallbackAction2(delegate(IMediaEventSink es) { es.TermProceeding(TermWrapper.CreateTermWrapper(this), text); });
+										call.SSK.InvokeCallbackAction(delegate(IMediaEventSink es) { es.TermProceeding(TermWrapper.CreateTermWrapper(this), text); });
 									},
 									delegate(IAsyncResult ar)
 									{
@@ -358,19 +358,19 @@ namespace CYNOVIA.KernelAbstractionLayer
 										try
 										{
 											call.EndFaxOperation(ar);
-											call.SSK.InvokeCallbackAction2(delegate(IMediaEventSink es) { es.FaxModemFinished(0, this); });
+											call.SSK.InvokeCallbackAction(delegate(IMediaEventSink es) { es.FaxModemFinished(0, this); });
 										}
 										catch (Exception exc)
 										{
 											Logs.OnException(exc, this, "fax operation", false);
-											call.SSK.InvokeCallbackAction2(delegate(IMediaEventSink es) { es.FaxModemFinished(-1, this); });
+											call.SSK.InvokeCallbackAction(delegate(IMediaEventSink es) { es.FaxModemFinished(-1, this); });
 										}
 									});
 								}
 								catch (Exception exc)
 								{
 									Logs.OnException(exc, this, "fax operation", false);
-									call.SSK.InvokeCallbackAction2(delegate(IMediaEventSink es) { es.FaxModemFinished(-1, this); });
+									call.SSK.InvokeCallbackAction(delegate(IMediaEventSink es) { es.FaxModemFinished(-1, this); });
 								}
 							}));
 					} break;

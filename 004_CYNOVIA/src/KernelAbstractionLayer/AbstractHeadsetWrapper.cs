@@ -61,7 +61,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 									{
 										// AnnouncementStopped is raised on both normal and failed
 										// completion.
-										call.SSK.InvokeCallbackAction2(delegate(IMediaEventSink es) { es.AnnouncementStopped(MediaTermOwnerType.term, call.Id); });
+										call.SSK.InvokeCallbackAction(delegate(IMediaEventSink es) { es.AnnouncementStopped(MediaTermOwnerType.term, call.Id); });
 									});
 							}
 							catch (Exception exc)
@@ -123,7 +123,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 								call.BeginCreateSR(commandListName,
 									delegate(string text)
 									{
-										call.SSK.InvokeCallbackAction2(delegate(IMediaEventSink es) { es.TermProceeding(TermWrapper.CreateTermWrapper(this), text); });
+										call.SSK.InvokeCallbackAction(delegate(IMediaEventSink es) { es.TermProceeding(TermWrapper.CreateTermWrapper(this), text); });
 									},
 									delegate(IAsyncResult ar)
 									{

@@ -72,7 +72,7 @@ namespace CYNOVIA.Softswitch {
 					// The RTP overload passes false here and raises the active event only after
 					// the RTP stream connects.
 					if (raiseActivatedEvent) {
-						ssk.InvokeCallbackAction2(delegate (IMediaEventSink es) {
+						ssk.InvokeCallbackAction(delegate (IMediaEventSink es) {
 							es.TermInfo(hs, TermState.active);
 						});
 					}
@@ -109,7 +109,7 @@ namespace CYNOVIA.Softswitch {
 				hs.audioDevicePoint.BeginConnectWithRtpStreamG711a(rtpAddr, rtpPort, delegate (IAsyncResult ar2) {
 					try {
 						hs.rtpStreamDescription = hs.audioDevicePoint.EndConnectWithRtpStreamG711a(ar2);
-						ssk.InvokeCallbackAction2(delegate (IMediaEventSink es) {
+						ssk.InvokeCallbackAction(delegate (IMediaEventSink es) {
 							es.TermInfo(hs, TermState.active);
 						});
 					}
@@ -136,7 +136,7 @@ namespace CYNOVIA.Softswitch {
 				ssk.terms2.Remove(id);
 				ssk.LogTerms();
 			}
-			ssk.InvokeCallbackAction2(delegate (IMediaEventSink es) {
+			ssk.InvokeCallbackAction(delegate (IMediaEventSink es) {
 				es.TermAborted(id, 256);
 			});
 		}
@@ -228,7 +228,7 @@ namespace CYNOVIA.Softswitch {
 		// --------------------------------------------------------------------------
 		void OnAnnouncementStopped (Exception exc) {
 			Logs.WriteToLog(LogModule.ssk, this, LogLevel.Debug, "announcement stopped for headset");
-			ssk.InvokeCallbackAction2(delegate (IMediaEventSink es) {
+			ssk.InvokeCallbackAction(delegate (IMediaEventSink es) {
 				es.AnnouncementStopped(MediaTermOwnerType.term, this.id);
 			});
 		}

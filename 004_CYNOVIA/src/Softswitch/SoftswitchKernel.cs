@@ -316,7 +316,7 @@ namespace CYNOVIA.Softswitch
         /// Calls the event sink (nothing without one): queued, or at once when the kernel has no
         /// callback queue. A failure of the sink is logged.
         /// </summary>
-        public void InvokeCallbackAction2(Action<IMediaEventSink> action)
+        public void InvokeCallbackAction(Action<IMediaEventSink> action)
         {
             if (eventSink == null)
             {
