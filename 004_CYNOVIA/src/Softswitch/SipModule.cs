@@ -317,7 +317,7 @@ namespace CYNOVIA.Softswitch
 				// Only this COM error code, and only with a GUI present, leads to asking the user
 				// for another local SIP port; any other COMException retries creation as-is on the
 				// processor queue.
-				if(exc.ErrorCode == -16012033 && _gui != null)
+				if(exc.ErrorCode == (int)HResultCodes.LocalSipPortIsBusy && _gui != null)
 				{
 					_gui.OnCantOpenPort(StaticObjects.GetSettingsIntValue(SettingsNames.LocalSIPPort, 5060),
 						(int newPort) =>
