@@ -325,7 +325,7 @@ namespace CYNOVIA.Softswitch
 							// The new port is applied on the processor queue so the settings
 							// change and the retry run on the same thread as the rest of the
 							// module's work.
-							StaticObjects.Processor.Enqueue(new Processor.Action(() =>
+							StaticObjects.Processor.Enqueue(() =>
 							{
 								try
 								{
@@ -339,14 +339,14 @@ namespace CYNOVIA.Softswitch
 								// Retrying recursively keeps the original callback, so it fires
 								// once, when a creation attempt finally succeeds.
 								CreateMediaGatewaySync(initializedSuccessfullyCallback);
-							}));
+							});
 						});
 				}
 				else
 				{
 					// Retry is queued rather than looped here, so other queued actions keep
 					// running between failed attempts.
-					StaticObjects.Processor.Enqueue(new Processor.Action(() => CreateMediaGatewaySync(initializedSuccessfullyCallback)));
+					StaticObjects.Processor.Enqueue(() => CreateMediaGatewaySync(initializedSuccessfullyCallback));
 				}
 
 				return;
