@@ -137,7 +137,7 @@ namespace CYNOVIA.Softswitch {
 				ssk.LogTerms();
 			}
 			ssk.InvokeCallbackAction(delegate (IMediaEventSink es) {
-				es.TermAborted(id, 256);
+				es.TermAborted(id, (int)PstnReleaseCause.Abnormal);
 			});
 		}
 
