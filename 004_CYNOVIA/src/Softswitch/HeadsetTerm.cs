@@ -387,8 +387,8 @@ namespace CYNOVIA.Softswitch {
 			// The type name is parsed ignoring case; an unknown name throws from Enum.Parse and is
 			// logged and rethrown.
 			try {
-				TermParamType type2 = (TermParamType)Enum.Parse(typeof(TermParamType), type, true);
-				if (type2 == TermParamType.headsetAddressOut) {
+				TermParamType paramType = (TermParamType)Enum.Parse(typeof(TermParamType), type, true);
+				if (paramType == TermParamType.headsetAddressOut) {
 					if (rtpStreamDescription == null) {
 						// Before the RTP stream is connected the address reads as zero so callers
 						// always get the "rtp:addr:port" form.
