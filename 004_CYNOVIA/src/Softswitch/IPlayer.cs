@@ -7,7 +7,7 @@ namespace CYNOVIA.Softswitch
     /// </summary>
     public interface IPlayer : IDisposable
     {
-        IAsyncResult BeginStart(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler);
+        IAsyncResult BeginStart(PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler);
 
         void EndStart(IAsyncResult ar);
 
