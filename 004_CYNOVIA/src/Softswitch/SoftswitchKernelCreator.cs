@@ -85,9 +85,7 @@ namespace CYNOVIA.Softswitch
         /// <summary>throws exception to notify about unsuccessfull SSK create process.</summary>
         public SoftswitchKernel EndCreate(IAsyncResult ar)
         {
-            Object result = Operation.End(ar);
-            
-            return (SoftswitchKernel)result;
+            return (SoftswitchKernel)Operation.End(ar);
         }
 
         /// <summary>
@@ -214,8 +212,7 @@ namespace CYNOVIA.Softswitch
 
         public SoftswitchKernel EndGetSSK(IAsyncResult ar)
         {
-            Object result = Operation.End(ar);
-            return (SoftswitchKernel)result;
+            return (SoftswitchKernel)Operation.End(ar);
         }
     }
 }
