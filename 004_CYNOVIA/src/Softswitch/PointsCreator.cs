@@ -87,9 +87,7 @@ namespace CYNOVIA.Softswitch
         {
             try
             {
-                object o = Operation.End(ar);
-
-                return (Point) o;
+                return (Point)Operation.End(ar);
             }
             catch (Exception ex)
             {
