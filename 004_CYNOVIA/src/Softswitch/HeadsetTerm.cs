@@ -49,8 +49,8 @@ namespace CYNOVIA.Softswitch {
 			// The term is registered and returned before its audio device point exists; callers
 			// must check AudioDevicePointIsCreated or wait for the callback.
 			HeadsetTerm hs = new HeadsetTerm(ssk, ssk.NewOugoingTermId);
-			lock (ssk.terms2) {
-				ssk.terms2.Add(hs.id, hs);
+			lock (ssk.terms) {
+				ssk.terms.Add(hs.id, hs);
 			}
 			ssk.LogTerms();
 			Operation op = new Operation(userCallback);
@@ -132,8 +132,8 @@ namespace CYNOVIA.Softswitch {
 		void OnExceptionWhileCreating (Exception exc) {
 			Logs.OnException(exc, this, "creating headset", false);
 			Dispose();
-			lock (ssk.terms2) {
-				ssk.terms2.Remove(id);
+			lock (ssk.terms) {
+				ssk.terms.Remove(id);
 				ssk.LogTerms();
 			}
 			ssk.InvokeCallbackAction(delegate (IMediaEventSink es) {
@@ -144,8 +144,8 @@ namespace CYNOVIA.Softswitch {
 		// --------------------------------------------------------------------------
 		public void Dispose () {
 			Logs.WriteToLog(LogModule.ssk, this, LogLevel.Debug, "disposing headset");
-			lock (ssk.terms2) {
-				if (ssk.terms2.Remove(id)) {
+			lock (ssk.terms) {
+				if (ssk.terms.Remove(id)) {
 					ssk.LogTerms();
 				}
 			}

@@ -116,9 +116,9 @@ namespace CYNOVIA.Softswitch
             calledId.Route = null;
             calledId.Transport = null;
 
-            // The limit check and the insert into terms2 share one lock, so two concurrent
+            // The limit check and the insert into terms share one lock, so two concurrent
             // creations can't both pass the limit.
-            lock (ssk.terms2)
+            lock (ssk.terms)
             {
                 if (maxNumberOfCalls != null && ssk.Calls.Count >= maxNumberOfCalls.Value)
                 {
@@ -153,7 +153,7 @@ namespace CYNOVIA.Softswitch
                     call.CreateOutgoingCallOnProcessor(fromUser, calledId, toHeaderValue, extraHeaders, dontSendSdpInInitialInvite, transport);
                 });
 
-                ssk.terms2.Add(call.id, call);
+                ssk.terms.Add(call.id, call);
                 ssk.LogTerms();
                 return call;
             }
@@ -338,7 +338,7 @@ namespace CYNOVIA.Softswitch
 
         /// <summary>
         /// Any creation failure marks the cause as abnormal, tells listeners, disposes the call and
-        /// removes it from terms2. A caller that is not registered is logged as a warning only.
+        /// removes it from terms. A caller that is not registered is logged as a warning only.
         /// </summary>
         private void OnExceptionWhileCreatingOutgoingCall(Exception exc)
         {
@@ -353,9 +353,9 @@ namespace CYNOVIA.Softswitch
             PstnReleaseCause = PstnReleaseCause.Abnormal;
             RaiseDisposedByRemoteSideEvent();
             Dispose();
-            lock (SSK.terms2)
+            lock (SSK.terms)
             {
-                SSK.terms2.Remove(id);
+                SSK.terms.Remove(id);
                 SSK.LogTerms();
             }
         }
@@ -421,7 +421,7 @@ namespace CYNOVIA.Softswitch
 
             try
             {
-                lock (ssk.terms2)
+                lock (ssk.terms)
                 {
                     SipCall call = null;
                     try
@@ -477,8 +477,8 @@ namespace CYNOVIA.Softswitch
                         if (headers != null && Marshal.IsComObject(headers)) Marshal.ReleaseComObject(headers);
                     }
                     // The call is registered only after every creation step succeeded. A failed
-                    // creation never appears in terms2.
-                    ssk.terms2.Add(call.id, call);
+                    // creation never appears in terms.
+                    ssk.terms.Add(call.id, call);
                     ssk.LogTerms();
                     name = call.name;
                     sipUAManager = call;
@@ -679,7 +679,7 @@ namespace CYNOVIA.Softswitch
         public override int GetHashCode()
         {
             // Equality and hashing use only the id, which is unique per term and kept as the
-            // terms2 key.
+            // terms key.
             return id.GetHashCode();
         }
 
@@ -719,12 +719,12 @@ namespace CYNOVIA.Softswitch
 
             StaticObjects.ReportMainThreadIsAlive();
 
-            lock (SSK.terms2)
+            lock (SSK.terms)
             {
                 StaticObjects.ReportMainThreadIsAlive();
                 // Remove returns false when the call is already gone, for example after
                 // OnExceptionWhileCreatingOutgoingCall, so only a real removal is logged.
-                if (SSK.terms2.Remove(id))
+                if (SSK.terms.Remove(id))
                 {
                     SSK.LogTerms();
                 }
@@ -1291,7 +1291,7 @@ namespace CYNOVIA.Softswitch
             PstnReleaseCause = (PstnReleaseCause)TermAbortCauseTranslator.TranslateFromSIP(statusCode);
 
             // Dispose runs before the remote-side event, so handlers see the call already disposed
-            // and removed from terms2.
+            // and removed from terms.
             Dispose();
 
             StaticObjects.ReportMainThreadIsAlive();

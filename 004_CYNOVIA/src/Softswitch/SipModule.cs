@@ -165,7 +165,7 @@ namespace CYNOVIA.Softswitch
 		private void ssk_MediaServerDisconnected(object sender, EventArgs e)
 		{
 			var hts = new List<HeadsetTerm>();
-			foreach (ITermWithPoint t in ssk.terms2.Values)
+			foreach (ITermWithPoint t in ssk.terms.Values)
 			{
 				if (t is HeadsetTerm)
 				{

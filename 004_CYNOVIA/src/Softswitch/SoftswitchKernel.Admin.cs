@@ -246,9 +246,9 @@ namespace CYNOVIA.Softswitch
             {
                 int id = ParseId(idString);
                 ITermWithPoint term;
-                lock (terms2)
+                lock (terms)
                 {
-                    terms2.TryGetValue(id, out term);
+                    terms.TryGetValue(id, out term);
                 }
                 AbstractCall call = term as AbstractCall;
                 if (call == null)

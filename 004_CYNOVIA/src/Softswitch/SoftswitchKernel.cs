@@ -25,7 +25,7 @@ namespace CYNOVIA.Softswitch
         /// <summary>
         /// The terms by id; it is also the lock of the terms.
         /// </summary>
-        public readonly Dictionary<int, ITermWithPoint> terms2 = new Dictionary<int, ITermWithPoint>();
+        public readonly Dictionary<int, ITermWithPoint> terms = new Dictionary<int, ITermWithPoint>();
         private readonly Dictionary<int, Context> contexts = new Dictionary<int, Context>();
         public readonly DelayedEvents delayedEvents = new DelayedEvents();
 
@@ -92,9 +92,9 @@ namespace CYNOVIA.Softswitch
             get
             {
                 var calls = new List<SipCall>();
-                lock (terms2)
+                lock (terms)
                 {
-                    foreach (ITermWithPoint term in terms2.Values)
+                    foreach (ITermWithPoint term in terms.Values)
                     {
                         if (term is SipCall)
                         {
@@ -127,13 +127,13 @@ namespace CYNOVIA.Softswitch
         /// </summary>
         private int NewTermId(ref int lastNumber, int directionBit)
         {
-            lock (terms2)
+            lock (terms)
             {
                 for (int i = 0; i < 0x7FFF; i++)
                 {
                     lastNumber = lastNumber % 0x7FFF + 1;
                     int id = lastNumber | directionBit;
-                    if (!terms2.ContainsKey(id))
+                    if (!terms.ContainsKey(id))
                     {
                         return id;
                     }
@@ -145,13 +145,13 @@ namespace CYNOVIA.Softswitch
         public void LogTerms()
         {
             var sb = new StringBuilder();
-            lock (terms2)
+            lock (terms)
             {
-                foreach (ITermWithPoint term in terms2.Values)
+                foreach (ITermWithPoint term in terms.Values)
                 {
                     sb.AppendFormat("{0} ", term.ObjectName);
                 }
-                Logs.WriteToLog(LogModule.dump, this, LogLevel.Debug, "terms ({0}): [{1}]", terms2.Count, sb);
+                Logs.WriteToLog(LogModule.dump, this, LogLevel.Debug, "terms ({0}): [{1}]", terms.Count, sb);
             }
         }
 
