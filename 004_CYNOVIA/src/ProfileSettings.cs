@@ -154,14 +154,14 @@ namespace CYNOVIA
                 if (profilesNode != null && patternsNode != null)
                 {
                     // load profiles from 'profiles' node
-                    var profilesByName = LoadProfiles2(profilesNode);
+                    var profilesByName = LoadProfilesByName(profilesNode);
 
                     // load profile patterns from 'patterns' node
-                    var patterns2 = LoadPatterns(patternsNode, profilesByName);
+                    var newPatterns = LoadPatterns(patternsNode, profilesByName);
 
                     // Whole-list swap: a lookup running at the same time sees either the old list
                     // or the new one, never a partly built list.
-                    patterns = patterns2;
+                    patterns = newPatterns;
                 }
             }
             catch (Exception exc)
@@ -174,7 +174,7 @@ namespace CYNOVIA
         /// Keys each profile by its element name, so two profile elements with the same name make
         /// Add throw for the second one.
         /// </summary>
-        private static Dictionary<string, Profile> LoadProfiles2(XmlElement profilesNode)
+        private static Dictionary<string, Profile> LoadProfilesByName(XmlElement profilesNode)
         {
             var rv = new Dictionary<string, Profile>();
 
@@ -182,7 +182,7 @@ namespace CYNOVIA
             {
                 try
                 {
-                    rv.Add(node.Name.ToString(), new Profile(node.Name.ToString(), node));
+                    rv.Add(node.Name, new Profile(node.Name, node));
                 }
                 catch (Exception exc)
                 {
