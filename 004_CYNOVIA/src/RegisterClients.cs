@@ -58,7 +58,7 @@ namespace CYNOVIA
 					// A COM error with this code is reported as a failed DNS lookup and only
 					// logged as a warning; any other failure is logged as an exception and leaves
 					// Status at "can't register".
-					if (ex is COMException && ((COMException)ex).ErrorCode == -16012032) {
+					if (ex is COMException && ((COMException)ex).ErrorCode == (int)HResultCodes.DnsLookupFailed) {
 						Logs.WriteWarning ("can't register '{0}': DNS lookup failed", registrationInfo.serverUri);
 						this.Status = "DNS lookup failed. Please check host name.";
 					} else {
@@ -242,7 +242,7 @@ namespace CYNOVIA
 							newClients.Add (new RegisterClient (info, mg));
 						}
 					} catch (Exception ex) {
-						if (ex is COMException && (ex as COMException).ErrorCode == -16012032) {
+						if (ex is COMException && (ex as COMException).ErrorCode == (int)HResultCodes.DnsLookupFailed) {
 							Logs.WriteWarning ("cannot register {0}: DNS lookup failed", info);
 						} else {
 							Logs.OnException (ex, info, "registering", true);
