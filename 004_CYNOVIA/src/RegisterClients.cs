@@ -158,15 +158,13 @@ namespace CYNOVIA
 					string server = XmlHelper.GetAttributeValue (registration, "server");
 					string user = XmlHelper.GetAttributeValue (registration, "user");
 					string password = XmlHelper.GetAttributeValueNullable (registration, "password");
-					string expires;
-					expires = XmlHelper.GetAttributeValueNullable (registration, "expires");
+					string expires = XmlHelper.GetAttributeValueNullable (registration, "expires");
 					if (expires != null) {
 						if (!expires.EndsWith ("s"))
 							throw new Exception ("'expires' is in invalid format");
 						expires = expires.Substring (0, expires.Length - 1);
 					}
-					string sendInterval;
-					sendInterval = XmlHelper.GetAttributeValueNullable (registration, "sendInterval");
+					string sendInterval = XmlHelper.GetAttributeValueNullable (registration, "sendInterval");
 					if (sendInterval != null) {
 						if (!sendInterval.EndsWith ("s"))
 							throw new Exception ("'sendInterval' is in invalid format");
