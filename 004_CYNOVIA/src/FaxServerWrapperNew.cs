@@ -48,8 +48,7 @@ namespace CYNOVIA
 
         public T38OfferOrAnswer EndGetLocalSdpOfferOrAnswer(IAsyncResult ar)
         {
-            object result = Operation.End(ar);
-            return (T38OfferOrAnswer)result;
+            return (T38OfferOrAnswer)Operation.End(ar);
         }
 
         public class T38OfferOrAnswer : SessionDescription
