@@ -179,7 +179,6 @@ namespace CYNOVIA
             CachedFile cf;
             lock (this)
             {
-                cf = null;
                 if (filesByPath.TryGetValue(path, out cf))
                 {
                     cacheSizeInBytes += newData.Length - cf.Data.Length;
