@@ -83,20 +83,18 @@ namespace CYNOVIA
                             
 					mailMessage = new MailMessage (from, parameters.to, parameters.subject, parameters.messageBody);
 					if (attachmentFileName != null) {
-						if (attachmentFileName != null) {
-							// Waits for the attachment to become readable, retrying every 2
-							// seconds; it gives up after about 100 retries or at once when
-							// disposing starts.
-							for (int i = 0;;) {
-								try {
-									var fs = new System.IO.FileStream (attachmentFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-									fs.Close ();
-									break;
-								} catch (Exception e) {
-									if (i++ > 100 || disposing)
-										throw e;
-									Thread.Sleep (2000);
-								}
+						// Waits for the attachment to become readable, retrying every 2
+						// seconds; it gives up after about 100 retries or at once when
+						// disposing starts.
+						for (int i = 0;;) {
+							try {
+								var fs = new System.IO.FileStream (attachmentFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+								fs.Close ();
+								break;
+							} catch (Exception e) {
+								if (i++ > 100 || disposing)
+									throw e;
+								Thread.Sleep (2000);
 							}
 						}
 						mailMessage.Attachments.Add (new Attachment (attachmentFileName));
