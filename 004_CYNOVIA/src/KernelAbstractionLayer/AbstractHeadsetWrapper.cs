@@ -220,7 +220,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 		}
 
 		/// <summary>
-		/// Proxy class used to link two interfaces: ITerm and IHeadsetTerm. Contains only one C&lt;all as its private member, other data
+		/// Proxy class used to link two interfaces: ITerm and IHeadsetTerm. Contains only one Call as its private member, other data
 		/// are extracted from it on demand
 		/// </summary>
 		private readonly Softswitch.AbstractCall call;
@@ -229,7 +229,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 		/// <summary>
 		/// Initializes a new instance of the <see cref="AbstractHeadsetWrapper"/> class.
 		/// </summary>
-		/// <param name="call">The C&lt;all wrapped by this object.</param>
+		/// <param name="call">The Call wrapped by this object.</param>
 		public AbstractHeadsetWrapper(Softswitch.AbstractCall call)
 		{
 			if (call == null)
