@@ -35,9 +35,7 @@ namespace CYNOVIA.Mgcp
 
         public ISessionDescription GetSDPFromRemoteMediaServerPoint(RemoteMediaServerPoint rmsPoint)
         {
-            ISessionDescription sdp = null;
-
-            return sdp;
+            return null;
         }
 
         public override IMediaProcessorLocation MediaProcessorLocation
