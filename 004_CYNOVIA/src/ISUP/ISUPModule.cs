@@ -19,7 +19,7 @@ namespace CYNOVIA.ISUP
 {
     public class ISUPModule : IAbstractCallModule, IMgcpModuleUser
     {
-        Action<AbstractCall> ks;
+        Action<AbstractCall> incomingCallCreated;
 
         SoftswitchKernel ssk;
         ISUPdrv.ISUP isup;
@@ -515,31 +515,31 @@ namespace CYNOVIA.ISUP
 
         /// <summary>
         /// Lock-free add and remove: the delegate is combined again and retried until
-        /// CompareExchange finds ks unchanged, so concurrent subscribers do not lose each other's
+        /// CompareExchange finds incomingCallCreated unchanged, so concurrent subscribers do not lose each other's
         /// handlers.
         /// </summary>
         public event Action<AbstractCall> IncomingCallCreated
         {
             add
             {
-                var handler2 = ks;
+                var handler2 = incomingCallCreated;
                 Action<AbstractCall> handler3;
                 do
                 {
                     handler3 = handler2;
                     var handler = (Action<AbstractCall>)Delegate.Combine(handler3, value);
-                    handler2 = Interlocked.CompareExchange(ref ks, handler, handler3);
+                    handler2 = Interlocked.CompareExchange(ref incomingCallCreated, handler, handler3);
                 } while (handler2 != handler3);
             }
             remove
             {
-                var handler2 = ks;
+                var handler2 = incomingCallCreated;
                 Action<AbstractCall> handler3;
                 do
                 {
                     handler3 = handler2;
                     var handler = (Action<AbstractCall>)Delegate.Remove(handler3, value);
-                    handler2 = Interlocked.CompareExchange(ref ks, handler, handler3);
+                    handler2 = Interlocked.CompareExchange(ref incomingCallCreated, handler, handler3);
                 } while (handler2 != handler3);
             }
         }
@@ -581,7 +581,7 @@ namespace CYNOVIA.ISUP
         void ISUPModule_IncomingCreated(object sender, IncomingCreatedEventArgs e)
         {
             // Driver events are moved onto the shared processor queue so call objects are built
-            // and raised off the driver's thread. ks is called with no null check, so a subscriber
+            // and raised off the driver's thread. incomingCallCreated is called with no null check, so a subscriber
             // must be attached before incoming calls arrive.
             StaticObjects.Processor.Enqueue(new Processor.Action(() =>
             {
@@ -592,7 +592,7 @@ namespace CYNOVIA.ISUP
 
                 var incCall = new ISUPCall(this, ssk, uid, caller, new AbstractCallUri(AbstractCallUriScheme.isup, called) { Route = e.UID.ToString() }, endPoint, false, null);
                 isup.SetCallObject(uid, incCall);
-                ks(incCall);
+                incomingCallCreated(incCall);
             }));
         }
         static void CallAnsweredHandler(object sender, CallAnsweredEventArgs e)
