@@ -108,8 +108,7 @@ namespace CYNOVIA.ISUP
         }
         public int ActivateIncoming(ISUPCall incoming)
         {
-            int outval = isup.AnswerIncoming(incoming.Id);
-            return outval;
+            return isup.AnswerIncoming(incoming.Id);
         }
         public int DestroyCall(ISUPCall call)
         {
