@@ -300,8 +300,7 @@ namespace CYNOVIA.ISUP
             else
             {
                 // RTP proxy may be created from another thread
-                Action f = null;
-                f = () =>
+                Action f = () =>
                 {
                     if (pointCreationException != null)
                         op.DoCallbackWithException(pointCreationException);
