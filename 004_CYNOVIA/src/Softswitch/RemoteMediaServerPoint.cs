@@ -1426,7 +1426,7 @@ namespace CYNOVIA.Softswitch
         this.streamIndex = streamIndex;
       }
 
-      public IAsyncResult BeginStart (PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler)
+      public IAsyncResult BeginStart (PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler)
       {
         this.thisPoint.AssertIsOperable ();
         Dictionary<MscmlAttributeNames, string> prmtrs = new Dictionary<MscmlAttributeNames, string> ();
@@ -1438,7 +1438,7 @@ namespace CYNOVIA.Softswitch
         this.thisPoint.sipUA.SendInfo (MscmlProcedures.Generate (MscmlCommandNames.startAnnouncement, prmtrs));
         // Only one stop handler is kept per point, so a newer player replaces the older one's
         // handler.
-        this.thisPoint.playerStopedHandler = OperationCompletedEventHandler;
+        this.thisPoint.playerStopedHandler = stoppedHandler;
         Operation op = new Operation (userCallback);
         // Start completes as soon as the INFO is sent. The end of playback is reported through the
         // handler when the announcementStopped message arrives.
@@ -1577,7 +1577,7 @@ namespace CYNOVIA.Softswitch
       return true;
     }
 
-    public override IAsyncResult BeginCreatePlayer (PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler)
+    public override IAsyncResult BeginCreatePlayer (PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler)
     {
       AssertIsOperable ();
       Player player = new Player (this, null);
@@ -1587,11 +1587,11 @@ namespace CYNOVIA.Softswitch
           player.EndStart (ar);
           op.DoCallback (player);
         },
-        OperationCompletedEventHandler);
+        stoppedHandler);
       return op;
     }
 
-    public override IAsyncResult BeginCreatePlayerForPeerPoint (Point peerPoint, PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler OperationCompletedEventHandler)
+    public override IAsyncResult BeginCreatePlayerForPeerPoint (Point peerPoint, PlayerDescription description, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler)
     {
       AssertIsOperable ();
       if (!this.connectedPoints.ContainsKey(peerPoint))
@@ -1604,7 +1604,7 @@ namespace CYNOVIA.Softswitch
           player.EndStart (ar);
           op.DoCallback (player);
         },
-        OperationCompletedEventHandler);
+        stoppedHandler);
       return op;
     }
 
