@@ -915,7 +915,7 @@ namespace CYNOVIA.Softswitch
                               {
                                 peer.modifyingConnectionsNowWithPoint = null;
                                 peer.currentConnectionModificationOperation = null;
-                                op.WriteMessageToLog (LogModule.points, "peer.modifyingConnectionsNowWithPoint2 = null. peer = {0}", peer);
+                                op.WriteMessageToLog (LogModule.points, "peer.modifyingConnectionsNowWithPoint = null. peer = {0}", peer);
                                 userCallback2 (ar);
                               }
                               catch (System.Exception e)
