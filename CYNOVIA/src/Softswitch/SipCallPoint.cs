@@ -469,8 +469,7 @@ namespace CYNOVIA.Softswitch
                 Operation op = new Operation(userCallback2);
                 peerCallPoint.BeginGetRemoteSessionDescription_Audio(delegate(IAsyncResult ar1)
                 {
-                    SessionDescription sd;
-                    sd = peerCallPoint.EndGetRemoteSessionDescription_Audio(ar1);
+                    SessionDescription sd = peerCallPoint.EndGetRemoteSessionDescription_Audio(ar1);
                     try
                     {
                         BeginModifySession(sd, delegate(IAsyncResult ar2)
