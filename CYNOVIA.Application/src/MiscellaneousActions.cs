@@ -206,8 +206,8 @@ namespace CYNOVIA.Application
         public override IAsyncResult BeginExecute(Session session, System.Xml.Linq.XElement e, AsyncCallback userCallback)
         {
             var op = new Operation(userCallback);
-            var i = session.GetOptionalAttribute(e, "value");
-            var fields = session.applicationServer.ReadNextLineFromCsv(session.CurrentRootNodeCallXmlLocation, i);
+            var csvFileName = session.GetOptionalAttribute(e, "value");
+            var fields = session.applicationServer.ReadNextLineFromCsv(session.CurrentRootNodeCallXmlLocation, csvFileName);
             if (fields != null)
             {
                 for (int j = 0; j < fields.Length; j++)
