@@ -579,7 +579,7 @@ namespace CYNOVIA.Application
                     return applicationServer.ReadNextSipUriFromCsv(CurrentRootNodeCallXmlLocation, csvFileName).ToString();
                 });
 
-                str = SubstitutionProcedures.Substitute(str, "$time(", ");", randParams => {
+                str = SubstitutionProcedures.Substitute(str, "$time(", ");", timeParams => {
                     substituted = true;
                     return DateTime.Now.ToString();
                 });
