@@ -34,7 +34,7 @@ namespace CYNOVIA.Application
 			conferenceId = session.GetAttribute(e, "value");
 			MediaDirection direction = MediaDirection.Both;
 
-			// A missing or unrecognised direction keeps SendReceive.
+			// A missing or unrecognised direction keeps Both.
 			switch (session.GetOptionalAttribute(e, attr_direction))
 			{
 				case attr_direction_sendrecv:
