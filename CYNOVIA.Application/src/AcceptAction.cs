@@ -29,8 +29,8 @@ namespace CYNOVIA.Application
                     !(session.Call is SipCall))
                     session.Call.BeginActivate((ar) =>
                     {
-                        // Errors from EndActivate go to op.OnException and return, so the callback
-                        // never runs a second time.
+                        // Errors from EndActivate go to op.DoCallbackWithException and return, so
+                        // the callback never runs a second time.
                         try { session.Call.EndActivate(ar); }
                         catch (Exception ex)
                         {
