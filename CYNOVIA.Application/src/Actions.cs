@@ -9,7 +9,7 @@ namespace CYNOVIA.Application
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public class ActionAttribute : Attribute
     {
-        // XML tags that will be mapped to the CallSessionLogicUnit type to which this attribute is applied.
+        // XML tags that will be mapped to the Action type to which this attribute is applied.
         public readonly List<string> xmlTags;
 
         public ActionAttribute(params string[] xmlTags)
