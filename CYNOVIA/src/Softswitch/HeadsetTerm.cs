@@ -48,7 +48,7 @@ namespace CYNOVIA.Softswitch {
 		public static HeadsetTerm BeginCreate (SoftswitchKernel ssk, AbstractCallUri remoteUri, bool raiseActivatedEvent, AsyncCallback userCallback) {
 			// The term is registered and returned before its audio device point exists; callers
 			// must check AudioDevicePointIsCreated or wait for the callback.
-			HeadsetTerm hs = new HeadsetTerm(ssk, ssk.NewOugoingTermId);
+			HeadsetTerm hs = new HeadsetTerm(ssk, ssk.NewOutgoingTermId);
 			lock (ssk.terms) {
 				ssk.terms.Add(hs.id, hs);
 			}

@@ -125,7 +125,7 @@ namespace CYNOVIA.Softswitch
                     throw new ApplicationException("cannot make call: max. number of calls limit reached");
                 }
 
-                SipCall call = new SipCall(ssk, ssk.NewOugoingTermId, TransactionRole.UAC, callback,
+                SipCall call = new SipCall(ssk, ssk.NewOutgoingTermId, TransactionRole.UAC, callback,
                                            string.Format(
                                                "outgoing SIP call from user {0} to {1} created at {2}",
                                                fromUser, calledId.RemoveAuthParams(), DateTime.Now),

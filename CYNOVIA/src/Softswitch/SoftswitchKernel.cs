@@ -109,7 +109,7 @@ namespace CYNOVIA.Softswitch
         /// <summary>
         /// A new id of an outgoing term: bit 0x8000 is set, the lower bits count 1..0x7FFF.
         /// </summary>
-        public int NewOugoingTermId
+        public int NewOutgoingTermId
         {
             get { return NewTermId(ref lastOutgoingTermNumber, 0x8000); }
         }
