@@ -533,7 +533,7 @@ namespace CYNOVIA.Softswitch
         }
        
         public ISDPAgent remoteSdpAgent { get { return callPoint.remoteSdpAgent; } }
-        public RTPTermMediaStatistics RtpStatistcs
+        public RTPTermMediaStatistics RtpStatistics
         {
             get
             {

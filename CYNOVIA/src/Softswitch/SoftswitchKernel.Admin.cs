@@ -229,7 +229,7 @@ namespace CYNOVIA.Softswitch
                 sb.AppendFormat("<h2>Calls ({0})</h2><table border=\"1\"><tr><th>id</th><th>name</th><th>description</th><th>created</th><th>Call-ID</th><th>state</th><th>RTP</th><th>debug recordings</th><th></th></tr>", calls.Count);
                 foreach (SipCall call in calls)
                 {
-                    RTPTermMediaStatistics rtp = call.RtpStatistcs;
+                    RTPTermMediaStatistics rtp = call.RtpStatistics;
                     sb.AppendFormat("<tr><td>{0}</td><td>{1}</td><td>{2}</td><td>{3:yyyy-MM-dd HH:mm:ss}</td><td>{4}</td><td>{5}</td><td>{6}</td><td>{7} {8}</td><td><a href=\"/destroycall?id={0}\">destroy</a></td></tr>",
                         call.id, Html(call.name), Html(call.Description), call.DateCreated, Html(call.SipCallId), call.InviteSessionState,
                         rtp == null ? "" : Html(rtp.AdressesAndPorts), Html(call.RxDebugRecorderFileName), Html(call.TxDebugRecorderFileName));
@@ -341,7 +341,7 @@ namespace CYNOVIA.Softswitch
                         continue;
                     }
                     AppendMediaProcessorRow(sb, "far end", call.name, call.MediaProcessorLocation, null);
-                    AppendMediaProcessorRow(sb, call.proxyPoint.name, call.name, call.proxyPoint.MediaProcessorLocation, call.RtpStatistcs);
+                    AppendMediaProcessorRow(sb, call.proxyPoint.name, call.name, call.proxyPoint.MediaProcessorLocation, call.RtpStatistics);
                 }
                 List<Context> list;
                 lock (contexts)
