@@ -561,8 +561,8 @@ namespace CYNOVIA.Softswitch
         /// Becomes true once the first offer of the call has been handled. Later offers then go
         /// through TryProcessSdpOffer as re-INVITEs.
         /// </summary>
-        private bool initalOfferWasProcessed = false;
-        public bool InitialOfferWasProcessed { get { return initalOfferWasProcessed; } }
+        private bool initialOfferWasProcessed = false;
+        public bool InitialOfferWasProcessed { get { return initialOfferWasProcessed; } }
 
 		void ISDPAgent.Offer(ISessionDescription offer, ISDPOfferer offerer)
 		{
@@ -573,7 +573,7 @@ namespace CYNOVIA.Softswitch
             StaticObjects.ReportMainThreadIsAlive();
             // This side sent an INVITE without SDP, so the first offer arrives now. It is stored
             // and the proxy point is connected to answer it.
-            if (call.dontSendSdpInInitialInvite == true && !initalOfferWasProcessed)
+            if (call.dontSendSdpInInitialInvite == true && !initialOfferWasProcessed)
             {
                 StaticObjects.ReportMainThreadIsAlive();
                 this.sdpOfferToCreateConnection = SessionDescription.Parse(offer);
@@ -587,9 +587,9 @@ namespace CYNOVIA.Softswitch
                 }
                 if (offer != null && Marshal.IsComObject(offer)) Marshal.ReleaseComObject(offer);
                 call.BeginCreateAndConnectProxyPoint(null);
-                initalOfferWasProcessed = true;
+                initialOfferWasProcessed = true;
             }
-            else if (call.role == TransactionRole.UAS && !initalOfferWasProcessed)
+            else if (call.role == TransactionRole.UAS && !initialOfferWasProcessed)
             {
                 call.receivedInviteWithoutSdp = false;
                 StaticObjects.ReportMainThreadIsAlive();
@@ -629,13 +629,13 @@ namespace CYNOVIA.Softswitch
         /// </summary>
         public void AnswerToInitialOfferWithEarlyMedia(StatusCode? customStatusCodeForSdpAnswer, Action successfullCallback)
         {
-            if (initalOfferWasProcessed)
+            if (initialOfferWasProcessed)
                 throw new InvalidOperationException();
             if (customStatusCodeForSdpAnswer != null)
                 statusCodeForSdpAnswerToCreateConnection = (StatusCode)customStatusCodeForSdpAnswer;
             StaticObjects.ReportMainThreadIsAlive();
             call.BeginCreateAndConnectProxyPoint(successfullCallback);
-            initalOfferWasProcessed = true;
+            initialOfferWasProcessed = true;
             StaticObjects.ReportMainThreadIsAlive();
             // The flag is nullable. Waiters for the remote SDP are released unless the INVITE is
             // known to have come without SDP; in that case no remote SDP exists yet and it would
