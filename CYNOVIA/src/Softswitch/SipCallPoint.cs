@@ -387,9 +387,9 @@ namespace CYNOVIA.Softswitch
                     localOfferStreamEH.stream = localOfferStream;
                     AsyncCallback answerCallback = new AsyncCallback(delegate(IAsyncResult ar)
                     {
-                        SessionModificationOperation op2 = (SessionModificationOperation)ar;
-                        SessionDescription sdpFromEp2 = op2.EndModifySession();
-                        localOfferStream.SetRemoteSDP(sdpFromEp2, MediaDirection.Both, 0, 0);
+                        SessionModificationOperation op = (SessionModificationOperation)ar;
+                        SessionDescription sdpAnswer = op.EndModifySession();
+                        localOfferStream.SetRemoteSDP(sdpAnswer, MediaDirection.Both, 0, 0);
                         OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
                         new Operation(userCallback2).DoCallback();
                     });
