@@ -40,7 +40,7 @@ namespace CYNOVIA.Softswitch
     ISDPAgent remoteSDPAgent;
     readonly SoftswitchKernel ssk;
     readonly bool doesSomethingBesidesProxy;
-    OperationCompletedEventHandler playerStopedHandler;
+    OperationCompletedEventHandler playerStoppedHandler;
     SpeechRecognitionEventHandler speechRecognitionEventHandler;
     Operation faxOperation;
 
@@ -1213,8 +1213,8 @@ namespace CYNOVIA.Softswitch
             {
               e = new Exception (element.GetAttribute (MscmlAttributeNames.errorMessage.ToString ()));
             }
-            if (this.playerStopedHandler != null)
-              this.playerStopedHandler (e);
+            if (this.playerStoppedHandler != null)
+              this.playerStoppedHandler (e);
           }
           else if (element.Name == MscmlCommandNames.recognizedText.ToString ())
           {
@@ -1438,7 +1438,7 @@ namespace CYNOVIA.Softswitch
         this.thisPoint.sipUA.SendInfo (MscmlProcedures.Generate (MscmlCommandNames.startAnnouncement, prmtrs));
         // Only one stop handler is kept per point, so a newer player replaces the older one's
         // handler.
-        this.thisPoint.playerStopedHandler = stoppedHandler;
+        this.thisPoint.playerStoppedHandler = stoppedHandler;
         Operation op = new Operation (userCallback);
         // Start completes as soon as the INFO is sent. The end of playback is reported through the
         // handler when the announcementStopped message arrives.
