@@ -141,10 +141,10 @@ namespace CYNOVIA.Softswitch
     /// The point is returned at once. The creation operation completes only when the INVITE session
     /// is confirmed or disconnected, in OnStateChanged.
     /// </summary>
-    public static RemoteMediaServerPoint BeginCreate (SoftswitchKernel ssk, Point.ReferenceHolder initialReferenceHolder, AsyncWaiting.IClockSource asyncWaitingClockSource, string name, AbstractCallUri targetUri, SessionDescription offerToMediaServer, AsyncCallback userCallback2)
+    public static RemoteMediaServerPoint BeginCreate (SoftswitchKernel ssk, Point.ReferenceHolder initialReferenceHolder, AsyncWaiting.IClockSource asyncWaitingClockSource, string name, AbstractCallUri targetUri, SessionDescription offerToMediaServer, AsyncCallback userCallback)
      {
      StaticObjects.ReportMainThreadIsAlive ();
-      Operation creationOperation = new Operation (userCallback2, "creating_rmsp_{0}", name);
+      Operation creationOperation = new Operation (userCallback, "creating_rmsp_{0}", name);
       RemoteMediaServerPoint point = new RemoteMediaServerPoint (name, initialReferenceHolder, asyncWaitingClockSource, ssk, targetUri, true, offerToMediaServer, creationOperation);
       MessageHeaders headers = new MessageHeaders ("User-Agent", String.Format("SeldaLix.SIP v.{0}", StaticObjects.AssemblyVersion));
       // The session timer adds its own headers to the initial INVITE before the user agent is
@@ -645,7 +645,7 @@ namespace CYNOVIA.Softswitch
       );
     }
 
-    void BeginCreateOrModifyConnectionWithInprocessPoint (Operation op, InprocessPoint peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback2)
+    void BeginCreateOrModifyConnectionWithInprocessPoint (Operation op, InprocessPoint peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback)
     {
       AsyncWaiting.BeginExecute (this.asyncWaitingClockSource,
                                  delegate
@@ -768,7 +768,7 @@ namespace CYNOVIA.Softswitch
                                  op);
     }
 
-    public override void BeginCreateOrModifyConnection (Point peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback2)
+    public override void BeginCreateOrModifyConnection (Point peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback)
     {
       Logs.WriteToLog (LogModule.points, this, LogLevel.Debug, ">> RemoteMediaServerPoint.BeginCreateOrModifyConnection(peerPoint = {0}, mediaDirection = {1})", peerPoint, mediaDirection);
       if (peerPoint == null)
@@ -776,7 +776,7 @@ namespace CYNOVIA.Softswitch
       if (peerPoint == this)
         throw new System.ArgumentException (String.Format ("point {0} cannot be connected with itself", this), "peerPoint");
 
-      Operation op = new Operation (userCallback2, "conn_{0}_{1}", this, peerPoint);
+      Operation op = new Operation (userCallback, "conn_{0}_{1}", this, peerPoint);
       op.WriteMessageToLog (LogModule.points, "waiting to modify connections...");
 
       AsyncWaiting.BeginExecute (this.asyncWaitingClockSource,
@@ -849,7 +849,7 @@ namespace CYNOVIA.Softswitch
                     else if (peerPoint is InprocessPoint)
                     {
                       InprocessPoint inprocP = (peerPoint as InprocessPoint);
-                      this.BeginCreateOrModifyConnectionWithInprocessPoint (op, inprocP, mediaDirection, userCallback2);                    
+                      this.BeginCreateOrModifyConnectionWithInprocessPoint (op, inprocP, mediaDirection, userCallback);                    
                     }
                     else if (peerPoint is SipCallPoint)
                     {
@@ -916,7 +916,7 @@ namespace CYNOVIA.Softswitch
                                 peer.modifyingConnectionsNowWithPoint = null;
                                 peer.currentConnectionModificationOperation = null;
                                 op.WriteMessageToLog (LogModule.points, "peer.modifyingConnectionsNowWithPoint = null. peer = {0}", peer);
-                                userCallback2 (ar);
+                                userCallback (ar);
                               }
                               catch (System.Exception e)
                               {
@@ -1009,12 +1009,12 @@ namespace CYNOVIA.Softswitch
       Operation.End (ar);
     }
 
-    public override IAsyncResult BeginDestroyConnection (Point peerPoint, AsyncCallback userCallback2)
+    public override IAsyncResult BeginDestroyConnection (Point peerPoint, AsyncCallback userCallback)
     {
       Logs.WriteToLog (LogModule.points, this, LogLevel.Info, ">> RemoteMediaServerPoint.BeginDestroyConnection(peerPoint = {0})", peerPoint);
       if (peerPoint == null)
         throw new System.ArgumentNullException ("peerPoint");
-      Operation op = new Operation (userCallback2, "disconn_{0}_{1}", this, peerPoint);
+      Operation op = new Operation (userCallback, "disconn_{0}_{1}", this, peerPoint);
 
       if (!this.IsOperable)
       {
@@ -1885,11 +1885,11 @@ namespace CYNOVIA.Softswitch
         this.mediaDirection = mediaDirection;
       }
 
-      IAsyncResult BeginCreateOrFindUnusedStream (RemoteMediaServerPoint point, AsyncCallback userCallback2)
+      IAsyncResult BeginCreateOrFindUnusedStream (RemoteMediaServerPoint point, AsyncCallback userCallback)
       {
         Logs.WriteToLog (LogModule.points, point, LogLevel.Debug, ">> BeginCreateOrFindUnusedStream()");
         point.AssertIsOperable ();
-        Operation op = new Operation (userCallback2, String.Format ("finding_stream_for_{0}", point));
+        Operation op = new Operation (userCallback, String.Format ("finding_stream_for_{0}", point));
         op.tag = point;
         op.WriteMessageToLog (LogModule.points, "waiting to acess point SDP..");
         AsyncWaiting.BeginExecute (point.asyncWaitingClockSource,
