@@ -52,9 +52,9 @@ namespace CYNOVIA.Softswitch.PointsAlgorithms
 
 		#region BeginDestroyConnection
 
-		public static IAsyncResult BeginDestroyConnection(Point point, Point peerPoint, AsyncCallback userCallback2)
+		public static IAsyncResult BeginDestroyConnection(Point point, Point peerPoint, AsyncCallback userCallback)
 		{
-			var op = new Operation(userCallback2, "PointsAlgorithms.DestroyConnection({0}, {1})", point, peerPoint);
+			var op = new Operation(userCallback, "PointsAlgorithms.DestroyConnection({0}, {1})", point, peerPoint);
 
 			// Both ends are checked before either teardown starts, so a refusal leaves both points
 			// untouched.
@@ -239,12 +239,12 @@ namespace CYNOVIA.Softswitch.PointsAlgorithms
 			AsyncWaiting.IClockSource asyncWaitingClockSource,
 			Point point, IPointsCreator creator, MediaDirection mediaDirection,
 			PlayerDescription playerDescription, RecorderDescription recorderDescription,
-			AsyncCallback userCallback2)
+			AsyncCallback userCallback)
 		{
 			if (point == null)
 				throw new ArgumentNullException("point");
 
-			var op = new Operation(userCallback2);
+			var op = new Operation(userCallback);
 
 			// Without an explicit name, the new point is named after the point plus its current
 			// connection count. For example, "A" with 2 connections gives "A.2".
@@ -291,12 +291,12 @@ namespace CYNOVIA.Softswitch.PointsAlgorithms
 		/// Resolves to the player, not the point. op.returnedValue is replaced once the player
 		/// exists. stoppedHandler is passed to BeginCreatePlayer.
 		/// </summary>
-		public static IAsyncResult BeginCreatePlayerWithNewPoint(Point.ReferenceHolder newPointReferenceHolder, AsyncWaiting.IClockSource asyncWaitingClockSource, Point point, PlayerDescription description, IPointsCreator creator, AsyncCallback userCallback2, OperationCompletedEventHandler stoppedHandler)
+		public static IAsyncResult BeginCreatePlayerWithNewPoint(Point.ReferenceHolder newPointReferenceHolder, AsyncWaiting.IClockSource asyncWaitingClockSource, Point point, PlayerDescription description, IPointsCreator creator, AsyncCallback userCallback, OperationCompletedEventHandler stoppedHandler)
 		{
 			if (point == null)
 				throw new ArgumentNullException("point");
 
-			var op = new Operation(userCallback2, "pl_{0}", point);
+			var op = new Operation(userCallback, "pl_{0}", point);
 
 			op.WriteMessageToLog(LogModule.points, ">> BeginCreatePlayerWithNewPoint() (descriptor = '{0}')", description.Descriptor);
 
@@ -369,12 +369,12 @@ namespace CYNOVIA.Softswitch.PointsAlgorithms
 		/// Resolves to a RecordersOnSeparatePoint holding one recorder. op.returnedValue is set
 		/// only after that recorder was created.
 		/// </summary>
-		public static IAsyncResult BeginCreateRecordersOnSeparatePoint(Point.ReferenceHolder newPointReferenceHolder, AsyncWaiting.IClockSource asyncWaitingClockSource, Point point, RecorderDescription description, IPointsCreator creator, AsyncCallback userCallback2)
+		public static IAsyncResult BeginCreateRecordersOnSeparatePoint(Point.ReferenceHolder newPointReferenceHolder, AsyncWaiting.IClockSource asyncWaitingClockSource, Point point, RecorderDescription description, IPointsCreator creator, AsyncCallback userCallback)
 		{
 			if (point == null)
 				throw new ArgumentNullException("point");
 
-			var op = new Operation(userCallback2, "rec_{0}", point);
+			var op = new Operation(userCallback, "rec_{0}", point);
 
 			op.WriteMessageToLog(LogModule.points, "creating new point for recorder ({0})", description.uri);
 
