@@ -90,7 +90,7 @@ namespace CYNOVIA.Mgcp
                     MgcpResponse response = mgcpModule.EndSendRequest(cb2);
                     //Send a CRCX command in order to generate a CallPoint in Mediant
                     Dictionary<string, string> parameters = new Dictionary<string, string>();
-                    parameters.Add("C", MgcpModule.CallID.ToString());
+                    parameters.Add("C", MgcpModule.CallID);
                     parameters.Add("L", "e:on");
                     parameters.Add("M", "recvonly");
                     // The X value is a fixed literal, so every CRCX from this method carries the
@@ -196,7 +196,7 @@ namespace CYNOVIA.Mgcp
             // SEND DLCX command
 
             Dictionary<string, string> parameters = new Dictionary<string, string>();
-            parameters.Add("C", MgcpModule.CallID.ToString());
+            parameters.Add("C", MgcpModule.CallID);
             parameters.Add("I", ConnectionId.ToString());
             MgcpRequest dlcxRequest = GetDLCXRequest(this, parameters);
 
