@@ -200,7 +200,7 @@ namespace CYNOVIA
 
         }
 
-        public delegate void FaxSessionFinishedEventHandler(bool suceeded, string statusText);
+        public delegate void FaxSessionFinishedEventHandler(bool succeeded, string statusText);
 
         void IFaxLibraryUser.WriteToLog(string module, string objectName, string message, bool isError, bool isWarning)
         {
