@@ -21,7 +21,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 				// The disposed check is repeated inside the queued action because the call can be
 				// disposed between enqueueing and execution.
 				StaticObjects.Processor.Enqueue(
-					new Processor.Action(delegate
+					delegate
 					{
 						if (call.IsDisposed)
 							return;
@@ -80,7 +80,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 								Logs.OnException(exc, this, "starting announcement", false);
 							}
 						}
-					}));
+					});
 			}
 			catch (Exception exc)
 			{
@@ -99,13 +99,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 			call.AssertIsNotDisposed();
 
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					if (call.IsDisposed)
 						return;
 
 					call.BeginStopAnnouncement();
-				}));
+				});
 		}
 
 		void ICallTerm.StartRecord(ref string recordId, string destinationId, int recordMode)
@@ -127,7 +127,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 					//	Speech Recognition
 					string commandListName = destinationId;
 					StaticObjects.Processor.Enqueue(
-						new Processor.Action(delegate
+						delegate
 						{
 							try
 							{
@@ -161,7 +161,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 								// the caller.
 								throw;
 							}
-						}));
+						});
 				}
 				else
 				{
@@ -172,7 +172,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 					// queued on the processor ahead of the start.
 					((ICallTerm)this).StopRecord();
 					StaticObjects.Processor.Enqueue(
-						new Processor.Action(delegate
+						delegate
 						{
 							if (call.IsDisposed)
 								return;
@@ -185,7 +185,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 							{
 								Logs.OnException(exc, this, "starting record", true);
 							}
-						}));
+						});
 				}
 			}
 			catch (Exception exc)
@@ -232,13 +232,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 			call.AssertIsNotDisposed();
 
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					if (call.IsDisposed)
 						return;
 
 					call.BeginStopRecord();
-				}));
+				});
 		}
 
 		void ICallTerm.Redirect(int direction, string cid, string called, int media)
@@ -249,7 +249,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 		void ICallTerm.Activate()
 		{
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					if (call.IsDisposed)
 						return;
@@ -265,7 +265,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 							Logs.OnException(exc, this, "activating call", false);
 						}
 					});
-				}));
+				});
 		}
 
 		/// <summary>
@@ -344,7 +344,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 						}
 					
 						StaticObjects.Processor.Enqueue(
-							new Processor.Action(delegate
+							delegate
 							{
 								if (call.IsDisposed)
 									return;
@@ -372,7 +372,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 									Logs.OnException(exc, this, "fax operation", false);
 									call.SSK.InvokeCallbackAction(delegate(IMediaEventSink es) { es.FaxModemFinished(-1, this); });
 								}
-							}));
+							});
 					} break;
 					default:
 						throw new Exception(string.Format("invalid fax/modem mode '{0}'", mode));
@@ -449,7 +449,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 		void ITerm.AddToContext(int contextId, TermDirection direction)
 		{
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					try
 					{
@@ -461,13 +461,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 					{
 						Logs.OnException(exc, this, "adding term to context", false);
 					}
-				}));
+				});
 		}
 
 		void ITerm.RemoveFromContext(int contextId)
 		{
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					try
 					{
@@ -481,13 +481,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 					{
 						Logs.OnException(exc, this, "removing term from context", false);
 					}
-				}));
+				});
 		}
 
 		void ITerm.MoveToContext(int contextId, TermDirection direction)
 		{
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					try
 					{
@@ -498,7 +498,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 						// The log text says "adding" although this is the move operation.
 						Logs.OnException(exc, this, "adding term to context", false);
 					}
-				}));
+				});
 		}
 
 		void ITerm.GetParam(string typeStr, out string value)
@@ -572,13 +572,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 
 				call.AssertIsNotDisposed();
 				StaticObjects.Processor.Enqueue(
-					new Processor.Action(delegate
+					delegate
 					{
 						if (call.IsDisposed)
 							return;
 
 						call.ReleaseAndDispose(status);
-					}));
+					});
 			}
 			catch (Exception exc)
 			{
