@@ -17,7 +17,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 				call.SSK.sipModule.AssertSufficientResourcesToStartAnnouncement();
 
 				StaticObjects.Processor.Enqueue(
-					new Processor.Action(delegate
+					delegate
 					{
 						if (call.IsDisposed)
 							return;
@@ -69,7 +69,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 								Logs.OnException(exc, this, "starting announcement", false);
 							}
 						}
-					}));
+					});
 			}
 			catch (Exception exc)
 			{
@@ -86,13 +86,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 			call.AssertIsNotDisposed();
 
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					if (call.IsDisposed)
 						return;
 
 					call.BeginStopAnnouncement();
-				}));
+				});
 		}
 
 		void IHeadsetTerm.StartRecord(ref string recordId, string destinationId, int recordMode)
@@ -113,7 +113,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 					//	Speech Recognition
 					string commandListName = destinationId;
 					StaticObjects.Processor.Enqueue(
-						new Processor.Action(delegate
+						delegate
 						{
 							try
 							{
@@ -144,7 +144,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 								// not the caller.
 								throw;
 							}
-						}));
+						});
 				}
 				else
 				{
@@ -154,7 +154,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 					// The current recording is stopped on the processor, ahead of the new start.
 					((IHeadsetTerm)this).StopRecord();
 					StaticObjects.Processor.Enqueue(
-						new Processor.Action(delegate
+						delegate
 						{
 							if (call.IsDisposed)
 								return;
@@ -167,7 +167,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 							{
 								Logs.OnException(exc, this, "starting record", true);
 							}
-						}));
+						});
 				}
 			}
 			catch (Exception exc)
@@ -210,13 +210,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 			call.AssertIsNotDisposed();
 
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					if (call.IsDisposed)
 						return;
 
 					call.BeginStopRecord();
-				}));
+				});
 		}
 
 		/// <summary>
@@ -275,7 +275,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 		void ITerm.AddToContext(int contextId, TermDirection direction)
 		{
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					try
 					{
@@ -285,13 +285,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 					{
 						Logs.OnException(exc, this, "adding term to context", false);
 					}
-				}));
+				});
 		}
 
 		void ITerm.RemoveFromContext(int contextId)
 		{
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					try
 					{
@@ -305,13 +305,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 					{
 						Logs.OnException(exc, this, "removing term from context", false);
 					}
-				}));
+				});
 		}
 
 		void ITerm.MoveToContext(int contextId, TermDirection direction)
 		{
 			StaticObjects.Processor.Enqueue(
-				new Processor.Action(delegate
+				delegate
 				{
 					try
 					{
@@ -321,7 +321,7 @@ namespace CYNOVIA.KernelAbstractionLayer
 					{
 						Logs.OnException(exc, this, "adding term to context", false);
 					}
-				}));
+				});
 		}
 
 		/// <summary>
@@ -384,13 +384,13 @@ namespace CYNOVIA.KernelAbstractionLayer
 
 				call.AssertIsNotDisposed();
 				StaticObjects.Processor.Enqueue(
-					new Processor.Action(delegate
+					delegate
 					{
 						if (call.IsDisposed)
 							return;
 
 						call.ReleaseAndDispose(status);
-					}));
+					});
 			}
 			catch (Exception exc)
 			{
