@@ -1811,14 +1811,14 @@ namespace CYNOVIA.Softswitch
         /// disconnect and release the old proxy. The call point is attached to only one proxy at
         /// any step.
         /// </summary>
-        private IAsyncResult BeginMoveProxyPoint(IMediaProcessorLocation newLocation, AsyncCallback userCallback2)
+        private IAsyncResult BeginMoveProxyPoint(IMediaProcessorLocation newLocation, AsyncCallback userCallback)
         {
             if (proxyPoint.MediaProcessorLocation.Equals(newLocation))
             {
                 throw new Exception("no need to move call proxy point to the same location");
             }
 
-            Operation op = new Operation(userCallback2, "move_{0}", proxyPoint);
+            Operation op = new Operation(userCallback, "move_{0}", proxyPoint);
             op.WriteMessageToLog(LogModule.points, "creating new proxy point at {0}", newLocation);
             SSK.pointsCreator.BeginCreatePoint(string.Format("{0}.new_proxy", name), referenceHolder, SSK,
                                                newLocation, null, null, forcedCodec, desiredCodec,

@@ -280,7 +280,7 @@ namespace CYNOVIA.Softswitch
 			return (peerPointType == typeof(InprocessPoint) || peerPointType == typeof(RemoteMediaServerPoint) || peerPointType == typeof(SipCallPoint)) && connectedPoints.Count == 0;
 		}
 
-		public override void BeginCreateOrModifyConnection(Point peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback2)
+		public override void BeginCreateOrModifyConnection(Point peerPoint, MediaDirection mediaDirection, AsyncCallback userCallback)
 		{
             Logs.WriteToLog(LogModule.points, this, LogLevel.Info, ">> CallPoint.BeginCreateOrModifyConnection(peerPoint = {0}, mediaDirection = {1})", peerPoint, mediaDirection);
             #region general actions
@@ -289,7 +289,7 @@ namespace CYNOVIA.Softswitch
 			// Connecting an already connected peer completes at once without renegotiation.
 			if (connectedPoints.ContainsKey(peerPoint))
 			{
-				new Operation(userCallback2).DoCallback();
+				new Operation(userCallback).DoCallback();
 				return;
 			}
 			if (peerPoint == this)
@@ -329,7 +329,7 @@ namespace CYNOVIA.Softswitch
                         // handed to the offerer.
                         localSessionDescription = SessionDescription.Parse(sdpAnswerSd);
                         OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
-                        new Operation(userCallback2).DoCallback();
+                        new Operation(userCallback).DoCallback();
                     }
                     finally
                     {
@@ -363,7 +363,7 @@ namespace CYNOVIA.Softswitch
                         sdpOffererToCreateConnection.Answer(this, sdpAnswerSd, statusCodeForSdpAnswerToCreateConnection, null);
                         localSessionDescription = SessionDescription.Parse(sdpAnswerSd);
                         OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
-                        new Operation(userCallback2).DoCallback();
+                        new Operation(userCallback).DoCallback();
                     }
                     finally
                     {
@@ -378,7 +378,7 @@ namespace CYNOVIA.Softswitch
                     localOfferStream = ip.BeginCreateStreamOnLocalOffer(this, localOfferStreamEH);
                     localOfferStreamEH.stream = localOfferStream;
                     OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
-                    new Operation(userCallback2).DoCallback();
+                    new Operation(userCallback).DoCallback();
                 }
                 else if (call.role == TransactionRole.UAS && call.receivedInviteWithoutSdp == true)
                 {
@@ -391,7 +391,7 @@ namespace CYNOVIA.Softswitch
                         SessionDescription sdpAnswer = op.EndModifySession();
                         localOfferStream.SetRemoteSDP(sdpAnswer, MediaDirection.Both, 0, 0);
                         OnConnectedPoint(new PointConnectionInfo(peerPoint, mediaDirection));
-                        new Operation(userCallback2).DoCallback();
+                        new Operation(userCallback).DoCallback();
                     });
                     SessionModificationOperation newOp = new SessionModificationOperation(answerCallback, string.Format(@"(200 OK offer) session modification #{0} of {1}", ++sessionModificationsCounter, this));
                     ISessionDescription offerSd = localOfferStream.GetMediaSessionDescription();
@@ -417,7 +417,7 @@ namespace CYNOVIA.Softswitch
                     {
                         if (offerSd != null && Marshal.IsComObject(offerSd)) Marshal.ReleaseComObject(offerSd);
                     }
-                    Operation op = new Operation(userCallback2);
+                    Operation op = new Operation(userCallback);
                     BeginModifySession(offer, delegate(IAsyncResult ar1)
                     {
                         try
@@ -440,7 +440,7 @@ namespace CYNOVIA.Softswitch
 			}
 			if (peerPoint is RemoteMediaServerPoint)
 			{
-                Operation op = new Operation(userCallback2);
+                Operation op = new Operation(userCallback);
                 // The media server does the negotiation itself. It is asked to connect back to
                 // this point with the opposite direction.
                 peerPoint.BeginCreateOrModifyConnection(this, MediaDirectionProcedures.GetOppositeDirection(mediaDirection), delegate(IAsyncResult ar)
@@ -466,7 +466,7 @@ namespace CYNOVIA.Softswitch
             if (peerPoint is SipCallPoint)
             {
                 SipCallPoint peerCallPoint = peerPoint as SipCallPoint;
-                Operation op = new Operation(userCallback2);
+                Operation op = new Operation(userCallback);
                 peerCallPoint.BeginGetRemoteSessionDescription_Audio(delegate(IAsyncResult ar1)
                 {
                     SessionDescription sd = peerCallPoint.EndGetRemoteSessionDescription_Audio(ar1);

@@ -1046,12 +1046,12 @@ namespace CYNOVIA.Softswitch.RMS
 
       private MediaStreamDescription lastOffer;
 
-      public IAsyncResult BeginSdpOffer(MediaStreamDescription offer, AsyncCallback userCallback2)
+      public IAsyncResult BeginSdpOffer(MediaStreamDescription offer, AsyncCallback userCallback)
       {
         Logs.WriteToLog(LogModule.ms_i, this, LogLevel.Trace, ">> Stream.BeginSdpOffer() offer = \r\n{0}", offer);
 
         lastOfferedDirection = offer.MediaDirection;
-        Operation op = new Operation(userCallback2);
+        Operation op = new Operation(userCallback);
         if (lastOffer == null || !lastOffer.Equals(offer))
         {
           lastOffer = offer;
